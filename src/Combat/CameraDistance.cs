@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace GalbeBex.Combat
 {
+    public enum CameraZoom { Close = 0, Medium = 1, Far = 2 }
+
     public static class CameraDistance
     {
         public static ConfigEntry<CameraZoom> Zoom;

@@ -64,6 +64,9 @@ public class CombatState
     public float PvpStaggerImmuneUntil;
 }
 
+public enum Weight { Light, Medium, Heavy }
+public enum AttackKind { Generic = 0, Heavy, Charged, Running, Jump, Roll, Ability }
+
 /// <summary>
 /// Master switch, the optional combat overhaul conflict, and lookups shared
 /// by the patches and the tick.

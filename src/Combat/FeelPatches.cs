@@ -15,7 +15,7 @@ internal static class FeelPatches
     {
         // Only a player's hit-stop is scaled, by the HitStop factor for their weight.
         if (!Combat.On || __instance is not Player) return;
-        float kg = Combat.WeightOf(__instance);
+        Weight kg = Combat.WeightOf(__instance);
         __0 *= CombatRules.Current.HitStop(kg);
     }
 

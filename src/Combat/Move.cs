@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace GalbeBex.Combat;
 
+public enum AbilityType { Swing = 0, Buff }
+
 /// <summary>
 /// One ability rung: cooldown, stamina, movement, a scaled swing, an optional radial pulse and an armed buff.
 /// </summary>

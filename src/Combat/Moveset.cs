@@ -64,6 +64,9 @@ namespace GalbeBex.Combat
         }
     }
 
+    /// <summary>Names are the vo_mastery words and the mastery save keys.</summary>
+    public enum WeaponKind { None = 0, Sword, GreatSword, Axe, BattleAxe, Mace, Sledge, Knife, Spear, Atgeir, Fists, Pickaxe }
+
     // The weapon family of an item, off its skill and whether it is held in
     // both hands, and the moveset of each family.
     public static class Movesets

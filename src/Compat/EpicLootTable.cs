@@ -190,7 +190,7 @@ namespace GalbeBex.Compat
                 ? (tab.m_page.GetComponent(_tPanel) ?? tab.m_page.GetComponentInChildren(_tPanel, true)) : null;
             if (panel == null)
             {
-                Raldavex.Card(cols[1], 1); Raldavex.Label(cols[1], "Pick what to do at the table.", 14, Raldavex.N500, W.Regular, TextAnchor.MiddleCenter);
+                Raldavex.Card(cols[1], 1); Raldavex.Label(cols[1], "Pick what to do at the table.", 14, Raldavex.N500, GalbeBex.UI.W.Regular, TextAnchor.MiddleCenter);
                 Raldavex.EndFrame(); return;
             }
 

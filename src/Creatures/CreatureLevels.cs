@@ -8,7 +8,7 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
-namespace GalbeBex.Creatures;
+namespace GalbeBex.UI;
 
 /// <summary>
 /// Everything that lives outside a character’s own level: the roll made when

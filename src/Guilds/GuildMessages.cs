@@ -42,6 +42,18 @@ namespace GalbeBex.Guilds
     /// <summary>A proposal one side has laid on the table.</summary>
     public enum OfferKind : byte { None = 0, Alliance = 1, Peace = 2 }
 
+    public enum DiploAction { ProposeAlliance, BreakAlliance, DeclareWar, OfferPeace, AcceptOffer, DeclineOffer, WithdrawOffer }
+
+    /// <summary>Client to server requests, sent as an int in VO_G_Op.</summary>
+    public enum Op
+    {
+        RequestSync, Create, Apply, WithdrawApplication, AcceptInvite, DeclineInvite, BossKill, Admin, BannerRemoved,
+        Invite, AcceptApplication, DeclineApplication, Leave, Disband, Kick, Promote, Demote, TransferLeader,
+        SetInfo, Rename, RankAdd, RankEdit, RankMove, RankRemove, VaultDeposit, VaultWithdraw, CoinDeposit,
+        CoinWithdraw, Donate, Diplomacy, BuyUpgrade, ToggleBannerRespawn, Chat, PinAdd, PinRemove, BannerPlaced,
+        StatReport, Intruder,
+    }
+
     /// <summary>One relation between two guilds, keyed from the lower guild id to the higher one so there is only ever one record per pair.</summary>
     public class Diplomacy
     {

@@ -37,7 +37,7 @@ namespace GalbeBex.Guilds
             else OnClose();
         }
 
-        public static void Open(string tab)
+        public static void Open(string tab = null)
         {
             Visible = true;
             // A null tab counts as empty, and an empty tab keeps the last one shown.
@@ -659,7 +659,7 @@ namespace GalbeBex.Guilds
             Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Message of the day · " + _dMotd.Length + "/200");
             _dMotd = Raldavex.Field(new Rect(mg, x + 22, cw, 36), "vo_motd", _dMotd, 200); x += 72;
             Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Description · " + _dDesc.Length + "/500");
-            _dDesc = Raldavex.Field(new Rect(mg, x + 22, cw, 90), "vo_desc", _dDesc, 500, multiline: true); x += 126;
+            _dDesc = Raldavex.Field(new Rect(mg, x + 22, cw, 90), "vo_desc", _dDesc, 500, multi: true); x += 126;
             Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Color");
             _dColor = Swatches(mg, x + 22, _dColor); x += 64;
             Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Emblem");
@@ -987,7 +987,7 @@ namespace GalbeBex.Guilds
             string nameEd = Raldavex.Field(new Rect(fx, fy + 22, sf[0], 36), "vo_rdname", _rdName, 20, disabled: !canEdit && !(leaderRank && leader && canManage));
             if (nameEd != _rdName) { _rdName = nameEd; _rdDirty = true; }
             Raldavex.FieldLabel(new Rect(fx + sf[0] + 12, fy, sf[1], 17), "Daily coin limit · 0 = unlimited");
-            string limEd = Raldavex.Field(new Rect(fx + sf[0] + 12, fy + 22, sf[1], 36), "vo_rdlimit", _rdLimit, 9, disabled: !canEdit, numeric: true);
+            string limEd = Raldavex.Field(new Rect(fx + sf[0] + 12, fy + 22, sf[1], 36), "vo_rdlimit", _rdLimit, 9, disabled: !canEdit, digits: true);
             if (limEd != _rdLimit) { _rdLimit = limEd; _rdDirty = true; }
             fy += 72;
             if (leaderRank)
@@ -1127,7 +1127,7 @@ namespace GalbeBex.Guilds
                 float desc = bx - wd - 80 - 24;
                 Raldavex.Label(new Rect(18, cy, desc, 22), Util.ItemDisplayName(sel.Prefab), 16, Raldavex.Text, W.Medium);
                 Raldavex.Label(new Rect(18, cy + 22, desc, 16), sub, 12, Raldavex.N500);
-                _wdAmt = Raldavex.Field(new Rect(18 + bx - wd - 12 - 80, cy + 2, 80, 36), "vo_wd", _wdAmt, 5, numeric: true, disabled: !canTake);
+                _wdAmt = Raldavex.Field(new Rect(18 + bx - wd - 12 - 80, cy + 2, 80, 36), "vo_wd", _wdAmt, 5, digits: true, disabled: !canTake);
                 if (Raldavex.Button(new Rect(18 + bx - wd, cy + 5, wd, 30), "Withdraw", Btn.Primary, "ph-arrow-line-down", !canTake))
                 {
                     // An unparsable or zero amount becomes 1, and the amount never exceeds the
@@ -1172,7 +1172,7 @@ namespace GalbeBex.Guilds
             Raldavex.Label(new Rect(lx + 54, ty, lwid - 36, 40), Raldavex.Num(g.Treasury), 32, Raldavex.Text, W.Medium);
             ty += 52;
             Raldavex.FieldLabel(new Rect(lx + 18, ty, lwid, 17), "Amount · you carry " + Raldavex.Num(carrying));
-            _coinAmt = Raldavex.Field(new Rect(lx + 18, ty + 22, lwid, 36), "vo_coins", _coinAmt, 9, numeric: true);
+            _coinAmt = Raldavex.Field(new Rect(lx + 18, ty + 22, lwid, 36), "vo_coins", _coinAmt, 9, digits: true);
             ty += 70;
             float bxx = lx + 18;
             float dw = Raldavex.ButtonWidth("Deposit", "ph-arrow-line-up", Btn.Secondary);
@@ -1385,7 +1385,7 @@ namespace GalbeBex.Guilds
                 {
                     float bw = Raldavex.ButtonWidth(acts[i].Key, null, primary[i] ? Btn.Primary : Btn.Secondary, 13);
                     bx -= bw;
-                    if (Raldavex.Button(new Rect(bx, ty + (rowH - 28) / 2, bw, 28), acts[i].Key, primary[i] ? Btn.Primary : Btn.Secondary, null, !canManage, font: 13)) acts[i].Value();
+                    if (Raldavex.Button(new Rect(bx, ty + (rowH - 28) / 2, bw, 28), acts[i].Key, primary[i] ? Btn.Primary : Btn.Secondary, null, !canManage, size: 13)) acts[i].Value();
                     bx -= 4;
                 }
                 Raldavex.Rule(tx, ty + rowH - 1, tw, Raldavex.RowRule);

@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace GalbeBex.Guilds;
 
+public enum MsgKind { Info, Notice, Center, Error, GuildChat, Motd }
+
 /// <summary>
 /// One place for everything the player gets told: the scrolling chat,
 /// the on-screen messages, and the guild window's status lines.

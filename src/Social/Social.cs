@@ -156,6 +156,9 @@ namespace GalbeBex.Social
         public float Health, MaxHealth;
     }
 
+    /// <summary>The order is the order of the sections on screen.</summary>
+    public enum AchGroup { Warrior, Explorer, Builder, Companion }
+
     public class AchievementDef
     {
         public string Id, Name, Icon, Unit, Counter;

@@ -7,6 +7,15 @@ using UnityEngine;
 
 namespace GalbeBex.Social
 {
+    /// <summary>Client to server requests, sent as an int in VO_S_Op.</summary>
+    public enum SOp
+    {
+        RequestSync, CreateParty, Invite, AcceptInvite, DeclineInvite, Leave, Kick, MakeLeader, PartyChat,
+        Dm, ReadDm, RequestConversation, RequestProfile, SetBio, PvpDeath, RequestBoard, StatReport,
+    }
+    /// <summary>Sent as an int; the client shows kind 1 as an error.</summary>
+    public enum SMsg { Info = 0, Error = 1, Invite = 2 }
+
     /// Server-side social state: profiles, parties, direct messages and invites. Lives in memory,
     /// persisted to one file per world.
     public class SocialServer

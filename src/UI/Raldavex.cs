@@ -6,6 +6,11 @@ using UnityEngine;
 
 namespace GalbeBex.UI
 {
+    /// <summary>Inter weight; the value indexes the three loaded fonts.</summary>
+    public enum W { Regular = 0, Medium = 1, SemiBold = 2 }
+    public enum Btn { Secondary, Primary, Ghost, Soft }
+    public enum TagKind { Neutral, Accent, Outline, Custom, Gold, Success, Out }
+
     public static class Raldavex
     {
         public static readonly Color Bg = Hex("#1a1612");
@@ -604,7 +609,7 @@ namespace GalbeBex.UI
         }
 
         /// <summary>Word-wrap measurement twin: elides the tail with '…' so the string fits maxLines.</summary>
-        public static string ClampLines(string text, float size, float width, int maxLines, W w = W.Regular)
+        public static string ClampLines(string text, float size, float width, int maxLines = 1, W w = W.Regular)
         {
             if (string.IsNullOrEmpty(text)) return text;
             // The cap is one line's height times maxLines plus 0.5: three 21-unit lines give 63.5.

@@ -10,7 +10,7 @@ namespace GalbeBex.UI
 
         internal static bool Wanted => Time.frameCount - WantedFrame < 5;
 
-        public static void Draw(float tint)
+        public static void Draw(float tint = 0.6f)
         {
             if (Event.current.type != EventType.Repaint) return;
             WantedFrame = Time.frameCount;

@@ -433,7 +433,7 @@ namespace GalbeBex.UI
             Raldavex.Label(new Rect(x, y, iw, 14f), Raldavex.Kicker("Favorites"), 11f, Raldavex.N500);
             Raldavex.Label(new Rect(x, y, iw, 14f),
                       RaldavexPad.On ? "X on a piece to add · X here to clear" : "Right-click a piece to add · drag to reorder · 1–8", 11f, Raldavex.N500,
-                      anchor: TextAnchor.MiddleRight);
+                      align: TextAnchor.MiddleRight);
             y += 18f;
 
             const float cell = 50f;
@@ -779,7 +779,7 @@ namespace GalbeBex.UI
             if (pieces.Count == 0)
             {
                 string why = _search.Length > 0 ? "Nothing matches “" + _search + "”" : _tab == RecentTab ? "Pieces you place show up here" : "Nothing to build here yet";
-                Raldavex.Label(r, why, 13f, Raldavex.N500, anchor: TextAnchor.MiddleCenter);
+                Raldavex.Label(r, why, 13f, Raldavex.N500, align: TextAnchor.MiddleCenter);
                 return;
             }
             const float colW = 80f;
@@ -870,7 +870,7 @@ namespace GalbeBex.UI
             {
                 return hit.Value;
             }
-            string fit = Raldavex.ClampLines(RaldavexInventory.Loc(piece.m_name), 11f, width);
+            string fit = Raldavex.ClampLines(RaldavexInventory.Loc(piece.m_name), 11f, width, 2);
             _names[piece] = new KeyValuePair<float, string>(width, fit);
             return fit;
         }

@@ -5,8 +5,8 @@ using BepInEx.Configuration;
 using Splatform;
 using UnityEngine;
 using GalbeBex;
-using W = GalbeBex.Raldavex.FontWeight;
-using static GalbeBex.Raldavex;
+using W = GalbeBex.UI.W;
+using static GalbeBex.UI.Raldavex;
 
 namespace GalbeBex.UI
 {
@@ -222,7 +222,7 @@ namespace GalbeBex.UI
       float head = on ? pad + 22f + 18f + 12f + levelLine + 12f + 46f + 8f + 28f
         + (pending ? 72 : 0) + pad : pad + 22f + 18f + pad;
       var box = new Rect(r.x, r.y, r.width, head);
-      Raldavex.Card(box, 2, panel: Raldavex.Panel);
+      Raldavex.Card(box, 2, fill: Raldavex.Panel);
       float y = box.y + pad;
       Raldavex.Label(new Rect(x, y, w, 24), p.GetPlayerName(), 20f, Raldavex.Text, W.Medium); y += 24f;
       string world = ZNet.instance != null ? ZNet.instance.GetWorldName() : "";
@@ -464,7 +464,7 @@ namespace GalbeBex.UI
 
     static void Detail(Rect r, Player p, List<Row> rows, bool on, int left)
     {
-      Raldavex.Card(r, 2, panel: Raldavex.Panel);
+      Raldavex.Card(r, 2, fill: Raldavex.Panel);
       var row = rows.FirstOrDefault(x => x.Def.m_skill == _sel);
       if (row == null) { Raldavex.Label(r, "Pick a skill", 14, Raldavex.N500, align: TextAnchor.MiddleCenter); return; }
       var t = row.Def.m_skill; int pend = Pend(t), nlvl = row.Lvl + pend;
@@ -620,7 +620,7 @@ namespace GalbeBex.UI
 
     static void AttrDetail(Rect r, int left)
     {
-      Raldavex.Card(r, 2, panel: Raldavex.Panel);
+      Raldavex.Card(r, 2, fill: Raldavex.Panel);
       var defs = VisibleAttrs(); if (defs.Count == 0) return;
       // If the selected id is no longer visible, the first attribute is shown instead.
       var d = defs.FirstOrDefault(a => a.Id == _selAttr) ?? defs[0];
@@ -737,7 +737,7 @@ namespace GalbeBex.UI
 
     static void PerkDetail(Rect r, int left)
     {
-      Raldavex.Card(r, 2, panel: Raldavex.Panel);
+      Raldavex.Card(r, 2, fill: Raldavex.Panel);
       var defs = VisiblePerks(); if (defs.Count == 0) return;
       var d = defs.FirstOrDefault(a => a.Id == _selPerk) ?? defs[0];
       int rank = Progression.PerkRank(d.Id), pend = PendPerk(d.Id), nr = rank + pend;
@@ -886,7 +886,7 @@ namespace GalbeBex.UI
 
     static void RealmDetail(Rect r, int left)
     {
-      Raldavex.Card(r, 2, panel: Raldavex.Panel);
+      Raldavex.Card(r, 2, fill: Raldavex.Panel);
       var defs = VisibleRealm(); if (defs.Count == 0) return;
       var d = defs.FirstOrDefault(a => a.Id == _selRealm) ?? defs[0];
       int rank = RealmSkills.LevelOf(d.Id), pend = PendRealm(d.Id), nr = rank + pend;
@@ -987,7 +987,7 @@ namespace GalbeBex.UI
 
     static void QuestDetail(Rect r)
     {
-      Raldavex.Card(r, 2, panel: Raldavex.Panel);
+      Raldavex.Card(r, 2, fill: Raldavex.Panel);
       var qs = Quests.Today; if (qs.Count == 0) return;
       // The index is clamped because the list can be shorter than when the quest was picked.
       var q = qs[Mathf.Clamp(_selQuest, 0, qs.Count - 1)];

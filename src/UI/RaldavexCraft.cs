@@ -244,7 +244,7 @@ namespace GalbeBex.UI
                 // Extensions join like sentences ("Oven, Spinning wheel, Cauldron"),
                 // not like badges. A fixed 18px clipped the second line.
                 float subH = Raldavex.WrapHeight(sub, 13, w, W.Regular, 1.5f);
-                Raldavex.Label(new Rect(x, y, w, subH), sub, 13, Raldavex.N400, W.Regular, anchor: TextAnchor.UpperLeft, wrap: true);
+                Raldavex.Label(new Rect(x, y, w, subH), sub, 13, Raldavex.N400, W.Regular, align: TextAnchor.UpperLeft, wrap: true);
                 y += subH + 8;
                 // Segments share the width minus 4 px gaps. For example, w = 200 and max = 4 give
                 // (200 − 12) / 4 = 47 px each.
@@ -282,7 +282,7 @@ namespace GalbeBex.UI
                 if (on) { Raldavex.Fill(rr, Raldavex.A900, 8f); Raldavex.Fill(new Rect(rr.x, rr.y + 4, 2, rr.height - 8), Raldavex.Accent, 0f); }
                 else if (hov) Raldavex.Fill(rr, Raldavex.A(Raldavex.Text, 0.05f), 8f);
                 Raldavex.Label(new Rect(rr.x + 12, rr.y, rr.width - 50, rr.height), Cats[i], 14, on || hov ? Raldavex.Text : Raldavex.N400, W.Medium);
-                Raldavex.Label(new Rect(rr.x, rr.y, rr.width - 12, rr.height), n.ToString(), 14, Raldavex.N500, W.Regular, anchor: TextAnchor.MiddleRight);
+                Raldavex.Label(new Rect(rr.x, rr.y, rr.width - 12, rr.height), n.ToString(), 14, Raldavex.N500, W.Regular, align: TextAnchor.MiddleRight);
                 // A new category starts its list at the top.
                 if (Raldavex.Click(rr)) { _cat = i; _scroll = Vector2.zero; }
                 y += 34;
@@ -334,7 +334,7 @@ namespace GalbeBex.UI
             float x = r.x + 10, w = r.width - 20, y = r.y + 10;
             Raldavex.KickerLabel(new Rect(x + 6, y + 2, w, 16), upgradeTab ? "Upgrades" : "Recipes");
             int ready = shown.Count(e => e.CanCraft);
-            Raldavex.Label(new Rect(x, y + 2, w - 6, 16), ready + " ready", 12, Raldavex.N500, W.Regular, anchor: TextAnchor.MiddleRight);
+            Raldavex.Label(new Rect(x, y + 2, w - 6, 16), ready + " ready", 12, Raldavex.N500, W.Regular, align: TextAnchor.MiddleRight);
             y += 24;
 
             var area = new Rect(x, y, w, r.yMax - 10 - y);
@@ -344,7 +344,7 @@ namespace GalbeBex.UI
             {
                 string msg = upgradeTab ? "Nothing here can be upgraded right now."
                     : station == null ? "Nothing to craft by hand. Find a workbench." : "No recipes in this category.";
-                Raldavex.Label(area, msg, 14, Raldavex.N500, W.Regular, anchor: TextAnchor.MiddleCenter);
+                Raldavex.Label(area, msg, 14, Raldavex.N500, W.Regular, align: TextAnchor.MiddleCenter);
                 return;
             }
 
@@ -438,7 +438,7 @@ namespace GalbeBex.UI
             catch (Exception e) { LogOnce("tooltip: " + ((e.InnerException ?? e).Message)); }
 
             // If the tooltip call failed, tip is still null here and is parsed as it is.
-            _stats = RaldavexInventory.ParseTip(tip, item.m_shared.m_description, keepMisc: true);
+            _stats = RaldavexInventory.ParseTip(tip, item.m_shared.m_description, crafting: true);
             return _stats;
         }
 
@@ -448,7 +448,7 @@ namespace GalbeBex.UI
             // Nothing is selected, or the recipe has no prefab, so there is nothing to describe.
             if (sel.Recipe == null || sel.Recipe.m_item == null)
             {
-                Raldavex.Label(r, "Pick a recipe", 14, Raldavex.N500, anchor: TextAnchor.MiddleCenter);
+                Raldavex.Label(r, "Pick a recipe", 14, Raldavex.N500, align: TextAnchor.MiddleCenter);
                 return;
             }
             var recipe = sel.Recipe;
@@ -482,7 +482,7 @@ namespace GalbeBex.UI
                 // when it was cut.
                 string shown = Raldavex.ClampLines(desc, 13, w, 3);
                 float dh = Raldavex.WrapHeight(shown, 13, w, W.Regular, 1.5f);
-                Raldavex.Label(new Rect(x, y, w, dh), shown, 13, Raldavex.N300, W.Regular, anchor: TextAnchor.UpperLeft, wrap: true);
+                Raldavex.Label(new Rect(x, y, w, dh), shown, 13, Raldavex.N300, W.Regular, align: TextAnchor.UpperLeft, wrap: true);
                 if (shown != desc) Raldavex.Tip(new Rect(x, y, w, dh), desc);
                 y += dh + 10;
             }
@@ -506,7 +506,7 @@ namespace GalbeBex.UI
                 Raldavex.Sprite(new Rect(rir.x + 4, rir.y + 4, 18, 18), res.GetIcon());
                 Raldavex.Label(new Rect(rir.xMax + 10, rr.y, w - 120, 32), RaldavexInventory.Loc(res.m_shared.m_name), 13, Raldavex.Text, W.Regular);
                 Raldavex.Label(new Rect(rr.x, rr.y, rr.width - 10, 32), have + " / " + need, 13,
-                    have >= need ? Raldavex.A300 : Raldavex.Danger, W.SemiBold, anchor: TextAnchor.MiddleRight);
+                    have >= need ? Raldavex.A300 : Raldavex.Danger, W.SemiBold, align: TextAnchor.MiddleRight);
                 y += 36;
             }
             int minLvl = recipe.GetRequiredStationLevel(q);
@@ -532,7 +532,7 @@ namespace GalbeBex.UI
             {
                 if (y + 26 > statsBottom) break;
                 Raldavex.Label(new Rect(x, y, w * 0.62f, 26), kv.Key, 13, Raldavex.N400, W.Regular);
-                Raldavex.Label(new Rect(x + w * 0.38f, y, w * 0.62f, 26), kv.Value, 13, Raldavex.Text, W.Medium, anchor: TextAnchor.MiddleRight);
+                Raldavex.Label(new Rect(x + w * 0.38f, y, w * 0.62f, 26), kv.Value, 13, Raldavex.Text, W.Medium, align: TextAnchor.MiddleRight);
                 Raldavex.Rule(x, y + 26, w);
                 y += 27;
             }

@@ -889,6 +889,72 @@ namespace GalbeBex.UI
             return !loc.StartsWith("[") ? loc : t.ToString();
         }
 
+        static void World(Rect r)
+        {
+            float y = r.y + Heading(r, 4, "Your world", "Begin in a new world, or bring your character into one you already have.");
+            string[] kinds = { "New world", "Existing world" };
+            int picked = Raldavex.Seg(r.x, y, kinds, _worldNew ? 0 : 1, null, 32f, false);
+            if (picked >= 0) _worldNew = picked == 0;
+            y += 46f;
+
+            if (_worldNew)
+            {
+                float width = Mathf.Min(520f, r.width);
+                float nameW = (width - 10f) * 0.6f, seedW = width - 10f - nameW;
+                Raldavex.FieldLabel(new Rect(r.x, y, nameW, 18f), "World name");
+                Raldavex.FieldLabel(new Rect(r.x + nameW + 10f, y, seedW, 18f), "Seed");
+                y += 22f;
+                RaldavexMain.NewWorldName = Raldavex.Field(new Rect(r.x, y, nameW, 46f), "vo_cc_world", RaldavexMain.NewWorldName, 20, "e.g. Midgard", false, false, false, false);
+                RaldavexMain.NewWorldSeed = Raldavex.Field(new Rect(r.x + nameW + 10f, y, seedW, 46f), "vo_cc_seed", RaldavexMain.NewWorldSeed, 10, null, false, false, false, false);
+                y += 66f;
+
+                string[] views = { "Presets", "Modifiers" };
+                int shown = Raldavex.Seg(r.x, y, views, _mods ? 1 : 0, null, 32f, false);
+                if (shown >= 0) _mods = shown == 1;
+                y += 46f;
+                Rect view = new Rect(r.x, y, r.width, r.yMax - y);
+                float ow = view.width - 8f;
+                float contentH = RaldavexMain.WorldOptionsHeight(ow, _mods);
+                _scroll = Raldavex.BeginScroll(view, _scroll, contentH);
+                RaldavexMain.DrawWorldOptions(0f, 0f, ow, _mods);
+                Raldavex.EndScroll(view, _scroll, contentH);
+                return;
+            }
+
+            // {name, summary, tag} per world
+            List<string[]> worlds = RaldavexMain.WorldInfos();
+            if (worlds.Count == 0)
+            {
+                Raldavex.Label(new Rect(r.x, y, r.width, 40f), "No worlds yet.", 14f, Raldavex.N500, W.Regular, TextAnchor.MiddleLeft, false, false);
+                return;
+            }
+            Rect list = new Rect(r.x, y, r.width, r.yMax - y);
+            float listH = worlds.Count * 66f;
+            _scroll = Raldavex.BeginScroll(list, _scroll, listH);
+            for (int i = 0; i < worlds.Count; i++)
+            {
+                Rect row = new Rect(0f, i * 66f, list.width - 6f, 62f);
+                bool sel = i == _worldIdx;
+                if (sel)
+                {
+                    Raldavex.Fill(row, Raldavex.A900, 8f);
+                    Raldavex.Ring(row, Raldavex.Accent, 8f, 1f);
+                }
+                else
+                {
+                    Raldavex.Fill(row, Raldavex.A(Raldavex.N900, 0.6f), 8f);
+                    Raldavex.Ring(row, Raldavex.Hover(row) ? Raldavex.N600 : Raldavex.N800, 8f, 1f);
+                }
+                Raldavex.Icon(new Rect(row.x + 14f, row.y, 24f, row.height), "ph-globe-hemisphere-west", 22f, sel ? Raldavex.Accent : Raldavex.N500);
+                float tagW = Raldavex.TagWidth(worlds[i][2], 11f) + 14f;
+                Raldavex.Label(new Rect(row.x + 52f, row.y + 10f, row.width - 66f - tagW, 22f), worlds[i][0], 16f, Raldavex.Text, W.Medium, TextAnchor.MiddleLeft, false, false);
+                Raldavex.Label(new Rect(row.x + 52f, row.y + 33f, row.width - 66f - tagW, 18f), Raldavex.ClampLines(worlds[i][1], 13f, row.width - 66f - tagW, 1, W.Regular), 13f, Raldavex.N500, W.Regular, TextAnchor.MiddleLeft, false, false);
+                Raldavex.Tag(row.xMax - tagW, row.y + 20f, worlds[i][2], TagKind.Neutral, null, null, null, 22f);
+                if (Raldavex.Click(row)) _worldIdx = i;
+            }
+            Raldavex.EndScroll(list, _scroll, listH);
+        }
+
         static void Review(Rect r)
         {
             float y = r.y + Heading(r, 5, "Ready to set out", "Check your saga before the ravens carry you down.");

@@ -45,7 +45,7 @@ namespace GalbeBex.UI
         static float  _arrAt = -99f;
 
         /// <summary>Feed lines drop their markup — one feed line should not wear several colours.</summary>
-        public static void AddFeed(string text, Sprite icon)
+        public static void AddFeed(string text, Sprite icon = null)
         {
             if (string.IsNullOrEmpty(text)) return;
             // Localized before stripping, so tags that come from the translation are removed too.

@@ -1026,6 +1026,45 @@ namespace GalbeBex.UI
             }
         }
 
+        // The new world card: name and seed, then the game's presets and its modifiers
+        // in one scroll, and Create.
+        private static void DrawNew(Rect r)
+        {
+            Raldavex.Card(r, 2, 14f);
+            float x = r.x + 22f, w = r.width - 44f;
+            float y = r.y + 22f;
+            Raldavex.Label(new Rect(x, y, w, 32f), "New world", 24f, Raldavex.Text, W.Medium, TextAnchor.MiddleLeft, false);
+            float bw = Raldavex.ButtonWidth("Back", "ph-arrow-left", Btn.Ghost) + 8f;
+            if (Raldavex.Button(new Rect(x + w - bw, y, bw, 32f), "Back", Btn.Ghost, "ph-arrow-left", radius: 8f))
+                _panel = Panel.Worlds;
+            y += 50f;
+
+            float aw = w * 0.6f, sw = w - aw - 12f;
+            Raldavex.FieldLabel(new Rect(x, y, aw, 18f), "World name");
+            Raldavex.FieldLabel(new Rect(x + aw + 12f, y, sw, 18f), "Seed");
+            _nwName = Raldavex.Field(new Rect(x, y + 22f, aw, 38f), "vo_nw_name", _nwName, 20, "At least 5 characters");
+            _nwSeed = Raldavex.Field(new Rect(x + aw + 12f, y + 22f, sw, 38f), "vo_nw_seed", _nwSeed, 10);
+            y += 76f;
+
+            float by = r.yMax - 22f - 40f;
+            Rect view = new Rect(x, y, w, by - 16f - y);
+            float ow = view.width - 8f;
+            float presetH = WorldOptionsHeight(ow, false);
+            float contentH = presetH + 20f + WorldOptionsHeight(ow, true);
+            _nwScroll = Raldavex.BeginScroll(view, _nwScroll, contentH);
+            DrawWorldOptions(0f, 0f, ow, false);
+            DrawWorldOptions(0f, presetH + 20f, ow, true);
+            Raldavex.EndScroll(view, _nwScroll, contentH);
+
+            string err = NameError() ?? _nwMsg;
+            float cw = Raldavex.ButtonWidth("Create world", "ph-plus", Btn.Secondary) + 24f;
+            Raldavex.Label(new Rect(x, by, w - cw - 16f, 40f), err ?? "Seed " + _nwSeed + " · " + RulesSummary(), 12f,
+                      err != null ? Raldavex.Danger : Raldavex.N500, W.Regular, TextAnchor.MiddleLeft, true);
+            if (Raldavex.Button(new Rect(x + w - cw, by, cw, 40f), "Create world", Btn.Primary, "ph-plus",
+                           NameError() != null, null, 14f, 8f) || Raldavex.Submitted("vo_nw_name") || Raldavex.Submitted("vo_nw_seed"))
+                CreateWorld();
+        }
+
         // The name and seed of the world being made.
         internal static string NewWorldName { get { return _nwName; } set { _nwName = value ?? ""; } }
         internal static string NewWorldSeed { get { return _nwSeed; } set { _nwSeed = value ?? ""; } }

@@ -578,7 +578,7 @@ namespace GalbeBex.UI
                 bottom = 56;
                 var sr = new Rect(x, r.yMax - 48, w, 48);
                 Raldavex.Card(sr, 1, 8f);
-                Raldavex.Label(new Rect(sr.x + 14, sr.y, w - 80, 48), "Share my position", 14f);
+                Raldavex.Label(new Rect(sr.x + 14, sr.y, w - 80, 48), "Share my position", 14f, Raldavex.Text);
                 // The game's own toggle.
                 bool cur = M.m_publicPosition.isOn;
                 if (Raldavex.Toggle(new Rect(sr.xMax - 14 - 40, sr.y + 13, 40, 22), cur))

@@ -10,6 +10,8 @@ using UnityEngine.InputSystem;
 
 namespace GalbeBex.UI
 {
+    public enum PadKind { Button, Slider, Field }
+
     /// <summary>
     /// Controller support for Raldavex's screens. The pad is read once a frame. A focus ring moves
     /// between the controls each screen registers, and the right stick scrolls the view under

@@ -174,7 +174,7 @@ namespace GalbeBex.UI
                     int cur = Array.IndexOf(vals.Cast<object>().ToArray(), e.BoxedValue);
                     // Up to four values become a segmented control when each label plus 14 fits in
                     // its equal share of the width; otherwise the value cycles with arrows.
-                    if (labels.Length <= 4 && labels.All(l => Raldavex.Measure(l).x + 14f <= r.width / labels.Length))
+                    if (labels.Length <= 4 && labels.All(l => Raldavex.Measure(l, 12f).x + 14f <= r.width / labels.Length))
                     { int i = SegAt(r, labels, cur, lk); if (i >= 0 && !lk) e.BoxedValue = vals.GetValue(i); }
                     else { int d = StepAt(r, cur >= 0 ? labels[cur] : e.GetSerializedValue(), lk);
                            // Stepping wraps both ways. A value not in the enum counts as index 0:
@@ -1475,7 +1475,7 @@ namespace GalbeBex.UI
             float cw = Mathf.Min(CtrlW, r.width * .5f);
             var ctl = new Rect(r.xMax - 16f - cw, r.y, cw, r.height);
             // Short lists become segmented controls; what doesn't fit cycles with the arrows.
-            bool seg = opts != null && opts.Length <= 4 && opts.All(o => Raldavex.Measure(o ?? "").x + 14f <= cw / opts.Length);
+            bool seg = opts != null && opts.Length <= 4 && opts.All(o => Raldavex.Measure(o ?? "", 12f).x + 14f <= cw / opts.Length);
             if (divider) Raldavex.Fill(new Rect(r.x + 1f, r.yMax - 1f, r.width - 2f, 1f), Raldavex.A(Raldavex.N700, .4f), 0f);
             float lx = r.x + 16f, lw = ctl.x - 16f - lx;
             if (row.Kind == Kind.Action)

@@ -48,7 +48,7 @@ namespace GalbeBex.UI
 
         // Opening: land on the tab that has something to say, like the doc's "arrive and the
         // right thing is what is waiting" (party invites take the tab).
-        public static void Open(int tab)
+        public static void Open(int tab = -1)
         {
             Visible = true;
             // A negative tab lets the window choose: the party tab when invites wait or a party
@@ -539,7 +539,7 @@ namespace GalbeBex.UI
                 Raldavex.Label(new Rect(0f, ay, w, 18f), Raldavex.Kicker(g.ToString()), 11, Raldavex.N500);
                 ay += 26f;
                 int n = 0;
-                foreach (AchievementDef a in Achievements.All.Where(k => k.Group == g))
+                foreach (Social.AchievementDef a in Achievements.All.Where(k => k.Group == g))
                 {
                     // Tiles fill left to right, per to a row; n / per is the row index.
                     Rect cell = new Rect((n % per) * (tileW + 8f), ay + (n / per) * 66, tileW, 58f);

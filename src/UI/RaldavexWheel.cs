@@ -11,6 +11,8 @@ using static GalbeBex.UI.W;
 // the number row, the scroll wheel or the right stick.
 namespace GalbeBex.UI
 {
+    public enum WheelMode { Hold, Toggle }
+
     public static class RaldavexWheel
     {
         public static ConfigEntry<bool> EnabledCfg;

@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace GalbeBex.UI
 {
+    public enum HudDensity { Minimal, Balanced }
+    public enum ColorFix { Auto, Off, On }
+
     /// <summary>The Raldavex master switch and look, taken from the client config.</summary>
     public static class UiConfig
     {
