@@ -1,7 +1,92 @@
-// Stand-in for TextMeshPro. Placeholder skeleton; filled in by the Unity UI stand-in work.
+// Stand-in for TextMeshPro (TMP_Text, TextMeshProUGUI, TMP_InputField, TMP_Dropdown, TMP_FontAsset): values and events, no text rendering.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
 namespace TMPro
 {
-    public class TMP_Text : UnityEngine.UI.Graphic { public string text; }
-    public class TMP_FontAsset : UnityEngine.Object { }
-    public class TMP_InputField : UnityEngine.UI.Selectable { public string text; }
+    public partial class TMP_FontAsset : ScriptableObject { }
+
+    public partial class TMP_Text : MaskableGraphic
+    {
+        public virtual string text { get; set; } = "";
+        public float fontSize { get; set; } = 36f;
+        public TMP_FontAsset font { get; set; }
+        public float outlineWidth { get; set; }
+    }
+
+    public partial class TextMeshProUGUI : TMP_Text { }
+
+    public partial class TMP_InputField : Selectable
+    {
+        public partial class OnChangeEvent : UnityEvent<string> { }
+        public partial class SubmitEvent : UnityEvent<string> { }
+
+        private string _text = "";
+
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public bool isFocused { get; private set; }
+
+        // Setting the text sends onValueChanged when it changes, as typing does.
+        public string text
+        {
+            get { return _text; }
+            set
+            {
+                string v = value ?? "";
+                if (v == _text) return;
+                _text = v;
+                onValueChanged.Invoke(_text);
+            }
+        }
+
+        public void ActivateInputField()
+        {
+            isFocused = true;
+            Select();
+        }
+    }
+
+    public partial class TMP_Dropdown : Selectable
+    {
+        public partial class OptionData
+        {
+            public string text { get; set; }
+            public Sprite image { get; set; }
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+        }
+
+        public partial class DropdownEvent : UnityEvent<int> { }
+
+        private int _value;
+
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public TMP_Text captionText { get; set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        public int value
+        {
+            get { return _value; }
+            set { Set(value, true); }
+        }
+
+        // The caption shows the chosen option's text.
+        public void RefreshShownValue()
+        {
+            if (captionText != null)
+                captionText.text = _value >= 0 && _value < options.Count ? options[_value].text ?? "" : "";
+        }
+
+        private void Set(int input, bool notify)
+        {
+            if (input == _value || options.Count == 0) return;
+            _value = Mathf.Clamp(input, 0, options.Count - 1);
+            RefreshShownValue();
+            if (notify) onValueChanged.Invoke(_value);
+        }
+    }
 }

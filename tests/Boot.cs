@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using Host;
+using Xunit;
+
+namespace GalbeBex.Tests
+{
+    /// <summary>Boots the plug-in once, the way the host does, and keeps every log and host line.</summary>
+    public sealed class Booted : ILogListener
+    {
+        public readonly HostApp App;
+        public readonly List<string> Lines = new List<string>();
+
+        public Booted()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-tests-" + Guid.NewGuid().ToString("N"));
+            App = new HostApp(new Options { Dir = dir, Realtime = false });
+            App.Out = s => { lock (Lines) Lines.Add(s); };
+            Logger.Listeners.Add(this);
+            App.LoadPlugins(HostApp.PluginAssemblies(App.Opt));
+            App.StartScene();
+            App.Frames(2);
+        }
+
+        public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add("[" + e.Level + ":" + e.Source.SourceName + "] " + e.Data); }
+        public void Dispose() { }
+
+        public string[] Since(int mark) { lock (Lines) return Lines.GetRange(mark, Lines.Count - mark).ToArray(); }
+        public int Mark { get { lock (Lines) return Lines.Count; } }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<Booted> { }
+}
