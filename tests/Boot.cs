@@ -18,6 +18,7 @@ namespace GalbeBex.Tests
             string dir = Path.Combine(Path.GetTempPath(), "ravenview-tests-" + Guid.NewGuid().ToString("N"));
             App = new HostApp(new Options { Dir = dir, Realtime = false });
             App.Out = s => { lock (Lines) Lines.Add(s); };
+            App.ConsoleLog = false;
             Logger.Listeners.Add(this);
             App.LoadPlugins(HostApp.PluginAssemblies(App.Opt));
             App.StartScene();

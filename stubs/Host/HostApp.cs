@@ -16,7 +16,8 @@ namespace Host
         public const float FrameTime = 1f / 60f;
         public readonly Options Opt;
         public readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
-        public Action<string> Out = Console.Out.WriteLine;
+        public Action<string> Out = System.Console.Out.WriteLine;
+        public bool ConsoleLog = true;
 
         public HostApp(Options opt) { Opt = opt; }
 
@@ -26,6 +27,7 @@ namespace Host
             Directory.CreateDirectory(Opt.Dir);
             Paths.SetRoot(Opt.Dir);
             EngineHost.Log = s => Out("[unity] " + s);
+            if (ConsoleLog) BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.ConsoleLogListener());
             foreach (Assembly asm in assemblies)
                 foreach (Type t in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {
@@ -145,7 +147,7 @@ namespace Host
         public void Screen()
         {
             foreach (DrawRecord d in EngineHost.LastRepaint)
-                if (!string.IsNullOrEmpty(d.Text))
+                if (!string.IsNullOrEmpty(d.Text) && d.Kind != "texture" && d.Kind != "background")
                     Out(string.Format(CultureInfo.InvariantCulture, "[screen] {0} \"{1}\" @ {2:0},{3:0} {4:0}x{5:0}",
                         d.Kind, d.Text.Replace("\n", "\\n"), d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height));
             Out("[screen] windows: " + string.Join(", ", EngineHost.OpenWindows));

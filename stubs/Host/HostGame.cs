@@ -16,6 +16,7 @@ namespace Host
             Chat.HostOut = s => Out("[chat] " + s);
             MessageHud.HostOut = (kind, s) => Out((kind == MessageHud.MessageType.Center ? "[center] " : "[topleft] ") + s);
             FejdStartup.HostLoadMainScene = profile => EnterWorld();
+            Game.m_onLogout = () => { EngineHost.UnloadScene(); _netGo = null; GuiScenes.CreateStartScene(); };
             if (Opt.Server || Opt.Connect != null) StartWorld();
             else GuiScenes.CreateStartScene();
         }
@@ -24,6 +25,7 @@ namespace Host
         void StartWorld()
         {
             ZNet.m_hostPort = Opt.Port;
+            Game.SetProfile((Opt.Character ?? "Player").ToLowerInvariant());
             if (Opt.Server)
             {
                 string name = Opt.World ?? "Ravenview";
@@ -38,14 +40,22 @@ namespace Host
             EnterWorld();
         }
 
-        /// <summary>The world scene: network, scene objects, the game's screens.</summary>
+        /// <summary>The world scene: object database, network, scene objects, the game's screens; Game spawns the player once connected.</summary>
         void EnterWorld()
         {
+            EngineHost.UnloadScene();
+            new GameObject("ObjectDB").AddComponent<ObjectDB>();
             _netGo = new GameObject("_ZNet");
             _netGo.AddComponent<ZNet>();
             var zs = new GameObject("_ZNetScene");
-            zs.AddComponent<ZNetScene>();
+            zs.SetActive(false);
+            zs.AddComponent<ZNetScene>().m_prefabs.AddRange(Catalogue.GetNetPrefabs());
+            zs.SetActive(true);
             GuiScenes.CreateGameGui();
+            var world = new GameObject("_World");
+            world.AddComponent<ZoneSystem>();
+            world.AddComponent<EnvMan>();
+            world.AddComponent<Game>();
         }
 
         void TypeIntoChat(string line)

@@ -12,7 +12,7 @@ namespace Host
         {
             Options opt;
             try { opt = Options.Parse(args); }
-            catch (Exception e) { Console.Error.WriteLine(e.Message); return 2; }
+            catch (Exception e) { System.Console.Error.WriteLine(e.Message); return 2; }
 
             var app = new HostApp(opt);
             app.LoadPlugins(HostApp.PluginAssemblies(opt));
@@ -23,17 +23,17 @@ namespace Host
             {
                 foreach (string line in File.ReadLines(opt.Script))
                 {
-                    Console.Out.WriteLine("> " + line);
+                    System.Console.Out.WriteLine("> " + line);
                     if (!app.Line(line)) return app.Stop();
                 }
-                if (Console.IsInputRedirected && Console.In.Peek() < 0) return app.Stop();
+                if (System.Console.IsInputRedirected && System.Console.In.Peek() < 0) return app.Stop();
             }
 
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
             {
                 string l;
-                while ((l = Console.In.ReadLine()) != null) lines.Add(l);
+                while ((l = System.Console.In.ReadLine()) != null) lines.Add(l);
                 lines.CompleteAdding();
             }) { IsBackground = true };
             reader.Start();

@@ -54,7 +54,7 @@ public partial class Attack
         float stamina = GetAttackStamina();
         if (stamina > 0f && !character.HaveStamina(stamina + 0.1f))
         {
-            if (character.IsPlayer() && character == Player.m_localPlayer && GuiPending.Hud != null) GuiPending.Hud.StaminaBarEmptyFlash();
+            if (character.IsPlayer() && character == Player.m_localPlayer && Hud.instance != null) Hud.instance.StaminaBarEmptyFlash();
             return false;
         }
         if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
@@ -218,13 +218,13 @@ public partial class Attack
 }
 
 // The game's interface for things a blow can damage that are not characters.
-public interface IDestructible
+public partial interface IDestructible
 {
     void Damage(HitData hit);
 }
 
 // Live damageable world objects, so a swing can find what is in front of it without physics.
-public static class IDestructibleRegistry
+public static partial class IDestructibleRegistry
 {
     public static readonly List<IDestructible> All = new List<IDestructible>();
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 using IT = ItemDrop.ItemData.ItemType;
 using ST = Skills.SkillType;
 
-public static class Catalogue
+public static partial class Catalogue
 {
     static GameObject s_root;
     static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
@@ -211,6 +211,20 @@ public static class Catalogue
     {
         if (s_root != null) return;
         s_root = new GameObject("_Catalogue");
+        foreach (var kv in new Dictionary<string, string>
+        {
+            { "$msg_added", "Added" }, { "$msg_youdied", "You died" }, { "$msg_skillup", "Skill improved" }, { "$msg_placed", "Placed" },
+            { "$msg_toofar", "Too far away" }, { "$msg_privatezone", "Private zone" }, { "$msg_missingrequirement", "Missing requirements" },
+            { "$msg_wrongbiome", "Can't build in this biome" }, { "$msg_food_done", "You feel less full" }, { "$msg_nomore", "You can't eat more" },
+            { "$msg_isfull", "You are full" }, { "$msg_pvpon", "PvP on" }, { "$msg_pvpoff", "PvP off" }, { "$msg_spawnpointset", "Spawn point set" },
+            { "$msg_outof", "Out of" }, { "$piece_container_empty", "Empty" }, { "$piece_tombstone", "Grave" }, { "$piece_bed", "Bed" },
+            { "$piece_bed_unclaimed", "Unclaimed bed" }, { "$piece_guardstone_active", "Active" }, { "$piece_guardstone_inactive", "Inactive" },
+            { "$piece_deposit_copper", "Copper deposit" }
+        }) EnglishNames[kv.Key] = kv.Value;
+        foreach (Heightmap.Biome b in Enum.GetValues(typeof(Heightmap.Biome)))
+            if (b != Heightmap.Biome.None && b != Heightmap.Biome.All) EnglishNames["$biome_" + b.ToString().ToLowerInvariant()] = b == Heightmap.Biome.BlackForest ? "Black Forest" : b.ToString();
+        foreach (Skills.SkillType t in Enum.GetValues(typeof(Skills.SkillType)))
+            if (t != Skills.SkillType.None && t != Skills.SkillType.All) EnglishNames["$skill_" + t.ToString().ToLowerInvariant()] = t == Skills.SkillType.WoodCutting ? "Wood cutting" : t == Skills.SkillType.ElementalMagic ? "Elemental magic" : t == Skills.SkillType.BloodMagic ? "Blood magic" : t.ToString();
         s_root.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_root);
 

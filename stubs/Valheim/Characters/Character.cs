@@ -341,11 +341,11 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public HitData GetLastHit() { return m_lastHit; }
 
-    public virtual string GetHoverText() { return GuiPending.Hud != null ? GuiPending.Hud.Localize(m_name) : m_name; }
+    public virtual string GetHoverText() { return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name; }
 
-    public virtual string GetHoverName() { return GuiPending.Hud != null ? GuiPending.Hud.Localize(m_name) : m_name; }
+    public virtual string GetHoverName() { return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name; }
 
-    public virtual void Message(GuiPending.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
     // ---- damage ----
 

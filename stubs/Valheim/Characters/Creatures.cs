@@ -129,7 +129,7 @@ public partial class Tameable : MonoBehaviour
 public partial class CharacterDrop : MonoBehaviour
 {
     [Serializable]
-    public class Drop
+    public partial class Drop
     {
         public GameObject m_prefab;
         public int m_amountMin = 1;
@@ -192,7 +192,7 @@ public partial class CharacterDrop : MonoBehaviour
 public partial class SpawnSystem : MonoBehaviour
 {
     [Serializable]
-    public class SpawnData
+    public partial class SpawnData
     {
         public string m_name = "";
         public bool m_enabled = true;
@@ -256,7 +256,7 @@ public partial class SpawnSystem : MonoBehaviour
 public partial class RandEventSystem : MonoBehaviour
 {
     [Serializable]
-    public class RandomEvent
+    public partial class RandomEvent
     {
         public string m_name = "";
         public bool m_enabled = true;
@@ -308,7 +308,7 @@ public partial class RandEventSystem : MonoBehaviour
             if (s.m_prefab != null)
                 for (int i = 0; i < s.m_maxSpawned; i++)
                     UnityEngine.Object.Instantiate(s.m_prefab, at + new Vector3(UnityEngine.Random.Range(-20f, 20f), 0f, UnityEngine.Random.Range(-20f, 20f)), Quaternion.identity);
-        if (Player.m_localPlayer != null && !string.IsNullOrEmpty(ev.m_startMessage)) Player.m_localPlayer.Message(GuiPending.MessageType.Center, ev.m_startMessage);
+        if (Player.m_localPlayer != null && !string.IsNullOrEmpty(ev.m_startMessage)) Player.m_localPlayer.Message(MessageHud.MessageType.Center, ev.m_startMessage);
         return true;
     }
 

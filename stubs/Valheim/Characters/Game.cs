@@ -178,7 +178,7 @@ public partial class Game : MonoBehaviour
             string world = ZNet.instance != null ? ZNet.instance.GetWorldName() : "";
             if (setLogoutPoint) m_playerProfile.SetLogoutPoint(world, p.transform.position);
         }
-        m_playerProfile.Save();
+        m_playerProfile.SavePlayerToDisk();
     }
 
     public void Logout(bool save = true, bool changeToStartScene = true)

@@ -12,7 +12,7 @@ public partial class HitData
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
 
     [Serializable]
-    public struct DamageTypes
+    public partial struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
@@ -101,7 +101,7 @@ public partial class HitData
     }
 
     [Serializable]
-    public struct DamageModifiers
+    public partial struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     }

@@ -341,7 +341,7 @@ public partial class Humanoid : Character
         drop.Destroy();
         if (autoequip && copy.IsWeapon() && GetCurrentWeapon() == GetUnarmed() && copy.IsEquipable()) EquipItem(copy);
         if (m_pickupEffects != null) m_pickupEffects.Create(transform.position, Quaternion.identity, transform, 1f, -1, ZDOID.None);
-        if (IsPlayer()) Message(GuiPending.MessageType.TopLeft, "$msg_added " + copy.m_shared.m_name, before, copy.GetIcon());
+        if (IsPlayer()) Message(MessageHud.MessageType.TopLeft, "$msg_added " + copy.m_shared.m_name, before, copy.GetIcon());
         return true;
     }
 

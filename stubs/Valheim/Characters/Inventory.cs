@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 
 [Serializable]
-public struct Vector2i : IEquatable<Vector2i>
+public partial struct Vector2i : IEquatable<Vector2i>
 {
     public int x;
     public int y;

@@ -73,7 +73,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 
-    static string Localize(string s) { return GuiPending.Hud != null ? GuiPending.Hud.Localize(s) : s; }
+    static string Localize(string s) { return Localization.instance != null ? Localization.instance.Localize(s) : s; }
 
     // Puts a stack into the world as its own object at the position; amount 0 keeps the stack's size.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

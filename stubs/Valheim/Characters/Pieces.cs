@@ -10,7 +10,7 @@ public partial class Piece : MonoBehaviour
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
-    public class Requirement
+    public partial class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
@@ -216,13 +216,13 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         if (repeat || !(user is Player player) || player != Player.m_localPlayer) return false;
         if (Vector3.Distance(transform.position, user.transform.position) > m_useDistance) return false;
         player.SetCraftingStation(this);
-        if (GuiPending.Hud != null) GuiPending.Hud.Show(null, 3);
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(null, 3);
         return true;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
-    static string Localize(string s) { return GuiPending.Hud != null ? GuiPending.Hud.Localize(s) : s; }
+    static string Localize(string s) { return Localization.instance != null ? Localization.instance.Localize(s) : s; }
 }
 
 // An upgrade placed next to a station (e.g. a chopping block by the workbench): raises the station's level.
@@ -400,7 +400,7 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
         {
             if (area == null || !area.IsEnabled() || !area.IsInside(point, radius)) continue;
             if (area.IsPermitted(id)) continue;
-            if (flash && p != null) p.Message(GuiPending.MessageType.Center, "$msg_privatezone");
+            if (flash && p != null) p.Message(MessageHud.MessageType.Center, "$msg_privatezone");
             return false;
         }
         return true;
@@ -428,5 +428,5 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
-    static string Localize(string s) { return GuiPending.Hud != null ? GuiPending.Hud.Localize(s) : s; }
+    static string Localize(string s) { return Localization.instance != null ? Localization.instance.Localize(s) : s; }
 }

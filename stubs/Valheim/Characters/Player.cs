@@ -7,7 +7,7 @@ public partial class Player : Humanoid
 {
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
-    public class Food
+    public partial class Food
     {
         public string m_name = "";
         public ItemDrop.ItemData m_item;
@@ -195,10 +195,10 @@ public partial class Player : Humanoid
 
     public Vector3 GetHeadPoint() { return m_head != null ? m_head.position + Vector3.up * m_height : GetTopPoint(); }
 
-    public override void Message(GuiPending.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        if (this != m_localPlayer || GuiPending.Hud == null) return;
-        GuiPending.Hud.ShowMessage(type, msg, amount, icon);
+        if (this != m_localPlayer || MessageHud.instance == null) return;
+        MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
     // ---- frame ticks ----
@@ -211,9 +211,9 @@ public partial class Player : Humanoid
         UpdateHover();
         if (TakeInput())
         {
-            if (GuiPending.Button("Use") && m_hovering != null && !InPlaceMode()) Interact(m_hovering, false, GuiPending.Button("AltPlace"));
+            if (ZInput.GetButtonDown("Use") && m_hovering != null && !InPlaceMode()) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
             for (int i = 1; i <= 8; i++)
-                if (GuiPending.Button("Hotbar" + i)) UseHotbarItem(i);
+                if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             CheckKeyboardRadialPressed();
             if (InPlaceMode())
             {
@@ -239,8 +239,8 @@ public partial class Player : Humanoid
 
     public bool TakeInput()
     {
-        bool busy = (GuiPending.Hud != null && GuiPending.Hud.HasFocus()) || GuiPending.False() || GuiPending.False()
-            || GuiPending.False() || GuiPending.False() || GuiPending.False() || GuiPending.False();
+        bool busy = (Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible() || TextInput.IsVisible()
+            || Menu.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() || Minimap.IsOpen();
         return !busy && !IsDead() && !m_teleporting && !m_sleeping;
     }
 
@@ -284,7 +284,7 @@ public partial class Player : Humanoid
         if (!IsOnGround() || IsDead() || InAttack() || IsEncumbered()) return;
         float cost = m_jumpStaminaUsage;
         m_seman.ModifyJumpStaminaUsage(cost, ref cost);
-        if (!HaveStamina(cost)) { if (this == m_localPlayer && GuiPending.Hud != null) GuiPending.Hud.StaminaBarEmptyFlash(); return; }
+        if (!HaveStamina(cost)) { if (this == m_localPlayer && Hud.instance != null) Hud.instance.StaminaBarEmptyFlash(); return; }
         UseStamina(cost);
         SetVelocity(new Vector3(GetVelocity().x, m_jumpForce, GetVelocity().z));
         transform.position = transform.position + Vector3.up * 0.02f;
@@ -330,7 +330,7 @@ public partial class Player : Humanoid
                 UseStamina(cost);
                 RaiseSkill(Skills.SkillType.Dodge, 1f);
             }
-            else if (this == m_localPlayer && GuiPending.Hud != null) GuiPending.Hud.StaminaBarEmptyFlash();
+            else if (this == m_localPlayer && Hud.instance != null) Hud.instance.StaminaBarEmptyFlash();
         }
         if (!m_inDodge) return;
         m_dodgeTimer += dt;
@@ -455,7 +455,7 @@ public partial class Player : Humanoid
             m_foods[i].m_time -= dt;
             if (m_foods[i].m_time <= 0f)
             {
-                Message(GuiPending.MessageType.Center, "$msg_food_done");
+                Message(MessageHud.MessageType.Center, "$msg_food_done");
                 m_foods.RemoveAt(i);
             }
         }
@@ -481,12 +481,12 @@ public partial class Player : Humanoid
             if (f.m_item.m_shared.m_name == item.m_shared.m_name)
             {
                 if (f.CanEatAgain()) return true;
-                if (showMessages) Message(GuiPending.MessageType.Center, "$msg_nomore " + item.m_shared.m_name);
+                if (showMessages) Message(MessageHud.MessageType.Center, "$msg_nomore " + item.m_shared.m_name);
                 return false;
             }
         if (m_foods.Count >= 3)
         {
-            if (showMessages) Message(GuiPending.MessageType.Center, "$msg_isfull");
+            if (showMessages) Message(MessageHud.MessageType.Center, "$msg_isfull");
             return false;
         }
         return true;
@@ -572,7 +572,7 @@ public partial class Player : Humanoid
         m_pvp = enabled;
         ZDO z = GetZDO();
         if (z != null) z.Set("pvp", enabled);
-        Message(GuiPending.MessageType.Center, enabled ? "$msg_pvpon" : "$msg_pvpoff");
+        Message(MessageHud.MessageType.Center, enabled ? "$msg_pvpon" : "$msg_pvpoff");
     }
 
     public override bool IsPVPEnabled()
@@ -605,7 +605,7 @@ public partial class Player : Humanoid
     void UpdateBiome()
     {
         m_currentBiome = Heightmap.FindBiome(transform.position);
-        if (m_knownBiome.Add(m_currentBiome)) Message(GuiPending.MessageType.Center, "$biome_" + m_currentBiome.ToString().ToLowerInvariant());
+        if (m_knownBiome.Add(m_currentBiome)) Message(MessageHud.MessageType.Center, "$biome_" + m_currentBiome.ToString().ToLowerInvariant());
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -679,7 +679,7 @@ public partial class Player : Humanoid
         if (item != null) UseItem(null, item, false);
     }
 
-    public bool CheckKeyboardRadialPressed() { return GuiPending.Button("OpenRadial"); }
+    public bool CheckKeyboardRadialPressed() { return ZInput.GetButtonDown("OpenRadial"); }
 
     void AutoPickup()
     {
@@ -759,19 +759,19 @@ public partial class Player : Humanoid
 
     public void UpdateBuildGuiInput()
     {
-        if (GuiPending.Button("BuildMenu") && GuiPending.Hud != null) GuiPending.Hud.TogglePieceSelection();
-        if (GuiPending.Button("JoyRotate") || GuiPending.Button("Rotate")) m_placeRotation++;
+        if (ZInput.GetButtonDown("BuildMenu") && Hud.instance != null) Hud.instance.TogglePieceSelection();
+        if (ZInput.GetButtonDown("JoyRotate") || ZInput.GetButtonDown("Rotate")) m_placeRotation++;
     }
 
     void UpdatePlacement()
     {
-        if (GuiPending.False()) return;
-        if (GuiPending.Button("Attack") || GuiPending.Button("JoyPlace"))
+        if (Hud.IsPieceSelectionVisible()) return;
+        if (ZInput.GetButtonDown("Attack") || ZInput.GetButtonDown("JoyPlace"))
         {
             Piece selected = GetSelectedPiece();
             if (selected != null) TryPlacePiece(selected);
         }
-        else if (GuiPending.Button("Remove") || GuiPending.Button("JoyRemove")) RemovePiece();
+        else if (ZInput.GetButtonDown("Remove") || ZInput.GetButtonDown("JoyRemove")) RemovePiece();
     }
 
     // The ghost sits on the ground two metres in front of the player, turned by the placement rotation.
@@ -803,10 +803,10 @@ public partial class Player : Humanoid
         UpdatePlacementGhost();
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
-        if (Vector3.Distance(pos, transform.position) > m_maxPlaceDistance) { Message(GuiPending.MessageType.Center, "$msg_toofar"); return false; }
-        if (!PrivateArea.CheckAccess(pos, 0f, true, false)) { Message(GuiPending.MessageType.Center, "$msg_privatezone"); return false; }
-        if (piece.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == 0) { Message(GuiPending.MessageType.Center, "$msg_wrongbiome"); return false; }
-        if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) { Message(GuiPending.MessageType.Center, "$msg_missingrequirement"); return false; }
+        if (Vector3.Distance(pos, transform.position) > m_maxPlaceDistance) { Message(MessageHud.MessageType.Center, "$msg_toofar"); return false; }
+        if (!PrivateArea.CheckAccess(pos, 0f, true, false)) { Message(MessageHud.MessageType.Center, "$msg_privatezone"); return false; }
+        if (piece.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == 0) { Message(MessageHud.MessageType.Center, "$msg_wrongbiome"); return false; }
+        if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
         Piece placed = go.GetComponent<Piece>();
         if (placed != null) placed.SetCreator(GetPlayerID(), default(Splatform.PlatformUserID));
@@ -815,7 +815,7 @@ public partial class Player : Humanoid
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 1);
         if (m_placeEffect != null) m_placeEffect.Create(pos, rot, go.transform, 1f, -1, ZDOID.None);
         if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.Builds);
-        Message(GuiPending.MessageType.TopLeft, "$msg_placed " + piece.m_name);
+        Message(MessageHud.MessageType.TopLeft, "$msg_placed " + piece.m_name);
         return true;
     }
 
@@ -886,7 +886,7 @@ public partial class Player : Humanoid
         if (m_deathEffects != null) m_deathEffects.Create(transform.position, transform.rotation, transform, 1f, -1, ZDOID.None);
         if (m_skills != null) m_skills.OnDeath();
         m_foods.Clear();
-        Message(GuiPending.MessageType.Center, "$msg_youdied");
+        Message(MessageHud.MessageType.Center, "$msg_youdied");
         if (m_inventory.NrOfItems() > 0) CreateTombStone();
         // The character is saved without what went into the grave, and comes back after a while.
         if (this == m_localPlayer && Game.instance != null)

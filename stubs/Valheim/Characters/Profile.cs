@@ -12,7 +12,7 @@ public partial class PlayerProfile
     // The data folder; characters go under characters_local. Null means World.SaveRoot (the host sets it from --dir).
     public static string SaveRoot;
 
-    public class PlayerStats
+    public partial class PlayerStats
     {
         public readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
 
@@ -23,7 +23,7 @@ public partial class PlayerProfile
         }
     }
 
-    class WorldPlayerData
+    partial class WorldPlayerData
     {
         public bool m_haveLogoutPoint, m_haveCustomSpawnPoint, m_haveDeathPoint;
         public Vector3 m_logoutPoint, m_customSpawnPoint, m_deathPoint;
@@ -109,7 +109,7 @@ public partial class PlayerProfile
         if (m_playerData != null && m_playerData.Length > 0) player.Load(new ZPackage(m_playerData));
     }
 
-    public bool Save()
+    public bool SavePlayerToDisk()
     {
         var pkg = new ZPackage();
         pkg.Write(Version);

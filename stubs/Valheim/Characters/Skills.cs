@@ -13,7 +13,7 @@ public partial class Skills : MonoBehaviour
     }
 
     [Serializable]
-    public class SkillDef
+    public partial class SkillDef
     {
         public SkillType m_skill = SkillType.Swords;
         public Sprite m_icon;
@@ -21,7 +21,7 @@ public partial class Skills : MonoBehaviour
         public float m_increseStep = 1f;
     }
 
-    public class Skill
+    public partial class Skill
     {
         public SkillDef m_info;
         public float m_level;
@@ -112,7 +112,7 @@ public partial class Skills : MonoBehaviour
         if (skill.Raise(factor))
         {
             if (m_player != null) m_player.OnSkillLevelup(skillType, skill.m_level);
-            GuiPending.MessageType type = (int)before == 0 ? GuiPending.MessageType.Center : GuiPending.MessageType.TopLeft;
+            MessageHud.MessageType type = (int)before == 0 ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft;
             if (m_player != null) m_player.Message(type, "$msg_skillup $skill_" + skillType.ToString().ToLowerInvariant() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
         }
     }
@@ -128,7 +128,7 @@ public partial class Skills : MonoBehaviour
             if (m_player != null)
             {
                 m_player.OnSkillLevelup(t, s.m_level);
-                if (showMessage) m_player.Message(GuiPending.MessageType.TopLeft, "Skill increased " + t + ": " + (int)s.m_level);
+                if (showMessage) m_player.Message(MessageHud.MessageType.TopLeft, "Skill increased " + t + ": " + (int)s.m_level);
             }
             return;
         }

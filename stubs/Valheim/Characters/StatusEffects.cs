@@ -133,7 +133,7 @@ public partial class StatusEffect : ScriptableObject
     {
         m_character = character;
         m_time = 0f;
-        if (!string.IsNullOrEmpty(m_startMessage) && character != null) character.Message(GuiPending.MessageType.TopLeft, m_startMessage);
+        if (!string.IsNullOrEmpty(m_startMessage) && character != null) character.Message(MessageHud.MessageType.TopLeft, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
@@ -247,7 +247,7 @@ public partial class SE_Rested : SE_Stats
 public partial class EffectList
 {
     [Serializable]
-    public class EffectData
+    public partial class EffectData
     {
         public GameObject m_prefab;
         public bool m_enabled = true;

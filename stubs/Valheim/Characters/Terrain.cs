@@ -125,7 +125,7 @@ public partial class TerrainOp : MonoBehaviour
     public static bool m_forceDisableTerrainOps;
 
     [Serializable]
-    public class Settings
+    public partial class Settings
     {
         public bool m_level;
         public float m_levelRadius = 2f;

@@ -3,20 +3,20 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public interface Hoverable
+public partial interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
 }
 
-public interface Interactable
+public partial interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 // What the player can look at and use, found by distance (there are no physics raycasts here).
-public static class Interactables
+public static partial class Interactables
 {
     static readonly List<Component> s_all = new List<Component>();
 
@@ -32,16 +32,16 @@ public static class Interactables
     }
 }
 
-static class Loc
+static partial class Loc
 {
-    public static string T(string s) { return GuiPending.Hud != null ? GuiPending.Hud.Localize(s) : s; }
+    public static string T(string s) { return Localization.instance != null ? Localization.instance.Localize(s) : s; }
 }
 
 [Serializable]
 public partial class DropTable
 {
     [Serializable]
-    public struct DropData
+    public partial struct DropData
     {
         public GameObject m_item;
         public int m_stackMin;
@@ -142,7 +142,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
             m_nview.ClaimOwnership();
             Load();
         }
-        if (GuiPending.Hud != null) GuiPending.Hud.Show(this, 1);
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this, 1);
         return true;
     }
 
@@ -152,7 +152,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 public partial class Trader : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
-    public class TradeItem
+    public partial class TradeItem
     {
         public ItemDrop m_prefab;
         public int m_stack = 1;
@@ -191,7 +191,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     void Say(List<string> texts)
     {
         if (texts.Count == 0 || Player.m_localPlayer == null) return;
-        Player.m_localPlayer.Message(GuiPending.MessageType.Center, m_name + ": " + Loc.T(texts[UnityEngine.Random.Range(0, texts.Count)]));
+        Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_name + ": " + Loc.T(texts[UnityEngine.Random.Range(0, texts.Count)]));
     }
 
     public void OnBought(TradeItem item) { Say(m_randomBuy); }
@@ -206,7 +206,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || !(character is Player player) || player != Player.m_localPlayer) return false;
         Say(m_randomStartTrade);
-        if (GuiPending.Hud != null) GuiPending.Hud.Show(this);
+        if (StoreGui.instance != null) StoreGui.instance.Show(this);
         return true;
     }
 
@@ -279,7 +279,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         item.m_stack = m_amount;
         if (!character.GetInventory().AddItem(item))
             ItemDrop.DropItem(item, m_amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
-        else if (character.IsPlayer()) character.Message(GuiPending.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, m_amount, item.GetIcon());
+        else if (character.IsPlayer()) character.Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, m_amount, item.GetIcon());
         if (m_pickEffector != null) m_pickEffector.Create(transform.position, Quaternion.identity, null, 1f, -1, ZDOID.None);
         SetPicked(true);
         if (character == Player.m_localPlayer && Game.instance != null)
@@ -448,7 +448,7 @@ public partial class Plant : MonoBehaviour
 public partial class Smelter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
-    public class ItemConversion
+    public partial class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
@@ -622,7 +622,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || user == null || m_fuelItem == null || m_fuel > m_maxFuel - 1f) return false;
         string name = m_fuelItem.m_itemData.m_shared.m_name;
-        if (user.GetInventory().CountItems(name) <= 0) { user.Message(GuiPending.MessageType.Center, "$msg_outof " + name); return false; }
+        if (user.GetInventory().CountItems(name) <= 0) { user.Message(MessageHud.MessageType.Center, "$msg_outof " + name); return false; }
         user.GetInventory().RemoveItem(name, 1);
         m_fuel += 1f;
         return true;
@@ -641,7 +641,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
-    public class ItemConversion
+    public partial class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
@@ -747,7 +747,7 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
             string world = ZNet.instance != null ? ZNet.instance.GetWorldName() : "";
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(world, transform.position + Vector3.up * 0.5f);
         }
-        player.Message(GuiPending.MessageType.Center, "$msg_spawnpointset");
+        player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
         return true;
     }
 
