@@ -25,6 +25,18 @@ namespace GalbeBex.Tests
             App.Frames(2);
         }
 
+        /// <summary>Puts the test in a world as listen host with a spawned local player (once; later calls keep it).</summary>
+        public Player InWorld()
+        {
+            if (ZNet.instance == null || Player.m_localPlayer == null)
+            {
+                App.StartServerWorld("Testworld", "Tester");
+                for (int i = 0; i < 600 && Player.m_localPlayer == null; i++) App.Frames(1);
+                App.Frames(5);
+            }
+            return Player.m_localPlayer;
+        }
+
         public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add("[" + e.Level + ":" + e.Source.SourceName + "] " + e.Data); }
         public void Dispose() { }
 

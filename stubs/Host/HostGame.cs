@@ -21,6 +21,13 @@ namespace Host
             else GuiScenes.CreateStartScene();
         }
 
+        /// <summary>Straight into a world as listen host, as --server --world W --character C does.</summary>
+        public void StartServerWorld(string world, string character)
+        {
+            Opt.Server = true; Opt.World = world; Opt.Character = character;
+            StartWorld();
+        }
+
         /// <summary>--server: listen host of world --world; --connect HOST:PORT: a client of that host.</summary>
         void StartWorld()
         {
