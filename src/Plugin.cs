@@ -39,11 +39,12 @@ namespace GalbeBex
                     try { _harmony.CreateClassProcessor(t).Patch(); applied++; }
                     catch (Exception e) { broken++; Log.LogError("Guild patch " + t.Name + " failed: " + e); }
                 }
-                gameObject.AddComponent<Guilds.GuildRuntime>();
                 Guilds.ConfigReload.Watch(Config);
                 Log.LogInfo("Guilds: " + applied + " patch group(s) applied" + (broken > 0 ? ", " + broken + " FAILED" : "") + ".");
             }
             else Log.LogInfo("Guilds are turned off in the config.");
+            // GuildRuntime also hosts every other screen's OnGUI, so it runs with guilds off too.
+            gameObject.AddComponent<Guilds.GuildRuntime>();
 
             gameObject.AddComponent<UI.ProgressionRuntime>();
             foreach (var t in typeof(Plugin).Assembly.GetTypes()

@@ -360,7 +360,7 @@ namespace GalbeBex.Compat
                 if (rt == null || e.Index >= rt.childCount) return;
                 var bi = Get(rt.GetChild(e.Index).GetComponent(_tBounty), "BountyInfo");
                 // Bounties is read as a static field, so no data manager instance is needed.
-                var mgr = _bountiesMgr.GetValue(null);
+                var mgr = _bountiesMgr != null ? _bountiesMgr.GetValue(null) : null;
                 if (bi == null || mgr == null || _abandon == null) return;
                 _abandon.Invoke(mgr, new object[] { bi });
                 if (_onAbandon != null) _onAbandon.Invoke(Panel, null);

@@ -530,3 +530,60 @@ public static class CreatureLevels
         }
     }
 }
+
+/// <summary>
+/// Joins creature levels to the game: the roll when a creature starts, its shown name, its max
+/// health, the damage it deals, its loot, and evolution and the ledger when something dies.
+/// </summary>
+[HarmonyPatch]
+internal static class CreatureLevelPatches
+{
+    [HarmonyPatch(typeof(Character), "Start"), HarmonyPostfix]
+    private static void Spawned(Character __instance)
+    {
+        try { CreatureLevels.RegisterView(__instance); CreatureLevels.OnStart(__instance); }
+        catch (System.Exception e) { Plugin.Log.LogWarning("Creatures: " + e.Message); }
+    }
+
+    [HarmonyPatch(typeof(Character), "GetHoverName"), HarmonyPostfix]
+    private static void Name(Character __instance, ref string __result) { __result = CreatureLevels.Name(__instance, __result); }
+
+    [HarmonyPatch(typeof(Character), "SetupMaxHealth"), HarmonyPostfix]
+    private static void Health(Character __instance)
+    {
+        int l = CreatureLevels.LevelOf(__instance);
+        if (l > 0 && CreatureLevels.Eligible(__instance)) __instance.SetMaxHealth(__instance.GetMaxHealth() * CreatureLevels.HealthMult(l));
+    }
+
+    [HarmonyPatch(typeof(Character), "Damage"), HarmonyPrefix]
+    private static void Outgoing(HitData __0)
+    {
+        Character at = __0 != null ? __0.GetAttacker() : null;
+        int l = CreatureLevels.LevelOf(at);
+        if (l > 0 && CreatureLevels.Eligible(at)) __0.m_damage.Modify(CreatureLevels.DamageMult(l));
+    }
+
+    [HarmonyPatch(typeof(CharacterDrop), "GenerateDropList"), HarmonyPostfix]
+    private static void Loot(CharacterDrop __instance, List<KeyValuePair<GameObject, int>> __result)
+    {
+        Character c = __instance.GetComponent<Character>();
+        int l = CreatureLevels.LevelOf(c);
+        if (l <= 0 || __result == null) return;
+        float m = CreatureLevels.LootMult(l, CreatureLevels.KindOf(c));
+        for (int i = 0; i < __result.Count; i++)
+            __result[i] = new KeyValuePair<GameObject, int>(__result[i].Key, Mathf.Max(1, Mathf.RoundToInt(__result[i].Value * m)));
+    }
+
+    [HarmonyPatch(typeof(Character), "OnDeath"), HarmonyPrefix]
+    private static void Died(Character __instance, HitData ___m_lastHit) { Death(__instance, ___m_lastHit); }
+
+    [HarmonyPatch(typeof(Player), "OnDeath"), HarmonyPrefix]
+    private static void PlayerDied(Player __instance, HitData ___m_lastHit) { Death(__instance, ___m_lastHit); }
+
+    private static void Death(Character victim, HitData last)
+    {
+        if (victim.IsDead()) return;
+        try { CreatureLevels.OnDeath(victim, last != null ? last.GetAttacker() : null); }
+        catch (System.Exception e) { Plugin.Log.LogWarning("Creatures: " + e.Message); }
+    }
+}

@@ -551,6 +551,9 @@ namespace GalbeBex.Guilds
                 case Op.BannerRemoved:
                     OpBannerRemoved(name, p.ReadVector3());
                     return;
+                case Op.Intruder:
+                    OpIntruder(pid, name, p.ReadInt());
+                    return;
             }
 
             Guild g = GuildOf(pid);
@@ -649,9 +652,6 @@ namespace GalbeBex.Guilds
                     break;
                 case Op.StatReport:
                     OpStats(uid, pid, g, p);
-                    break;
-                case Op.Intruder:
-                    OpIntruder(pid, name, p.ReadInt());
                     break;
                 default:
                     SendMsg(uid, MsgKind.Error, "Unknown request.");

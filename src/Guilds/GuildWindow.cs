@@ -1779,7 +1779,7 @@ namespace GalbeBex.Guilds
             // World (X, Z) → map: fit every pin, guildmate, the banner and the player.
             List<Vector2> pts = new List<Vector2>();
             foreach (SharedPin p in pins) pts.Add(new Vector2(p.Pos.x, p.Pos.z));
-            var mates = GuildConfig.ShowGuildmatesOnMap.Value ? GuildClient.MemberPositions.ToList() : new List<OnlineMember>();
+            var mates = GuildConfig.ShowGuildmatesOnMap.Value ? GuildClient.MemberPositions.Where(m => m.PlayerId != GuildClient.LocalPid).ToList() : new List<OnlineMember>();
             foreach (OnlineMember mate in mates) pts.Add(new Vector2(mate.Pos.x, mate.Pos.z));
             if (me != null) pts.Add(new Vector2(me.transform.position.x, me.transform.position.z));
             if (g.HasBanner) pts.Add(new Vector2(g.BannerPos.x, g.BannerPos.z));

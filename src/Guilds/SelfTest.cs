@@ -238,7 +238,7 @@ namespace GalbeBex.Guilds
         {
             // Prefers the solid height and falls back to the ground height.
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(p, out var h))
-                p.y = h; else p.y = ZoneSystem.instance.GetGroundHeight(p);
+                p.y = h; else if (ZoneSystem.instance != null) p.y = ZoneSystem.instance.GetGroundHeight(p);
             return p;
         }
 
@@ -269,8 +269,8 @@ namespace GalbeBex.Guilds
             // In BepInEx's LogLevel flags, lower values are more severe, so everything below Error
             // is ignored here.
             if (e.Level > LogLevel.Error) return;
-            // Only entries from the source named "Quarivia" are counted.
-            if (e.Source == null || e.Source.SourceName != "Quarivia") return;
+            // Only entries from the plug-in's own log source are counted.
+            if (e.Source == null || e.Source.SourceName != Plugin.Name) return;
             Count++;
             // Only the first 20 messages are kept, while Count keeps growing.
             if (Recent.Count < 20) Recent.Add(e.Data != null ? e.Data.ToString() : "");

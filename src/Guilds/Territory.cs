@@ -343,7 +343,7 @@ namespace GalbeBex.Guilds
             Plugin.Log.LogInfo("Territory levelled (" + done + " terrain chunk(s)).");
             if (zdo != null && zdo.IsValid()) zdo.Set(Keys.Levelled, size);
             // The key is released only here, at the end of the run.
-            _levelling.Remove(zdo.m_uid);
+            if (zdo != null) _levelling.Remove(zdo.m_uid);
             Notify.Show(MsgKind.Info, "The guild territory has been levelled.");
         }
 

@@ -433,6 +433,8 @@ namespace GalbeBex.Guilds
             {
                 Mine = null;
             }
+            // Positions stop coming once a guildmate is alone online, so the offline ones are dropped here.
+            MemberPositions = MemberPositions.FindAll(m => OnlineMembers.Contains(m.PlayerId));
 
             MyInvites = new List<Invite>();
             n = p.ReadInt();
@@ -756,7 +758,6 @@ namespace GalbeBex.Guilds
         /// </summary>
         private void OnGUI()
         {
-            if (!GuildConfig.Enabled) { return; }
             try
             {
                 RaldavexPad.BeginGui();
@@ -775,8 +776,7 @@ namespace GalbeBex.Guilds
                 RaldavexMap.Draw();
                 RaldavexTrader.Draw();
                 GalbeBex.Compat.EpicLootTable.Draw();
-                GuildHud.Draw();
-                GuildWindow.Draw();
+                if (GuildConfig.Enabled) { GuildHud.Draw(); GuildWindow.Draw(); }
                 RaldavexSocial.Draw();
                 RaldavexPause.Draw();
                 RaldavexMain.Draw();

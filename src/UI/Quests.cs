@@ -153,6 +153,7 @@ namespace GalbeBex.UI
             // A failed parse sets _visited to 0; the line below restores the Meadows.
             if (cd != null && cd.TryGetValue(K_Bio, out string bio))
                 int.TryParse(bio, NumberStyles.Integer, CultureInfo.InvariantCulture, out _visited);
+            else _visited = 0;
             // The start land is always included, even if the stored value failed to parse.
             _visited |= (int)Heightmap.Biome.Meadows;
             SeedVisited(p);

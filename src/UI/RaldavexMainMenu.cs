@@ -424,7 +424,7 @@ namespace GalbeBex.UI
             float rw = Mathf.Min(760f, w - margin * 2f - left - gap);
             Rect rp = new Rect(w - margin - rw, margin, rw, h - 2f * margin);
 
-            Raldavex.Blocked = _confirmRemove != null;
+            Raldavex.Blocked = _confirmRemove != null || ModCheck.Warning != null;
             DrawLeft(l);
             if (rw > 320f)
             {
@@ -1823,7 +1823,7 @@ namespace GalbeBex.UI
             catch { }
             if (awaiting)
             { _dcErr = "No answer for join code " + code + ". Check the code and that the host has Crossplay on."; return; }
-            if (ZPlayFabMatchmaking.JoinCode == code && JoinTarget() != null) { Join(_dcPw); return; }
+            if (JoinTarget() != null) { Join(_dcPw); return; }
             _dcErr = "Join code " + code + " wasn't found. Codes change each time the host starts the world.";
         }
 

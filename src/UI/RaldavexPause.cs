@@ -166,7 +166,7 @@ namespace GalbeBex.UI
             if (type == typeof(bool))
                 row.Mod = r => { var on = (bool)e.BoxedValue; bool lk = Locked(e);
                     if (ToggleAt(r, on, lk) && !lk) e.BoxedValue = !on; };
-            else if (type.IsEnum)
+            else if (type.IsEnum && type != typeof(KeyCode))
             {
                 var names = Enum.GetNames(type); var vals = Enum.GetValues(type);
                 var labels = names.Select(CfgName).ToArray();
@@ -426,7 +426,7 @@ namespace GalbeBex.UI
             toggle("Gamepad opens wheel", "Hold the left bumper, aim with the right stick", RaldavexWheel.PadOpens);
             rows.Add(new Row { Kind = Kind.Mod, Group = "Equipment wheel", Label = "Stick deadzone", Entry = RaldavexWheel.Deadzone,
                 Hint = "Controller right stick",
-                Mod = r => { int f = Mathf.RoundToInt(RangeAt(r, 900003, RaldavexWheel.Deadzone.Value, 10f, 80f,
+                Mod = r => { int f = Mathf.RoundToInt(RangeAt(r, 900004, RaldavexWheel.Deadzone.Value, 10f, 80f,
                         RaldavexWheel.Deadzone.Value + "%", "10"));
                     // The deadzone is an int percentage, so the dragged float is rounded and
                     // written only when the whole number changes.

@@ -213,8 +213,8 @@ namespace GalbeBex.UI
                 + " point(s) from existing skills.");
         }
 
-        public static int NextReq(Skills.Skill s) { return 0; }
-        static float NextReqF(Skills.Skill s) { return 0f; }
+        public static int NextReq(Skills.Skill s) { return Mathf.RoundToInt(NextReqF(s)); }
+        static float NextReqF(Skills.Skill s) { return s == null || M_nextReq == null ? 0f : (float)M_nextReq.Invoke(s, null); }
 
         // The named skill in a skill BAG - the method is private.
         public static Skills.Skill SkillOf(Skills skills, Skills.SkillType t)

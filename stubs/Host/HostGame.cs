@@ -14,9 +14,13 @@ namespace Host
             World.SaveRoot = Opt.Dir;
             Terminal.HostOut = s => Out("[console] " + s);
             Chat.HostOut = s => Out("[chat] " + s);
-            MessageHud.HostOut = (kind, s) => Out((kind == MessageHud.MessageType.Center ? "[center] " : "[topleft] ") + s);
+            MessageHud.HostOut = (kind, s) => { if (kind == MessageHud.MessageType.Center) Out("[center] " + s); };
+            WatchTopLeft();
+            if (Opt.Port == 0) Opt.Port = FreePort();
+            ZNet.m_hostPort = Opt.Port;
             FejdStartup.HostLoadMainScene = profile => EnterWorld();
-            Game.m_onLogout = () => { EngineHost.UnloadScene(); _netGo = null; GuiScenes.CreateStartScene(); };
+            // Leaving a world saves it (the server's part) before the start scene comes back.
+            Game.m_onLogout = () => { if (ZNet.instance != null) ZNet.instance.Save(true); EngineHost.UnloadScene(); _netGo = null; GuiScenes.CreateStartScene(); };
             if (Opt.Server || Opt.Connect != null) StartWorld();
             else GuiScenes.CreateStartScene();
         }
@@ -32,7 +36,15 @@ namespace Host
         void StartWorld()
         {
             ZNet.m_hostPort = Opt.Port;
-            Game.SetProfile((Opt.Character ?? "Player").ToLowerInvariant());
+            // A character not yet in the data folder is created under its name, as the game's character creator does.
+            string character = Opt.Character ?? "Player", file = character.ToLowerInvariant();
+            if (!PlayerProfile.HaveProfileFile(file))
+            {
+                var profile = new PlayerProfile(file);
+                profile.SetName(character);
+                profile.SavePlayerToDisk();
+            }
+            Game.SetProfile(file);
             if (Opt.Server)
             {
                 string name = Opt.World ?? "Ravenview";
@@ -76,29 +88,43 @@ namespace Host
             GuiScenes.EnsureConsole().HostTypeLine(line);
         }
 
-        /// <summary>World actions (host lines that act in the world); false when the line is none of them.</summary>
-        bool WorldLine(string[] a)
-        {
-            switch (a[0].ToLowerInvariant())
-            {
-                case "save":
-                    if (ZNet.instance == null) { Out("[host] no world"); return true; }
-                    ZNet.instance.Save(true);
-                    return true;
-                case "pause":
-                    if (Menu.instance == null) { Out("[host] no pause menu in this scene"); return true; }
-                    Menu.instance.Show();
-                    Frames(1);
-                    return true;
-            }
-            return false;
-        }
-
         /// <summary>Leaves the game as quitting does: the world closes (and saves) before the process ends.</summary>
         public int Stop()
         {
+            EngineHost.Quit();
+            if (ZNet.instance != null) ZNet.instance.Save(true);
             if (_netGo != null) { UnityEngine.Object.Destroy(_netGo); Frames(1); }
             return 0;
+        }
+
+        static HostApp s_watching;
+        static bool s_watchPatched;
+
+        /// <summary>Prints every top-left message as it is shown, also those the mod's HUD takes into its own feed (its prefix skips the game's method).</summary>
+        void WatchTopLeft()
+        {
+            s_watching = this;
+            if (s_watchPatched) return;
+            s_watchPatched = true;
+            new HarmonyLib.Harmony("host.messages").Patch(typeof(MessageHud).GetMethod(nameof(MessageHud.ShowMessage)),
+                prefix: new HarmonyLib.HarmonyMethod(typeof(HostApp).GetMethod(nameof(TopLeftShown), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)) { priority = HarmonyLib.Priority.First });
+        }
+
+        static void TopLeftShown(MessageHud.MessageType type, string text, int amount, bool hideAmount, bool localize)
+        {
+            if (type != MessageHud.MessageType.TopLeft || string.IsNullOrEmpty(text) || s_watching == null) return;
+            if (localize && Localization.instance != null) text = Localization.instance.Localize(text);
+            s_watching.Out("[topleft] " + (amount > 1 && !hideAmount ? text + " x" + amount : text));
+        }
+
+        /// <summary>A TCP port nobody listens on now, for a server started without a port.</summary>
+        static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
     }
 }

@@ -13,13 +13,14 @@ namespace Host
         public string World;
         public string Character;
         public string Connect;
-        public int Port = 2456;
+        /// <summary>The server's port; 0 = a free one, picked when the world starts (the command line's default is the game's 2456).</summary>
+        public int Port;
         public List<string> Mods = new List<string>();
         public bool Realtime = true;
 
         public static Options Parse(string[] args)
         {
-            var o = new Options();
+            var o = new Options { Port = 2456 };
             for (int i = 0; i < args.Length; i++)
             {
                 string a = args[i];

@@ -303,7 +303,7 @@ namespace UnityEngine
         public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, new GUIContent(image), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
-            GUIUtility.GetControlID(FocusType.Passive);
+            // A label is no control: it takes no control id, so a label shown or hidden doesn't move the ids of the controls after it.
             DrawContent("label", position, content, style ?? GUIStyle.none, false, false, false, false);
         }
 

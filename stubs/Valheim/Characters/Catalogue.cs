@@ -356,10 +356,12 @@ public static partial class Catalogue
 
         // The player.
         GameObject player = NewPrefab("Player");
+        player.GetComponent<ZNetView>().m_persistent = false;   // players are not saved with the world
         player.AddComponent<Rigidbody>();
         player.AddComponent<Animator>();
         player.AddComponent<Skills>();
         Player pl = player.AddComponent<Player>();
+        player.AddComponent<PlayerController>();
         pl.m_name = "Human";
         pl.m_unarmedWeapon = s_prefabs["PlayerUnarmed"].GetComponent<ItemDrop>();
         pl.m_defaultItems = new[] { s_prefabs["Club"], s_prefabs["Torch"] };
@@ -484,7 +486,7 @@ public static partial class Catalogue
         mr5.m_dropWhenDestroyed = Table("CopperOre", 3, 4);
         GameObject haldor = NewPrefab("Haldor");
         Trader trader = haldor.AddComponent<Trader>();
-        trader.m_name = "Haldor";
+        trader.m_name = Token("npc", "Haldor", "Haldor");
         trader.m_randomTalk.AddRange(new[] { "Come closer, I have wares if you have coin.", "Don't be shy." });
         trader.m_randomStartTrade.Add("What do you want?");
         trader.m_randomBuy.Add("Fine choice.");

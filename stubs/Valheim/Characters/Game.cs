@@ -73,6 +73,8 @@ public partial class Game : MonoBehaviour
             m_registeredOn = ZRoutedRpc.instance;
             ZRoutedRpc.instance.Register<string, int, bool>("RPC_RegisterKill", RPC_RegisterKill);
         }
+        // A connection that failed or was refused (wrong password, version, full) ends the session: back to the start scene.
+        if (ZNet.instance != null && ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion) { Logout(); return; }
         UpdateRespawn(Time.deltaTime);
         m_saveTimer += Time.deltaTime;
         if (m_saveTimer > m_saveInterval && Player.m_localPlayer != null)
@@ -165,6 +167,8 @@ public partial class Game : MonoBehaviour
         m_playerProfile.LoadPlayerData(p);
         if (ZNet.instance != null) ZNet.instance.SetCharacterID(p.GetZDOID());
         p.OnSpawned(m_firstSpawn);
+        if (m_firstSpawn && Chat.instance != null && Localization.instance != null)
+            Chat.instance.SendText(Talker.Type.Shout, Localization.instance.Localize("$text_player_arrived"));
         m_firstSpawn = false;
         return p;
     }

@@ -322,17 +322,15 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         if (h <= 0f) Destroy(hit, false);
     }
 
-    public void Remove(bool blockDrop = false)
-    {
-        if (m_piece != null && !blockDrop) m_piece.DropResources();
-        if (m_piece != null) m_piece.DestroyPiece();
-        else Destroy(gameObject);
-    }
+    // Taking a piece down goes through Destroy, as a broken piece does.
+    public void Remove(bool blockDrop = false) { Destroy(null, blockDrop); }
 
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
         if (m_destroyedEffect != null) m_destroyedEffect.Create(transform.position, transform.rotation, transform, 1f, -1, ZDOID.None);
-        Remove(blockDrop);
+        if (m_piece != null && !blockDrop) m_piece.DropResources();
+        if (m_piece != null) m_piece.DestroyPiece();
+        else UnityEngine.Object.Destroy(gameObject);
     }
 }
 

@@ -565,7 +565,8 @@ public partial class Player : Humanoid
 
     // ---- PvP, state ----
 
-    public bool CanSwitchPVP() { return true; }
+    // Not within 10 s of the last attack.
+    public bool CanSwitchPVP() { return m_lastCombatTimer > 10f; }
 
     public void SetPVP(bool enabled)
     {

@@ -191,7 +191,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     void Say(List<string> texts)
     {
         if (texts.Count == 0 || Player.m_localPlayer == null) return;
-        Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_name + ": " + Loc.T(texts[UnityEngine.Random.Range(0, texts.Count)]));
+        Player.m_localPlayer.Message(MessageHud.MessageType.Center, Loc.T(m_name) + ": " + Loc.T(texts[UnityEngine.Random.Range(0, texts.Count)]));
     }
 
     public void OnBought(TradeItem item) { Say(m_randomBuy); }

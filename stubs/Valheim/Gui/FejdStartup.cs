@@ -38,6 +38,7 @@ public partial class FejdStartup : MonoBehaviour
     private GameObject m_loading;
     private GameObject m_pleaseWait;
     private GameObject m_connectionFailedPanel;
+    private TMP_Text m_connectionFailedError;
     private GameObject m_worldVersionPanel;
     private GameObject m_playerVersionPanel;
     private GameObject m_newGameVersionPanel;
@@ -93,12 +94,17 @@ public partial class FejdStartup : MonoBehaviour
     /// <summary>Builds the start scene's panels, fields, camera and markers.</summary>
     private void Setup()
     {
+        if (ObjectDB.instance == null) new GameObject("ObjectDB").AddComponent<ObjectDB>();
         m_menuAnimator = gameObject.AddComponent<Animator>();
         m_mainMenu = Panel("MainMenu", false);
         m_characterSelectScreen = Panel("CharacterSelection", false);
         m_newCharacterPanel = Panel("NewCharacterPanel", false, m_characterSelectScreen.transform);
         m_csNewCharacterName = Field<TMP_InputField>("CharacterName", m_newCharacterPanel.transform);
         m_csNewCharacterError = Field<TextMeshProUGUI>("CharacterNameError", m_newCharacterPanel.transform);
+        PlayerCustomizaton look = Field<PlayerCustomizaton>("Customization", m_newCharacterPanel.transform);
+        look.m_skinHue = Field<Slider>("SkinHue", look.transform);
+        look.m_hairTone = Field<Slider>("HairTone", look.transform);
+        look.m_hairLevel = Field<Slider>("HairLevel", look.transform);
         m_startGamePanel = Panel("StartGame", false);
         m_openServerToggle = Field<Toggle>("OpenServer", m_startGamePanel.transform);
         m_publicServerToggle = Field<Toggle>("PublicServer", m_startGamePanel.transform);
@@ -111,12 +117,13 @@ public partial class FejdStartup : MonoBehaviour
         m_createWorldPanel = Panel("CreateWorld", false);
         m_newWorldName = Field<TMP_InputField>("WorldName", m_createWorldPanel.transform);
         m_newWorldSeed = Field<TMP_InputField>("WorldSeed", m_createWorldPanel.transform);
-        m_serverOptions = Panel("ServerOptions", true, m_createWorldPanel.transform).AddComponent<ServerOptionsGUI>();
+        m_serverOptions = Panel("ServerOptions", false).AddComponent<ServerOptionsGUI>();
         m_creditsPanel = Panel("Credits", false);
         m_cinematicsMenuList = Panel("Cinematics", false);
         m_loading = Panel("Loading", false);
         m_pleaseWait = Panel("PleaseWait", false);
         m_connectionFailedPanel = Panel("ConnectionFailed", false);
+        m_connectionFailedError = Field<TextMeshProUGUI>("ConnectionFailedError", m_connectionFailedPanel.transform);
         m_worldVersionPanel = Panel("WorldVersion", false);
         m_playerVersionPanel = Panel("PlayerVersion", false);
         m_newGameVersionPanel = Panel("NewGameVersion", false);
@@ -139,6 +146,13 @@ public partial class FejdStartup : MonoBehaviour
         m_profileIndex = 0;
         UpdateWorldList(true);
         if (!EulaWindow.Accepted()) m_eulaWindow.gameObject.SetActive(true);
+        ZNet.ConnectionStatus status = ZNet.GetConnectionStatus();
+        if (status >= ZNet.ConnectionStatus.ErrorVersion)
+        {
+            m_connectionFailedError.text = "Connection failed: " + status;
+            m_connectionFailedPanel.SetActive(true);
+            Debug.Log("FejdStartup: " + m_connectionFailedError.text);
+        }
         StartCoroutine(TryPlayIntroCinematic());
     }
 
@@ -161,7 +175,8 @@ public partial class FejdStartup : MonoBehaviour
     private bool UpdateKeyboard()
     {
         if (!ZInput.GetKeyDown(KeyCode.Escape, true)) return false;
-        if (m_newCharacterPanel.activeSelf) OnNewCharacterCancel();
+        if (m_connectionFailedPanel.activeSelf) m_connectionFailedPanel.SetActive(false);
+        else if (m_newCharacterPanel.activeSelf) OnNewCharacterCancel();
         else if (m_createWorldPanel.activeSelf) { m_createWorldPanel.SetActive(false); m_startGamePanel.SetActive(true); }
         else if (m_startGamePanel.activeSelf) { m_startGamePanel.SetActive(false); m_characterSelectScreen.SetActive(true); }
         else if (m_characterSelectScreen.activeSelf) OnSelelectCharacterBack();
@@ -253,10 +268,16 @@ public partial class FejdStartup : MonoBehaviour
         UpdateWorldList(true);
     }
 
-    /// <summary>No 3D preview is rendered here: the chosen profile is only remembered.</summary>
+    /// <summary>The character preview: a player object at the character marker wearing the profile's data (none while a new character is made).</summary>
     private void SetupCharacterPreview(PlayerProfile profile)
     {
         m_previewProfile = profile;
+        if (m_playerInstance != null) { Destroy(m_playerInstance); m_playerInstance = null; }
+        if (profile == null) return;
+        m_playerInstance = new GameObject("PlayerPreview");
+        m_playerInstance.transform.SetParent(transform, false);
+        m_playerInstance.transform.position = m_cameraMarkerCharacter.position + m_cameraMarkerCharacter.forward * 3f;
+        profile.LoadPlayerData(m_playerInstance.AddComponent<Player>());
     }
 
     private Player GetPreviewPlayer() => m_playerInstance != null ? m_playerInstance.GetComponent<Player>() : null;
@@ -336,10 +357,12 @@ public partial class FejdStartup : MonoBehaviour
         m_passwordError.gameObject.SetActive(false);
         ServerPassword = password;
         ZNet.SetServer(true, open, open && m_publicServerToggle.isOn, m_world.m_name, password, m_world);
+        ZPlayFabMatchmaking.JoinCode = null;
+        if (open && m_crossplayServerToggle.isOn) ZPlayFabMatchmaking.RegisterServer(ZNet.m_hostPort);
         LoadMainScene();
     }
 
-    private void SetServerToJoin(ServerJoinData data) { m_joinServer = data; }
+    internal void SetServerToJoin(ServerJoinData data) { m_joinServer = data; }
 
     private ServerJoinData GetServerToJoin() => m_joinServer;
 
@@ -361,6 +384,7 @@ public partial class FejdStartup : MonoBehaviour
         m_startGamePanel.SetActive(false);
         m_characterSelectScreen.SetActive(false);
         m_loading.SetActive(true);
+        if (SelectedProfile() != null) Game.SetProfile(SelectedProfile().GetFilename());
         HostLoadMainScene?.Invoke(SelectedProfile());
     }
 

@@ -172,9 +172,9 @@ public partial class EnemyHud : MonoBehaviour
         {
             if (c == null || c == player || c.IsDead() || m_huds.ContainsKey(c)) continue;
             if (player == null || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance) continue;
-            var gui = new GameObject("hud " + c.name);
+            var gui = new GameObject("hud " + c.name, typeof(RectTransform));
             gui.transform.SetParent(transform, false);
-            var name = new GameObject("Name");
+            var name = new GameObject("Name", typeof(RectTransform));
             name.transform.SetParent(gui.transform, false);
             var data = new HudData { m_character = c, m_gui = gui, m_name = name.AddComponent<TextMeshProUGUI>() };
             m_huds[c] = data;
@@ -190,7 +190,7 @@ public partial class EnemyHud : MonoBehaviour
                 continue;
             }
             Player other = c as Player;
-            kv.Value.m_name.text = other != null ? other.GetPlayerName() : Localization.instance.Localize(c.m_name);
+            kv.Value.m_name.text = other != null ? other.GetPlayerName() : Localization.instance.Localize(c.GetHoverName());
         }
         foreach (Character c in gone)
         {

@@ -35,6 +35,7 @@ public partial class Localization
         { "msg_added", "Added" },
         { "msg_removed", "Removed" },
         { "msg_repaired", "$1 repaired" },
+        { "msg_sold", "Sold $1 for $2 coins" },
         { "menu_resume", "Resume" },
         { "menu_logout", "Logout" },
         { "menu_exit", "Exit" },
@@ -49,7 +50,8 @@ public partial class Localization
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
-        return s_token.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t : "[" + m.Groups[1].Value + "]");
+        return s_token.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t
+            : Catalogue.EnglishNames.TryGetValue(m.Value, out t) ? t : "[" + m.Groups[1].Value + "]");
     }
 
     /// <summary>Localizes text, then puts words[i] (localized) where $1, $2 ... stand.</summary>

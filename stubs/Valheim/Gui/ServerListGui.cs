@@ -141,14 +141,17 @@ public partial class ServerListGui : MonoBehaviour
         if (m_instance != null && data != null) ((FileServerList)m_instance.m_serverLists[1]).Add(data);
     }
 
-    /// <summary>Adds the typed address to the favourites; join codes need the matchmaking service, which is not here.</summary>
+    /// <summary>Adds the typed address to the favourites; a join code is looked up with the matchmaking service and its server chosen to join.</summary>
     public void OnAddServer()
     {
         string text = m_addServerTextInput.text;
         m_isAwaitingServerAdd = false;
         if (ZPlayFabMatchmaking.IsJoinCode(text))
         {
-            m_addServerError.text = "No server was found for that join code.";
+            ServerJoinData found = ZPlayFabMatchmaking.FindServer(text);
+            if (found == null) { m_addServerError.text = "No server was found for that join code."; return; }
+            if (FejdStartup.instance != null) FejdStartup.instance.SetServerToJoin(found);
+            OnAddServerClose();
             return;
         }
         ServerJoinData data = Parse(text);

@@ -26,6 +26,18 @@ public partial class StoreGui : MonoBehaviour
             m_rootPanel.transform.SetParent(transform, false);
         }
         m_rootPanel.SetActive(false);
+        m_hiddenFrames = 2;
+        ResolveCoins();
+    }
+
+    // The game's prefab has the coin prefab assigned; here it is looked up in the object database.
+    private void ResolveCoins()
+    {
+        if (m_coinPrefab == null && ObjectDB.instance != null)
+        {
+            GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
+            if (coins != null) m_coinPrefab = coins.GetComponent<ItemDrop>();
+        }
     }
 
     private void OnDestroy()
@@ -38,11 +50,7 @@ public partial class StoreGui : MonoBehaviour
     public void Show(Trader trader)
     {
         if (trader == null) return;
-        if (m_coinPrefab == null && ObjectDB.instance != null)
-        {
-            GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
-            if (coins != null) m_coinPrefab = coins.GetComponent<ItemDrop>();
-        }
+        ResolveCoins();
         m_trader = trader;
         m_rootPanel.SetActive(true);
         m_showFrame = Time.frameCount;
@@ -107,6 +115,8 @@ public partial class StoreGui : MonoBehaviour
         if (p == null) return null;
         var valuables = new List<ItemDrop.ItemData>();
         p.GetInventory().GetValuableItems(valuables);
+        // The trader's own currency is not for sale.
+        valuables.RemoveAll(i => m_coinPrefab != null && i.m_shared.m_name == m_coinPrefab.m_itemData.m_shared.m_name);
         return valuables.Count > 0 ? valuables[0] : null;
     }
 

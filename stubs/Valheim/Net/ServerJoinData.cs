@@ -1,5 +1,6 @@
 // Stand-in for the game's join data (a server to join by address) and ZPlayFabMatchmaking's join codes.
 using System;
+using System.IO;
 using System.Linq;
 
 public partial class ServerJoinDataDedicated
@@ -32,8 +33,26 @@ public partial class ServerJoinData : IEquatable<ServerJoinData>
 
 public static partial class ZPlayFabMatchmaking
 {
-    /// <summary>The join code of the server being hosted; none here, as there is no PlayFab crossplay.</summary>
+    /// <summary>The join code of the server being hosted (a crossplay host gets one).</summary>
     public static string JoinCode;
+
+    /// <summary>The matchmaking service: one list of "code host:port" lines that every host on this machine shares.</summary>
+    private static string ServicePath => Path.Combine(Path.GetTempPath(), "valheim-standin-joincodes.txt");
+
+    /// <summary>A crossplay server registers its address with the service and gets a six-digit join code.</summary>
+    public static void RegisterServer(int port)
+    {
+        JoinCode = Random.Shared.Next(100000, 1000000).ToString();
+        File.AppendAllText(ServicePath, JoinCode + " " + System.Net.Dns.GetHostName() + ":" + port + "\n");
+    }
+
+    /// <summary>The server a join code stands for (the latest registration), or null when the service doesn't know the code.</summary>
+    public static ServerJoinData FindServer(string code)
+    {
+        if (!File.Exists(ServicePath)) return null;
+        string line = File.ReadAllLines(ServicePath).LastOrDefault(l => l.StartsWith(code + " "));
+        return line != null ? ServerListGui.Parse(line.Substring(code.Length + 1)) : null;
+    }
 
     public static bool IsJoinCode(string text)
     {

@@ -291,11 +291,13 @@ public partial class ZNet : MonoBehaviour
         m_zdoMan.AddPeer(peer);
         m_routedRpc.AddPeer(peer);
         if (m_isServer) UpdatePlayerList();
+        Debug.Log((m_isServer ? "ZNet: peer " + name + " joined from " : "ZNet: connected to the server at ") + peer.m_socket.GetHostName() + " (uid " + uid + ")");
     }
 
     private void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
+        Debug.Log("ZNet: " + (peer.m_server ? "disconnected from the server" : "peer " + peer.m_playerName + " left"));
         m_zdoMan.RemovePeer(peer);
         m_routedRpc.RemovePeer(peer);
         peer.Dispose();

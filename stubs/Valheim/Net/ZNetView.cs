@@ -14,10 +14,12 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent = true;
 
     private ZDO m_zdo;
-    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    private Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     private void Awake()
     {
+        // Instantiate copies fields member by member; Unity gives each copy its own (unserialized) RPC table.
+        m_functions = new Dictionary<int, Action<long, ZPackage>>(m_functions);
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         if (m_initZDO != null)
         {

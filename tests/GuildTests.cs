@@ -1,0 +1,375 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Host;
+using System.Linq;
+using BepInEx.Configuration;
+using GalbeBex.Guilds;
+using HarmonyLib;
+using Xunit;
+
+namespace GalbeBex.Tests
+{
+    [Collection("host")]
+    public class GuildTests
+    {
+        readonly Booted _b;
+        public GuildTests(Booted b) { _b = b; }
+
+        void Pump() => _b.App.Wait(1.2f);
+        static void AddCoins(Player p, int n) { for (; n > 0; n -= 500) p.GetInventory().AddItem("Coins", Math.Min(n, 500), 1, 0, 0, ""); }
+        static ConfigEntry<int> Entry(string field) => Traverse.Create(typeof(GuildConfig)).Field(field).GetValue<ConfigEntry<int>>();
+
+        /// <summary>Runs body with no rejoin cooldown, so a test may disband and found again (restored after).</summary>
+        void NoCooldown(Action body)
+        {
+            var cd = Entry("rejoinCooldown");
+            int old = cd.Value;
+            cd.Value = 0; GuildServer.Instance.ReloadRules();
+            try { body(); }
+            finally { cd.Value = old; GuildServer.Instance.ReloadRules(); }
+        }
+
+        /// <summary>The local player leads a guild (founds one through the window's call if needed).</summary>
+        Guild Mine(Player p)
+        {
+            Pump();
+            if (GuildClient.Mine == null)
+            {
+                AddCoins(p, 1000);
+                GuildClient.Create("Test Guild", "TG", 0x3366CC, GuildClient.Rules.EmblemList[0]);
+                Pump();
+            }
+            Assert.NotNull(GuildClient.Mine);
+            return GuildClient.Mine;
+        }
+
+        [Fact]
+        public void FoundingThroughTheWindowCallTakesCoinsRefundsRefusalsAndIsSaved()
+        {
+            Player p = _b.InWorld();
+            NoCooldown(() =>
+            {
+                Pump();
+                // guildadmin (host console) disbands whatever guild the player is in.
+                if (GuildClient.Mine != null) { _b.App.Line("/guildadmin disband " + GuildClient.Mine.Tag); Pump(); }
+                Assert.Null(GuildClient.Mine);
+                AddCoins(p, 1500);
+                int coins = Util.CountCoins();
+                int mark = _b.Mark;
+                string emblem = GuildClient.Rules.EmblemList[0];
+                // A guildless intruder is no error to the intruder.
+                GuildClient.Send(Op.Intruder, w => w.Write(12345));
+                GuildClient.Create("ab", "AB", 0xFF0000, emblem);
+                Pump();
+                GuildClient.Create("Tag Test", "A!", 0xFF0000, emblem);
+                Pump();
+                Assert.Null(GuildClient.Mine);
+                Assert.Equal(coins, Util.CountCoins());
+                string[] log = _b.Since(mark);
+                Assert.DoesNotContain(log, l => l.Contains("You are not in a guild."));
+                Assert.Contains(log, l => l.Contains("The guild name must be 3-24 characters."));
+                Assert.Contains(log, l => l.Contains("The tag must be 2-4 letters or digits."));
+
+                GuildClient.Create("Iron Wolves", "iw", 0x3366CC, emblem);
+                Pump();
+                Assert.Equal("Iron Wolves", GuildClient.Mine.Name);
+                Assert.Equal("IW", GuildClient.Mine.Tag);
+                Assert.Equal(coins - 1000, Util.CountCoins());
+                Assert.Equal(4, GuildClient.Mine.Ranks.Count);
+                Assert.Contains(_b.Since(mark), l => l.Contains("You founded Iron Wolves [IW]"));
+            });
+            _b.App.Line(":save");
+            string dir = Path.Combine(BepInEx.Paths.ConfigPath, "GalbeBex", "Guilds");
+            Assert.True(File.Exists(Path.Combine(dir, "Testworld.dat")));
+            Assert.Contains("founded 'Iron Wolves'", File.ReadAllText(Path.Combine(dir, "Testworld.log")));
+        }
+        [Fact]
+        public void LeaderEditsInfoRenamesAndManagesRanksAndTheLogShowsIt()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            string name = g.Name, tag = g.Tag;
+            int mark = _b.Mark;
+            GuildClient.Send(Op.SetInfo, w => { w.Write("Meet at dawn"); w.Write("We hunt trolls."); w.Write(0x22AA44); w.Write(g.Emblem); });
+            GuildClient.Send(Op.Rename, w => { w.Write("Renamed Guild"); w.Write("RG"); });
+            GuildClient.Send(Op.RankAdd, w => w.Write("Scout"));
+            Pump();
+            g = GuildClient.Mine;
+            Assert.Equal("Meet at dawn", g.Motd);
+            Assert.Equal("We hunt trolls.", g.Description);
+            Assert.Equal("RG", g.Tag);
+            Rank scout = g.Ranks.Last();
+            Assert.Equal("Scout", scout.Name);
+            int n = g.Ranks.Count;
+            GuildClient.Send(Op.RankEdit, w => { w.Write(scout.Id); w.Write("Ranger"); w.Write((uint)Perm.GuildChat); w.Write(50L); });
+            GuildClient.Send(Op.RankMove, w => { w.Write(scout.Id); w.Write(-1); });
+            Pump();
+            g = GuildClient.Mine;
+            Rank ranger = g.Ranks.Single(r => r.Id == scout.Id);
+            Assert.Equal("Ranger", ranger.Name);
+            Assert.Equal(50L, ranger.DailyCoinLimit);
+            Assert.Equal(n - 2, g.Ranks.IndexOf(ranger));
+            GuildClient.Send(Op.RankRemove, w => w.Write(scout.Id));
+            GuildClient.Send(Op.Rename, w => { w.Write(name); w.Write(tag); });
+            Pump();
+            g = GuildClient.Mine;
+            Assert.Equal(n - 1, g.Ranks.Count);
+            Assert.Equal(tag, g.Tag);
+            Assert.Contains(g.Log, e => e.Text.Contains("Renamed Guild"));
+            // The log tab lists the entries.
+            GuildWindow.Open("log");
+            _b.App.Frames(3);
+            _b.App.Line(":screen");
+            GuildWindow.Visible = false;
+            Assert.Contains(_b.Since(mark), l => l.StartsWith("[screen]") && l.Contains("Renamed Guild"));
+        }
+        /// <summary>Adds wood and returns the biggest wood stack the inventory now holds.</summary>
+        static ItemDrop.ItemData Wood(Player p, int n)
+        {
+            p.GetInventory().AddItem("Wood", n, 1, 0, 0, "");
+            return p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Wood").OrderByDescending(i => i.m_stack).First();
+        }
+
+        static int Count(Player p, string prefab) => p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        [Fact]
+        public void VaultAndTreasuryMoveItemsAndCoinsBothWays()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            AddCoins(p, 500);
+            ItemDrop.ItemData wood = Wood(p, 20);
+            int woodBefore = Count(p, "Wood"), coins = Util.CountCoins();
+            long treasury = g.Treasury, xp = g.Xp;
+            int stored = g.Warehouse.Where(r => r.Prefab == "Wood").Sum(r => r.Stack);
+            GuildClient.DepositItem(wood, 20);
+            GuildClient.DepositCoins(300);
+            Pump();
+            g = GuildClient.Mine;
+            Assert.Equal(woodBefore - 20, Count(p, "Wood"));
+            Assert.Equal(stored + 20, g.Warehouse.Where(r => r.Prefab == "Wood").Sum(r => r.Stack));
+            Assert.Equal(treasury + 300, g.Treasury);
+            Assert.Equal(coins - 300, Util.CountCoins());
+            int idx = g.Warehouse.FindIndex(r => r.Prefab == "Wood");
+            int mark = _b.Mark;
+            GuildClient.Send(Op.VaultWithdraw, w => { w.Write(false); w.Write(idx); w.Write(5); });
+            GuildClient.Send(Op.CoinWithdraw, w => w.Write(100L));
+            GuildClient.Send(Op.Donate, w => w.Write(100L));
+            // More than the treasury holds is refused.
+            GuildClient.Send(Op.CoinWithdraw, w => w.Write(1000000L));
+            Pump();
+            g = GuildClient.Mine;
+            Assert.Equal(woodBefore - 15, Count(p, "Wood"));
+            Assert.Equal(coins - 200, Util.CountCoins());
+            Assert.Equal(treasury + 100, g.Treasury);
+            Assert.True(g.Xp > xp || g.Level > 1);
+            Assert.Contains(_b.Since(mark), l => l.Contains("The treasury does not hold that much."));
+        }
+
+        [Fact]
+        public void GuildChatAndASharedPinReachTheGuild()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            int mark = _b.Mark;
+            _b.App.Line("/g hello guild");
+            GuildClient.Send(Op.PinAdd, w => { w.Write("Camp"); w.Write(p.transform.position); w.Write(3); });
+            Pump();
+            Assert.Contains(_b.Since(mark), l => l.Contains("hello guild") && l.Contains(p.GetPlayerName()));
+            Assert.Contains(GuildClient.ChatLog, c => c.Text.Contains("hello guild"));
+            SharedPin pin = GuildClient.Mine.Pins.Single(x => x.Name.Contains("Camp"));
+            GuildClient.Send(Op.PinRemove, w => w.Write(pin.Id));
+            Pump();
+            Assert.DoesNotContain(GuildClient.Mine.Pins, x => x.Id == pin.Id);
+        }
+        /// <summary>Frames at about real time (a second host is playing) until cond holds or the time is up.</summary>
+        bool RunUntil(Func<bool> cond, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { _b.App.Frames(1); Thread.Sleep(15); }
+            return cond();
+        }
+
+        [Fact]
+        public void ASecondHostAcceptsAnInviteChatsIsPromotedDemotedMadeLeaderKickedAndApplies()
+        {
+            Player me = _b.InWorld();
+            Guild g = Mine(me);
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-guildmate-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "client.txt");
+            // The client opens its guild window once the invite is there, accepts it and talks in guild chat.
+            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n/g hi from the mate\n:wait 12\n:click Apply\n:wait 20\n:quit\n");
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Mate", "--script", script })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            var client = new List<string>();
+            int mark = _b.Mark;
+            Member mate() => GuildClient.Mine != null ? GuildClient.Mine.Members.FirstOrDefault(m => m.Name == "Mate") : null;
+            try
+            {
+                using (Process proc = Process.Start(psi))
+                {
+                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
+                    proc.BeginOutputReadLine();
+                    proc.StandardInput.Close();
+                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the mate did not join");
+                    RunUntil(() => false, 3);
+                    GuildClient.Send(Op.Invite, w => w.Write("Mate"));
+                    Assert.True(RunUntil(() => mate() != null, 25), "the invite was not accepted");
+                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("hi from the mate")), 10), "no guild chat from the mate");
+                    long pid = mate().PlayerId;
+                    int rank = g.RankIndex(mate().RankId);
+                    GuildClient.Send(Op.Promote, w => w.Write(pid));
+                    Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank - 1, 5), "no promotion");
+                    GuildClient.Send(Op.Demote, w => w.Write(pid));
+                    Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank, 5), "no demotion");
+                    GuildClient.Send(Op.TransferLeader, w => w.Write(pid));
+                    Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == pid, 5), "no transfer");
+                    // The host takes the lead back through the admin console, then kicks the mate.
+                    _b.App.Line("/guildadmin leader " + GuildClient.Mine.Tag + " " + me.GetPlayerName());
+                    Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == me.GetPlayerID(), 5), "guildadmin leader failed");
+                    NoCooldown(() => GuildClient.Send(Op.Kick, w => w.Write(pid)));
+                    Assert.True(RunUntil(() => mate() == null, 5), "no kick");
+                    // The kicked mate applies from its guild list; the host accepts the application.
+                    Assert.True(RunUntil(() => GuildClient.GuildInvites.Any(i => i.IsApplication && i.PlayerId == pid), 25), "no application");
+                    GuildClient.Send(Op.AcceptApplication, w => w.Write(pid));
+                    Assert.True(RunUntil(() => mate() != null, 5), "the application was not accepted");
+                    if (!proc.WaitForExit(40000)) proc.Kill(true);
+                }
+                NoCooldown(() => GuildClient.Send(Op.Kick, w => w.Write(mate().PlayerId)));
+                Pump();
+            }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+            lock (client) Assert.Contains(client, l => l.Contains("[center]") && l.Contains(g.Name));
+        }
+        [Fact]
+        public void ABossKillLevelsTheGuildAndTheNewPointBuysAnUpgrade()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            int level = g.Level, mark = _b.Mark;
+            long xp = g.Xp;
+            Game.instance.ReportBossKill("Eikthyr", 1, p);
+            Pump();
+            g = GuildClient.Mine;
+            Assert.True(g.Level > level, "no level-up");
+            Assert.Contains("Eikthyr", g.BossesKilled);
+            Assert.Contains(_b.Since(mark), l => l.StartsWith("[center]") && l.Contains("level"));
+            var atBanner = Traverse.Create(typeof(GuildConfig)).Field("upgradeAtBanner").GetValue<ConfigEntry<bool>>();
+            int points = g.Points, vault = g.UpgradeLevel("Vault");
+            atBanner.Value = false; GuildServer.Instance.ReloadRules();
+            try { GuildClient.Send(Op.BuyUpgrade, w => w.Write("Vault")); Pump(); }
+            finally { atBanner.Value = true; GuildServer.Instance.ReloadRules(); }
+            g = GuildClient.Mine;
+            Assert.Equal(vault + 1, g.UpgradeLevel("Vault"));
+            Assert.True(g.Points < points);
+        }
+
+        [Fact]
+        public void F9OpensTheWindowWhichBlocksInputAndEscapeClosesIt()
+        {
+            Player p = _b.InWorld();
+            Mine(p);
+            int mark = _b.Mark;
+            _b.App.Line(":key press F9");
+            Assert.True(GuildWindow.Visible);
+            Assert.False(p.TakeInput());
+            _b.App.Line(":screen");
+            Assert.Contains(_b.Since(mark), l => l.StartsWith("[screen]") && l.Contains(GuildClient.Mine.Name));
+            _b.App.Line(":key press Escape");
+            Assert.False(GuildWindow.Visible);
+        }
+
+        [Fact]
+        public void EditingTheCfgReloadsTheRules()
+        {
+            Player p = _b.InWorld();
+            Mine(p);
+            var pins = Entry("maxPins");
+            string cfg = Path.Combine(_b.App.Opt.Dir, "BepInEx", "config", "com.galbebex.cfg");
+            RunUntil(() => false, 1.5);
+            int mark = _b.Mark;
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("MaxGuildPins = " + pins.Value, "MaxGuildPins = 77"));
+            try
+            {
+                Assert.True(RunUntil(() => GuildClient.Rules.MaxGuildPins == 77, 10), "the edit was not picked up");
+                Assert.Contains(_b.Since(mark), l => l.Contains("Guild rules reloaded from the config file."));
+            }
+            finally { RunUntil(() => false, 1.2); pins.Value = 100; GuildServer.Instance.ReloadRules(); }
+        }
+        [Fact]
+        public void TheLastMemberLeavingDisbandsAndGetsTheVaultAndTreasuryBack()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            Assert.Single(g.Members);
+            AddCoins(p, 200);
+            GuildClient.DepositCoins(200);
+            GuildClient.DepositItem(Wood(p, 10), 10);
+            Pump();
+            g = GuildClient.Mine;
+            int coins = Util.CountCoins(), wood = Count(p, "Wood");
+            long treasury = g.Treasury;
+            int stored = g.Warehouse.Where(r => r.Prefab == "Wood").Sum(r => r.Stack);
+            NoCooldown(() => { GuildClient.Send(Op.Leave); Pump(); });
+            Assert.Null(GuildClient.Mine);
+            Assert.Equal(coins + treasury, Util.CountCoins());
+            Assert.Equal(wood + stored, Count(p, "Wood"));
+            Mine(p);
+        }
+        [Fact]
+        public void TwoGuildsAllyGoToWarAndMakePeace()
+        {
+            Player me = _b.InWorld();
+            Guild g = Mine(me);
+            var cost = Entry("createCost");
+            int oldCost = cost.Value;
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-rival-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "client.txt");
+            // The rival founds a guild in its window, opens the diplomacy tab and accepts what is offered.
+            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Rival Band\n:mouse click 320 455\n:type RB\n:screen\n:click Found guild\n:wait 2\n:click Diplomacy\n:wait 8\n:click Accept\n:wait 10\n:click Accept\n:wait 5\n:quit\n");
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Rival", "--script", script })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            var client = new List<string>();
+            int mark = _b.Mark;
+            GuildSummary rival() => GuildClient.Summaries.Values.FirstOrDefault(x => x.Tag == "RB");
+            Relation rel() => GuildClient.RelationBetween(g.Id, rival().Id);
+            void act(DiploAction a) => GuildClient.Send(Op.Diplomacy, w => { w.Write(rival().Id); w.Write((int)a); });
+            cost.Value = 0; GuildServer.Instance.ReloadRules();
+            try
+            {
+                using (Process proc = Process.Start(psi))
+                {
+                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
+                    proc.BeginOutputReadLine();
+                    proc.StandardInput.Close();
+                    Assert.True(RunUntil(() => rival() != null, 40), "the rival guild was not founded");
+                    act(DiploAction.ProposeAlliance);
+                    Assert.True(RunUntil(() => rel() == Relation.Alliance, 20), "no alliance");
+                    act(DiploAction.BreakAlliance);
+                    act(DiploAction.DeclareWar);
+                    Assert.True(RunUntil(() => rel() == Relation.War, 5), "no war");
+                    act(DiploAction.OfferPeace);
+                    Assert.True(RunUntil(() => rel() != Relation.War, 20), "no peace");
+                    if (!proc.WaitForExit(30000)) proc.Kill(true);
+                }
+            }
+            finally
+            {
+                lock (client) File.WriteAllLines("/tmp/guilds-client.out", client);
+                cost.Value = oldCost; GuildServer.Instance.ReloadRules();
+                if (rival() != null) { _b.App.Line("/guildadmin disband RB"); Pump(); }
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+            Assert.Contains(GuildClient.Mine.Log, e => e.Text.Contains("Rival Band"));
+        }
+    }
+}

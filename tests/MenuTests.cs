@@ -1,0 +1,255 @@
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace GalbeBex.Tests
+{
+    public enum MenuTestLevel { Low, Mid, High }
+
+    /// <summary>Another BepInEx mod with one setting of each kind, for the settings rows.</summary>
+    [BepInPlugin("test.menus", "Menu Test Mod", "1.0")]
+    public class MenuTestMod : BaseUnityPlugin
+    {
+        public ConfigEntry<bool> Flag;
+        public ConfigEntry<MenuTestLevel> Level;
+        public ConfigEntry<KeyCode> Hotkey;
+        public ConfigEntry<int> Count;
+
+        void Awake()
+        {
+            Flag = Config.Bind("General", "Flag", true, "A switch");
+            Level = Config.Bind("General", "Level", MenuTestLevel.Mid, "A choice");
+            Hotkey = Config.Bind("General", "Hotkey", KeyCode.F7, "A key");
+            Count = Config.Bind("General", "Count", 40, new ConfigDescription("A number", new AcceptableValueRange<int>(0, 100)));
+        }
+    }
+
+    [Collection("host")]
+    public class MenuTests
+    {
+        readonly Booted _b;
+        public MenuTests(Booted b) { _b = b; }
+
+        bool Drawn(string text) => EngineHost.LastRepaint.Any(d => d.Text == text);
+        bool DrawnPart(string text) => EngineHost.LastRepaint.Any(d => d.Text != null && d.Text.Contains(text));
+        void Click(string text) { Assert.True(DrawnPart(text), "not drawn: " + text); _b.App.Line(":click " + text); }
+        void Type(string text) { _b.App.Line(":type " + text); _b.App.Frames(2); }
+
+        /// <summary>The start scene with the mod's main menu covering it; a world that is open is left first.</summary>
+        void AtMenu()
+        {
+            if (Game.instance != null) { Game.instance.Logout(); _b.App.Frames(2); }
+            if (FejdStartup.instance == null) GuiScenes.CreateStartScene();
+            for (int i = 0; i < 900 && !Drawn("Join game"); i++)
+            {
+                _b.App.Frames(1);
+                if (Drawn("Accept") && DrawnPart("End user license")) _b.App.Line(":click Accept");
+            }
+            if (!Drawn("Continue")) { _b.App.Line(":key press Escape"); _b.App.Line(":key press Escape"); }
+            Assert.True(Drawn("Join game") && Drawn("Continue"), "main menu not up");
+        }
+
+        [Fact]
+        public void U13_U14_CreatorMakesCharacterAndWorldThenTheWorldLoadsWithTheOriginHeadStart()
+        {
+            AtMenu();
+            int mark = _b.Mark;
+            Click("New character");
+            Click("e.g. Sigrid");
+            Type("Al9");
+            Click("Next: Features");
+            Assert.True(Drawn("At least 3 letters."));   // the digit was dropped as typed; two letters are too few
+            _b.App.Line(":click Al");
+            Type("rik");
+            Click("Next: Features");
+            Click("Next: Origin");
+            Click("Miner");
+            Click("Next: World");
+            _b.App.Frames(5);
+            Click("e.g. Midgard");
+            Type("Iron");
+            Click("Review");
+            Assert.True(Drawn("World names need at least 5 characters."));
+            _b.App.Line(":click Iron");
+            Type("vale");
+            Click("Review");
+            Assert.True(Drawn("Ironvale (new)") && Drawn("Alrik"));
+            Click("Begin journey");
+            bool loader = false;
+            for (int i = 0; i < 900 && Player.m_localPlayer == null; i++)
+            {
+                _b.App.Frames(1);
+                loader |= Drawn("Entering the world…") || Drawn("Connecting…");
+            }
+            _b.App.Frames(10);
+            string[] log = _b.Since(mark);
+            Assert.Contains(log, l => l.Contains("Main menu: new character 'Alrik' → new world 'Ironvale'"));
+            Assert.Contains(log, l => l.Contains("Main menu: created world 'Ironvale'"));
+            Assert.Contains(log, l => l.Contains("Create: Alrik starts with Pickaxes 5."));
+            Assert.True(loader, "no loading screen while the world loaded");
+            Player p = Player.m_localPlayer;
+            Assert.Equal("Alrik", p.GetPlayerName());
+            Assert.Equal("Ironvale", ZNet.instance.GetWorldName());
+            Assert.True(p.GetSkills().GetSkillLevel(Skills.SkillType.Pickaxes) >= 5f);
+            Assert.True(DrawnPart("I R O N V A L E"), "no arrival banner");
+            Assert.DoesNotContain(log, l => l.Contains("Portrait") || l.Contains("Backblur"));
+
+            // The character's name is taken now: the creator refuses it again.
+            AtMenu();
+            Click("New character");
+            Click("e.g. Sigrid");
+            Type("alrik");
+            Click("Next: Features");
+            Assert.True(Drawn("You already have a character with that name."));
+            _b.App.Line(":key press Escape");
+            _b.App.Frames(5);
+            Assert.True(Drawn("Continue"));
+        }
+
+        [Fact]
+        public void U13_ModMismatchWarningIsDismissedAndDirectConnectRefusesMalformedAddresses()
+        {
+            AtMenu();
+            UI.ModCheck.Warning = "EpicLoot 0.10.3 · the host has it, you don't";   // as a refused join leaves it
+            _b.App.Frames(2);
+            Assert.True(Drawn("Your mods don't match the host's") && DrawnPart("EpicLoot 0.10.3"));
+            Click("OK");
+            Assert.Null(UI.ModCheck.Warning);
+            Click("Join game");
+            Click("Direct");
+            foreach (var (addr, err) in new[] { ("bad host!", "Enter an address like"), ("localhost:port", "The port must be a number"), ("123456", "Join code 123456 wasn't found") })
+            {
+                _b.App.Line(":mouse click 5 5");
+                _b.App.Line(":mouse click 1100 250");
+                for (int i = 0; i < 20; i++) _b.App.Line(":key press Backspace");
+                Type(addr);
+                Click("Connect");
+                _b.App.Frames(3);
+                Assert.True(DrawnPart(err), err);
+            }
+            Click("Back");
+        }
+
+        [Fact]
+        public void U13_AJoinCodeTheServiceKnowsJoinsItsServerAndAFailedConnectionComesBackToTheMenu()
+        {
+            AtMenu();
+            if (Drawn("Create a character first")) GuiTestCharacter();
+            ZPlayFabMatchmaking.RegisterServer(1);      // a crossplay host whose port nobody listens on
+            string code = ZPlayFabMatchmaking.JoinCode;
+            ZPlayFabMatchmaking.JoinCode = null;
+            Click("Join game");
+            Click("Direct");
+            _b.App.Line(":mouse click 1100 250");
+            for (int i = 0; i < 20; i++) _b.App.Line(":key press Backspace");
+            Type(code);
+            int mark = _b.Mark;
+            Click("Connect");
+            for (int i = 0; i < 600 && !_b.Since(mark).Any(l => l.Contains("Connection failed")); i++) _b.App.Frames(1);
+            Assert.Contains(_b.Since(mark), l => l.Contains("FejdStartup: Connection failed: ErrorConnectFailed"));
+            _b.App.Line(":key press Escape");
+            for (int i = 0; i < 600 && !Drawn("Join game"); i++) _b.App.Frames(1);
+            Assert.True(Drawn("Continue"));
+        }
+
+        /// <summary>A character made through the game's own panel, for tests that need one.</summary>
+        void GuiTestCharacter()
+        {
+            var f = Traverse.Create(FejdStartup.instance);
+            f.Field("m_csNewCharacterName").GetValue<TMPro.TMP_InputField>().text = "Tyra";
+            f.Method("OnNewCharacterDone", false).GetValue();
+            _b.App.Frames(3);
+        }
+
+        [Fact]
+        public void U13_NewWorldIsCreatedListedAndRemovedAfterConfirming()
+        {
+            AtMenu();
+            Click("New world");
+            Click("At least 5 characters");
+            Type("Bad:Name");
+            Assert.True(DrawnPart("Name can’t contain"));
+            for (int i = 0; i < 5; i++) _b.App.Line(":key press Backspace");
+            Type("fjord");
+            Click("Hard");
+            int mark = _b.Mark;
+            Click("Create world");
+            _b.App.Frames(5);
+            Assert.Contains(_b.Since(mark), l => l.Contains("Main menu: created world 'Badfjord'"));
+            Assert.True(Drawn("Badfjord") && World.HaveWorld("Badfjord"));
+            Click("Remove");
+            Assert.True(Drawn("Remove Badfjord?"));
+            _b.App.Line(":click Remove");
+            _b.App.Frames(3);
+            Assert.Contains(_b.Since(mark), l => l.Contains("Main menu: removed world 'Badfjord'"));
+            Assert.False(World.HaveWorld("Badfjord"));
+        }
+
+        [Fact]
+        public void U15_PauseMenuSavesAsksBeforeQuittingAndResumes()
+        {
+            _b.InWorld();
+            Menu.instance.Show();
+            _b.App.Frames(4);
+            foreach (string t in new[] { "Resume", "Invite friends", "Players", "Save", "Save & quit to menu", "Quit game", "Interface", "Combat" })
+                Assert.True(Drawn(t), t);
+            int mark = _b.Mark;
+            Click("Save");
+            Assert.Contains(_b.Since(mark), l => l.Contains("World saved"));
+            Click("Quit game");
+            Assert.True(Drawn("Quit Valheim?"));
+            Click("Cancel");
+            Assert.False(Drawn("Quit Valheim?"));
+            ZPlayFabMatchmaking.RegisterServer(ZNet.m_hostPort);   // as a crossplay host is
+            string code = ZPlayFabMatchmaking.JoinCode;
+            _b.App.Frames(2);
+            Click("Join code " + code);
+            ZPlayFabMatchmaking.JoinCode = null;
+            Assert.Equal(code, GUIUtility.systemCopyBuffer);
+            _b.App.Frames(2);
+            Click("Resume");
+            _b.App.Frames(2);
+            Assert.False(Menu.IsVisible());
+            Assert.NotNull(Player.m_localPlayer);
+        }
+
+        [Fact]
+        public void U15_OtherModsSettingsGetARowOfTheirKind()
+        {
+            _b.InWorld();
+            var tabs = AccessTools.Field(typeof(UI.RaldavexPause), "_modTabs");
+            var go = new GameObject("MenuTestMod");
+            var mod = go.AddComponent<MenuTestMod>();
+            try
+            {
+                tabs.SetValue(null, null);
+                Menu.instance.Show();
+                _b.App.Frames(4);
+                Click("Menu Test Mod");
+                foreach (string t in new[] { "Flag", "Level", "Low", "Mid", "High", "Hotkey", "F7", "Count", "40" })
+                    Assert.True(Drawn(t), t);
+                Click("High");
+                Assert.Equal(MenuTestLevel.High, mod.Level.Value);
+                Click("F7");                                   // a KeyCode row captures the next key
+                Assert.True(Drawn("Press a key…"));
+                _b.App.Line(":key press G");
+                Assert.Equal(KeyCode.G, mod.Hotkey.Value);
+                Click("Reset tab");
+                Assert.Equal(MenuTestLevel.Mid, mod.Level.Value);
+                Assert.Equal(KeyCode.F7, mod.Hotkey.Value);
+            }
+            finally
+            {
+                Chainloader.PluginInfos.Remove("test.menus");
+                Object.Destroy(go);
+                tabs.SetValue(null, null);
+                if (Menu.instance != null) Menu.instance.OnClose();
+                _b.App.Frames(2);
+            }
+        }
+    }
+}
