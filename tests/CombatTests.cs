@@ -293,7 +293,9 @@ namespace GalbeBex.Tests
                 NewRules();
                 using (new Gear(p, "SwordBronze"))
                 {
+                    // screens other tests left open take the key for themselves
                     if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+                    if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
                     int mark = _b.Mark;
                     _b.App.Line(":key press Q");
                     Assert.True(_b.Since(mark).Any(l => l.StartsWith("[center]") && l.Contains("isn't unlocked")), string.Join("\n", _b.Since(mark)));

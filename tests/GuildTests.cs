@@ -176,12 +176,14 @@ namespace GalbeBex.Tests
             Guild g = Mine(p);
             int mark = _b.Mark;
             _b.App.Line("/g hello guild");
-            GuildClient.Send(Op.PinAdd, w => { w.Write("Camp"); w.Write(p.transform.position); w.Write(3); });
+            // A minimap pin named "!Camp" becomes a shared guild pin; removing its mirror on the map removes it.
+            Minimap.instance.HostPlacePin(p.transform.position + new UnityEngine.Vector3(30, 0, 30), "!Camp");
             Pump();
             Assert.Contains(_b.Since(mark), l => l.Contains("hello guild") && l.Contains(p.GetPlayerName()));
             Assert.Contains(GuildClient.ChatLog, c => c.Text.Contains("hello guild"));
-            SharedPin pin = GuildClient.Mine.Pins.Single(x => x.Name.Contains("Camp"));
-            GuildClient.Send(Op.PinRemove, w => w.Write(pin.Id));
+            SharedPin pin = GuildClient.Mine.Pins.Single(x => x.Name == "Camp");
+            Minimap.PinData mirror = Minimap.instance.GetPins().Single(x => x.m_name.Contains("Camp"));
+            Minimap.instance.RemovePin(mirror);
             Pump();
             Assert.DoesNotContain(GuildClient.Mine.Pins, x => x.Id == pin.Id);
         }
@@ -202,7 +204,7 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(dir);
             string script = Path.Combine(dir, "client.txt");
             // The client opens its guild window once the invite is there, accepts it and talks in guild chat.
-            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n/g hi from the mate\n:wait 12\n:click Apply\n:wait 20\n:quit\n");
+            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n/g hi from the mate\n:wait 12\n:mouse click 870 272\n:type " + g.Tag + "\n:wait 1\n:click Apply\n:wait 20\n:quit\n");
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
             foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Mate", "--script", script })
                 psi.ArgumentList.Add(arg);
@@ -239,8 +241,19 @@ namespace GalbeBex.Tests
                     Assert.True(RunUntil(() => GuildClient.GuildInvites.Any(i => i.IsApplication && i.PlayerId == pid), 25), "no application");
                     GuildClient.Send(Op.AcceptApplication, w => w.Write(pid));
                     Assert.True(RunUntil(() => mate() != null, 5), "the application was not accepted");
+                    // Both online: the map tab shows the mate once and the host only as "You".
+                    Assert.True(RunUntil(() => GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 6), "no member positions");
+                    GuildWindow.Open("map");
+                    _b.App.Frames(3);
+                    int shot = _b.Mark;
+                    _b.App.Line(":screen");
+                    GuildWindow.Visible = false;
+                    Assert.Contains(_b.Since(shot), l => l.StartsWith("[screen] label \"Mate\""));
+                    Assert.DoesNotContain(_b.Since(shot), l => l.StartsWith("[screen] label \"" + me.GetPlayerName() + "\""));
                     if (!proc.WaitForExit(40000)) proc.Kill(true);
                 }
+                // The mate logged off: its marker goes.
+                Assert.True(RunUntil(() => !GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 5), "a stale mate marker stayed");
                 NoCooldown(() => GuildClient.Send(Op.Kick, w => w.Write(mate().PlayerId)));
                 Pump();
             }
@@ -248,7 +261,7 @@ namespace GalbeBex.Tests
             lock (client) Assert.Contains(client, l => l.Contains("[center]") && l.Contains(g.Name));
         }
         [Fact]
-        public void ABossKillLevelsTheGuildAndTheNewPointBuysAnUpgrade()
+        public void BossKillAndActivityRaiseTheGuildAndItsPointBuysAnUpgrade()
         {
             Player p = _b.InWorld();
             Guild g = Mine(p);
@@ -260,6 +273,13 @@ namespace GalbeBex.Tests
             Assert.True(g.Level > level, "no level-up");
             Assert.Contains("Eikthyr", g.BossesKilled);
             Assert.Contains(_b.Since(mark), l => l.StartsWith("[center]") && l.Contains("level"));
+            // Trees felled reach the guild with the next 30-second stat report.
+            _b.App.Wait(31f);
+            GuildClient.Mine.AchCounts.TryGetValue("Tree", out long trees);
+            Game.instance.IncrementPlayerStat(PlayerStatType.Tree, 5);
+            _b.App.Wait(31f);
+            Assert.True(GuildClient.Mine.AchCounts.TryGetValue("Tree", out long now) && now >= trees + 5, "no stat report");
+            g = GuildClient.Mine;
             var atBanner = Traverse.Create(typeof(GuildConfig)).Field("upgradeAtBanner").GetValue<ConfigEntry<bool>>();
             int points = g.Points, vault = g.UpgradeLevel("Vault");
             atBanner.Value = false; GuildServer.Instance.ReloadRules();
@@ -291,16 +311,17 @@ namespace GalbeBex.Tests
             Player p = _b.InWorld();
             Mine(p);
             var pins = Entry("maxPins");
+            int old = pins.Value;
             string cfg = Path.Combine(_b.App.Opt.Dir, "BepInEx", "config", "com.galbebex.cfg");
             RunUntil(() => false, 1.5);
             int mark = _b.Mark;
-            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("MaxGuildPins = " + pins.Value, "MaxGuildPins = 77"));
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("MaxGuildPins = " + old, "MaxGuildPins = 77"));
             try
             {
                 Assert.True(RunUntil(() => GuildClient.Rules.MaxGuildPins == 77, 10), "the edit was not picked up");
                 Assert.Contains(_b.Since(mark), l => l.Contains("Guild rules reloaded from the config file."));
             }
-            finally { RunUntil(() => false, 1.2); pins.Value = 100; GuildServer.Instance.ReloadRules(); }
+            finally { RunUntil(() => false, 1.2); pins.Value = old; GuildServer.Instance.ReloadRules(); }
         }
         [Fact]
         public void TheLastMemberLeavingDisbandsAndGetsTheVaultAndTreasuryBack()
@@ -333,7 +354,7 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(dir);
             string script = Path.Combine(dir, "client.txt");
             // The rival founds a guild in its window, opens the diplomacy tab and accepts what is offered.
-            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Rival Band\n:mouse click 320 455\n:type RB\n:screen\n:click Found guild\n:wait 2\n:click Diplomacy\n:wait 8\n:click Accept\n:wait 10\n:click Accept\n:wait 5\n:quit\n");
+            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Rival Band\n:mouse click 100 458\n:type RB\n:screen\n:click Found guild\n:wait 2\n:click Diplomacy\n:wait 8\n:click Accept\n:wait 10\n:click Accept\n:wait 5\n:quit\n");
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
             foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Rival", "--script", script })
                 psi.ArgumentList.Add(arg);
@@ -364,12 +385,32 @@ namespace GalbeBex.Tests
             }
             finally
             {
-                lock (client) File.WriteAllLines("/tmp/guilds-client.out", client);
                 cost.Value = oldCost; GuildServer.Instance.ReloadRules();
                 if (rival() != null) { _b.App.Line("/guildadmin disband RB"); Pump(); }
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
             Assert.Contains(GuildClient.Mine.Log, e => e.Text.Contains("Rival Band"));
+        }
+        [Fact]
+        public void TheGuildServerSavesOnStopAndLoadsTheGuildsBackOnStart()
+        {
+            Player p = _b.InWorld();
+            Guild g = Mine(p);
+            AddCoins(p, 50);
+            GuildClient.DepositCoins(50);
+            Pump();
+            g = GuildClient.Mine;
+            int mark = _b.Mark;
+            GuildServer.Stop();
+            _b.App.Frames(2);
+            Assert.NotNull(GuildServer.Instance);
+            Assert.Contains(_b.Since(mark), l => l.Contains("Guild server started for world 'Testworld' with "));
+            GuildClient.RequestSync();
+            Pump();
+            Guild back = GuildClient.Mine;
+            Assert.NotSame(g, back);
+            Assert.Equal((g.Id, g.Name, g.Tag, g.Treasury, g.Ranks.Count, g.Level), (back.Id, back.Name, back.Tag, back.Treasury, back.Ranks.Count, back.Level));
+            Assert.True(File.Exists(Path.Combine(BepInEx.Paths.ConfigPath, "GalbeBex", "Guilds", "Testworld.dat.bak")));
         }
     }
 }

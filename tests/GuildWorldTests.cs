@@ -141,20 +141,25 @@ namespace GalbeBex.Tests
             lock (lines) return new List<string>(lines);
         }
 
-        // Sets a Guilds - 4 Territory switch in the .cfg file and waits for the server to reload its rules.
-        void SetTerritorySwitch(string key, bool on)
+        // Edits a line of the .cfg file, as a server admin does, and waits for the server to reload its rules.
+        void EditCfg(string from, string to, System.Func<bool> applied)
         {
             string cfg = Path.Combine(_b.App.Opt.Dir, "BepInEx", "config", "com.galbebex.cfg");
-            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace(key + " = " + (on ? "false" : "true"), key + " = " + (on ? "true" : "false")));
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("\n" + from + "\n", "\n" + to + "\n").Replace("\n" + from + "\r\n", "\n" + to + "\r\n"));
             var sw = Stopwatch.StartNew();
-            while (GuildServer.Instance.Rules.TerritoryBarrier != on && sw.Elapsed.TotalSeconds < 10)
+            while (!applied() && sw.Elapsed.TotalSeconds < 10)
             {
                 System.Threading.Thread.Sleep(100);
                 ConfigReload.Apply();
                 _b.App.Frames(2);
             }
-            Assert.Equal(on, GuildServer.Instance.Rules.TerritoryBarrier);
+            Assert.True(applied(), "the rules did not reload");
             _b.App.Frames(60);
+        }
+
+        void SetTerritorySwitch(string key, bool on)
+        {
+            EditCfg(key + " = " + (on ? "false" : "true"), key + " = " + (on ? "true" : "false"), () => GuildServer.Instance.Rules.TerritoryBarrier == on);
         }
 
         [Fact]
@@ -196,7 +201,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void UpgradesChangeRegenerationAndWallDamageInTheTerritory()
+        public void UpgradesChangeRegenerationComfortStationsGrowthAndWallDamage()
         {
             Player p = InGuild();
             GuildBanner banner = Banner(p);
@@ -208,6 +213,31 @@ namespace GalbeBex.Tests
             if (bought) Assert.Equal(0.05f, regen - before, 3);
             else Assert.True(regen >= 1.05f);
             BuyFirstLevel(p, "SturdyWalls", 500, ("Stone", 150), ("Wood", 100));
+
+            float comfortBefore = SE_Rested.CalculateComfortLevel(true, p.transform.position);
+            bought = BuyFirstLevel(p, "Comfort", 800, ("FineWood", 40), ("DeerHide", 10), ("Resin", 20));
+            float comfort = SE_Rested.CalculateComfortLevel(true, p.transform.position);
+            if (bought) Assert.Equal(comfortBefore + 1, comfort); else Assert.True(comfort >= 2);
+
+            BuyFirstLevel(p, "Workshops", 600, ("Copper", 20), ("Tin", 20));
+            var smelter = Object.Instantiate(ZNetScene.instance.GetPrefab("smelter"), banner.transform.position + new Vector3(-5f, 0f, 5f), Quaternion.identity);
+            smelter.GetComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));
+            var delta = AccessTools.Method(typeof(Smelter), "GetDeltaTime");
+            smelter.GetComponent<Smelter>().enabled = false; // only this test reads the clock
+            delta.Invoke(smelter.GetComponent<Smelter>(), null);
+            double t0 = ZNet.instance.GetTimeSeconds();
+            _b.App.Frames(30);
+            double dt = (double)delta.Invoke(smelter.GetComponent<Smelter>(), null);
+            Assert.Equal((ZNet.instance.GetTimeSeconds() - t0) * 1.05, dt, 3);
+            smelter.GetComponent<WearNTear>().Remove(true);
+
+            BuyFirstLevel(p, "FertileSoil", 400, ("Wood", 50), ("Dandelion", 10));
+            var sapling = new GameObject("sapling_turnip");
+            sapling.transform.position = banner.transform.position + new Vector3(4f, 0f, -4f);
+            sapling.AddComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));
+            var plant = sapling.AddComponent<Plant>();
+            Assert.Equal(plant.m_growTime / 1.1f, (float)AccessTools.Method(typeof(Plant), "GetGrowTime").Invoke(plant, null), 2);
+            Object.Destroy(sapling);
 
             var wall = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_wall"), banner.transform.position + new Vector3(5f, 0f, 5f), Quaternion.identity).GetComponent<WearNTear>();
             wall.OnPlaced();
@@ -328,6 +358,11 @@ namespace GalbeBex.Tests
             mark = _b.Mark;
             Assert.False(p.TryPlacePiece(BannerPiece));
             Assert.Contains(_b.Since(mark), l => l.Contains("Too close to the territory of Outlanders [OL]."));
+
+            // The host's admin console disbands the other guild again, so later tests see only ours.
+            _b.App.Line("/guildadmin disband OL");
+            for (int i = 0; i < 120 && GuildClient.Summaries.Values.Any(x => x.Tag == "OL"); i++) _b.App.Frames(1);
+            Assert.DoesNotContain(GuildClient.Summaries.Values, x => x.Tag == "OL");
         }
     
         [Fact]
@@ -345,6 +380,55 @@ namespace GalbeBex.Tests
             Assert.True(area.Interact(p, false, true));
             Assert.Contains(_b.Since(mark), l => l.Contains("Ward unbound from the guild."));
             ward.GetComponent<WearNTear>().Remove(true);
+        }
+    
+        [Fact]
+        public void MonsterWardStopsRaidsAndBannerRespawnIsUsed()
+        {
+            Player p = InGuild();
+            GuildBanner banner = Banner(p);
+            p.TeleportTo(banner.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
+            // The server admin drops the minimum guild level from both costs for this test.
+            const string ward = "MonsterWard = C2000,L3,SurtlingCore:10,Iron:20,Stone:100", respawn = "Respawn = C1500,L4,SurtlingCore:4,FineWood:20";
+            EditCfg(ward, ward.Replace("L3,", ""), () => GuildServer.Instance.Rules.CostsFor("MonsterWard")[0].MinLevel == 0);
+            EditCfg(respawn, respawn.Replace("L4,", ""), () => GuildServer.Instance.Rules.CostsFor("Respawn")[0].MinLevel == 0);
+            try
+            {
+            var events = Object.FindObjectsByType<RandEventSystem>(FindObjectsSortMode.None).FirstOrDefault() ?? new GameObject("raids").AddComponent<RandEventSystem>();
+            var validPoints = AccessTools.Method(typeof(RandEventSystem), "GetValidEventPoints");
+            var none = new List<ZNetPeer>();
+            BuyFirstLevel(p, "MonsterWard", 2000, ("SurtlingCore", 10), ("Iron", 20), ("Stone", 100));
+            Assert.Empty((List<Vector3>)validPoints.Invoke(events, new object[] { new RandEventSystem.RandomEvent(), none }));
+            p.TeleportTo(banner.transform.position + new Vector3(0f, 0f, 120f), Quaternion.identity, false);
+            var outpost = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_wall"), p.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            outpost.GetComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));
+            Assert.Single((List<Vector3>)validPoints.Invoke(events, new object[] { new RandEventSystem.RandomEvent(), none }));
+            outpost.GetComponent<WearNTear>().Remove(true);
+
+            p.TeleportTo(banner.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
+            BuyFirstLevel(p, "Respawn", 1500, ("SurtlingCore", 4), ("FineWood", 20));
+            if (!GuildClient.Mine.GetMember(GuildClient.MyPid).BannerRespawn)
+            {
+                Assert.True(p.Interact(banner.gameObject, false, true));
+                for (int i = 0; i < 60 && !GuildClient.Mine.GetMember(GuildClient.MyPid).BannerRespawn; i++) _b.App.Frames(1);
+            }
+            var game = Traverse.Create(Game.instance);
+            game.Field("m_respawnAfterDeath").SetValue(true);
+            try
+            {
+                object[] args = { Vector3.zero, false, 0f };
+                Assert.True((bool)AccessTools.Method(typeof(Game), "FindSpawnPoint").Invoke(Game.instance, args));
+                Vector3 at = (Vector3)args[0];
+                Assert.Equal(banner.transform.position.x + 2f, at.x, 2);
+                Assert.Equal(banner.transform.position.z + 2f, at.z, 2);
+            }
+            finally { game.Field("m_respawnAfterDeath").SetValue(false); }
+            }
+            finally
+            {
+                EditCfg(ward.Replace("L3,", ""), ward, () => GuildServer.Instance.Rules.CostsFor("MonsterWard")[0].MinLevel == 3);
+                EditCfg(respawn.Replace("L4,", ""), respawn, () => GuildServer.Instance.Rules.CostsFor("Respawn")[0].MinLevel == 4);
+            }
         }
     }
 }

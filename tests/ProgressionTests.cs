@@ -95,6 +95,7 @@ namespace GalbeBex.Tests
 
             // P9: trained ranks show in carry weight and max stamina.
             if (Progression.Points < 2) Console("vo_xp 500");
+            _b.App.Frames(3);
             float carry = p.GetMaxCarryWeight(), stam = p.GetMaxStamina();
             Assert.True(Progression.Spend(p, null, new Dictionary<string, int> { { "packhorse", 1 }, { "endurance", 1 } }));
             _b.App.Frames(3);
@@ -451,6 +452,62 @@ namespace GalbeBex.Tests
                 Assert.Equal(1L, a.AchCounts["WarKills"]);
             }
             finally { guilds.Remove(a.Id); guilds.Remove(z.Id); guildOf.Remove(me); guildOf.Remove(rival); diplo.Remove(key); }
+        }
+
+        // P7: a client host gets the server's progression rules (a changed respec price shows on its Character screen).
+        [Fact]
+        public void RulesReachAClientHost()
+        {
+            _b.InWorld();
+            var respec = _b.App.Plugins.Single(x => x is Plugin).Config.Bind("Progression - Balance", "RespecCoins", 500, "");
+            int keep = respec.Value;
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-progression-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "client.txt");
+            File.WriteAllText(script, ":wait 20\n:key press K\n:wait 1\n:screen\n:quit\n");
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Pupil", "--script", script })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            var client = new List<string>();
+            try
+            {
+                respec.Value = keep + 277;
+                using (var proc = System.Diagnostics.Process.Start(psi))
+                {
+                    proc.OutputDataReceived += (o, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
+                    proc.BeginOutputReadLine();
+                    proc.StandardInput.Close();
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    while (!proc.HasExited && clock.Elapsed.TotalSeconds < 60) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
+                    if (!proc.HasExited) proc.Kill(true);
+                }
+            }
+            finally { respec.Value = keep; try { Directory.Delete(dir, true); } catch (IOException) { } }
+            lock (client) Assert.Contains(client, l => l.Contains("Respec · " + (keep + 277) + " coins"));
+        }
+
+        // P13: the Character screen's Weapon Mastery tab appears only with combat abilities on, and draws the mastery trees.
+        [Fact]
+        public void WeaponMasteryTabFollowsAbilitiesSwitch()
+        {
+            _b.InWorld();
+            var ab = _b.App.Plugins.Single(x => x is Plugin).Config.Bind("Combat - Abilities", "AbilitiesEnabled", false, "");
+            bool keep = ab.Value;
+            bool Drawn(string text) => UnityEngine.EngineHost.LastRepaint.Any(d => d.Text == text);
+            try
+            {
+                foreach (bool on in new[] { false, true })
+                {
+                    ab.Value = on;
+                    _b.App.Wait(1.5f);   // combat rules re-read the config at most once a second
+                    _b.App.Line(":key press K"); _b.App.Frames(2);
+                    Assert.Equal(on, Drawn("Mastery"));
+                    if (on) { _b.App.Line(":click Mastery"); _b.App.Frames(2); Assert.True(Drawn("+4% damage per rank")); }
+                    _b.App.Line(":key press Escape"); _b.App.Frames(2);
+                }
+            }
+            finally { ab.Value = keep; }
         }
     }
 }

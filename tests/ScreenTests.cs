@@ -202,7 +202,9 @@ namespace GalbeBex.Tests
             var bare = Minimap.instance.AddPin(at + new Vector3(10f, 0f, 0f), Minimap.PinType.Icon3, "", false, false);
             try
             {
-                _b.App.Line(":key press M");
+                // The shell's Map tab, as the header and the M key inside other screens open it.
+                UI.RaldavexShell.OpenTab(3);
+                _b.App.Frames(2);
                 Assert.True(Minimap.IsOpen());
                 var rows = EngineHost.LastRepaint.Where(d => d.Text != null && (d.Text.EndsWith(" m") || d.Text.EndsWith(" km"))).OrderBy(d => d.Rect.y).Select(d => d.Text).ToList();
                 Assert.Equal(new[] { "40 m", "300 m", "10 m" }, rows);
@@ -249,7 +251,7 @@ namespace GalbeBex.Tests
             Player p = _b.InWorld();
             Inventory inv = p.GetInventory();
             var hammer = inv.AddItem("Hammer", 1, 1, 0, 0L, "", false, true);
-            inv.AddItem("Wood", 2, 1, 0, 0L, "", false, true);
+            inv.AddItem("Wood", 10, 1, 0, 0L, "", false, true);
             GameObject placed = null;
             try
             {
@@ -259,13 +261,13 @@ namespace GalbeBex.Tests
                 _b.App.Line(":key press Mouse1");
                 Assert.True(UI.RaldavexBuildPicker.IsOpen);
                 _b.App.Line(":click Search every piece");
-                _b.App.Line(":type wood wall");
+                _b.App.Line(":type workbench");
                 _b.App.Line(":key press Return");
                 Assert.False(UI.RaldavexBuildPicker.IsOpen);
                 Piece sel = p.GetSelectedPiece();
-                Assert.Equal("Wood wall", Localization.instance.Localize(sel.m_name));
+                Assert.Equal("Workbench", Localization.instance.Localize(sel.m_name));
                 Assert.True(p.TryPlacePiece(sel));
-                Assert.Contains("wood_wall", p.m_customData["vo_brec"]);
+                Assert.Contains("piece_workbench", p.m_customData["vo_brec"]);
                 placed = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(x => x.m_name == sel.m_name && x.gameObject.activeInHierarchy).Select(x => x.gameObject).FirstOrDefault();
             }
             finally

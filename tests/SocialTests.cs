@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GalbeBex.Social;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -21,9 +22,11 @@ namespace GalbeBex.Tests
             public readonly List<ZPackage> Out = new List<ZPackage>();
             public readonly ZNetPeer Peer;
             public long Pid => Peer.m_playerID;
+            static int _n;
             public Remote(string name, Vector3 at)
             {
-                Peer = new ZNetPeer(this, false) { m_uid = 900000 + name.Length, m_playerID = 700000 + name.Length, m_playerName = name, m_refPos = at };
+                _n++;
+                Peer = new ZNetPeer(this, false) { m_uid = 900000 + _n, m_playerID = 700000 + _n, m_playerName = name, m_refPos = at };
                 ZNet.instance.GetPeers().Add(Peer);
                 ZRoutedRpc.instance.AddPeer(Peer);
             }
@@ -105,11 +108,16 @@ namespace GalbeBex.Tests
                 _b.App.Wait(1.2f);
                 Assert.Contains(SocialClient.Online, o => o.Pid == bob.Pid);
 
-                // invite, accept: both see the party
+                // invite, decline, invite again, accept: both see the party
                 SocialClient.Send(SOp.Invite, w => w.Write(bob.Pid));
                 _b.App.Frames(2);
                 Assert.Contains(bob.Msgs(), m => m.Contains("invited you to a party"));
                 int party = SocialServer.Instance.PartyIdOf(me.GetPlayerID());
+                bob.Op(SOp.DeclineInvite, w => w.Write(party));
+                _b.App.Frames(2);
+                Assert.True(Drawn("Bobby declined your party invite."));
+                SocialClient.Send(SOp.Invite, w => w.Write(bob.Pid));
+                _b.App.Frames(2);
                 bob.Op(SOp.AcceptInvite, w => w.Write(party));
                 _b.App.Wait(0.6f);
                 Assert.Equal(2, SocialClient.Party.Members.Count);
@@ -146,11 +154,176 @@ namespace GalbeBex.Tests
                 var row = SocialClient.Board.Single(r => r.Pid == me.GetPlayerID());
                 Assert.Equal(1, row.Kills);
 
-                bob.Op(SOp.Leave);
+                // the lead passes to Bobby, who removes me
+                SocialClient.Send(SOp.MakeLeader, w => w.Write(bob.Pid));
+                _b.App.Frames(2);
+                Assert.Contains("Bobby leads the party now.", bob.Lines());
+                bob.Op(SOp.Kick, w => w.Write(me.GetPlayerID()));
                 _b.App.Wait(0.6f);
-                Assert.Null(SocialClient.Party != null && SocialClient.Party.Members.Count > 1 ? SocialClient.Party : null);
+                Assert.Null(SocialClient.Party);
+                Assert.Contains("Tester was removed from the party.", bob.Lines());
             }
             finally { bob.Leave(); SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f); }
+        }
+
+        [Fact]
+        public void O6_StatReportsEarnAchievementsAndOnlyRise()
+        {
+            Player me = Ready();
+            var stats = Game.instance.GetPlayerProfile().m_playerStats[1];
+            float had = stats[PlayerStatType.Tree];
+            var cara = new Remote("Cara", me.transform.position);
+            try
+            {
+                stats[PlayerStatType.Tree] = 55f;           // reported within 30 s by the runtime
+                for (int i = 0; i < 70 && !Drawn("Achievement · Lumberjack"); i++) _b.App.Wait(0.5f);
+                Assert.True(Drawn("Achievement · Lumberjack (Bronze)"));
+
+                _b.App.Wait(1.2f);
+                cara.Op(SOp.StatReport, w => { w.Write(5000); w.Write(2); w.Write("Mines"); w.Write(600L); w.Write("Gold"); w.Write(9L); });
+                cara.Op(SOp.StatReport, w => { w.Write(3); w.Write(1); w.Write("Mines"); w.Write(10L); });
+                _b.App.Frames(2);
+                Assert.Contains("Achievement · Miner (Silver)", cara.Msgs());
+                SocialClient.RequestProfile(cara.Pid);
+                _b.App.Frames(2);
+                Assert.Equal(3, SocialClient.Viewing.Level);
+                Assert.Equal(600L, SocialClient.Viewing.Counter("Mines"));
+                Assert.Equal(0L, SocialClient.Viewing.Counter("Gold"));
+            }
+            finally { stats[PlayerStatType.Tree] = had; cara.Leave(); _b.App.Wait(1.2f); }
+        }
+
+        [Fact]
+        public void O8_O9_PartyMembersShowOnTheMapAndCantHurtEachOther()
+        {
+            Player me = Ready();
+            var bob = new Remote("Bo", me.transform.position);
+            Player body = UnityEngine.Object.Instantiate(Catalogue.GetPrefab("Player"), me.transform.position + Vector3.right * 30f, Quaternion.identity).GetComponent<Player>();
+            body.SetPlayerID(bob.Pid, "Bo");
+            bob.Peer.m_characterID = body.GetZDOID();
+            try
+            {
+                _b.App.Wait(1.2f);
+                SocialClient.Send(SOp.Invite, w => w.Write(bob.Pid));
+                bob.Op(SOp.AcceptInvite, w => w.Write(SocialServer.Instance.PartyIdOf(me.GetPlayerID())));
+                _b.App.Wait(1.5f);
+                Assert.True(SocialClient.Positions.ContainsKey(bob.Pid));
+                Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "Bo");
+
+                me.SetPVP(true); body.SetPVP(true);
+                HitData Blow() { var h = new HitData(); h.m_damage.m_slash = 10f; h.SetAttacker(body); return h; }
+                float hp = me.GetHealth();
+                me.Damage(Blow());
+                _b.App.Frames(2);
+                Assert.Equal(hp, me.GetHealth());
+                bob.Op(SOp.Leave);
+                _b.App.Wait(0.6f);
+                me.Damage(Blow());
+                _b.App.Frames(2);
+                Assert.True(me.GetHealth() < hp);
+                _b.App.Wait(5.5f);                         // no report for 5 s: the pin goes
+                Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_name == "Bo");
+            }
+            finally
+            {
+                me.SetPVP(false); me.Heal(1000f, false);
+                UnityEngine.Object.Destroy(body.gameObject);
+                bob.Leave(); SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f);
+            }
+        }
+
+        [Fact]
+        public void O10_O11_ChatOverlayMirrorsWorldChatAndTheSocialWindowOpensOnItsTabs()
+        {
+            Player me = Ready();
+            _b.App.Line("/s horns up");
+            _b.App.Frames(2);
+            Assert.True(Drawn("shouts: horns up"));
+            Assert.Equal(0f, Chat.instance.m_chatWindow.GetComponent<CanvasGroup>().alpha);   // vanilla chat hidden
+            _b.App.Wait(16.5f);
+            Assert.False(Drawn("shouts: horns up"));
+
+            UI.RaldavexShell.OpenTab(6);                    // what P does
+            try
+            {
+                _b.App.Frames(2);
+                foreach (string tab in new[] { "My profile", "Party", "Players", "Messages", "Leaderboard" }) Assert.True(Drawn(tab), tab);
+                _b.App.Line(":click Players");
+                Assert.True(Drawn("Search players"));
+            }
+            finally { _b.App.Line(":key press Escape"); }
+            Assert.False(UI.RaldavexSocial.Visible);
+        }
+
+        [Fact]
+        public void O13_TheHostSendsItsModListAndTheClientNamesEveryDifference()
+        {
+            _b.InWorld();
+            var peer = new Remote("Modder", Vector3.zero);
+            peer.Leave();
+            AccessTools.Method(typeof(ZNet), "OnNewConnection").Invoke(ZNet.instance, new object[] { peer.Peer });
+            ZNet.instance.GetPeers().Remove(peer.Peer);
+            var sent = peer.Out.Select(p => new ZPackage(p.GetArray())).Single(p => p.ReadInt() == "VO_Mods".GetStableHashCode()).ReadString();
+            Assert.Contains("com.galbebex|Ravenview|1.5.1", sent);
+
+            var compare = AccessTools.Method(typeof(UI.ModCheck), "Compare");
+            try
+            {
+                int mark = _b.Mark;
+                compare.Invoke(null, new object[] { sent });
+                Assert.Null(UI.ModCheck.Warning);
+                Assert.Contains(_b.Since(mark), l => l.Contains("Mod check: same mods as the host."));
+                compare.Invoke(null, new object[] { sent.Replace("Ravenview|1.5.1", "Ravenview|1.6.0") + "\nother.mod|Other|2.0" });
+                Assert.Contains("The host has, you don't: Other 2.0", UI.ModCheck.Warning);
+                Assert.Contains("Different versions: Ravenview (host 1.6.0, you 1.5.1)", UI.ModCheck.Warning);
+                compare.Invoke(null, new object[] { "" });
+                Assert.Contains("You have, the host doesn't: Ravenview 1.5.1", UI.ModCheck.Warning);
+            }
+            finally { UI.ModCheck.Dismiss(); }
+        }
+
+        [Fact]
+        public void O14_PvpSwitchIsRefusedInCombat()
+        {
+            Player me = Ready();
+            int mark = _b.Mark;
+            try
+            {
+                _b.App.Frames(1);
+                Assert.False(Drawn("PvP"));
+                UI.Pvp.Toggle(me);
+                Assert.True(me.IsPVPEnabled());
+                Assert.Contains(_b.Since(mark), l => l.StartsWith("[center] PvP on"));
+                _b.App.Frames(2);
+                Assert.True(Drawn("PvP"));
+                Traverse.Create(me).Field("m_lastCombatTimer").SetValue(1f);
+                UI.Pvp.Toggle(me);
+                Assert.True(me.IsPVPEnabled());
+                Assert.Contains(_b.Since(mark), l => l == "[center] You can't switch PvP during combat");
+                Traverse.Create(me).Field("m_lastCombatTimer").SetValue(999f);
+                UI.Pvp.Toggle(me);
+                Assert.False(me.IsPVPEnabled());
+            }
+            finally { me.SetPVP(false); }
+        }
+
+        [Fact]
+        public void O2_APartyHoldsFourWithPendingInvitesAndInvitesExpire()
+        {
+            Player me = Ready();
+            var others = new[] { "Ana", "Ben", "Cid", "Dag" }.Select(n => new Remote(n, me.transform.position)).ToList();
+            try
+            {
+                _b.App.Wait(1.2f);
+                foreach (var o in others) { SocialClient.Send(SOp.Invite, w => w.Write(o.Pid)); _b.App.Frames(1); }
+                Assert.True(Drawn("A party holds 4 players."));
+                Assert.Empty(others[3].Msgs());
+                _b.App.Wait(121f);
+                others[0].Op(SOp.AcceptInvite, w => w.Write(SocialServer.Instance.PartyIdOf(me.GetPlayerID())));
+                _b.App.Frames(2);
+                Assert.Contains("That invite has expired.", others[0].Msgs());
+            }
+            finally { foreach (var o in others) o.Leave(); SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f); }
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Host
                 foreach (string line in File.ReadLines(opt.Script))
                 {
                     System.Console.Out.WriteLine("> " + line);
-                    if (!app.Line(line)) return app.Stop();
+                    if (!app.Line(line) || UnityEngine.Application.isQuitting) return app.Stop();
                 }
                 if (System.Console.IsInputRedirected && System.Console.In.Peek() < 0) return app.Stop();
             }
@@ -41,10 +41,10 @@ namespace Host
             {
                 if (lines.TryTake(out string line, 0))
                 {
-                    if (!app.Line(line)) break;
+                    if (!app.Line(line) || UnityEngine.Application.isQuitting) break;
                 }
                 else if (lines.IsCompleted) break;
-                else app.Frames(1);
+                else { app.Frames(1); if (UnityEngine.Application.isQuitting) break; }
             }
             return app.Stop();
         }

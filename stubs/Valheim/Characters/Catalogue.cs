@@ -243,6 +243,11 @@ public static partial class Catalogue
         Item("NeckTail", "Neck tail", IT.Material, 0.5f, 20);
         Item("CopperOre", "Copper ore", IT.Material, 10f, 30);
         Item("Copper", "Copper", IT.Material, 12f, 30);
+        Item("Tin", "Tin", IT.Material, 12f, 30);
+        Item("FineWood", "Fine wood", IT.Material, 2f, 50);
+        Item("Dandelion", "Dandelion", IT.Material, 0.1f, 50);
+        Item("Iron", "Iron", IT.Material, 12f, 30);
+        Item("SurtlingCore", "Surtling core", IT.Material, 1f, 50);
         Item("Bronze", "Bronze", IT.Material, 12f, 30);
         Item("Coal", "Coal", IT.Material, 2f, 50);
         Item("YmirRemains", "Ymir flesh", IT.Material, 0.3f, 50, 120);

@@ -760,7 +760,7 @@ public partial class Player : Humanoid
 
     public void UpdateBuildGuiInput()
     {
-        if (ZInput.GetButtonDown("BuildMenu") && Hud.instance != null) Hud.instance.TogglePieceSelection();
+        if ((ZInput.GetButtonDown("BuildMenu") || ZInput.GetButtonDown("JoyBuildMenu")) && Hud.instance != null) Hud.instance.TogglePieceSelection();
         if (ZInput.GetButtonDown("JoyRotate") || ZInput.GetButtonDown("Rotate")) m_placeRotation++;
     }
 

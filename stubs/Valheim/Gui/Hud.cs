@@ -112,8 +112,8 @@ public partial class Hud : MonoBehaviour
         if (ZInput.GetKeyDown(KeyCode.F3, true) && ZInput.GetKey(KeyCode.LeftControl, true)) m_userHidden = !m_userHidden;
         if (m_rootObject != null) m_rootObject.SetActive(!m_userHidden);
         if (p == null || !p.InPlaceMode()) { if (m_pieceSelectionVisible) SetPieceSelection(false); return; }
+        // The build-menu button is read by Player.UpdateBuildGuiInput, not here.
         if (m_pieceSelectionVisible && ZInput.GetKeyDown(KeyCode.Escape, true)) { Menu.EscapeUsed(); SetPieceSelection(false); }
-        else if (ZInput.GetButtonDown("BuildMenu") || ZInput.GetButtonDown("JoyBuildMenu")) TogglePieceSelection();
     }
 
     /// <summary>The loading screen stays up until the local player is in the world, then fades out.</summary>
