@@ -287,6 +287,7 @@ namespace GalbeBex.Tests
             Player p = _b.InWorld();
             Idle(p);
             var on = Cfg<bool>("Combat - Abilities", "AbilitiesEnabled");
+            bool cheat = Terminal.IsCheatsEnabled();
             try
             {
                 on.Value = true;
@@ -299,7 +300,6 @@ namespace GalbeBex.Tests
                     int mark = _b.Mark;
                     _b.App.Line(":key press Q");
                     Assert.True(_b.Since(mark).Any(l => l.StartsWith("[center]") && l.Contains("isn't unlocked")), string.Join("\n", _b.Since(mark)));
-                    bool cheat = Terminal.IsCheatsEnabled();
                     Traverse.Create(typeof(Terminal)).Field("m_cheat").SetValue(true);
                     mark = _b.Mark;
                     _b.App.Line("/vo_mastery sword 5");
@@ -319,10 +319,9 @@ namespace GalbeBex.Tests
                         Assert.Equal(xp + 1, Mastery.TotalXp(WeaponKind.Sword));
                     }
                     finally { UnityEngine.Object.Destroy(boar.gameObject); _b.App.Frames(1); }
-                    Traverse.Create(typeof(Terminal)).Field("m_cheat").SetValue(cheat);
                 }
             }
-            finally { on.Value = false; NewRules(); }
+            finally { on.Value = false; Traverse.Create(typeof(Terminal)).Field("m_cheat").SetValue(cheat); NewRules(); }
         }
 
         [Fact]

@@ -230,8 +230,14 @@ namespace GalbeBex.Tests
                     Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank - 1, 5), "no promotion");
                     GuildClient.Send(Op.Demote, w => w.Write(pid));
                     Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank, 5), "no demotion");
+                    int said = _b.Mark;
+                    GuildClient.Send(Op.Demote, w => w.Write(pid));
                     GuildClient.Send(Op.TransferLeader, w => w.Write(pid));
                     Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == pid, 5), "no transfer");
+                    // Once no longer leader, renaming is refused.
+                    GuildClient.Send(Op.Rename, w => { w.Write("Not Allowed"); w.Write("NA"); });
+                    Assert.Contains(_b.Since(said), l => l.Contains("Already at the lowest rank."));
+                    Assert.Contains(_b.Since(said), l => l.Contains("Only the leader can rename the guild."));
                     // The host takes the lead back through the admin console, then kicks the mate.
                     _b.App.Line("/guildadmin leader " + GuildClient.Mine.Tag + " " + me.GetPlayerName());
                     Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == me.GetPlayerID(), 5), "guildadmin leader failed");

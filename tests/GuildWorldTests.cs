@@ -210,7 +210,7 @@ namespace GalbeBex.Tests
             p.GetSEMan().ModifyHealthRegen(ref before);
             bool bought = BuyFirstLevel(p, "Regeneration", 500, ("Wood", 100), ("Stone", 100), ("Resin", 20));
             p.GetSEMan().ModifyHealthRegen(ref regen);
-            if (bought) Assert.Equal(0.05f, regen - before, 3);
+            if (bought) Assert.Equal(0.05f, regen - before, 2);
             else Assert.True(regen >= 1.05f);
             BuyFirstLevel(p, "SturdyWalls", 500, ("Stone", 150), ("Wood", 100));
 

@@ -268,11 +268,15 @@ namespace GalbeBex.Tests
                 Assert.Equal("Workbench", Localization.instance.Localize(sel.m_name));
                 Assert.True(p.TryPlacePiece(sel));
                 Assert.Contains("piece_workbench", p.m_customData["vo_brec"]);
+                _b.App.Frames(1);
                 placed = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(x => x.m_name == sel.m_name && x.gameObject.activeInHierarchy).Select(x => x.gameObject).FirstOrDefault();
             }
             finally
             {
                 if (placed != null) Object.Destroy(placed);
+                UI.RaldavexBuildPicker.Close();
+                GUIUtility.keyboardControl = 0;
+                _b.App.Frames(20);
                 p.UnequipItem(hammer, false);
                 inv.RemoveItem(hammer);
                 inv.RemoveItem("$item_wood", inv.CountItems("$item_wood"), -1, true);

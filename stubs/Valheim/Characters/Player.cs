@@ -894,12 +894,13 @@ public partial class Player : Humanoid
         {
             Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
             Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
+            // saved alive; the body itself stays dead (and the local player) until it is destroyed
+            float hp = GetHealth();
             SetHealth(GetMaxHealth());
             Game.instance.SavePlayerProfile(false);
+            SetHealth(hp);
             Game.instance.RequestRespawn(10f, true);
         }
-        s_players.Remove(this);
-        if (m_localPlayer == this) m_localPlayer = null;
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
