@@ -138,6 +138,7 @@ namespace GalbeBex.Tests
                 proc.WaitForExit();
             }
             _b.App.Frames(60);
+            try { Directory.Delete(dir, true); } catch (IOException) { }
             lock (lines) return new List<string>(lines);
         }
 
@@ -330,7 +331,7 @@ namespace GalbeBex.Tests
                         if (plate == null) plate = text; else plateLater = text;
                         emblem = Traverse.Create(d).Field("m_gui").GetValue<GameObject>().GetComponentsInChildren<UnityEngine.UI.Image>().Any(i => i.gameObject.name == "vo_emblem");
                     }
-            }, ":wait 6", ":key press F9", ":frames 3", ":mouse click 300 362", ":type Outlanders", ":mouse click 120 449", ":type OL", ":frames 3", ":click Found guild", ":wait 10");
+            }, ":wait 6", ":give Hammer", ":place VO_GuildBanner", ":key press F9", ":frames 3", ":mouse click 300 362", ":type Outlanders", ":mouse click 120 449", ":type OL", ":frames 3", ":click Found guild", ":wait 10");
             Assert.True(paid && war, string.Join("\n", client));
             Assert.True(enemy);
             Assert.True(ignorePvp);
@@ -339,6 +340,7 @@ namespace GalbeBex.Tests
             Assert.Equal(plate, plateLater);
             Assert.True(emblem);
 
+            Assert.Contains(client, l => l.Contains("Found or join a guild first."));
             Assert.Contains(client, l => l.Contains("Too close to the territory of " + mine.Name + "."));
             Assert.Contains(client, l => l.Contains("Outlander raised the guild banner."));
             p.TeleportTo(theirBanner + new Vector3(0f, 0f, 3f), Quaternion.identity, false);
