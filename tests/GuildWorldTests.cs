@@ -115,7 +115,7 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "script.txt");
             File.WriteAllLines(file, script.Concat(new[] { ":quit" }));
-            string host = Path.Combine(Path.GetDirectoryName(typeof(Host.HostApp).Assembly.Location), "..", "..", "Host", "debug", "RavenviewHost.dll");
+            string host = typeof(Host.HostApp).Assembly.Location;
             var psi = new ProcessStartInfo("dotnet", "\"" + host + "\" --connect 127.0.0.1:" + port + " --character " + name + " --dir \"" + dir + "\" --script \"" + file + "\"")
             { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
             psi.Environment["DOTNET_JitNoInline"] = "1";
