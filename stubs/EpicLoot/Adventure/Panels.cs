@@ -47,13 +47,28 @@ namespace EpicLoot.Adventure
         }
     }
 
-    /// <summary>Materials for coins, picked from the item catalogue at each restock.</summary>
-    public partial class SecretStashListPanel : MerchantListPanel
+    /// <summary>A list of items for sale in rows of BuyListElement: the stock, its rows and the afford check.</summary>
+    public abstract partial class BuyListPanel : MerchantListPanel
     {
-        readonly List<SecretStashItemInfo> _stock = new List<SecretStashItemInfo>();
+        protected readonly List<SecretStashItemInfo> _stock = new List<SecretStashItemInfo>();
 
         protected override Type RowType { get { return typeof(BuyListElement); } }
 
+        internal override void RefreshItems(Currencies currencies)
+        {
+            SetRows(_stock.Select(s => (Action<BuyListElement>)(row => row.Fill(s))));
+        }
+
+        protected override string Blocker(Component row, Currencies currencies)
+        {
+            var e = (BuyListElement)row;
+            return e.CanAfford(currencies) ? null : "You can't afford " + e.ItemInfo.Cost + ".";
+        }
+    }
+
+    /// <summary>Materials for coins, picked from the item catalogue at each restock.</summary>
+    public partial class SecretStashListPanel : BuyListPanel
+    {
         internal override void Restock()
         {
             _stock.Clear();
@@ -73,17 +88,6 @@ namespace EpicLoot.Adventure
             }
         }
 
-        internal override void RefreshItems(Currencies currencies)
-        {
-            SetRows(_stock.Select(s => (Action<BuyListElement>)(row => row.Fill(s))));
-        }
-
-        protected override string Blocker(Component row, Currencies currencies)
-        {
-            var e = (BuyListElement)row;
-            return e.CanAfford(currencies) ? null : "You can't afford " + e.ItemInfo.Cost + ".";
-        }
-
         protected override void Act(Component row, Inventory inv)
         {
             var e = (BuyListElement)row;
@@ -95,12 +99,8 @@ namespace EpicLoot.Adventure
     }
 
     /// <summary>Gambles: a random magic version of a weapon or armour piece; some offers guarantee at least a rarity.</summary>
-    public partial class GambleListPanel : MerchantListPanel
+    public partial class GambleListPanel : BuyListPanel
     {
-        readonly List<SecretStashItemInfo> _stock = new List<SecretStashItemInfo>();
-
-        protected override Type RowType { get { return typeof(BuyListElement); } }
-
         internal override void Restock()
         {
             _stock.Clear();
@@ -119,17 +119,6 @@ namespace EpicLoot.Adventure
                 _stock.Add(new SecretStashItemInfo { Item = it, IsGamble = true, GuaranteedRarity = sure, Rarity = rarity,
                     Cost = new Currencies { Coins = cost, ForestTokens = sure ? 1 : 0 } });
             }
-        }
-
-        internal override void RefreshItems(Currencies currencies)
-        {
-            SetRows(_stock.Select(s => (Action<BuyListElement>)(row => row.Fill(s))));
-        }
-
-        protected override string Blocker(Component row, Currencies currencies)
-        {
-            var e = (BuyListElement)row;
-            return e.CanAfford(currencies) ? null : "You can't afford " + e.ItemInfo.Cost + ".";
         }
 
         protected override void Act(Component row, Inventory inv)

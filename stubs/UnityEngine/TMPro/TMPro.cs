@@ -49,44 +49,8 @@ namespace TMPro
         }
     }
 
-    public partial class TMP_Dropdown : Selectable
+    public partial class TMP_Dropdown : DropdownBase<TMP_Text>
     {
-        public partial class OptionData
-        {
-            public string text { get; set; }
-            public Sprite image { get; set; }
-            public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
-        }
-
-        public partial class DropdownEvent : UnityEvent<int> { }
-
-        private int _value;
-
-        public List<OptionData> options { get; set; } = new List<OptionData>();
-        public TMP_Text captionText { get; set; }
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-
-        public int value
-        {
-            get { return _value; }
-            set { Set(value, true); }
-        }
-
-        // The caption shows the chosen option's text.
-        public void RefreshShownValue()
-        {
-            if (captionText != null)
-                captionText.text = _value >= 0 && _value < options.Count ? options[_value].text ?? "" : "";
-        }
-
-        private void Set(int input, bool notify)
-        {
-            if (input == _value || options.Count == 0) return;
-            _value = Mathf.Clamp(input, 0, options.Count - 1);
-            RefreshShownValue();
-            if (notify) onValueChanged.Invoke(_value);
-        }
+        protected override void SetCaption(string text) { captionText.text = text; }
     }
 }

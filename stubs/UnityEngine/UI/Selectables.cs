@@ -157,7 +157,8 @@ namespace UnityEngine.UI
 
     public partial class InputField : Selectable { }
 
-    public partial class Dropdown : Selectable
+    /// <summary>What the uGUI and TextMeshPro dropdowns share: options, the chosen value, its caption and event.</summary>
+    public abstract partial class DropdownBase<TCaption> : Selectable where TCaption : Object
     {
         public partial class OptionData
         {
@@ -173,7 +174,7 @@ namespace UnityEngine.UI
         private int _value;
 
         public List<OptionData> options { get; set; } = new List<OptionData>();
-        public Text captionText { get; set; }
+        public TCaption captionText { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 
         public int value
@@ -186,8 +187,10 @@ namespace UnityEngine.UI
         public void RefreshShownValue()
         {
             if (captionText != null)
-                captionText.text = _value >= 0 && _value < options.Count ? options[_value].text ?? "" : "";
+                SetCaption(_value >= 0 && _value < options.Count ? options[_value].text ?? "" : "");
         }
+
+        protected abstract void SetCaption(string text);
 
         private void Set(int input, bool notify)
         {
@@ -196,5 +199,10 @@ namespace UnityEngine.UI
             RefreshShownValue();
             if (notify) onValueChanged.Invoke(_value);
         }
+    }
+
+    public partial class Dropdown : DropdownBase<Text>
+    {
+        protected override void SetCaption(string text) { captionText.text = text; }
     }
 }
