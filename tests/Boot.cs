@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using BepInEx.Logging;
 using Host;
@@ -35,6 +36,25 @@ namespace GalbeBex.Tests
                 App.Frames(5);
             }
             return Player.m_localPlayer;
+        }
+
+        /// <summary>Starts a second host process that joins this test server as CHARACTER and runs SCRIPT's lines;
+        /// its output lines go into OUTPUT, its data folder is DIR.</summary>
+        public Process StartClient(string character, string script, List<string> output, out string dir)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "ravenview-client-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "client.txt");
+            File.WriteAllText(file, script);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + App.Opt.Port, "--character", character, "--script", file })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            Process proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            proc.BeginOutputReadLine();
+            proc.StandardInput.Close();
+            return proc;
         }
 
         public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add("[" + e.Level + ":" + e.Source.SourceName + "] " + e.Data); }

@@ -200,25 +200,16 @@ namespace GalbeBex.Tests
         {
             Player me = _b.InWorld();
             Guild g = Mine(me);
-            string dir = Path.Combine(Path.GetTempPath(), "ravenview-guildmate-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string script = Path.Combine(dir, "client.txt");
             // The client opens its guild window once the invite is there, accepts it and talks in guild chat.
-            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n/g hi from the mate\n:wait 12\n:mouse click 870 272\n:type " + g.Tag + "\n:wait 1\n:click Apply\n:wait 20\n:quit\n");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Mate", "--script", script })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
+            string script = ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n/g hi from the mate\n:wait 12\n:mouse click 870 272\n:type " + g.Tag + "\n:wait 1\n:click Apply\n:wait 20\n:quit\n";
+            string dir = null;
             var client = new List<string>();
             int mark = _b.Mark;
             Member mate() => GuildClient.Mine != null ? GuildClient.Mine.Members.FirstOrDefault(m => m.Name == "Mate") : null;
             try
             {
-                using (Process proc = Process.Start(psi))
+                using (Process proc = _b.StartClient("Mate", script, client, out dir))
                 {
-                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
-                    proc.BeginOutputReadLine();
-                    proc.StandardInput.Close();
                     Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the mate did not join");
                     RunUntil(() => false, 3);
                     GuildClient.Send(Op.Invite, w => w.Write("Mate"));
@@ -356,15 +347,9 @@ namespace GalbeBex.Tests
             Guild g = Mine(me);
             var cost = Entry("createCost");
             int oldCost = cost.Value;
-            string dir = Path.Combine(Path.GetTempPath(), "ravenview-rival-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string script = Path.Combine(dir, "client.txt");
             // The rival founds a guild in its window, opens the diplomacy tab and accepts what is offered.
-            File.WriteAllText(script, ":wait 12\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Rival Band\n:mouse click 100 458\n:type RB\n:screen\n:click Found guild\n:wait 2\n:click Diplomacy\n:wait 8\n:click Accept\n:wait 10\n:click Accept\n:wait 5\n:quit\n");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Rival", "--script", script })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
+            string script = ":wait 12\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Rival Band\n:mouse click 100 458\n:type RB\n:screen\n:click Found guild\n:wait 2\n:click Diplomacy\n:wait 8\n:click Accept\n:wait 10\n:click Accept\n:wait 5\n:quit\n";
+            string dir = null;
             var client = new List<string>();
             int mark = _b.Mark;
             GuildSummary rival() => GuildClient.Summaries.Values.FirstOrDefault(x => x.Tag == "RB");
@@ -373,11 +358,8 @@ namespace GalbeBex.Tests
             cost.Value = 0; GuildServer.Instance.ReloadRules();
             try
             {
-                using (Process proc = Process.Start(psi))
+                using (Process proc = _b.StartClient("Rival", script, client, out dir))
                 {
-                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
-                    proc.BeginOutputReadLine();
-                    proc.StandardInput.Close();
                     Assert.True(RunUntil(() => rival() != null, 40), "the rival guild was not founded");
                     act(DiploAction.ProposeAlliance);
                     Assert.True(RunUntil(() => rel() == Relation.Alliance, 20), "no alliance");

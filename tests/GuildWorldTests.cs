@@ -109,22 +109,10 @@ namespace GalbeBex.Tests
         // A second host joins this world as a client with the given script; its output lines come back.
         List<string> Client(string name, double midAt, System.Action mid, System.Action each, params string[] script)
         {
-            var socket = Traverse.Create(ZNet.instance).Field("m_hostSocket").Field("m_listener").GetValue<System.Net.Sockets.TcpListener>();
-            int port = ((System.Net.IPEndPoint)socket.LocalEndpoint).Port;
-            string dir = Path.Combine(Path.GetTempPath(), "ravenview-client-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string file = Path.Combine(dir, "script.txt");
-            File.WriteAllLines(file, script.Concat(new[] { ":quit" }));
-            string host = typeof(Host.HostApp).Assembly.Location;
-            var psi = new ProcessStartInfo("dotnet", "\"" + host + "\" --connect 127.0.0.1:" + port + " --character " + name + " --dir \"" + dir + "\" --script \"" + file + "\"")
-            { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            psi.Environment["DOTNET_JitNoInline"] = "1";
             var lines = new List<string>();
-            using (Process proc = Process.Start(psi))
+            string dir;
+            using (Process proc = _b.StartClient(name, string.Join("\n", script.Concat(new[] { ":quit" })) + "\n", lines, out dir))
             {
-                proc.OutputDataReceived += (o, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-                proc.BeginOutputReadLine();
-                proc.StandardInput.Close();
                 var sw = Stopwatch.StartNew();
                 bool midDone = mid == null;
                 while (!proc.HasExited && sw.Elapsed.TotalSeconds < 60)

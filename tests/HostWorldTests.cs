@@ -19,23 +19,10 @@ namespace GalbeBex.Tests
         {
             Player me = _b.InWorld();
             int mark = _b.Mark;
-            string dir = Path.Combine(Path.GetTempPath(), "ravenview-client-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string script = Path.Combine(dir, "client.txt");
-            File.WriteAllText(script, ":wait 6\n/dm " + me.GetPlayerName() + " hi from the client\n:wait 1\n:quit\n");
-            var psi = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false
-            };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Visitor", "--script", script })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
             var client = new List<string>();
-            using (Process proc = Process.Start(psi))
+            string dir;
+            using (Process proc = _b.StartClient("Visitor", ":wait 6\n/dm " + me.GetPlayerName() + " hi from the client\n:wait 1\n:quit\n", client, out dir))
             {
-                proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
-                proc.BeginOutputReadLine();
-                proc.StandardInput.Close();
                 var clock = Stopwatch.StartNew();
                 // The in-test server runs its frames at about real time while the client plays its script.
                 while (!proc.HasExited && clock.Elapsed < TimeSpan.FromSeconds(90)) { _b.App.Frames(1); Thread.Sleep(15); }

@@ -461,23 +461,13 @@ namespace GalbeBex.Tests
             _b.InWorld();
             var respec = _b.App.Plugins.Single(x => x is Plugin).Config.Bind("Progression - Balance", "RespecCoins", 500, "");
             int keep = respec.Value;
-            string dir = Path.Combine(Path.GetTempPath(), "ravenview-progression-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string script = Path.Combine(dir, "client.txt");
-            File.WriteAllText(script, ":wait 20\n:key press K\n:wait 1\n:screen\n:quit\n");
-            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Pupil", "--script", script })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
+            string dir = null;
             var client = new List<string>();
             try
             {
                 respec.Value = keep + 277;
-                using (var proc = System.Diagnostics.Process.Start(psi))
+                using (var proc = _b.StartClient("Pupil", ":wait 20\n:key press K\n:wait 1\n:screen\n:quit\n", client, out dir))
                 {
-                    proc.OutputDataReceived += (o, e) => { if (e.Data != null) lock (client) client.Add(e.Data); };
-                    proc.BeginOutputReadLine();
-                    proc.StandardInput.Close();
                     var clock = System.Diagnostics.Stopwatch.StartNew();
                     while (!proc.HasExited && clock.Elapsed.TotalSeconds < 60) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
                     if (!proc.HasExited) proc.Kill(true);
