@@ -181,6 +181,13 @@ namespace GalbeBex.Tests
                 _b.App.Line(":key press B");
                 _b.App.Frames(3);
                 Assert.False(Hud.IsPieceSelectionVisible());
+                // From the world, B opens it and B closes it again.
+                _b.App.Wait(0.5f);
+                _b.App.Line(":key press B");
+                Assert.True(Hud.IsPieceSelectionVisible());
+                _b.App.Line(":key press B");
+                _b.App.Frames(30);
+                Assert.False(Hud.IsPieceSelectionVisible());
             }
             finally
             {

@@ -243,11 +243,15 @@ namespace GalbeBex.Tests
             _b.App.Wait(16.5f);
             Assert.False(Drawn("shouts: horns up"));
 
-            UI.RaldavexShell.OpenTab(6);                    // what P does
+            _b.App.Line(":key press P");
+            _b.App.Frames(2);
+            foreach (string tab in new[] { "My profile", "Party", "Players", "Messages", "Leaderboard" }) Assert.True(Drawn(tab), tab);
+            _b.App.Line(":key press P");
+            _b.App.Frames(30);
+            Assert.False(UI.RaldavexSocial.Visible);
+            _b.App.Line(":key press P");
             try
             {
-                _b.App.Frames(2);
-                foreach (string tab in new[] { "My profile", "Party", "Players", "Messages", "Leaderboard" }) Assert.True(Drawn(tab), tab);
                 _b.App.Line(":click Players");
                 Assert.True(Drawn("Search players"));
             }

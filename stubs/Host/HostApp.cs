@@ -99,9 +99,10 @@ namespace Host
                 case "frames": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
                 case "key":
                     string mode = a[1].ToLowerInvariant();
-                    if (mode == "down") { EngineHost.KeyDown(a[2]); Frames(1); }
-                    else if (mode == "up") { EngineHost.KeyUp(a[2]); Frames(1); }
-                    else { EngineHost.KeyDown(a[a.Length - 1]); Frames(1); EngineHost.KeyUp(a[a.Length - 1]); Frames(1); }
+                    // A key reaches Input a frame after its GUI event; a press is held for three frames.
+                    if (mode == "down") { EngineHost.KeyDown(a[2]); Frames(2); }
+                    else if (mode == "up") { EngineHost.KeyUp(a[2]); Frames(2); }
+                    else { EngineHost.KeyDown(a[a.Length - 1]); Frames(3); EngineHost.KeyUp(a[a.Length - 1]); Frames(2); }
                     break;
                 case "type": EngineHost.TypeText(rest(1)); Frames(1); break;
                 case "mouse":

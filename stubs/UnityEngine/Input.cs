@@ -110,11 +110,18 @@ namespace UnityEngine
             return Enum.TryParse(n, true, out key) && Enum.IsDefined(typeof(KeyCode), key);
         }
 
-        internal static bool IsPending(KeyCode k) { lock (s_held) return s_pendingDown.Contains(k) && !s_pendingUp.Contains(k); }
-        internal static void FeedKey(KeyCode k, bool down)
+        // Keyboard keys reach Input and the Input System a frame after their IMGUI event, as the
+        // Input System processes a frame's events at the start of the next one.
+        static readonly List<(KeyCode key, bool down)> s_lagged = new List<(KeyCode, bool)>();
+        internal static bool IsPending(KeyCode k)
+        {
+            lock (s_held) return (s_pendingDown.Contains(k) && !s_pendingUp.Contains(k)) || s_lagged.FindLastIndex(e => e.key == k && e.down) > s_lagged.FindLastIndex(e => e.key == k && !e.down);
+        }
+        internal static void FeedKey(KeyCode k, bool down, bool lag = false)
         {
             lock (s_held)
             {
+                if (lag) { s_lagged.Add((k, down)); return; }
                 if (down) { if (!s_held.Contains(k)) s_pendingDown.Add(k); }
                 else { if (s_held.Contains(k) || s_pendingDown.Contains(k)) s_pendingUp.Add(k); }
             }
@@ -146,6 +153,9 @@ namespace UnityEngine
                 s_pendingScroll = Vector2.zero;
                 inputString = s_pendingChars;
                 s_pendingChars = "";
+                var lagged = s_lagged.ToArray();
+                s_lagged.Clear();
+                foreach (var e in lagged) FeedKey(e.key, e.down);
             }
         }
         internal static void EndFrame() { }
@@ -314,16 +324,18 @@ namespace UnityEngine
         public static void KeyDown(string keyName)
         {
             if (!Input.TryParse(keyName, out KeyCode k)) { Debug.LogWarning("Unknown key: " + keyName); return; }
-            Input.FeedKey(k, true);
-            if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) { IMGUI.QueueMouse((int)(k - KeyCode.Mouse0), true); return; }
+            bool mouse = k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6;
+            Input.FeedKey(k, true, !mouse);
+            if (mouse) { IMGUI.QueueMouse((int)(k - KeyCode.Mouse0), true); return; }
             IMGUI.QueueKey(k, true, '\0');
         }
         /// <summary>Releases a key (KeyCode name, case-insensitive).</summary>
         public static void KeyUp(string keyName)
         {
             if (!Input.TryParse(keyName, out KeyCode k)) { Debug.LogWarning("Unknown key: " + keyName); return; }
-            Input.FeedKey(k, false);
-            if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) { IMGUI.QueueMouse((int)(k - KeyCode.Mouse0), false); return; }
+            bool mouse = k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6;
+            Input.FeedKey(k, false, !mouse);
+            if (mouse) { IMGUI.QueueMouse((int)(k - KeyCode.Mouse0), false); return; }
             IMGUI.QueueKey(k, false, '\0');
         }
         /// <summary>Types text: IMGUI KeyDown events carrying .character for each char, and Input.inputString.</summary>
