@@ -17,7 +17,12 @@ namespace GalbeBex.Tests
         public Booted()
         {
             string dir = Path.Combine(Path.GetTempPath(), "ravenview-tests-" + Guid.NewGuid().ToString("N"));
-            App = new HostApp(new Options { Dir = dir, Realtime = false });
+            // A free port, so that test runs side by side don't meet.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            App = new HostApp(new Options { Dir = dir, Realtime = false, Port = port });
             App.Out = s => { lock (Lines) Lines.Add(s); };
             App.ConsoleLog = false;
             Logger.Listeners.Add(this);
