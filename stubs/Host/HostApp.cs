@@ -55,7 +55,7 @@ namespace Host
                 };
                 yield return Assembly.Load(name);
             }
-            yield return typeof(GalbeBex.Plugin).Assembly;
+            if (!opt.NoRavenview) yield return typeof(GalbeBex.Plugin).Assembly;
         }
 
         /// <summary>Runs n frames of the game.</summary>
@@ -121,7 +121,8 @@ namespace Host
                     if (hit == null) { Out("[host] nothing drawn reads \"" + text + "\""); break; }
                     Click(hit.Rect.x + hit.Rect.width / 2, hit.Rect.y + hit.Rect.height / 2, 0);
                     break;
-                case "screen": Screen(); break;
+                case "screen": Screen(a.Length > 1 && a[1].Equals("color", StringComparison.OrdinalIgnoreCase)); break;
+                case "pad": Pad(a); break;
                 default:
                     if (!WorldLine(a)) Out("[host] unknown host line :" + line);
                     break;
@@ -144,13 +145,40 @@ namespace Host
             EngineHost.MouseButton(0, false); Frames(1);
         }
 
-        /// <summary>Prints what the last Repaint drew: each text with its rect, then the open windows.</summary>
-        public void Screen()
+        UnityEngine.InputSystem.Gamepad _pad;
+
+        /// <summary>:pad press BUTTON on the player's gamepad (plugged in at its first press); :pad off unplugs it.</summary>
+        void Pad(string[] a)
+        {
+            if (a.Length > 1 && Is(a[1], "off"))
+            {
+                if (_pad != null) UnityEngine.InputSystem.InputSystem.DisableDevice(_pad);
+                _pad = null; Frames(2);
+                return;
+            }
+            string n = a.Length > 2 ? a[2] : "";
+            n = Is(n, "LB") ? "LeftShoulder" : Is(n, "RB") ? "RightShoulder" : Is(n, "LT") ? "LeftTrigger" : Is(n, "RT") ? "RightTrigger"
+              : Is(n, "Up") || Is(n, "Down") || Is(n, "Left") || Is(n, "Right") ? "Dpad" + n : n;
+            if (!Enum.TryParse(n, true, out UnityEngine.InputSystem.LowLevel.GamepadButton b))
+            {
+                Out("[host] :pad press A|B|X|Y|LB|RB|LT|RT|Up|Down|Left|Right|Start|Select, or :pad off");
+                return;
+            }
+            if (_pad == null || !_pad.enabled) { _pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>("HostPad"); Frames(2); }
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(_pad, new UnityEngine.InputSystem.LowLevel.GamepadState().WithButton(b));
+            Frames(3);
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(_pad, new UnityEngine.InputSystem.LowLevel.GamepadState());
+            Frames(2);
+        }
+
+        /// <summary>Prints what the last Repaint drew: each text with its rect (and its colour), then the open windows.</summary>
+        public void Screen(bool colors = false)
         {
             foreach (DrawRecord d in EngineHost.LastRepaint)
                 if (!string.IsNullOrEmpty(d.Text) && d.Kind != "texture" && d.Kind != "background")
                     Out(string.Format(CultureInfo.InvariantCulture, "[screen] {0} \"{1}\" @ {2:0},{3:0} {4:0}x{5:0}",
-                        d.Kind, d.Text.Replace("\n", "\\n"), d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height));
+                        d.Kind, d.Text.Replace("\n", "\\n"), d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height)
+                        + (colors ? " #" + ColorUtility.ToHtmlStringRGB(d.Color) : ""));
             Out("[screen] windows: " + string.Join(", ", EngineHost.OpenWindows));
         }
     }

@@ -48,7 +48,7 @@ namespace Host
             if (Opt.Server)
             {
                 string name = Opt.World ?? "Ravenview";
-                ZNet.SetServer(true, true, false, name, "", World.GetCreateWorld(name));
+                ZNet.SetServer(true, true, false, name, Opt.Password ?? "", World.GetCreateWorld(name));
             }
             else
             {

@@ -13,9 +13,13 @@ namespace Host
         public string World;
         public string Character;
         public string Connect;
+        /// <summary>The password a --server host asks joining players for ("" = none).</summary>
+        public string Password = "";
         /// <summary>The server's port; 0 = a free one, picked when the world starts (the command line's default is the game's 2456).</summary>
         public int Port;
         public List<string> Mods = new List<string>();
+        /// <summary>--no-ravenview: the game without the plug-in, as a host that doesn't run it.</summary>
+        public bool NoRavenview;
         public bool Realtime = true;
 
         public static Options Parse(string[] args)
@@ -34,8 +38,10 @@ namespace Host
                     case "--character": o.Character = Next(); break;
                     case "--connect": o.Connect = Next(); break;
                     case "--port": o.Port = int.Parse(Next()); break;
+                    case "--password": o.Password = Next(); break;
                     case "--mods": o.Mods.AddRange(Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); break;
                     case "--fast": o.Realtime = false; break;
+                    case "--no-ravenview": o.NoRavenview = true; break;
                     default: throw new ArgumentException("unknown option " + a);
                 }
             }

@@ -303,6 +303,23 @@ namespace UnityEngine
             for (int y = 0; y < m_height; y++) for (int x = 0; x < m_width; x++) m_pixels[y * m_width + x] = sample((x + 0.5f) / m_width, (y + 0.5f) / m_height);
         }
         internal void Clear(Color c) { Create(); for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = c; }
+        /// <summary>Nearest-pixel copy of src (scaled and offset in UV), black outside it or where src holds no pixels.</summary>
+        internal void CopyFrom(RenderTexture src, Vector2 scale, Vector2 offset)
+        {
+            Create();
+            Color[] sp = src.m_pixels;
+            Color black = Color.black;
+            int sw = src.m_width, sh = src.m_height;
+            for (int y = 0; y < m_height; y++)
+            {
+                int sy = (int)((((y + 0.5f) / m_height) * scale.y + offset.y) * sh);
+                for (int x = 0; x < m_width; x++)
+                {
+                    int sx = (int)((((x + 0.5f) / m_width) * scale.x + offset.x) * sw);
+                    m_pixels[y * m_width + x] = sp != null && sx >= 0 && sy >= 0 && sx < sw && sy < sh ? sp[sy * sw + sx] : black;
+                }
+            }
+        }
 
         static readonly List<RenderTexture> s_pool = new List<RenderTexture>();
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
@@ -332,7 +349,7 @@ namespace UnityEngine
         {
             if (dest == null) return;
             if (source is Texture2D t2) dest.Fill((u, v) => t2.GetPixelBilinear(u * scale.x + offset.x, v * scale.y + offset.y));
-            else if (source is RenderTexture rt) dest.Fill((u, v) => rt.Read((int)((u * scale.x + offset.x) * rt.width), (int)((v * scale.y + offset.y) * rt.height)));
+            else if (source is RenderTexture rt) dest.CopyFrom(rt, scale, offset);
         }
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);

@@ -197,6 +197,10 @@ public static partial class Catalogue
         p.m_resources = reqs;
         WearNTear w = go.AddComponent<WearNTear>();
         w.m_health = health;
+        // Its shape for rays: a box 1 m wide and 2 m high standing on its place.
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 1f, 0f);
+        box.size = new Vector3(1f, 2f, 1f);
         return p;
     }
 
@@ -248,6 +252,8 @@ public static partial class Catalogue
         Item("Dandelion", "Dandelion", IT.Material, 0.1f, 50);
         Item("Iron", "Iron", IT.Material, 12f, 30);
         Item("SurtlingCore", "Surtling core", IT.Material, 1f, 50);
+        Item("MeadBaseTasty", "Tasty mead base", IT.Material, 1f, 50);
+        Item("MeadTasty", "Tasty mead", IT.Consumable, 1f, 10);
         Item("Bronze", "Bronze", IT.Material, 12f, 30);
         Item("Coal", "Coal", IT.Material, 2f, 50);
         Item("YmirRemains", "Ymir flesh", IT.Material, 0.3f, 50, 120);
@@ -422,11 +428,16 @@ public static partial class Catalogue
         sm.m_name = smelter.m_name;
         sm.m_fuelItem = s_prefabs["Coal"].GetComponent<ItemDrop>();
         sm.m_conversion.Add(new Smelter.ItemConversion { m_from = s_prefabs["CopperOre"].GetComponent<ItemDrop>(), m_to = s_prefabs["Copper"].GetComponent<ItemDrop>() });
+        Piece fermenter = NewPiece("fermenter", "Fermenter", Piece.PieceCategory.Crafting, wb, 500f, Req("FineWood", 30), Req("Resin", 10));
+        Fermenter fm = fermenter.gameObject.AddComponent<Fermenter>();
+        fm.m_name = fermenter.m_name;
+        fm.m_from = s_prefabs["MeadBaseTasty"].GetComponent<ItemDrop>();
+        fm.m_to = s_prefabs["MeadTasty"].GetComponent<ItemDrop>();
 
         PieceTable table = hammer.gameObject.AddComponent<PieceTable>();
         table.m_categories.AddRange(new[] { Piece.PieceCategory.Misc, Piece.PieceCategory.Crafting, Piece.PieceCategory.BuildingWorkbench, Piece.PieceCategory.Furniture });
         table.m_categoryLabels.AddRange(new[] { "Misc", "Crafting", "Building", "Furniture" });
-        foreach (string p in new[] { "piece_workbench", "forge", "wood_wall", "wood_floor", "guard_stone", "piece_banner01", "piece_banner02", "piece_chest_wood", "bed", "fire_pit", "piece_cookingstation", "smelter" })
+        foreach (string p in new[] { "piece_workbench", "forge", "wood_wall", "wood_floor", "guard_stone", "piece_banner01", "piece_banner02", "piece_chest_wood", "bed", "fire_pit", "piece_cookingstation", "smelter", "fermenter" })
             table.m_pieces.Add(s_prefabs[p]);
         hammer.m_itemData.m_shared.m_buildPieces = table;
 

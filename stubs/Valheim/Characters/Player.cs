@@ -97,6 +97,7 @@ public partial class Player : Humanoid
         if (m_staggerDamageFactor <= 0f) m_staggerDamageFactor = 0.4f;
         m_skills = GetComponent<Skills>();
         if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
+        m_removeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
         base.Awake();
         m_inventory.m_onChanged = OnInventoryChanged;
         if (!s_players.Contains(this)) s_players.Add(this);

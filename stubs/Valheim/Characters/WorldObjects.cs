@@ -574,6 +574,12 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
+        // E on an empty fermenter puts in a mead base from the inventory.
+        if (!hold && user != null && m_startTime < 0 && m_from != null)
+        {
+            ItemDrop.ItemData mead = user.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == m_from.m_itemData.m_shared.m_name);
+            return mead != null && UseItem(user, mead);
+        }
         if (hold || user == null || m_startTime < 0 || GetFermentationTime() < m_fermentationDuration || m_to == null) return false;
         ItemDrop.ItemData item = m_to.m_itemData.Clone();
         item.m_dropPrefab = m_to.gameObject;

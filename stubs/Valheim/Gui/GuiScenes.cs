@@ -54,6 +54,7 @@ public static class GuiScenes
         Child<TextInput>(root, "TextInput");
         Child<Valheim.UI.RadialBase>(root, "Radial");
         var cam = new GameObject("Main Camera");
+        cam.tag = "MainCamera";
         cam.transform.SetParent(root.transform, false);
         cam.AddComponent<Camera>();
         cam.AddComponent<GameCamera>();

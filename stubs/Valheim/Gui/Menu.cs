@@ -102,7 +102,9 @@ public partial class Menu : MonoBehaviour
         if (IsVisible())
         {
             if (Time.frameCount == m_openFrame) return;
-            if (m_settingsInstance != null) { Destroy(m_settingsInstance); m_settingsInstance = null; m_menuDialog.gameObject.SetActive(true); }
+            // The player list is a dialog over the menu: Escape closes it first.
+            if (m_currentPlayersInstance != null) { Destroy(m_currentPlayersInstance); m_currentPlayersInstance = null; }
+            else if (m_settingsInstance != null) { Destroy(m_settingsInstance); m_settingsInstance = null; m_menuDialog.gameObject.SetActive(true); }
             else if (m_quitDialog.gameObject.activeSelf || m_logoutDialog.gameObject.activeSelf)
             {
                 m_quitDialog.gameObject.SetActive(false);

@@ -89,6 +89,7 @@ public partial class Minimap : MonoBehaviour
         m_windMarker = Child("wind_marker", m_largeRoot.transform).AddComponent<RectTransform>();
         m_gamepadCrosshair = Child("crosshair", m_largeRoot.transform).AddComponent<RectTransform>();
         m_publicPosition = Child("public_position", m_largeRoot.transform).AddComponent<Toggle>();
+        m_publicPosition.onValueChanged.AddListener(on => { if (ZNet.instance != null) ZNet.instance.SetPublicReferencePosition(on); });
         GameObject nameGroup = Child("NameGroup", m_largeRoot.transform);
         m_nameInput = Child("NameInput", nameGroup.transform).AddComponent<TMP_InputField>();
         nameGroup.SetActive(false);

@@ -130,6 +130,19 @@ namespace Valheim.SettingsGui
             return s;
         }
 
+        protected TMP_Dropdown AddDropdown(string label, string tooltip, params string[] options)
+        {
+            var go = new GameObject("Dropdown", typeof(RectTransform));
+            go.transform.SetParent(Row(label, tooltip), false);
+            TMP_Dropdown d = go.AddComponent<TMP_Dropdown>();
+            var caption = new GameObject("Caption", typeof(RectTransform));
+            caption.transform.SetParent(go.transform, false);
+            d.captionText = caption.AddComponent<TextMeshProUGUI>();
+            foreach (string o in options) d.options.Add(new TMP_Dropdown.OptionData(o));
+            d.RefreshShownValue();
+            return d;
+        }
+
         public abstract void LoadSettings();
         public abstract void SaveSettings();
     }
@@ -159,6 +172,7 @@ namespace Valheim.SettingsGui
     {
         private Toggle m_vsync;
         private Slider m_fov;
+        private TMP_Dropdown m_textureQuality;
         private GameObject m_resolutionDialog;
         private GameObject m_resolutionSwitchDialog;
 
@@ -168,12 +182,15 @@ namespace Valheim.SettingsGui
             m_fov = AddSlider("Field of view", "$settings_fov", 50f, 90f);
             m_vsync.isOn = global::Settings.Get("VSync", 1f) > 0f;
             m_fov.value = global::Settings.Get("FOV", 65f);
+            m_textureQuality = AddDropdown("Texture quality", "$settings_texturequality", "Low", "Medium", "High");
+            m_textureQuality.value = (int)global::Settings.Get("TextureQuality", 2f);
         }
 
         public override void SaveSettings()
         {
             global::Settings.s_values["VSync"] = m_vsync.isOn ? 1f : 0f;
             global::Settings.s_values["FOV"] = m_fov.value;
+            global::Settings.s_values["TextureQuality"] = m_textureQuality.value;
         }
     }
 

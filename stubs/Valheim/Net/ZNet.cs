@@ -173,6 +173,9 @@ public partial class ZNet : MonoBehaviour
     public int GetPeerConnections() { return m_peers.Count(p => p.IsReady()); }
     public int GetNrOfPlayers() { return m_players.Count; }
     public List<PlayerInfo> GetPlayerList() { return m_players; }
+
+    /// <summary>Whether the other players see this player's position on their maps (the map's "public position" toggle).</summary>
+    public void SetPublicReferencePosition(bool pub) { m_publicReferencePosition = pub; }
     public static ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
     public static bool IsPasswordDialogShowing() { return m_passwordDialog; }
 
