@@ -74,7 +74,10 @@ namespace EpicLoot
         /// <summary>The game's own tooltip for the item, without any magic lines.</summary>
         public static string GetItemTooltipWithoutEpicLoot(ItemDrop.ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride)
         {
-            return item != null ? item.GetTooltip(stackOverride) : "";
+            if (item == null) return "";
+            GameHooks.PlainTooltip = true;
+            try { return ItemDrop.ItemData.GetTooltip(item, qualityLevel > 0 ? qualityLevel : item.m_quality, crafting, worldLevel >= 0f ? worldLevel : item.m_worldLevel, stackOverride); }
+            finally { GameHooks.PlainTooltip = false; }
         }
 
         static string Str(string s)

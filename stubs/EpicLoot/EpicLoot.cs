@@ -30,6 +30,7 @@ namespace EpicLoot
                 new ConfigDescription("Coins a gamble costs (a guaranteed rarity costs three times as much).", new AcceptableValueRange<int>(1, 10000)));
             CloseQuickConfigKey = Config.Bind("Quick Config", "CloseKey", KeyCode.Escape, "Key that closes the quick configuration tool.");
             gameObject.AddComponent<QuickConfig.QuickConfigureTool>();
+            GameHooks.Apply(new HarmonyLib.Harmony(PluginId));
             Log.LogInfo("Epic Loot " + Version + " loaded.");
         }
 

@@ -99,10 +99,10 @@ namespace EpicLoot.Adventure
         public CraftSuccessDialog ResultDialog;
         float _nextRestock = -1f;
 
-        /// <summary>Opens the merchant's window (what talking to the merchant does), building it the first time.</summary>
-        public static void Show()
+        /// <summary>Opens the merchant's window under the store (what talking to the merchant does), building it the first time.</summary>
+        public static void Show(Transform store)
         {
-            if (Instance == null) Create();
+            if (Instance == null) Create(store);
             Instance.gameObject.SetActive(true);
             if (_restockDue()) Instance.Restock();
             Instance.RefreshAll();
@@ -115,9 +115,9 @@ namespace EpicLoot.Adventure
 
         static bool _restockDue() { return Instance._nextRestock < 0f || Time.time >= Instance._nextRestock; }
 
-        static void Create()
+        static void Create(Transform store)
         {
-            var go = new GameObject("MerchantPanel", typeof(RectTransform));
+            var go = UiBuild.Node("MerchantPanel", store);
             go.SetActive(false);
             Instance = go.AddComponent<MerchantPanel>();
             go.AddComponent<MerchantPanelGamepad>();
@@ -165,7 +165,7 @@ namespace EpicLoot.Adventure
             }
             int left = Mathf.Max(0, Mathf.CeilToInt((_nextRestock - Time.time) / 60f));
             foreach (var p in Panels)
-                if (p.RefreshTime != null && p.Restocks) p.RefreshTime.text = "Refreshes in: " + left + " min";
+                if (p.RefreshTime != null && p.Restocks) p.RefreshTime.text = left + " min";
         }
     }
 

@@ -106,7 +106,7 @@ namespace EpicLoot.Adventure
             _stock.Clear();
             if (ObjectDB.instance == null) return;
             var pool = ObjectDB.instance.m_items.Select(g => g != null ? g.GetComponent<ItemDrop>() : null)
-                .Where(d => d != null && MagicItem.CanBeMagic(d.m_itemData)).ToList();
+                .Where(d => d != null && MagicItem.CanBeMagic(d.m_itemData) && ObjectDB.instance.m_recipes.Any(r => r != null && r.m_item == d)).ToList();
             for (int i = 0; i < 4 && pool.Count > 0; i++)
             {
                 var d = pool[Rng.Next(pool.Count)];

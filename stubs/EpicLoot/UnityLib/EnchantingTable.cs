@@ -26,10 +26,14 @@ namespace EpicLoot_UnityLib
             return instance != null && instance.Root != null && instance.Root.activeSelf;
         }
 
+        /// <summary>The table piece the window was opened at; walking away from it closes the window.</summary>
+        internal EnchantingTable Table;
+
         /// <summary>Opens the table window (what using the table piece does), building it the first time.</summary>
-        public static void Show()
+        public static void Show(EnchantingTable table)
         {
             if (instance == null) Create();
+            instance.Table = table;
             instance.Scrim.SetActive(true);
             instance.Root.SetActive(true);
             instance.RefreshAll();
@@ -41,6 +45,15 @@ namespace EpicLoot_UnityLib
             foreach (var p in instance.Root.GetComponentsInChildren<EnchantingTableUIPanelBase>(true)) p.Cancel();
             instance.Root.SetActive(false);
             instance.Scrim.SetActive(false);
+        }
+
+        void Update()
+        {
+            if (!Root.activeSelf) return;
+            var p = Player.m_localPlayer;
+            if (p == null || p.IsDead() || Table == null
+                || Vector3.Distance(Table.transform.position, p.transform.position) > Table.m_useDistance)
+                Hide();
         }
 
         internal void RefreshAll()
