@@ -195,6 +195,20 @@ namespace GalbeBex.Tests
             return cond();
         }
 
+        string Seen(int mark, List<string> client) { lock (client) return string.Join("\n", _b.Since(mark).Concat(client)); }
+
+        /// <summary>Invites NAME, sent again each second until the server has it on record (it knows a joining player's name a little later).</summary>
+        void Invite(string name)
+        {
+            int frames = 0;
+            RunUntil(() =>
+            {
+                if (GuildClient.GuildInvites.Any(i => !i.IsApplication && i.PlayerName == name) || GuildClient.Mine.Members.Any(m => m.Name == name)) return true;
+                if (frames++ % 60 == 0) GuildClient.Send(Op.Invite, w => w.Write(name));
+                return false;
+            }, 10);
+        }
+
         [Fact]
         public void ASecondHostAcceptsAnInviteChatsIsPromotedDemotedMadeLeaderKickedAndApplies()
         {
@@ -211,9 +225,8 @@ namespace GalbeBex.Tests
                 using (Process proc = _b.StartClient("Mate", script, client, out dir))
                 {
                     Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the mate did not join");
-                    RunUntil(() => false, 3);
-                    GuildClient.Send(Op.Invite, w => w.Write("Mate"));
-                    Assert.True(RunUntil(() => mate() != null, 25), "the invite was not accepted");
+                    Invite("Mate");
+                    Assert.True(RunUntil(() => mate() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
                     Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("hi from the mate")), 10), "no guild chat from the mate");
                     long pid = mate().PlayerId;
                     int rank = g.RankIndex(mate().RankId);
@@ -256,6 +269,143 @@ namespace GalbeBex.Tests
             }
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
             lock (client) Assert.Contains(client, l => l.Contains("[center]") && l.Contains(g.Name));
+        }
+        [Fact]
+        public void AMemberIsHeldToItsRankAndTheAdminRenamesAndKicks()
+        {
+            Player me = _b.InWorld();
+            Guild g = Mine(me);
+            string name = g.Name, tag = g.Tag;
+            AddCoins(me, 100);
+            GuildClient.DepositCoins(100);
+            // The vassal accepts the invite in its window, then tries to raise a banner with the hammer.
+            string script = ":wait 12\n:key press F9\n:wait 1\n:click Accept\n:wait 3\n:key press Escape\n:give Hammer\n:place VO_GuildBanner\n:wait 5\n:quit\n";
+            string dir = null;
+            var client = new List<string>();
+            int mark = _b.Mark;
+            Member vassal() => GuildClient.Mine.Members.FirstOrDefault(m => m.Name == "Vassal");
+            // An op from the vassal's client, as its registered RPC hands it to the server.
+            void asVassal(long pid, Op op, Action<ZPackage> w)
+            {
+                var pkg = new ZPackage();
+                w(pkg);
+                pkg.SetPos(0);
+                GuildServer.Instance.HandleOp(ZNet.instance.GetPeers().First(x => x.m_playerID == pid).m_uid, (int)op, pkg);
+            }
+            Rank rank = null;
+            Perm perms = Perm.None;
+            long limit = 0;
+            try
+            {
+                using (Process proc = _b.StartClient("Vassal", script, client, out dir))
+                {
+                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the vassal did not join");
+                    Invite("Vassal");
+                    Assert.True(RunUntil(() => vassal() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
+                    long pid = vassal().PlayerId;
+                    // Its rank may kick, promote and take up to 50 coins a day, but the leader outranks it.
+                    rank = GuildClient.Mine.GetRank(vassal().RankId);
+                    (perms, limit) = (rank.Perms, rank.DailyCoinLimit);
+                    int id = rank.Id;
+                    GuildClient.Send(Op.RankEdit, w => { w.Write(id); w.Write(rank.Name); w.Write((uint)(perms | Perm.Kick | Perm.Promote | Perm.VaultTakeCoins)); w.Write(50L); });
+                    Assert.True(RunUntil(() => GuildClient.Mine.GetRank(id).DailyCoinLimit == 50, 5), "no rank edit");
+                    long treasury = GuildClient.Mine.Treasury;
+                    asVassal(pid, Op.Kick, w => w.Write(me.GetPlayerID()));
+                    asVassal(pid, Op.Promote, w => w.Write(me.GetPlayerID()));
+                    asVassal(pid, Op.CoinWithdraw, w => w.Write(30L));
+                    asVassal(pid, Op.CoinWithdraw, w => w.Write(30L));
+                    Assert.True(RunUntil(() => GuildClient.Mine.Treasury == treasury - 30, 5), "the first withdrawal failed");
+                    Assert.Equal(me.GetPlayerID(), GuildClient.Mine.LeaderId);
+                    Assert.True(RunUntil(() => { lock (client) return client.Any(l => l.Contains("Your rank cannot place the guild banner.")); }, 15), "the banner was not refused");
+                    // The host's admin console renames the guild and back, then kicks the vassal.
+                    _b.App.Line("/guildadmin rename " + tag + " AN Admin Named");
+                    Assert.True(RunUntil(() => GuildClient.Mine.Tag == "AN" && GuildClient.Mine.Name == "Admin Named", 5), "guildadmin rename failed");
+                    _b.App.Line("/guildadmin list");
+                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("[AN] Admin Named — lvl " + GuildClient.Mine.Level + ", " + GuildClient.Mine.Members.Count + " members, leader " + me.GetPlayerName())), 5), "guildadmin list");
+                    _b.App.Line("/guildadmin rename AN " + tag + " " + name);
+                    Assert.True(RunUntil(() => GuildClient.Mine.Tag == tag, 5), "guildadmin rename back failed");
+                    _b.App.Line("/guildadmin kick " + tag + " Vassal");
+                    Assert.True(RunUntil(() => vassal() == null, 5), "guildadmin kick failed");
+                    Assert.Contains(GuildClient.Mine.Log, e => e.Text.Contains("An admin renamed the guild to Admin Named [AN]."));
+                    if (!proc.WaitForExit(40000)) proc.Kill(true);
+                }
+            }
+            finally
+            {
+                if (rank != null)
+                {
+                    int id = rank.Id;
+                    GuildClient.Send(Op.RankEdit, w => { w.Write(id); w.Write(rank.Name); w.Write((uint)perms); w.Write(limit); });
+                    Pump();
+                }
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+            string all;
+            lock (client) all = string.Join("\n", client);
+            Assert.Contains("You can only kick members below your rank.", all);
+            Assert.Contains("You can only change members below your rank.", all);
+            Assert.Contains("Daily limit: you can take 20 more coins today.", all);
+        }
+        /// <summary>Runs a host process of its own with ARGS and SCRIPT, its .cfg holding CFG; returns its output lines.</summary>
+        static List<string> OwnHost(string cfg, string script, out string dir, params string[] args)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "ravenview-own-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.galbebex.cfg"), cfg);
+            File.WriteAllText(Path.Combine(dir, "script.txt"), script);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--fast", "--port", "0", "--script", Path.Combine(dir, "script.txt") }.Concat(args))
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            var output = new List<string>();
+            using (Process proc = Process.Start(psi))
+            {
+                proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+                proc.BeginOutputReadLine();
+                proc.StandardInput.Close();
+                if (!proc.WaitForExit(90000)) proc.Kill(true);
+                proc.WaitForExit();
+            }
+            lock (output) return new List<string>(output);
+        }
+
+        [Fact]
+        public void TheSelfTestOnAVOGuildTestWorldWritesItsReport()
+        {
+            string dir = null;
+            try
+            {
+                OwnHost("[Guilds - 9 Debug]\nSelfTestOnLoad = true\n", ":wait 60\n:quit\n", out dir, "--server", "--world", "VOGuildTestRun", "--character", "Selfie");
+                string report = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", "GalbeBex", "selftest.txt"));
+                Assert.DoesNotContain("FAIL", report);
+                Assert.Contains("PASS banner registered", report);
+                Assert.Contains("PASS bought Territory upgrade (size 80)", report);
+                Assert.Contains("Errors logged by the mod during the test: 0", report);
+                Assert.Contains("Self-test finished.", report);
+                Assert.True(File.Exists(Path.Combine(dir, "BepInEx", "config", "GalbeBex", "shots", "01_territory_top.png")));
+            }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+            // The report's error count is of the plug-in's own log.
+            int errors = ErrorCounter.Count;
+            Plugin.Log.LogError("GuildTests: one counted error");
+            Assert.Equal(errors + 1, ErrorCounter.Count);
+        }
+
+        [Fact]
+        public void WithGuildsOffOnlyTheGuildPartsAreOff()
+        {
+            string dir = null;
+            List<string> output;
+            try { output = OwnHost("[Guilds - 0 General]\nEnabled = false\n", ":wait 3\n:key press F9\n:screen\n:key press P\n:screen\n:quit\n", out dir, "--server", "--world", "Quiet", "--character", "Loner"); }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+            int p = output.IndexOf("> :key press P");
+            Assert.True(p > 0, string.Join("\n", output));
+            Assert.Contains(output, l => l.Contains("Guilds are turned off in the config."));
+            Assert.DoesNotContain(output, l => l.Contains("Guild server started"));
+            // The HUD is drawn, F9 opens no guild window, P opens the social window.
+            Assert.Contains(output.Take(p), l => l.StartsWith("[screen] label \"Health\""));
+            Assert.DoesNotContain(output.Take(p), l => l.StartsWith("[screen]") && (l.Contains("Found guild") || l.Contains("Loading guild data")));
+            Assert.Contains(output.Skip(p), l => l.StartsWith("[screen] label \"My profile\""));
         }
         [Fact]
         public void BossKillAndActivityRaiseTheGuildAndItsPointBuysAnUpgrade()

@@ -237,6 +237,77 @@ namespace GalbeBex.Tests
         }
     
         [Fact]
+        public void WorkshopsCookAndFermentFaster()
+        {
+            Player p = InGuild();
+            GuildBanner banner = Banner(p);
+            p.TeleportTo(banner.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
+            BuyFirstLevel(p, "Workshops", 600, ("Copper", 20), ("Tin", 20));
+            Assert.Equal(1, GuildClient.Mine.UpgradeLevel("Workshops"));
+            // Raw meat needs 25 s on the grill; at +5 % it is done after 24.2 s.
+            var grill = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_cookingstation"), banner.transform.position + new Vector3(-4f, 0f, 4f), Quaternion.identity);
+            grill.GetComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));
+            var station = grill.GetComponent<CookingStation>();
+            p.GetInventory().AddItem("RawMeat", 1, 1, 0, 0L, "");
+            Assert.True(station.Interact(p, false, false));
+            _b.App.Wait(24.2f);
+            Assert.True(station.Interact(p, false, false));
+            var cooked = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "CookedMeat");
+            Assert.NotNull(cooked);
+            p.GetInventory().RemoveItem(cooked);
+            grill.GetComponent<WearNTear>().Remove(true);
+
+            var vat = Object.Instantiate(ZNetScene.instance.GetPrefab("fermenter"), banner.transform.position + new Vector3(4f, 0f, 4f), Quaternion.identity);
+            vat.GetComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));
+            var fermenter = vat.GetComponent<Fermenter>();
+            p.GetInventory().AddItem("MeadBaseTasty", 1, 1, 0, 0L, "");
+            double t0 = ZNet.instance.GetTimeSeconds();
+            Assert.True(fermenter.Interact(p, false, false));
+            _b.App.Frames(30);
+            double ft = (double)AccessTools.Method(typeof(Fermenter), "GetFermentationTime").Invoke(fermenter, null);
+            Assert.Equal((ZNet.instance.GetTimeSeconds() - t0) * 1.05, ft, 3);
+            vat.GetComponent<WearNTear>().Remove(true);
+        }
+        [Fact]
+        public void AllianceMembersDoNoDamageToEachOther()
+        {
+            Player p = InGuild();
+            GuildSummary mine = GuildClient.MySummary;
+            Player kin = null;
+            float before = -1f, after = -1f;
+            bool proposed = false;
+            // A PvP-proof blow from the other guild's player (as a war blow is).
+            float blow()
+            {
+                var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 5f }, m_ignorePVP = true };
+                hit.SetAttacker(kin);
+                float health = p.GetHealth();
+                p.Damage(hit);
+                float lost = health - p.GetHealth();
+                p.SetHealth(p.GetMaxHealth());
+                return lost;
+            }
+            List<string> client = Client("Kin", 0, null, () =>
+            {
+                if (kin == null) kin = Player.GetAllPlayers().FirstOrDefault(x => x != p && x.GetPlayerName() == "Kin");
+                GuildSummary theirs = kin != null ? GuildClient.GuildOfPlayer(kin.GetPlayerID()) : null;
+                if (theirs == null || after >= 0f) return;
+                if (!proposed)
+                {
+                    proposed = true;
+                    before = blow();
+                    GuildClient.Send(Op.Diplomacy, w => { w.Write(theirs.Id); w.Write((int)DiploAction.ProposeAlliance); });
+                }
+                else if (GuildClient.RelationBetween(mine.Id, theirs.Id) == Relation.Alliance) after = blow();
+            }, ":wait 8", ":give Coins " + GuildClient.Rules.CreateCost, ":key press F9", ":wait 1", ":mouse click 320 368", ":type Kin Band", ":mouse click 100 458", ":type KB",
+               ":click Found guild", ":wait 2", ":click Diplomacy", ":wait 6", ":click Accept", ":wait 3");
+            _b.App.Line("/guildadmin disband KB");
+            for (int i = 0; i < 120 && GuildClient.Summaries.Values.Any(x => x.Tag == "KB"); i++) _b.App.Frames(1);
+            Assert.True(after >= 0f, string.Join("\n", client));
+            Assert.True(before > 0f);
+            Assert.Equal(0f, after);
+        }
+        [Fact]
         public void ChatLineGetsTheTagAndTheHudBadgeShowsTheGuild()
         {
             Player p = InGuild();
@@ -275,7 +346,7 @@ namespace GalbeBex.Tests
             List<string> client = Client("Outlander", 0, null, () =>
             {
                 if (stranger == null) stranger = Player.GetAllPlayers().FirstOrDefault(x => x != p && x.GetPlayerName() == "Outlander");
-                var peer = ZNet.instance.GetPeers().FirstOrDefault(x => x.IsReady() && x.m_playerID != 0);
+                var peer = stranger != null ? ZNet.instance.GetPeers().FirstOrDefault(x => x.IsReady() && x.m_playerID == stranger.GetPlayerID()) : null;
                 if (!paid && peer != null && stranger != null && GuildServer.Instance.GuildOf(peer.m_playerID) == null)
                 {
                     paid = true;

@@ -1,9 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Host;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace GalbeBex.Tests
@@ -49,7 +55,8 @@ namespace GalbeBex.Tests
                 _b.App.Frames(1);
                 if (Drawn("Accept") && DrawnPart("End user license")) _b.App.Line(":click Accept");
             }
-            if (!Drawn("Continue")) { _b.App.Line(":key press Escape"); _b.App.Line(":key press Escape"); }
+            if (!Drawn("Continue")) _b.App.Line(":key press Escape");
+            _b.App.Line(":key press Escape");     // back to the worlds: a panel left open in an earlier start scene has no game panel under it
             Assert.True(Drawn("Join game") && Drawn("Continue"), "main menu not up");
         }
 
@@ -245,11 +252,238 @@ namespace GalbeBex.Tests
             finally
             {
                 Chainloader.PluginInfos.Remove("test.menus");
-                Object.Destroy(go);
+                UnityEngine.Object.Destroy(go);
                 tabs.SetValue(null, null);
                 if (Menu.instance != null) Menu.instance.OnClose();
                 _b.App.Frames(2);
             }
+        }
+
+        /// <summary>Runs frames (with a little real time for a second host to answer) until the condition holds, up to a bound.</summary>
+        bool Until(Func<bool> cond, int seconds = 40)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!cond())
+            {
+                if (sw.Elapsed.TotalSeconds > seconds) return false;
+                _b.App.Frames(1);
+                System.Threading.Thread.Sleep(2);
+            }
+            return true;
+        }
+
+        /// <summary>Another host process with ARGS (a data folder of its own) running SCRIPT (if any); standard input stays open.</summary>
+        static Process StartHost(string args, string script, List<string> output, out string dir)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "ravenview-menus-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "script.txt");
+            if (script != null) { File.WriteAllText(file, script); args += " --script " + file; }
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            psi.ArgumentList.Add(typeof(HostApp).Assembly.Location);
+            foreach (string a in ("--dir " + dir + " " + args).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                psi.ArgumentList.Add(a);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            Process proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            proc.BeginOutputReadLine();
+            return proc;
+        }
+
+        static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>Types into the Direct tab's address field (cleared first) and presses Connect.</summary>
+        void DirectConnect(string address)
+        {
+            Click("Direct");
+            _b.App.Line(":mouse click 1100 250");
+            for (int i = 0; i < 20; i++) _b.App.Line(":key press Backspace");
+            Type(address);
+            Click("Connect");
+        }
+
+        /// <summary>The join password card: types PASSWORD and presses Join.</summary>
+        void EnterPassword(string password)
+        {
+            Assert.True(Until(() => Drawn("This world has a password")), "no password card");
+            _b.App.Line(":click Password");
+            Type(password);
+            _b.App.Line(":click Join");
+        }
+
+        [Fact]
+        public void U13_U16_DirectConnectAndTheRecentListJoinAHostWithAPasswordAndOtherMods()
+        {
+            var server = new List<string>();
+            int port = FreePort();
+            using Process proc = StartHost("--server --world Fjellheim --character Sam --port " + port + " --password fjell77 --mods epicloot", null, server, out string dir);
+            try
+            {
+                AtMenu();
+                if (Drawn("Create a character first")) GuiTestCharacter();
+                Assert.True(Until(() => { lock (server) return server.Any(l => l.Contains("[center] Meadows")); }, 90), "the server didn't start");
+                int mark = _b.Mark;
+                Click("Join game");
+                DirectConnect("127.0.0.1:" + port);
+                bool connecting = false;
+                Assert.True(Until(() => { connecting |= Drawn("Connecting…"); return Drawn("This world has a password"); }), "no password card");
+                Assert.True(connecting, "no loading screen while connecting");
+                EnterPassword("wrong");                                  // refused: back to the start scene
+                Assert.True(Until(() => _b.Since(mark).Any(l => l.Contains("Connection failed: ErrorPassword"))), "a wrong password was let in");
+                Assert.Null(Player.m_localPlayer);
+                _b.App.Line(":key press Escape");
+                Assert.True(Until(() => Drawn("Join game")));
+                // The host's mod list came before the password: the main menu shows what differs until OK.
+                Assert.True(Drawn("Your mods don't match the host's") && DrawnPart("The host has, you don't: Epic Loot"));
+                Click("OK");
+                Assert.Null(UI.ModCheck.Warning);
+                Assert.False(Drawn("Your mods don't match the host's"));
+                _b.App.Line(":key press Escape");                       // back to the worlds, then the join panel anew
+                Click("Join game");
+                Click("Recent");                                         // the direct connect put the host on the list
+                Click("127.0.0.1:" + port);
+                _b.App.Line(":click Join");
+                EnterPassword("fjell77");
+                Assert.True(Until(() => Player.m_localPlayer != null), "didn't join");
+                _b.App.Frames(2);
+                Assert.True(Drawn("Loading…"), "the loading screen didn't stay up while the world came in");
+                Assert.False(ZNet.instance.IsServer());
+                Assert.Equal("Fjellheim", ZNet.instance.GetWorldName());
+            }
+            finally
+            {
+                if (ZNet.instance != null && !ZNet.instance.IsServer()) { Game.instance.Logout(); _b.App.Frames(5); }
+                UI.ModCheck.Dismiss();
+                if (!proc.HasExited) proc.Kill(true);
+            }
+        }
+
+        [Fact]
+        public void U15_PauseMenuPlayersInviteAndSaveAndQuitBackToTheMainMenu()
+        {
+            _b.InWorld();
+            Menu.instance.Show();
+            _b.App.Frames(4);
+            int mark = _b.Mark;
+            var menu = Traverse.Create(Menu.instance);
+            Click("Players");
+            Assert.NotNull(menu.Field("m_currentPlayersInstance").GetValue<GameObject>());
+            Assert.False(Drawn("Resume"), "the pause screen stays over the game's player list");
+            _b.App.Line(":key press Escape");
+            Assert.Null(menu.Field("m_currentPlayersInstance").GetValue<GameObject>());
+            if (!Menu.IsVisible()) Menu.instance.Show();
+            _b.App.Frames(4);
+            Click("Invite friends");
+            Assert.Contains(_b.Since(mark), l => l.Contains("[center] No platform friends list to invite from."));
+            Click("Save & quit to menu");
+            Assert.True(Until(() => Drawn("Join game")), "not back at the main menu");
+            Assert.Null(Player.m_localPlayer);
+            Assert.Null(ZNet.instance);
+            Assert.Contains(_b.Since(mark), l => l.Contains("World saved"));
+        }
+
+        [Fact]
+        public void U15_GameSettingsRedrawnSetToggleSliderDropdownKeyAndSearchAndAreSavedOnBack()
+        {
+            AtMenu();
+            Click("Settings");
+            Click("Graphics");
+            Settings s = Settings.instance;
+            var page = Traverse.Create(s.GetComponentInChildren<Valheim.SettingsGui.GraphicsSettings>(true));
+            Toggle vsync = page.Field("m_vsync").GetValue<Toggle>();
+            Slider fov = page.Field("m_fov").GetValue<Slider>();
+            TMPro.TMP_Dropdown quality = page.Field("m_textureQuality").GetValue<TMPro.TMP_Dropdown>();
+            bool wasOn = vsync.isOn;
+            float wasFov = fov.value;
+            DrawRecord high = EngineHost.LastRepaint.Last(d => d.Text == "High");
+            float Row(string label) => EngineHost.LastRepaint.Last(d => d.Text == label).Rect.center.y;
+            _b.App.Line(FormattableString.Invariant($":mouse click {high.Rect.xMax - 26} {Row("Vsync")}"));
+            Assert.NotEqual(wasOn, vsync.isOn);
+            _b.App.Line(FormattableString.Invariant($":mouse drag {high.Rect.x - 180} {Row("Field of view")} {high.Rect.x} {Row("Field of view")}"));
+            Assert.True(fov.value > wasFov, "the slider didn't move");
+            Click("Low");
+            Assert.Equal(0, quality.value);
+            Click("Controls");
+            Click("LeftShift");                                    // the Run key
+            Assert.True(Drawn("Press a key…"));
+            _b.App.Line(":key press X");
+            Assert.True(Drawn("X") && !Drawn("LeftShift"));
+            Click("X");
+            _b.App.Line(":key press LeftShift");
+            Assert.True(Drawn("LeftShift"));
+            Click("Search…");
+            Type("fiel");
+            Assert.True(Drawn("Field of view") && !Drawn("Vsync") && !Drawn("Jump"));
+            _b.App.Line(":key press Escape");                     // clears the search first
+            Assert.True(Drawn("Jump"));
+            Click("Back");
+            _b.App.Frames(3);
+            Assert.Null(Settings.instance);
+            Assert.True(Drawn("Continue"));
+
+            // Opened again, the game's panel shows what Back saved; then everything goes back.
+            Click("Settings");
+            Click("Graphics");
+            page = Traverse.Create(Settings.instance.GetComponentInChildren<Valheim.SettingsGui.GraphicsSettings>(true));
+            Assert.Equal(0, page.Field("m_textureQuality").GetValue<TMPro.TMP_Dropdown>().value);
+            Assert.NotEqual(wasOn, page.Field("m_vsync").GetValue<Toggle>().isOn);
+            Click("High");
+            _b.App.Line(FormattableString.Invariant($":mouse click {high.Rect.xMax - 26} {Row("Vsync")}"));
+            page.Field("m_fov").GetValue<Slider>().value = wasFov;
+            Click("Back");
+            _b.App.Frames(3);
+            Assert.Null(Settings.instance);
+        }
+
+        [Fact]
+        public void U13_EulaCoverAcceptsThenQuitEndsTheHostProcess()
+        {
+            var output = new List<string>();
+            using Process proc = StartHost("--fast", ":wait 6\n:screen\n:click Accept\n:wait 1\n:screen\n:click Quit\n", output, out string dir);
+            try
+            {
+                Assert.True(proc.WaitForExit(90000), "Quit didn't end the host");
+                proc.WaitForExit();
+                string[] lines;
+                lock (output) lines = output.ToArray();
+                int eula = Array.FindIndex(lines, l => l.Contains("\"End user license agreement\""));
+                int menu = Array.FindIndex(lines, l => l.Contains("\"Join game\""));
+                Assert.True(eula >= 0 && lines.Any(l => l.Contains("label \"Decline\"")) && lines.Any(l => l.Contains("label \"Read online\"")), "no EULA cover");
+                Assert.True(menu > eula, "no main menu after Accept");
+                Assert.True(File.Exists(Path.Combine(dir, "eula_accepted")));
+                Assert.Equal(0, proc.ExitCode);
+            }
+            finally { if (!proc.HasExited) proc.Kill(true); }
+        }
+
+        [Fact]
+        public void U17_PortraitOnTheMenuAndBackblurBehindThePauseScreenRender()
+        {
+            AtMenu();
+            if (Drawn("Create a character first")) GuiTestCharacter();
+            int mark = _b.Mark;
+            var live = Traverse.Create(AccessTools.Field(typeof(UI.RaldavexPortrait), "_live").GetValue(null));
+            Player preview = Traverse.Create(FejdStartup.instance).Method("GetPreviewPlayer").GetValue<Player>();
+            Assert.True(Until(() => preview != null && live.Field("Shown").GetValue() == (object)preview, 10), "no portrait of the character");
+            Assert.NotNull(live.Field("Rt").GetValue<RenderTexture>());
+            _b.InWorld();
+            var blurred = AccessTools.Field(typeof(UI.Backblur), "Blurred");
+            _b.App.Frames(2);
+            Assert.Null(blurred.GetValue(null));                  // nothing wants it while no screen is up
+            Menu.instance.Show();
+            try
+            {
+                Assert.True(Until(() => blurred.GetValue(null) != null, 10), "no blurred frame behind the pause screen");
+            }
+            finally { Menu.instance.OnClose(); _b.App.Frames(2); }
+            Assert.DoesNotContain(_b.Since(mark), l => l.Contains("Portrait") || l.Contains("Backblur") || l.Contains("null texture"));
         }
     }
 }

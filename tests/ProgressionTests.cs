@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using GalbeBex.Guilds;
+using GalbeBex.Social;
 using GalbeBex.UI;
 using UnityEngine;
 using Xunit;
@@ -14,7 +16,7 @@ namespace GalbeBex.Tests
 
         // The character is put back as it was after each test (level, points, skills, inventory), so other tests see the player they expect.
         public ProgressionTests(Booted b) { _b = b; Game.instance?.GetPlayerProfile().SavePlayerData(b.InWorld()); }
-        public void Dispose() { if (Player.m_localPlayer != null) Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer); }
+        public void Dispose() { if (Player.m_localPlayer != null) { Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer); Progression.Ready(Player.m_localPlayer); } }
 
         Character Spawn(string prefab, Vector3 offset)
         {
@@ -223,7 +225,7 @@ namespace GalbeBex.Tests
                 go.GetComponent<IDestructible>().Damage(hit);
                 Assert.True(Progression.PopupAt > at, what);
                 Assert.Equal(what, Progression.PopupReason);
-                Object.Destroy(go);
+                ZNetScene.instance.Destroy(go);
             }
             var bush = Object.Instantiate(ZNetScene.instance.GetPrefab("RaspberryBush"), p.transform.position + new Vector3(2, 0, 0), Quaternion.identity);
             _b.App.Wait(1f);
@@ -232,7 +234,7 @@ namespace GalbeBex.Tests
             Assert.True(Progression.PopupAt > t);
             Assert.Equal("Foraging", Progression.PopupReason);
             p.GetInventory().RemoveItem(bush.GetComponent<Pickable>().m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 1);
-            Object.Destroy(bush);
+            ZNetScene.instance.Destroy(bush);
         }
 
         // P8 + P9: K opens the Character screen; an attribute rank is trained and shows in max health; respec takes two clicks and coins.
@@ -371,7 +373,7 @@ namespace GalbeBex.Tests
             Kill(dummy, boar);
             Assert.Contains(_b.Since(mark), x => x.Contains("Creatures: ") && x.Contains(" evolved +"));
             Assert.True(CreatureLevels.LevelOf(boar) > l);
-            Object.Destroy(boar.gameObject);
+            ZNetScene.instance.Destroy(boar.gameObject);
             _b.App.Frames(1);
         }
 
@@ -475,6 +477,237 @@ namespace GalbeBex.Tests
             }
             finally { respec.Value = keep; try { Directory.Delete(dir, true); } catch (IOException) { } }
             lock (client) Assert.Contains(client, l => l.Contains("Respec · " + (keep + 277) + " coins"));
+        }
+
+        // Runs a second host (CHARACTER, SCRIPT) while this host keeps its frames going; EACH runs every frame.
+        List<string> WithClient(string character, string script, System.Action<string[]> each)
+        {
+            var client = new List<string>();
+            string dir = null;
+            try
+            {
+                using (var proc = _b.StartClient(character, script, client, out dir))
+                {
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    try { while (!proc.HasExited && clock.Elapsed.TotalSeconds < 60) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); string[] got; lock (client) got = client.ToArray(); each(got); } }
+                    finally { if (!proc.HasExited) proc.Kill(true); }
+                }
+            }
+            finally { _b.App.Frames(30); try { Directory.Delete(dir, true); } catch (IOException) { } }
+            lock (client) return new List<string>(client);
+        }
+
+        // P4: a party member on a second host hits the same creature; the server shares the kill XP and both hosts get "VO_P_Xp".
+        [Fact]
+        public void PartyKillWithASecondHostPaysBoth()
+        {
+            Player p = _b.InWorld();
+            Character troll = null;
+            float hp = 0f, at = Progression.PopupAt;
+            bool killed = false;
+            string script = ":wait 2\n:key press P\n:click Players\n:wait 1\n:click " + p.GetPlayerName() + "\n:wait 1\n:click Invite\n:wait 1\n:key press Escape\n"
+                + ":wait 3\n:hit Troll\n:wait 1.5\n:screen\n:quit\n";
+            List<string> client;
+            try
+            {
+                client = WithClient("Partner", script, said =>
+                {
+                    Player mate = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == "Partner");
+                    if (troll == null && mate != null)
+                    {
+                        // 50 m away from both players: beyond the troll's sight, so it stays where it is.
+                        Vector3 away = (p.transform.position - mate.transform.position).normalized;
+                        troll = Spawn("Troll", (away.sqrMagnitude > 0.5f ? away : Vector3.forward) * 50f);
+                        hp = troll.GetHealth();
+                    }
+                    var invite = SocialClient.Invites.FirstOrDefault(i => i.FromName == "Partner");
+                    if (invite != null) { SocialClient.Invites.Remove(invite); SocialClient.Send(SOp.AcceptInvite, w => w.Write(invite.PartyId)); }
+                    if (!killed && troll != null && said.Any(l => l.StartsWith("[host] hit: Troll")) && troll.GetHealth() < hp) { killed = true; _b.App.Line(":kill Troll"); }
+                });
+            }
+            finally { SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f); if (troll != null && !troll.IsDead()) ZNetScene.instance.Destroy(troll.gameObject); }
+            Assert.True(killed, string.Join("\n", client));
+            Assert.True(Progression.PopupAt > at);
+            Assert.EndsWith("Troll · shared ×2", Progression.PopupReason);
+            Assert.Contains(client, l => l.Contains(" XP · Troll · shared ×2"));
+        }
+
+        // P5, the victim's side: a player of a guild at war, killed on its own host, reports the kill with its level;
+        // the killer gets the war XP, the victim gets none and keeps its level and XP through death and respawn.
+        [Fact]
+        public void WarKillVictimReportsItAndKeepsItsProgress()
+        {
+            Player p = _b.InWorld();
+            if (GuildClient.Mine == null)
+            {
+                for (long left = GuildClient.Rules.CreateCost; left > 0; left -= 500) p.GetInventory().AddItem("Coins", (int)System.Math.Min(500, left), 1, 0, 0L, "");
+                GuildClient.Create("Wolf Watch", "WW", 0x3366CC, GuildClient.Rules.EmblemList.First());
+                for (int i = 0; i < 120 && GuildClient.Mine == null; i++) _b.App.Frames(1);
+            }
+            bool pvp = p.IsPVPEnabled(), war = false, killed = false;
+            long foePid = 0;
+            int tries = 0;
+            // The kill also counts on the social board (the victim reports it there): put my counters back afterwards.
+            var profile = ((Dictionary<long, Profile>)typeof(SocialServer).GetField("_profiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(SocialServer.Instance))[p.GetPlayerID()];
+            var counters = new Dictionary<string, long>(profile.Counters);
+            var earned = new Dictionary<string, int>(profile.Earned);
+            int mark = _b.Mark;
+            string script = ":wait 3\n:skill Swords 300\n:skill Swords 300\n:skill Swords 300\n:skill Swords 300\n:skill Swords 300\n:key press K\n:wait 0.5\n:screen\n:key press Escape\n:give Coins " + GuildClient.Rules.CreateCost
+                + "\n:key press F9\n:wait 1\n:mouse click 320 368\n:type Zeta Band\n:mouse click 100 458\n:type ZB\n:click Found guild\n:wait 2\n:key press Escape\n"
+                + ":wait 16\n:key press K\n:wait 0.5\n:screen\n:quit\n";
+            List<string> client;
+            try
+            {
+                client = WithClient("Foe", script, said =>
+                {
+                    Player foe = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == "Foe");
+                    GuildSummary theirs = foe != null ? GuildClient.GuildOfPlayer(foe.GetPlayerID()) : null;
+                    if (theirs != null && !war)
+                    {
+                        war = true;
+                        GuildClient.Send(Op.Diplomacy, w => { w.Write(theirs.Id); w.Write((int)DiploAction.DeclareWar); });
+                    }
+                    killed = killed || said.Contains("[center] You died");
+                    if (war && !killed && foe != null && foe.IsPVPEnabled() && p.IsPVPEnabled() && said.Contains("> :wait 16") && tries++ % 60 == 0) { foePid = foe.GetPlayerID(); _b.App.Line(":kill Foe"); }
+                });
+            }
+            finally
+            {
+                _b.App.Line("/guildadmin disband ZB");
+                for (int i = 0; i < 120 && GuildClient.Summaries.Values.Any(x => x.Tag == "ZB"); i++) _b.App.Frames(1);
+                p.SetPVP(pvp);
+                profile.Counters.Clear(); foreach (var kv in counters) profile.Counters[kv.Key] = kv.Value;
+                profile.Earned.Clear(); foreach (var kv in earned) profile.Earned[kv.Key] = kv.Value;
+            }
+            Assert.True(killed, string.Join("\n", client));
+            Assert.Contains(_b.Since(mark), l => l.Contains("Progression: war kill " + p.GetPlayerID() + " → " + foePid));
+            Assert.Equal("War kill · Foe", Progression.PopupReason);
+            // The Character screen's XP line reads the same before the death and after the respawn.
+            var xpLines = client.Where((l, i) => i > 0 && client[i - 1].StartsWith("[screen] label \"XP\" @")).Select(l => l.Split('"')[1]).ToList();
+            Assert.Equal(2, xpLines.Count);
+            Assert.Equal(xpLines[0], xpLines[1]);
+            // The victim's level (its XP line's need) sets the killer's XP.
+            int need = int.Parse(xpLines[0].Split('/')[1].Replace(",", ""));
+            int lv = Enumerable.Range(1, 250).First(l => Progression.Need(l) == need);
+            var r = ProgressionRules.Current;
+            float mult = 1f + Attributes.Value("wisdom") / 100f + (p.GetSEMan().GetStatusEffects().Any(se => se is SE_Rested) ? r.RestedXpBonus : 0f);
+            Assert.Equal(Mathf.Max(1, Mathf.RoundToInt(Mathf.Max(1, Mathf.RoundToInt(r.WarKillXp * (1f + 0.05f * Mathf.Clamp(lv, 1, 200)) * r.XpMultiplier)) * mult)), Progression.PopupXp);
+            Assert.True(lv > 1);
+            Assert.Contains(client, l => l == "[center] You died");
+            Assert.DoesNotContain(client, l => l.Contains("XP · War kill"));
+        }
+
+        // P9: trained attributes act through the game's own calls: speed, regen, stamina cost, outgoing damage and lifesteal, incoming damage.
+        [Fact]
+        public void AttributesActThroughTheGamesCalls()
+        {
+            Player p = _b.InWorld();
+            Console("vo_level 150");
+            Character troll = Spawn("Troll", new Vector3(0, 0, 60));   // beyond its sight: it stays put
+            try
+            {
+                float Regen(bool stamina) { float f = 1f; if (stamina) p.GetSEMan().ModifyStaminaRegen(ref f); else p.GetSEMan().ModifyHealthRegen(ref f); return f; }
+                float Cost() { p.AddStamina(999f); float s = p.GetStamina(); p.UseStamina(10f); return s - p.GetStamina(); }
+                float healed = 0f;
+                float Dealt()
+                {
+                    float h = troll.GetHealth();
+                    p.SetHealth(p.GetMaxHealth() - 20f);
+                    var hit = new HitData { m_point = troll.transform.position };
+                    hit.m_damage.m_damage = 100f;
+                    hit.SetAttacker(p);
+                    troll.Damage(hit);
+                    healed = p.GetHealth() - (p.GetMaxHealth() - 20f);
+                    return h - troll.GetHealth();
+                }
+                float Taken()
+                {
+                    p.SetHealth(p.GetMaxHealth());
+                    var hit = new HitData { m_point = p.transform.position };
+                    hit.m_damage.m_slash = 10f;
+                    hit.SetAttacker(troll);
+                    p.Damage(hit);
+                    return p.GetMaxHealth() - p.GetHealth();
+                }
+                float[] Measure() => new[] { p.GetJogSpeedFactor(), p.GetRunSpeedFactor(), Regen(false), Regen(true), Cost(), Dealt(), Taken() };
+                float Bonus() => Realms.InnateDamagePct(Progression.Level) + Attributes.Value("might") + Attributes.Value("brawn") + Attributes.Value("hunter");
+                float[] before = Measure();
+                float bonusBefore = Bonus();
+                Assert.True(Progression.Spend(p, null, new Dictionary<string, int> { { "swiftness", 5 }, { "recovery", 4 }, { "wind", 4 }, { "flow", 20 },
+                    { "might", 10 }, { "brawn", 10 }, { "hunter", 10 }, { "lifesteal", 20 }, { "toughness", 10 }, { "bulwark", 20 } }));
+                float[] after = Measure();
+                float V(string id) => 1f + Attributes.Value(id) / 100f;
+                Assert.Equal(before[0] * V("swiftness"), after[0], 3);
+                Assert.Equal(before[1] * V("swiftness"), after[1], 3);
+                Assert.Equal(before[2] * V("recovery"), after[2], 3);
+                Assert.Equal(before[3] * V("wind"), after[3], 3);
+                Assert.Equal(before[4] * (2f - V("flow")), after[4], 3);
+                Assert.Equal(before[5] * (1f + Bonus() / 100f) / (1f + bonusBefore / 100f), after[5], 2);
+                Assert.Equal(after[5] * Attributes.Value("lifesteal") / 100f, healed, 2);
+                Assert.Equal(before[6] * (2f - V("toughness")) * (2f - V("bulwark")), after[6], 2);
+            }
+            finally { ZNetScene.instance.Destroy(troll.gameObject); p.SetHealth(p.GetMaxHealth()); }
+        }
+
+        // Runs the host program as a listen host of world W with CHARACTER in DIR and SCRIPT's lines; returns its output.
+        static List<string> RunServerHost(string dir, string character, string script)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string file = Path.Combine(dir, "script-" + System.Guid.NewGuid().ToString("N") + ".txt");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(file, script);
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir, "--server", "--world", "W", "--character", character, "--port", port.ToString(), "--fast", "--script", file })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            using (var proc = System.Diagnostics.Process.Start(psi))
+            {
+                proc.StandardInput.Close();
+                var output = proc.StandardOutput.ReadToEndAsync();
+                if (!proc.WaitForExit(60000)) proc.Kill(true);
+                return output.Result.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+            }
+        }
+
+        // P2: a host restarted with the same data folder and character finds the character at the level and XP it left with.
+        [Fact]
+        public void RestartedCharacterKeepsItsLevel()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-keeper-" + System.Guid.NewGuid().ToString("N"));
+            const string screen = ":key press K\n:wait 0.5\n:screen\n:quit\n";
+            try
+            {
+                List<string> first = RunServerHost(dir, "Keeper", "/devcommands\n/vo_level 37\n/vo_xp 50\n" + screen);
+                List<string> second = RunServerHost(dir, "Keeper", screen);
+                Assert.Contains(first, l => l.Contains("Player level set to 37"));
+                string toGo = first.Single(l => l.Contains(" XP to level 38\"")).Split('"')[1];
+                Assert.DoesNotContain(second, l => l.Contains("Progression: Keeper starts at level"));
+                Assert.Contains(second, l => l.StartsWith("[screen] label \"" + toGo + "\""));
+            }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+        }
+
+        // P14: the server saves the sector kill ledger to <config>/GalbeBex/Creatures/<world>.txt and a restarted host loads it back.
+        [Fact]
+        public void CreatureLedgerIsSavedAndLoadedBack()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ravenview-ledger-" + System.Guid.NewGuid().ToString("N"));
+            string ledger = Path.Combine(dir, "BepInEx", "config", "GalbeBex", "Creatures", "W.txt");
+            const string kill = ":spawn Boar 3\n:kill Boar\n:wait 1\n:quit\n";
+            try
+            {
+                RunServerHost(dir, "Hunter", kill);
+                string[] first = File.ReadAllLines(ledger);
+                Assert.Single(first);
+                Assert.EndsWith("=1", first[0]);
+                RunServerHost(dir, "Hunter", kill);
+                Assert.Equal(new[] { first[0].Replace("=1", "=2") }, File.ReadAllLines(ledger));
+            }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
 
         // P13: the Character screen's Weapon Mastery tab appears only with combat abilities on, and draws the mastery trees.

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using GalbeBex.Guilds;
 using GalbeBex.Social;
 using HarmonyLib;
 using UnityEngine;
@@ -73,6 +76,58 @@ namespace GalbeBex.Tests
         }
 
         static bool Drawn(string text) => EngineHost.LastRepaint.Any(d => d.Text != null && d.Text.Contains(text));
+
+        /// <summary>Starts another host process with ARGS (its own data folder); its output goes into OUTPUT and
+        /// Type sends it console lines through standard input.</summary>
+        static Process Start(List<string> output, out string dir, params string[] args)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "ravenview-social-" + Guid.NewGuid().ToString("N"));
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir }.Concat(args)) psi.ArgumentList.Add(arg);
+            psi.Environment["DOTNET_JitNoInline"] = "1";
+            Process proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            proc.BeginOutputReadLine();
+            return proc;
+        }
+
+        static void Type(Process proc, params string[] lines) { foreach (string l in lines) proc.StandardInput.WriteLine(l); }
+
+        /// <summary>Closes the other host's input (it then saves and ends), kills it if it doesn't, drops its folder.</summary>
+        static void End(Process proc, string dir)
+        {
+            if (proc != null)
+            {
+                try { proc.StandardInput.Close(); } catch (IOException) { }
+                if (!proc.WaitForExit(20000)) proc.Kill(true);
+                proc.Dispose();
+            }
+            try { if (dir != null) Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        static int Count(List<string> output, string text) { lock (output) return output.Count(l => l.Contains(text)); }
+
+        /// <summary>Runs the test host's frames at real pace until COND holds, at most SECONDS.</summary>
+        bool Until(Func<bool> cond, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
+            return cond();
+        }
+
+        /// <summary>The lines of the other host's next :screen.</summary>
+        List<string> Screen(Process proc, List<string> output)
+        {
+            int n = Count(output, "[screen] windows:");
+            Type(proc, ":screen");
+            Assert.True(Until(() => Count(output, "[screen] windows:") > n, 30), "no :screen");
+            lock (output)
+            {
+                int end = output.FindLastIndex(l => l.StartsWith("[screen] windows:")), start = end;
+                while (start > 0 && output[start - 1].StartsWith("[screen]") && !output[start - 1].StartsWith("[screen] windows:")) start--;
+                return output.GetRange(start, end - start + 1);
+            }
+        }
 
         [Fact]
         public void O1_O5_O12_BioIsSavedToTheWorldFileAndBackAfterARestart()
@@ -284,6 +339,163 @@ namespace GalbeBex.Tests
                 Assert.Contains("You have, the host doesn't: Ravenview 1.5.1", UI.ModCheck.Warning);
             }
             finally { UI.ModCheck.Dismiss(); }
+        }
+
+        [Fact]
+        public void O13_TwoHostsWarnAClientWithOtherModsInGameAndInTheMenuAndOneWhoseHostLacksRavenview()
+        {
+            _b.InWorld();
+            var cli = new List<string>(); var plain = new List<string>(); var plainCli = new List<string>();
+            string d1 = null, d2 = null, d3 = null;
+            Process c = null, ps = null, pc = null;
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port.ToString();
+            probe.Stop();
+            try
+            {
+                // A client with Epic Loot joins the test host, which has only Ravenview; a host runs without Ravenview.
+                c = Start(cli, out d1, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Modder", "--mods", "epicloot");
+                ps = Start(plain, out d2, "--server", "--world", "Plain", "--character", "Vera", "--port", port, "--no-ravenview");
+                Assert.True(Until(() => Count(cli, "[center] Your mods don't match the host's. Check BepInEx/LogOutput.log") == 1, 60), string.Join("\n", cli));
+                Assert.Equal(1, Count(cli, "You have, the host doesn't: Epic Loot 0.10.7"));
+
+                // Back in the main menu (past the EULA of its new folder) the warning is a modal; OK dismisses it.
+                Type(c, ":logout", ":wait 1", ":click Accept", ":wait 1");
+                List<string> menu = Screen(c, cli);
+                Assert.Contains(menu, l => l.Contains("\"Your mods don't match the host's\""));
+                Assert.Contains(menu, l => l.Contains("\"You have, the host doesn't: Epic Loot 0.10.7\""));
+                Type(c, ":click OK", ":wait 1");
+                menu = Screen(c, cli);
+                Assert.Contains(menu, l => l.Contains("\"Join game\""));
+                Assert.DoesNotContain(menu, l => l.Contains("mods don't match"));
+
+                Assert.True(Until(() => Count(plain, "I HAVE ARRIVED!") > 0, 60), string.Join("\n", plain));
+                pc = Start(plainCli, out d3, "--connect", "127.0.0.1:" + port, "--character", "Cid");
+                Assert.True(Until(() => Count(plainCli, "ZNet: connected to the server") > 0, 60), string.Join("\n", plainCli));
+                var clock = Stopwatch.StartNew();
+                Assert.True(Until(() => Count(plainCli, "[center] The host isn't running Ravenview: levels, guilds and parties won't work here") == 1, 60), string.Join("\n", plainCli));
+                Assert.True(clock.Elapsed.TotalSeconds > 15, "told after " + clock.Elapsed.TotalSeconds + " s");
+                Assert.Equal(1, Count(plainCli, "Mod check: the host didn't send a mod list; it isn't running Ravenview."));
+                Assert.Equal(0, Count(plain, "Ravenview"));
+            }
+            finally { End(c, d1); End(pc, d3); End(ps, d2); }
+        }
+
+        [Fact]
+        public void O2_O13_ASecondHostDeclinesThenJoinsThePartyAndDrawsTheMemberCards()
+        {
+            Player me = Ready();
+            var cli = new List<string>();
+            string dir = null;
+            Process c = null;
+            int mark = _b.Mark;
+            // The host invites from the Players tab: the player's row, then Invite on their profile card.
+            void Invite()
+            {
+                _b.App.Line(":key press P");
+                _b.App.Line(":click Players");
+                _b.App.Line(":click Hilde");
+                Assert.True(Until(() => SocialClient.Viewing != null && SocialClient.Viewing.Name == "Hilde", 10));
+                _b.App.Frames(2);
+                _b.App.Line(":click Invite");
+                _b.App.Line(":key press Escape");
+            }
+            try
+            {
+                c = Start(cli, out dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Hilde");
+                Assert.True(Until(() => SocialClient.Online.Any(o => o.Name == "Hilde") && Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Hilde"), 60), string.Join("\n", cli));
+                Assert.Equal(1, Count(cli, "Mod check: same mods as the host."));
+                Player hilde = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Hilde");
+                me.TeleportTo(hilde.transform.position + new Vector3(0f, 0f, -6f), Quaternion.identity, false);
+
+                Invite();
+                Assert.True(Until(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 0, 20), string.Join("\n", cli));
+                Type(c, ":wait 1", ":key press P", ":click Party", ":wait 1", ":click Decline");
+                Assert.True(Until(() => _b.Since(mark).Contains("[topleft] Hilde declined your party invite."), 20), string.Join("\n", _b.Since(mark)) + "\n----\n" + string.Join("\n", cli));
+                Invite();
+                Assert.True(Until(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 1, 20));
+                Type(c, ":wait 1", ":click Join", ":wait 1", ":key press Escape", ":hurt 10");
+                Assert.True(Until(() => SocialClient.Party != null && SocialClient.Party.Members.Count == 2 && hilde.GetHealth() < hilde.GetMaxHealth() - 5f, 20));
+
+                // The client's HUD card of the host: name and distance.
+                List<string> screen = Screen(c, cli);
+                string card = screen.Select(l => Regex.Match(l, "^\\[screen\\] label \"Tester\" @ (\\d+,\\d+) ")).Where(m => m.Success).Select(m => m.Groups[1].Value).FirstOrDefault();
+                Assert.True(card != null, string.Join("\n", screen));
+                Assert.Contains(screen, l => Regex.IsMatch(l, "^\\[screen\\] label \"[4-8] m\" @ " + card + " "));
+                // The host's card of the client: its health bar is filled as far as the client is hurt.
+                float Filled()
+                {
+                    var drawn = EngineHost.LastRepaint.ToList();
+                    int at = drawn.FindLastIndex(d => d.Text == "Hilde");
+                    var bar = drawn.Skip(at + 1).Where(d => at >= 0 && d.Kind == "texture" && Math.Abs(d.Rect.x - drawn[at].Rect.x) < 1f).Take(2).ToList();
+                    return bar.Count == 2 ? bar[1].Rect.width / bar[0].Rect.width : -1f;
+                }
+                Assert.True(Until(() => hilde.GetHealth() < hilde.GetMaxHealth() - 5f && Math.Abs(Filled() - hilde.GetHealth() / hilde.GetMaxHealth()) < 0.01f, 10), Filled() + " " + hilde.GetHealth());
+            }
+            finally { End(c, dir); SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f); }
+        }
+
+        [Fact]
+        public void O14_AGuildWarForcesPvpOnOnBothHostsAndTheOtherPlayerWearsTheBadge()
+        {
+            Player me = Ready();
+            var cli = new List<string>();
+            string dir = null;
+            Process c = null;
+            int mark = _b.Mark;
+            GuildSummary theirs() => GuildClient.Summaries.Values.FirstOrDefault(x => x.Tag == "WB");
+            bool founded = GuildClient.Mine == null;
+            try
+            {
+                if (founded)
+                {
+                    me.GetInventory().AddItem("Coins", 500, 1, 0, 0, ""); me.GetInventory().AddItem("Coins", 500, 1, 0, 0, "");
+                    GuildClient.Create("Test Guild", "TG", 0x3366CC, GuildClient.Rules.EmblemList[0]);
+                    Assert.True(Until(() => GuildClient.Mine != null, 10));
+                }
+                // The other player founds a guild in its window.
+                c = Start(cli, out dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Ulf");
+                Assert.True(Until(() => Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Ulf"), 60), string.Join("\n", cli));
+                Player ulf = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Ulf");
+                me.TeleportTo(ulf.transform.position + new Vector3(0f, 0f, -5f), Quaternion.identity, false);
+                Type(c, ":give Coins 2000", ":key press F9", ":wait 1", ":mouse click 320 368", ":type Wolf Band", ":mouse click 100 458", ":type WB", ":click Found guild", ":wait 1", ":key press Escape");
+                Assert.True(Until(() => theirs() != null, 30), string.Join("\n", cli));
+                _b.App.Frames(2);
+                Assert.False(Drawn("PvP"));
+
+                GuildClient.Send(Op.Diplomacy, w => { w.Write(theirs().Id); w.Write((int)DiploAction.DeclareWar); });
+                Assert.True(Until(() => me.IsPVPEnabled() && ulf.IsPVPEnabled(), 20));
+                Assert.Contains("[center] Your guild is at war: PvP is on", _b.Since(mark));
+                Assert.True(Until(() => Count(cli, "[center] Your guild is at war: PvP is on") == 1, 10));
+                UI.Pvp.Toggle(me);                                  // the shell header's switch
+                Assert.True(me.IsPVPEnabled());
+                Assert.Contains("[center] Your guild is at war: PvP stays on", _b.Since(mark));
+
+                // Peace (their guild disbanded): mine goes off, the other player's stays on and wears the badge.
+                _b.App.Line("/guildadmin disband WB");
+                Assert.True(Until(() => theirs() == null, 10));
+                me.SetPVP(false);
+                _b.App.Frames(2);
+                Assert.Single(EngineHost.LastRepaint, d => d.Text == "PvP");
+            }
+            finally
+            {
+                End(c, dir);
+                if (theirs() != null) _b.App.Line("/guildadmin disband WB");
+                me.SetPVP(false);
+                if (founded && GuildClient.Mine != null)
+                {
+                    // The guild this test founded goes again, with no rejoin cooldown (as the guild tests leave).
+                    var cd = Traverse.Create(typeof(GuildConfig)).Field("rejoinCooldown").GetValue<BepInEx.Configuration.ConfigEntry<int>>();
+                    int old = cd.Value;
+                    cd.Value = 0; GuildServer.Instance.ReloadRules();
+                    GuildClient.Send(Op.Leave);
+                    Until(() => GuildClient.Mine == null, 10);
+                    cd.Value = old; GuildServer.Instance.ReloadRules();
+                }
+                _b.App.Wait(1.2f);
+            }
         }
 
         [Fact]
