@@ -18,11 +18,7 @@ namespace GalbeBex.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "ravenview-tests-" + Guid.NewGuid().ToString("N"));
             // A free port, so that test runs side by side don't meet.
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            App = new HostApp(new Options { Dir = dir, Realtime = false, Port = port });
+            App = new HostApp(new Options { Dir = dir, Realtime = false, Port = FreePort() });
             App.Out = s => { lock (Lines) Lines.Add(s); };
             App.ConsoleLog = false;
             Logger.Listeners.Add(this);
@@ -51,15 +47,47 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "client.txt");
             File.WriteAllText(file, script);
+            Process proc = StartHost(dir, output, "--connect", "127.0.0.1:" + App.Opt.Port, "--character", character, "--script", file);
+            proc.StandardInput.Close();
+            return proc;
+        }
+
+        /// <summary>Starts another host process with ARGS and data folder DIR; its output lines go into OUTPUT, its standard input stays open.</summary>
+        public static Process StartHost(string dir, List<string> output, params string[] args)
+        {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--connect", "127.0.0.1:" + App.Opt.Port, "--character", character, "--script", file })
-                psi.ArgumentList.Add(arg);
+            psi.ArgumentList.Add(typeof(HostApp).Assembly.Location);
+            psi.ArgumentList.Add("--dir");
+            psi.ArgumentList.Add(dir);
+            foreach (string arg in args) psi.ArgumentList.Add(arg);
             psi.Environment["DOTNET_JitNoInline"] = "1";
             Process proc = Process.Start(psi);
             proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
             proc.BeginOutputReadLine();
-            proc.StandardInput.Close();
             return proc;
+        }
+
+        /// <summary>Runs another host process with ARGS to its end (input closed, killed after TIMEOUT ms); its output lines.</summary>
+        public static List<string> RunHost(string dir, int timeout, params string[] args)
+        {
+            var output = new List<string>();
+            using (Process proc = StartHost(dir, output, args))
+            {
+                proc.StandardInput.Close();
+                if (!proc.WaitForExit(timeout)) proc.Kill(true);
+                proc.WaitForExit();
+            }
+            lock (output) return new List<string>(output);
+        }
+
+        /// <summary>A loopback port nobody listens on now.</summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add("[" + e.Level + ":" + e.Source.SourceName + "] " + e.Data); }

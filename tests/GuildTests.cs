@@ -353,20 +353,7 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.galbebex.cfg"), cfg);
             File.WriteAllText(Path.Combine(dir, "script.txt"), script);
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--fast", "--port", "0", "--script", Path.Combine(dir, "script.txt") }.Concat(args))
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
-            var output = new List<string>();
-            using (Process proc = Process.Start(psi))
-            {
-                proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-                proc.BeginOutputReadLine();
-                proc.StandardInput.Close();
-                if (!proc.WaitForExit(90000)) proc.Kill(true);
-                proc.WaitForExit();
-            }
-            lock (output) return new List<string>(output);
+            return Booted.RunHost(dir, 90000, new[] { "--fast", "--port", "0", "--script", Path.Combine(dir, "script.txt") }.Concat(args).ToArray());
         }
 
         [Fact]

@@ -279,24 +279,7 @@ namespace GalbeBex.Tests
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "script.txt");
             if (script != null) { File.WriteAllText(file, script); args += " --script " + file; }
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(typeof(HostApp).Assembly.Location);
-            foreach (string a in ("--dir " + dir + " " + args).Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                psi.ArgumentList.Add(a);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
-            Process proc = Process.Start(psi);
-            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-            proc.BeginOutputReadLine();
-            return proc;
-        }
-
-        static int FreePort()
-        {
-            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            return Booted.StartHost(dir, output, args.Split(' ', StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>Types into the Direct tab's address field (cleared first) and presses Connect.</summary>
@@ -322,7 +305,7 @@ namespace GalbeBex.Tests
         public void U13_U16_DirectConnectAndTheRecentListJoinAHostWithAPasswordAndOtherMods()
         {
             var server = new List<string>();
-            int port = FreePort();
+            int port = Booted.FreePort();
             using Process proc = StartHost("--server --world Fjellheim --character Sam --port " + port + " --password fjell77 --mods epicloot", null, server, out string dir);
             try
             {

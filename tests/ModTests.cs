@@ -235,24 +235,10 @@ namespace GalbeBex.Tests
             if (config != null) File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.galbebex.cfg"), config);
             string file = Path.Combine(dir, "script.txt");
             File.WriteAllText(file, script);
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(HostApp).Assembly.Location, "--dir", dir, "--server", "--world", "W", "--character", "Mira",
-                "--port", port.ToString(), "--fast", "--mods", "epicloot,quickconfig", "--script", file })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
-            var output = new List<string>();
-            using Process proc = Process.Start(psi);
-            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-            proc.BeginOutputReadLine();
-            proc.StandardInput.Close();
-            if (!proc.WaitForExit(180000)) proc.Kill(true);
-            proc.WaitForExit();
+            List<string> output = Booted.RunHost(dir, 180000, "--server", "--world", "W", "--character", "Mira",
+                "--port", Booted.FreePort().ToString(), "--fast", "--mods", "epicloot,quickconfig", "--script", file);
             try { Directory.Delete(dir, true); } catch { }
-            lock (output) return output.ToArray();
+            return output.ToArray();
         }
 
         /// <summary>The output lines of one "# JOB" part of the script.</summary>

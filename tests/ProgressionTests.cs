@@ -653,24 +653,10 @@ namespace GalbeBex.Tests
         // Runs the host program as a listen host of world W with CHARACTER in DIR and SCRIPT's lines; returns its output.
         static List<string> RunServerHost(string dir, string character, string script)
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             string file = Path.Combine(dir, "script-" + System.Guid.NewGuid().ToString("N") + ".txt");
             Directory.CreateDirectory(dir);
             File.WriteAllText(file, script);
-            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir, "--server", "--world", "W", "--character", character, "--port", port.ToString(), "--fast", "--script", file })
-                psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
-            using (var proc = System.Diagnostics.Process.Start(psi))
-            {
-                proc.StandardInput.Close();
-                var output = proc.StandardOutput.ReadToEndAsync();
-                if (!proc.WaitForExit(60000)) proc.Kill(true);
-                return output.Result.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-            }
+            return Booted.RunHost(dir, 60000, "--server", "--world", "W", "--character", character, "--port", Booted.FreePort().ToString(), "--fast", "--script", file);
         }
 
         // P2: a host restarted with the same data folder and character finds the character at the level and XP it left with.

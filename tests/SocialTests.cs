@@ -82,13 +82,7 @@ namespace GalbeBex.Tests
         static Process Start(List<string> output, out string dir, params string[] args)
         {
             dir = Path.Combine(Path.GetTempPath(), "ravenview-social-" + Guid.NewGuid().ToString("N"));
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string arg in new[] { typeof(Host.HostApp).Assembly.Location, "--dir", dir }.Concat(args)) psi.ArgumentList.Add(arg);
-            psi.Environment["DOTNET_JitNoInline"] = "1";
-            Process proc = Process.Start(psi);
-            proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-            proc.BeginOutputReadLine();
-            return proc;
+            return Booted.StartHost(dir, output, args);
         }
 
         static void Type(Process proc, params string[] lines) { foreach (string l in lines) proc.StandardInput.WriteLine(l); }
