@@ -19,6 +19,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
+        // The owner hands the item to whoever asks first.
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register("RPC_RequestOwn", (long sender) => { if (m_nview.IsOwner()) m_nview.GetZDO().SetOwner(sender); });
         // Each object gets its own stack, sharing the kind's SharedData.
         m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
@@ -38,8 +40,10 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public bool CanPickup(bool autoPickupDelay = true)
     {
-        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner() && !m_nview.GetZDO().IsValid()) return false;
-        return !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
+        if (autoPickupDelay && Time.time - m_spawnTime <= 0.5f) return false;
+        // Only the item's owner picks it up; anyone else asks for it and tries again.
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) { m_nview.InvokeRPC("RPC_RequestOwn"); return false; }
+        return true;
     }
 
     public void Destroy()
