@@ -386,13 +386,7 @@ namespace GalbeBex.Tests
             finally
             {
                 if (Hud.IsPieceSelectionVisible()) Hud.HidePieceSelection();
-                _b.App.Frames(20);
-                p.UnequipItem(hammer, false);
-                inv.RemoveItem(hammer);
-                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood"), -1, true);
-                var club = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
-                if (!p.IsItemEquiped(club)) p.EquipItem(club);
-                _b.App.Frames(2);
+                PutAway(p, hammer, "$item_wood");
             }
         }
 
@@ -436,13 +430,7 @@ namespace GalbeBex.Tests
                 if (placed != null) ZNetScene.instance.Destroy(placed);
                 UI.RaldavexBuildPicker.Close();
                 if (favs != null) p.m_customData["vo_bfav"] = favs; else p.m_customData.Remove("vo_bfav");
-                _b.App.Frames(20);
-                p.UnequipItem(hammer, false);
-                inv.RemoveItem(hammer);
-                foreach (string n in new[] { "$item_wood", "$item_stone" }) inv.RemoveItem(n, inv.CountItems(n), -1, true);
-                var club = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
-                if (!p.IsItemEquiped(club)) p.EquipItem(club);
-                _b.App.Frames(2);
+                PutAway(p, hammer, "$item_wood", "$item_stone");
             }
         }
 
@@ -619,14 +607,21 @@ namespace GalbeBex.Tests
                 if (placed != null) ZNetScene.instance.Destroy(placed);
                 UI.RaldavexBuildPicker.Close();
                 GUIUtility.keyboardControl = 0;
-                _b.App.Frames(20);
-                p.UnequipItem(hammer, false);
-                inv.RemoveItem(hammer);
-                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood"), -1, true);
-                var club = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
-                if (!p.IsItemEquiped(club)) p.EquipItem(club);
-                _b.App.Frames(2);
+                PutAway(p, hammer, "$item_wood");
             }
+        }
+
+        /// <summary>Takes the hammer and the named items out of the pack again and puts the club back in hand.</summary>
+        void PutAway(Player p, ItemDrop.ItemData hammer, params string[] items)
+        {
+            _b.App.Frames(20);
+            Inventory inv = p.GetInventory();
+            p.UnequipItem(hammer, false);
+            inv.RemoveItem(hammer);
+            foreach (string n in items) inv.RemoveItem(n, inv.CountItems(n), -1, true);
+            var club = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
+            if (!p.IsItemEquiped(club)) p.EquipItem(club);
+            _b.App.Frames(2);
         }
     }
 }
