@@ -39,6 +39,14 @@ namespace GalbeBex.Tests
             return Player.m_localPlayer;
         }
 
+        /// <summary>Runs this host's frames at about real pace until COND holds, at most SECONDS; whether it holds.</summary>
+        public bool RunUntil(Func<bool> cond, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { App.Frames(1); System.Threading.Thread.Sleep(15); }
+            return cond();
+        }
+
         /// <summary>Starts a second host process that joins this test server as CHARACTER and runs SCRIPT's lines;
         /// its output lines go into OUTPUT, its data folder is DIR.</summary>
         public Process StartClient(string character, string script, List<string> output, out string dir)

@@ -187,21 +187,13 @@ namespace GalbeBex.Tests
             Pump();
             Assert.DoesNotContain(GuildClient.Mine.Pins, x => x.Id == pin.Id);
         }
-        /// <summary>Frames at about real time (a second host is playing) until cond holds or the time is up.</summary>
-        bool RunUntil(Func<bool> cond, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { _b.App.Frames(1); Thread.Sleep(15); }
-            return cond();
-        }
-
         string Seen(int mark, List<string> client) { lock (client) return string.Join("\n", _b.Since(mark).Concat(client)); }
 
         /// <summary>Invites NAME, sent again each second until the server has it on record (it knows a joining player's name a little later).</summary>
         void Invite(string name)
         {
             int frames = 0;
-            RunUntil(() =>
+            _b.RunUntil(() =>
             {
                 if (GuildClient.GuildInvites.Any(i => !i.IsApplication && i.PlayerName == name) || GuildClient.Mine.Members.Any(m => m.Name == name)) return true;
                 if (frames++ % 60 == 0) GuildClient.Send(Op.Invite, w => w.Write(name));
@@ -224,35 +216,35 @@ namespace GalbeBex.Tests
             {
                 using (Process proc = _b.StartClient("Mate", script, client, out dir))
                 {
-                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the mate did not join");
+                    Assert.True(_b.RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the mate did not join");
                     Invite("Mate");
-                    Assert.True(RunUntil(() => mate() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
-                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("hi from the mate")), 10), "no guild chat from the mate");
+                    Assert.True(_b.RunUntil(() => mate() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
+                    Assert.True(_b.RunUntil(() => _b.Since(mark).Any(l => l.Contains("hi from the mate")), 10), "no guild chat from the mate");
                     long pid = mate().PlayerId;
                     int rank = g.RankIndex(mate().RankId);
                     GuildClient.Send(Op.Promote, w => w.Write(pid));
-                    Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank - 1, 5), "no promotion");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank - 1, 5), "no promotion");
                     GuildClient.Send(Op.Demote, w => w.Write(pid));
-                    Assert.True(RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank, 5), "no demotion");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.RankIndex(mate().RankId) == rank, 5), "no demotion");
                     int said = _b.Mark;
                     GuildClient.Send(Op.Demote, w => w.Write(pid));
                     GuildClient.Send(Op.TransferLeader, w => w.Write(pid));
-                    Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == pid, 5), "no transfer");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.LeaderId == pid, 5), "no transfer");
                     // Once no longer leader, renaming is refused.
                     GuildClient.Send(Op.Rename, w => { w.Write("Not Allowed"); w.Write("NA"); });
                     Assert.Contains(_b.Since(said), l => l.Contains("Already at the lowest rank."));
                     Assert.Contains(_b.Since(said), l => l.Contains("Only the leader can rename the guild."));
                     // The host takes the lead back through the admin console, then kicks the mate.
                     _b.App.Line("/guildadmin leader " + GuildClient.Mine.Tag + " " + me.GetPlayerName());
-                    Assert.True(RunUntil(() => GuildClient.Mine.LeaderId == me.GetPlayerID(), 5), "guildadmin leader failed");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.LeaderId == me.GetPlayerID(), 5), "guildadmin leader failed");
                     NoCooldown(() => GuildClient.Send(Op.Kick, w => w.Write(pid)));
-                    Assert.True(RunUntil(() => mate() == null, 5), "no kick");
+                    Assert.True(_b.RunUntil(() => mate() == null, 5), "no kick");
                     // The kicked mate applies from its guild list; the host accepts the application.
-                    Assert.True(RunUntil(() => GuildClient.GuildInvites.Any(i => i.IsApplication && i.PlayerId == pid), 25), "no application");
+                    Assert.True(_b.RunUntil(() => GuildClient.GuildInvites.Any(i => i.IsApplication && i.PlayerId == pid), 25), "no application");
                     GuildClient.Send(Op.AcceptApplication, w => w.Write(pid));
-                    Assert.True(RunUntil(() => mate() != null, 5), "the application was not accepted");
+                    Assert.True(_b.RunUntil(() => mate() != null, 5), "the application was not accepted");
                     // Both online: the map tab shows the mate once and the host only as "You".
-                    Assert.True(RunUntil(() => GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 6), "no member positions");
+                    Assert.True(_b.RunUntil(() => GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 6), "no member positions");
                     GuildWindow.Open("map");
                     _b.App.Frames(3);
                     int shot = _b.Mark;
@@ -263,7 +255,7 @@ namespace GalbeBex.Tests
                     if (!proc.WaitForExit(40000)) proc.Kill(true);
                 }
                 // The mate logged off: its marker goes.
-                Assert.True(RunUntil(() => !GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 5), "a stale mate marker stayed");
+                Assert.True(_b.RunUntil(() => !GuildClient.MemberPositions.Any(m => m.Name == "Mate"), 5), "a stale mate marker stayed");
                 NoCooldown(() => GuildClient.Send(Op.Kick, w => w.Write(mate().PlayerId)));
                 Pump();
             }
@@ -299,33 +291,33 @@ namespace GalbeBex.Tests
             {
                 using (Process proc = _b.StartClient("Vassal", script, client, out dir))
                 {
-                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the vassal did not join");
+                    Assert.True(_b.RunUntil(() => _b.Since(mark).Any(l => l.Contains("joined from")), 30), "the vassal did not join");
                     Invite("Vassal");
-                    Assert.True(RunUntil(() => vassal() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
+                    Assert.True(_b.RunUntil(() => vassal() != null, 25), "the invite was not accepted\n" + Seen(mark, client));
                     long pid = vassal().PlayerId;
                     // Its rank may kick, promote and take up to 50 coins a day, but the leader outranks it.
                     rank = GuildClient.Mine.GetRank(vassal().RankId);
                     (perms, limit) = (rank.Perms, rank.DailyCoinLimit);
                     int id = rank.Id;
                     GuildClient.Send(Op.RankEdit, w => { w.Write(id); w.Write(rank.Name); w.Write((uint)(perms | Perm.Kick | Perm.Promote | Perm.VaultTakeCoins)); w.Write(50L); });
-                    Assert.True(RunUntil(() => GuildClient.Mine.GetRank(id).DailyCoinLimit == 50, 5), "no rank edit");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.GetRank(id).DailyCoinLimit == 50, 5), "no rank edit");
                     long treasury = GuildClient.Mine.Treasury;
                     asVassal(pid, Op.Kick, w => w.Write(me.GetPlayerID()));
                     asVassal(pid, Op.Promote, w => w.Write(me.GetPlayerID()));
                     asVassal(pid, Op.CoinWithdraw, w => w.Write(30L));
                     asVassal(pid, Op.CoinWithdraw, w => w.Write(30L));
-                    Assert.True(RunUntil(() => GuildClient.Mine.Treasury == treasury - 30, 5), "the first withdrawal failed");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.Treasury == treasury - 30, 5), "the first withdrawal failed");
                     Assert.Equal(me.GetPlayerID(), GuildClient.Mine.LeaderId);
-                    Assert.True(RunUntil(() => { lock (client) return client.Any(l => l.Contains("Your rank cannot place the guild banner.")); }, 15), "the banner was not refused");
+                    Assert.True(_b.RunUntil(() => { lock (client) return client.Any(l => l.Contains("Your rank cannot place the guild banner.")); }, 15), "the banner was not refused");
                     // The host's admin console renames the guild and back, then kicks the vassal.
                     _b.App.Line("/guildadmin rename " + tag + " AN Admin Named");
-                    Assert.True(RunUntil(() => GuildClient.Mine.Tag == "AN" && GuildClient.Mine.Name == "Admin Named", 5), "guildadmin rename failed");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.Tag == "AN" && GuildClient.Mine.Name == "Admin Named", 5), "guildadmin rename failed");
                     _b.App.Line("/guildadmin list");
-                    Assert.True(RunUntil(() => _b.Since(mark).Any(l => l.Contains("[AN] Admin Named — lvl " + GuildClient.Mine.Level + ", " + GuildClient.Mine.Members.Count + " members, leader " + me.GetPlayerName())), 5), "guildadmin list");
+                    Assert.True(_b.RunUntil(() => _b.Since(mark).Any(l => l.Contains("[AN] Admin Named — lvl " + GuildClient.Mine.Level + ", " + GuildClient.Mine.Members.Count + " members, leader " + me.GetPlayerName())), 5), "guildadmin list");
                     _b.App.Line("/guildadmin rename AN " + tag + " " + name);
-                    Assert.True(RunUntil(() => GuildClient.Mine.Tag == tag, 5), "guildadmin rename back failed");
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine.Tag == tag, 5), "guildadmin rename back failed");
                     _b.App.Line("/guildadmin kick " + tag + " Vassal");
-                    Assert.True(RunUntil(() => vassal() == null, 5), "guildadmin kick failed");
+                    Assert.True(_b.RunUntil(() => vassal() == null, 5), "guildadmin kick failed");
                     Assert.Contains(GuildClient.Mine.Log, e => e.Text.Contains("An admin renamed the guild to Admin Named [AN]."));
                     if (!proc.WaitForExit(40000)) proc.Kill(true);
                 }
@@ -447,15 +439,15 @@ namespace GalbeBex.Tests
             var pins = Entry("maxPins");
             int old = pins.Value;
             string cfg = Path.Combine(_b.App.Opt.Dir, "BepInEx", "config", "com.galbebex.cfg");
-            RunUntil(() => false, 1.5);
+            _b.RunUntil(() => false, 1.5);
             int mark = _b.Mark;
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("MaxGuildPins = " + old, "MaxGuildPins = 77"));
             try
             {
-                Assert.True(RunUntil(() => GuildClient.Rules.MaxGuildPins == 77, 10), "the edit was not picked up");
+                Assert.True(_b.RunUntil(() => GuildClient.Rules.MaxGuildPins == 77, 10), "the edit was not picked up");
                 Assert.Contains(_b.Since(mark), l => l.Contains("Guild rules reloaded from the config file."));
             }
-            finally { RunUntil(() => false, 1.2); pins.Value = old; GuildServer.Instance.ReloadRules(); }
+            finally { _b.RunUntil(() => false, 1.2); pins.Value = old; GuildServer.Instance.ReloadRules(); }
         }
         [Fact]
         public void TheLastMemberLeavingDisbandsAndGetsTheVaultAndTreasuryBack()
@@ -497,14 +489,14 @@ namespace GalbeBex.Tests
             {
                 using (Process proc = _b.StartClient("Rival", script, client, out dir))
                 {
-                    Assert.True(RunUntil(() => rival() != null, 40), "the rival guild was not founded");
+                    Assert.True(_b.RunUntil(() => rival() != null, 40), "the rival guild was not founded");
                     act(DiploAction.ProposeAlliance);
-                    Assert.True(RunUntil(() => rel() == Relation.Alliance, 20), "no alliance");
+                    Assert.True(_b.RunUntil(() => rel() == Relation.Alliance, 20), "no alliance");
                     act(DiploAction.BreakAlliance);
                     act(DiploAction.DeclareWar);
-                    Assert.True(RunUntil(() => rel() == Relation.War, 5), "no war");
+                    Assert.True(_b.RunUntil(() => rel() == Relation.War, 5), "no war");
                     act(DiploAction.OfferPeace);
-                    Assert.True(RunUntil(() => rel() != Relation.War, 20), "no peace");
+                    Assert.True(_b.RunUntil(() => rel() != Relation.War, 20), "no peace");
                     if (!proc.WaitForExit(30000)) proc.Kill(true);
                 }
             }

@@ -23,9 +23,8 @@ namespace GalbeBex.Tests
             string dir;
             using (Process proc = _b.StartClient("Visitor", ":wait 6\n/dm " + me.GetPlayerName() + " hi from the client\n:wait 1\n:quit\n", client, out dir))
             {
-                var clock = Stopwatch.StartNew();
                 // The in-test server runs its frames at about real time while the client plays its script.
-                while (!proc.HasExited && clock.Elapsed < TimeSpan.FromSeconds(90)) { _b.App.Frames(1); Thread.Sleep(15); }
+                _b.RunUntil(() => proc.HasExited, 90);
                 if (!proc.HasExited) proc.Kill(true);
                 proc.WaitForExit();
             }

@@ -470,8 +470,7 @@ namespace GalbeBex.Tests
                 respec.Value = keep + 277;
                 using (var proc = _b.StartClient("Pupil", ":wait 20\n:key press K\n:wait 1\n:screen\n:quit\n", client, out dir))
                 {
-                    var clock = System.Diagnostics.Stopwatch.StartNew();
-                    while (!proc.HasExited && clock.Elapsed.TotalSeconds < 60) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
+                    _b.RunUntil(() => proc.HasExited, 60);
                     if (!proc.HasExited) proc.Kill(true);
                 }
             }

@@ -199,13 +199,6 @@ namespace GalbeBex.Tests
             finally { inv.RemoveItem("$item_wood", inv.CountItems("$item_wood"), -1, true); }
         }
 
-        bool RunUntil(System.Func<bool> cond, double seconds)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
-            return cond();
-        }
-
         [Fact]
         public void ItemMenuGivesToTheOtherHostsPlayerOrDropsAtTheirFeetWhenFull()
         {
@@ -221,7 +214,7 @@ namespace GalbeBex.Tests
                 using (var proc = _b.StartClient("Bob", ":wait 8\n:give Stone 1490\n:wait 60\n", client, out dir))
                 {
                     Player bob() => Player.GetAllPlayers().FirstOrDefault(o => o.GetPlayerName() == "Bob");
-                    Assert.True(RunUntil(() => Said("gave 1490 Stone") && bob() != null, 40), "Bob did not fill his pack");
+                    Assert.True(_b.RunUntil(() => Said("gave 1490 Stone") && bob() != null, 40), "Bob did not fill his pack");
                     p.TeleportTo(bob().transform.position + Vector3.right * 3f, p.transform.rotation, true);
                     _b.App.Frames(2);
                     foreach (var (item, n, got) in new[] { ("Stone", 6, "received 6× Stone from Tester."), ("Wood", 13, "received 13× Wood from Tester (dropped: pack full).") })
@@ -235,7 +228,7 @@ namespace GalbeBex.Tests
                         _b.App.Line(":click Give");
                         Assert.False(inv.ContainsItem(it));
                         _b.App.Line(":key press Escape");
-                        Assert.True(RunUntil(() => Said(got), 10), got);
+                        Assert.True(_b.RunUntil(() => Said(got), 10), got);
                     }
                     proc.Kill(true);
                     proc.WaitForExit(10000);

@@ -101,20 +101,12 @@ namespace GalbeBex.Tests
 
         static int Count(List<string> output, string text) { lock (output) return output.Count(l => l.Contains(text)); }
 
-        /// <summary>Runs the test host's frames at real pace until COND holds, at most SECONDS.</summary>
-        bool Until(Func<bool> cond, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!cond() && clock.Elapsed.TotalSeconds < seconds) { _b.App.Frames(1); System.Threading.Thread.Sleep(15); }
-            return cond();
-        }
-
         /// <summary>The lines of the other host's next :screen.</summary>
         List<string> Screen(Process proc, List<string> output)
         {
             int n = Count(output, "[screen] windows:");
             Type(proc, ":screen");
-            Assert.True(Until(() => Count(output, "[screen] windows:") > n, 30), "no :screen");
+            Assert.True(_b.RunUntil(() => Count(output, "[screen] windows:") > n, 30), "no :screen");
             lock (output)
             {
                 int end = output.FindLastIndex(l => l.StartsWith("[screen] windows:")), start = end;
@@ -351,7 +343,7 @@ namespace GalbeBex.Tests
                 // A client with Epic Loot joins the test host, which has only Ravenview; a host runs without Ravenview.
                 c = Start(cli, out d1, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Modder", "--mods", "epicloot");
                 ps = Start(plain, out d2, "--server", "--world", "Plain", "--character", "Vera", "--port", port, "--no-ravenview");
-                Assert.True(Until(() => Count(cli, "[center] Your mods don't match the host's. Check BepInEx/LogOutput.log") == 1, 60), string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => Count(cli, "[center] Your mods don't match the host's. Check BepInEx/LogOutput.log") == 1, 60), string.Join("\n", cli));
                 Assert.Equal(1, Count(cli, "You have, the host doesn't: Epic Loot 0.10.7"));
 
                 // Back in the main menu (past the EULA of its new folder) the warning is a modal; OK dismisses it.
@@ -364,11 +356,11 @@ namespace GalbeBex.Tests
                 Assert.Contains(menu, l => l.Contains("\"Join game\""));
                 Assert.DoesNotContain(menu, l => l.Contains("mods don't match"));
 
-                Assert.True(Until(() => Count(plain, "I HAVE ARRIVED!") > 0, 60), string.Join("\n", plain));
+                Assert.True(_b.RunUntil(() => Count(plain, "I HAVE ARRIVED!") > 0, 60), string.Join("\n", plain));
                 pc = Start(plainCli, out d3, "--connect", "127.0.0.1:" + port, "--character", "Cid");
-                Assert.True(Until(() => Count(plainCli, "ZNet: connected to the server") > 0, 60), string.Join("\n", plainCli));
+                Assert.True(_b.RunUntil(() => Count(plainCli, "ZNet: connected to the server") > 0, 60), string.Join("\n", plainCli));
                 var clock = Stopwatch.StartNew();
-                Assert.True(Until(() => Count(plainCli, "[center] The host isn't running Ravenview: levels, guilds and parties won't work here") == 1, 60), string.Join("\n", plainCli));
+                Assert.True(_b.RunUntil(() => Count(plainCli, "[center] The host isn't running Ravenview: levels, guilds and parties won't work here") == 1, 60), string.Join("\n", plainCli));
                 Assert.True(clock.Elapsed.TotalSeconds > 15, "told after " + clock.Elapsed.TotalSeconds + " s");
                 Assert.Equal(1, Count(plainCli, "Mod check: the host didn't send a mod list; it isn't running Ravenview."));
                 Assert.Equal(0, Count(plain, "Ravenview"));
@@ -390,7 +382,7 @@ namespace GalbeBex.Tests
                 _b.App.Line(":key press P");
                 _b.App.Line(":click Players");
                 _b.App.Line(":click Hilde");
-                Assert.True(Until(() => SocialClient.Viewing != null && SocialClient.Viewing.Name == "Hilde", 10));
+                Assert.True(_b.RunUntil(() => SocialClient.Viewing != null && SocialClient.Viewing.Name == "Hilde", 10));
                 _b.App.Frames(2);
                 _b.App.Line(":click Invite");
                 _b.App.Line(":key press Escape");
@@ -398,19 +390,19 @@ namespace GalbeBex.Tests
             try
             {
                 c = Start(cli, out dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Hilde");
-                Assert.True(Until(() => SocialClient.Online.Any(o => o.Name == "Hilde") && Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Hilde"), 60), string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => SocialClient.Online.Any(o => o.Name == "Hilde") && Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Hilde"), 60), string.Join("\n", cli));
                 Assert.Equal(1, Count(cli, "Mod check: same mods as the host."));
                 Player hilde = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Hilde");
                 me.TeleportTo(hilde.transform.position + new Vector3(0f, 0f, -6f), Quaternion.identity, false);
 
                 Invite();
-                Assert.True(Until(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 0, 20), string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 0, 20), string.Join("\n", cli));
                 Type(c, ":wait 1", ":key press P", ":click Party", ":wait 1", ":click Decline");
-                Assert.True(Until(() => _b.Since(mark).Contains("[topleft] Hilde declined your party invite."), 20), string.Join("\n", _b.Since(mark)) + "\n----\n" + string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => _b.Since(mark).Contains("[topleft] Hilde declined your party invite."), 20), string.Join("\n", _b.Since(mark)) + "\n----\n" + string.Join("\n", cli));
                 Invite();
-                Assert.True(Until(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 1, 20));
+                Assert.True(_b.RunUntil(() => Count(cli, "Tester invited you to a party · open Social (P) to join") > 1, 20));
                 Type(c, ":wait 1", ":click Join", ":wait 1", ":key press Escape", ":hurt 10");
-                Assert.True(Until(() => SocialClient.Party != null && SocialClient.Party.Members.Count == 2 && hilde.GetHealth() < hilde.GetMaxHealth() - 5f, 20));
+                Assert.True(_b.RunUntil(() => SocialClient.Party != null && SocialClient.Party.Members.Count == 2 && hilde.GetHealth() < hilde.GetMaxHealth() - 5f, 20));
 
                 // The client's HUD card of the host: name and distance.
                 List<string> screen = Screen(c, cli);
@@ -425,7 +417,7 @@ namespace GalbeBex.Tests
                     var bar = drawn.Skip(at + 1).Where(d => at >= 0 && d.Kind == "texture" && Math.Abs(d.Rect.x - drawn[at].Rect.x) < 1f).Take(2).ToList();
                     return bar.Count == 2 ? bar[1].Rect.width / bar[0].Rect.width : -1f;
                 }
-                Assert.True(Until(() => hilde.GetHealth() < hilde.GetMaxHealth() - 5f && Math.Abs(Filled() - hilde.GetHealth() / hilde.GetMaxHealth()) < 0.01f, 10), Filled() + " " + hilde.GetHealth());
+                Assert.True(_b.RunUntil(() => hilde.GetHealth() < hilde.GetMaxHealth() - 5f && Math.Abs(Filled() - hilde.GetHealth() / hilde.GetMaxHealth()) < 0.01f, 10), Filled() + " " + hilde.GetHealth());
             }
             finally { End(c, dir); SocialClient.Send(SOp.Leave); _b.App.Wait(1.2f); }
         }
@@ -446,29 +438,29 @@ namespace GalbeBex.Tests
                 {
                     me.GetInventory().AddItem("Coins", 500, 1, 0, 0, ""); me.GetInventory().AddItem("Coins", 500, 1, 0, 0, "");
                     GuildClient.Create("Test Guild", "TG", 0x3366CC, GuildClient.Rules.EmblemList[0]);
-                    Assert.True(Until(() => GuildClient.Mine != null, 10));
+                    Assert.True(_b.RunUntil(() => GuildClient.Mine != null, 10));
                 }
                 // The other player founds a guild in its window.
                 c = Start(cli, out dir, "--connect", "127.0.0.1:" + _b.App.Opt.Port, "--character", "Ulf");
-                Assert.True(Until(() => Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Ulf"), 60), string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Ulf"), 60), string.Join("\n", cli));
                 Player ulf = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Ulf");
                 me.TeleportTo(ulf.transform.position + new Vector3(0f, 0f, -5f), Quaternion.identity, false);
                 Type(c, ":give Coins 2000", ":key press F9", ":wait 1", ":mouse click 320 368", ":type Wolf Band", ":mouse click 100 458", ":type WB", ":click Found guild", ":wait 1", ":key press Escape");
-                Assert.True(Until(() => theirs() != null, 30), string.Join("\n", cli));
+                Assert.True(_b.RunUntil(() => theirs() != null, 30), string.Join("\n", cli));
                 _b.App.Frames(2);
                 Assert.False(Drawn("PvP"));
 
                 GuildClient.Send(Op.Diplomacy, w => { w.Write(theirs().Id); w.Write((int)DiploAction.DeclareWar); });
-                Assert.True(Until(() => me.IsPVPEnabled() && ulf.IsPVPEnabled(), 20));
+                Assert.True(_b.RunUntil(() => me.IsPVPEnabled() && ulf.IsPVPEnabled(), 20));
                 Assert.Contains("[center] Your guild is at war: PvP is on", _b.Since(mark));
-                Assert.True(Until(() => Count(cli, "[center] Your guild is at war: PvP is on") == 1, 10));
+                Assert.True(_b.RunUntil(() => Count(cli, "[center] Your guild is at war: PvP is on") == 1, 10));
                 UI.Pvp.Toggle(me);                                  // the shell header's switch
                 Assert.True(me.IsPVPEnabled());
                 Assert.Contains("[center] Your guild is at war: PvP stays on", _b.Since(mark));
 
                 // Peace (their guild disbanded): mine goes off, the other player's stays on and wears the badge.
                 _b.App.Line("/guildadmin disband WB");
-                Assert.True(Until(() => theirs() == null, 10));
+                Assert.True(_b.RunUntil(() => theirs() == null, 10));
                 me.SetPVP(false);
                 _b.App.Frames(2);
                 Assert.Single(EngineHost.LastRepaint, d => d.Text == "PvP");
@@ -485,7 +477,7 @@ namespace GalbeBex.Tests
                     int old = cd.Value;
                     cd.Value = 0; GuildServer.Instance.ReloadRules();
                     GuildClient.Send(Op.Leave);
-                    Until(() => GuildClient.Mine == null, 10);
+                    _b.RunUntil(() => GuildClient.Mine == null, 10);
                     cd.Value = old; GuildServer.Instance.ReloadRules();
                 }
                 _b.App.Wait(1.2f);
