@@ -56,7 +56,7 @@ namespace EpicLoot
                 {
                     var d = m.Def(e);
                     float step = 1f + 0.5f * (int)m.Rarity;
-                    string text = d != null ? d.Describe(e.Value) : e.Type + " " + e.Value.ToString(CultureInfo.InvariantCulture);
+                    string text = m.Describe(e);
                     string detail = d != null ? string.Format(CultureInfo.InvariantCulture, "range {0:0}–{1:0}", d.Min * step, d.Max * step) : "";
                     return "{\"Text\":" + Str(text) + ",\"Detail\":" + Str(detail) + ",\"Marker\":" + Str("Rarity") + "}";
                 })));

@@ -77,7 +77,7 @@ namespace EpicLoot
             var m = PlainTooltip ? null : MagicItem.Get(item);
             if (m == null) return;
             __result += "\n<color=" + MagicItem.RarityColors[(int)m.Rarity] + ">" + m.Rarity + "</color>";
-            foreach (var e in m.Effects) __result += "\n" + (m.Def(e) != null ? m.Def(e).Describe(e.Value) : e.Type);
+            foreach (var e in m.Effects) __result += "\n" + m.Describe(e);
         }
 
         /// <summary>Haldor's store comes with the merchant's window beside it.</summary>

@@ -127,6 +127,13 @@ namespace EpicLoot
 
         public MagicEffectDef Def(MagicEffect e) { return Defs.FirstOrDefault(d => d.Type == e.Type); }
 
+        /// <summary>The effect's line, e.g. "+5% damage"; its type and value where no definition names it.</summary>
+        public string Describe(MagicEffect e)
+        {
+            var d = Def(e);
+            return d != null ? d.Describe(e.Value) : e.Type + " " + e.Value.ToString(CultureInfo.InvariantCulture);
+        }
+
         public string DisplayName(ItemDrop.ItemData it)
         {
             var first = Effects.Count > 0 ? Def(Effects[0]) : null;

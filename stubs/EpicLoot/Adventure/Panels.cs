@@ -321,7 +321,7 @@ namespace EpicLoot.Crafting
             string color = m != null ? MagicItem.RarityColors[(int)m.Rarity] : null;
             NameText.text = (color != null ? "<color=" + color + ">" : "") + UiBuild.Loc(m != null ? m.DisplayName(item) : item.m_shared.m_name)
                 + (color != null ? "</color>" : "");
-            Description.text = m != null ? m.Rarity + ": " + string.Join(", ", m.Effects.Select(e => m.Def(e).Describe(e.Value))) : UiBuild.Loc(item.m_shared.m_description);
+            Description.text = m != null ? m.Rarity + ": " + string.Join(", ", m.Effects.Select(m.Describe)) : UiBuild.Loc(item.m_shared.m_description);
             Color c = default(Color);
             bool shown = color != null && ColorUtility.TryParseHtmlString(color, out c);
             MagicBG.enabled = shown;

@@ -250,7 +250,7 @@ namespace EpicLoot_UnityLib
             var m = MagicItem.Enchant(item, Chosen, Rng);
             UiBuild.Message("Enchanted: " + UiBuild.Loc(m.DisplayName(item)) + " (" + m.Rarity + ")");
             EpicLoot.EpicLoot.Log.LogInfo("Enchanted " + item.m_shared.m_name + " as " + m.Rarity + ": "
-                + string.Join(", ", m.Effects.Select(e => m.Def(e).Describe(e.Value))));
+                + string.Join(", ", m.Effects.Select(m.Describe)));
         }
     }
 
