@@ -316,6 +316,10 @@ namespace GalbeBex.Tests
             _b.App.Line("/s Hail the guild");
             _b.App.Frames(5);
             Assert.Contains(_b.Since(mark), l => l.StartsWith("[chat]") && l.Contains(tag) && l.ToLowerInvariant().Contains("hail the guild"));
+            if (p.InPlaceMode()) p.UnequipItem(p.GetRightItem());     // the overlay is hidden while building
+            _b.App.Frames(2);
+            string overlay = "[" + GuildClient.Mine.Tag + "] " + p.GetPlayerName() + " shouts: Hail the guild";
+            Assert.Contains(EngineHost.LastRepaint, d => d.Text != null && d.Text.Contains(overlay));   // the chat overlay
 
             bool hud = UI.UiConfig.NocturneHud.Value;
             UI.UiConfig.NocturneHud.Value = false;

@@ -56,7 +56,7 @@ namespace GalbeBex.Tests
                 if (Drawn("Accept") && DrawnPart("End user license")) _b.App.Line(":click Accept");
             }
             if (!Drawn("Continue")) _b.App.Line(":key press Escape");
-            _b.App.Line(":key press Escape");     // back to the worlds: a panel left open in an earlier start scene has no game panel under it
+            _b.App.Line(":key press Escape");     // back to the worlds from a panel left open in an earlier start scene
             Assert.True(Drawn("Join game") && Drawn("Continue"), "main menu not up");
         }
 
@@ -328,9 +328,7 @@ namespace GalbeBex.Tests
                 Click("OK");
                 Assert.Null(UI.ModCheck.Warning);
                 Assert.False(Drawn("Your mods don't match the host's"));
-                _b.App.Line(":key press Escape");                       // back to the worlds, then the join panel anew
-                Click("Join game");
-                Click("Recent");                                         // the direct connect put the host on the list
+                Click("Recent");                                         // the join panel is still open                                         // the direct connect put the host on the list
                 Click("127.0.0.1:" + port);
                 _b.App.Line(":click Join");
                 EnterPassword("fjell77");

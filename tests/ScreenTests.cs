@@ -38,6 +38,16 @@ namespace GalbeBex.Tests
             Assert.True(Drawn("Wood x3"), Dump());
             Assert.True(Drawn("Health") && Drawn("Stamina") && Drawn("MEADOWS"));
             Assert.True(Drawn("Pack") && Drawn("Build"));
+            // Under the crosshair: the name and action of what the player looks at.
+            Player p = Player.m_localPlayer;
+            var chest = Object.Instantiate(Catalogue.GetPrefab("piece_chest_wood"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            try
+            {
+                _b.App.Line(":face piece_chest_wood");
+                _b.App.Frames(3);
+                Assert.True(Drawn("Open") && Drawn("Chest"), Dump());
+            }
+            finally { Object.Destroy(chest); }
         }
 
         [Fact]

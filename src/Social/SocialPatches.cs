@@ -128,18 +128,16 @@ internal static class SocialPatches
         });
     }
 
-    // World events, shouts and whispers show up in the chat stream.
+    // World events, shouts and whispers show up in the chat stream. Every chat line reaches this
+    // overload with the name it is shown under, a guild member's [TAG] included.
     [HarmonyPatch(typeof(Terminal), "AddString",
-        new[] { typeof(Splatform.PlatformUserID), typeof(string), typeof(Talker.Type), typeof(bool) })]
+        new[] { typeof(string), typeof(string), typeof(Talker.Type), typeof(bool) })]
     [HarmonyPostfix]
-    static void WorldLine(Terminal __instance, Splatform.PlatformUserID user, string text,
-                          Talker.Type type, bool __runOriginal)
+    static void WorldLine(Terminal __instance, string user, string text, Talker.Type type)
     {
-        // Lines are mirrored only when the original AddString ran, and only for the chat window,
-        // not the console.
-        if (!__runOriginal || !(__instance is Chat)) return;
-        string name = "";
-        if (ZNet.TryGetPlayerByPlatformUserID(user, out ZNet.PlayerInfo info)) name = info.m_name;
+        // Lines are mirrored only for the chat window, not the console.
+        if (!(__instance is Chat)) return;
+        string name = user;
         // With no known sender name the text is shown without a tag.
         string tag = string.IsNullOrEmpty(name) ? "" :
             type == Talker.Type.Shout ? "<color=#e3b47a>" + name + "</color> shouts: " :

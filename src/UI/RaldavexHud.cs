@@ -660,7 +660,10 @@ namespace GalbeBex.UI
         static void Interact(Player p, float W, float H)
         {
             string hover;
-            try { hover = p.GetHoverText(); } catch { return; }
+            var ho = p.GetHoverObject();
+            var h = ho != null ? ho.GetComponentInParent<Hoverable>() : null;
+            if (h == null) return;
+            try { hover = h.GetHoverText(); } catch { return; }
             if (string.IsNullOrEmpty(hover)) return;
 
             var lines = StripTags(Localization.instance != null ? Localization.instance.Localize(hover) : hover)

@@ -1518,6 +1518,8 @@ namespace GalbeBex.UI
 
         private static void DrawJoin(Rect r)
         {
+            // A join panel left open in an earlier start scene opens the game's panel under it anew.
+            if (!On(Get<object>(F_startPanel))) OpenJoin();
             ServerListGui g = SLG();
             IList lists = g != null ? Lists(g) : null;
             int n = lists != null ? lists.Count : 0;

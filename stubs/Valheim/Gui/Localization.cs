@@ -1,4 +1,4 @@
-// Stand-in for the game's Localization: replaces $tokens in text from a small English table.
+// Stand-in for the game's Localization: replaces $tokens in text from a small English table, $KEY_ tokens with bound keys.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
@@ -50,8 +50,11 @@ public partial class Localization
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
+        // $KEY_Name is the key bound to the button Name, as the game shows it.
         return s_token.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t
-            : Catalogue.EnglishNames.TryGetValue(m.Value, out t) ? t : "[" + m.Groups[1].Value + "]");
+            : Catalogue.EnglishNames.TryGetValue(m.Value, out t) ? t
+            : m.Groups[1].Value.StartsWith("KEY_") ? GetBoundKeyString(m.Groups[1].Value.Substring(4))
+            : "[" + m.Groups[1].Value + "]");
     }
 
     /// <summary>Localizes text, then puts words[i] (localized) where $1, $2 ... stand.</summary>
