@@ -337,7 +337,9 @@ namespace GalbeBex.Tests
             inv.AddItem("Wood", 5, 1, 0, 0L, "", false, true);
             inv.AddItem("Stone", 4, 1, 0, 0L, "", false, true);
             var club = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
-            club.m_durability = 40f;
+            if (!p.IsItemEquiped(club)) p.EquipItem(club);
+            for (int i = 0; i < 3; i++) _b.App.Line(":attack");     // each swing wears the club
+            Assert.True(club.m_durability < club.GetMaxDurability());
             var bench = Object.Instantiate(Catalogue.GetPrefab("piece_workbench"), p.transform.position + p.transform.forward * 2f, Quaternion.identity).GetComponent<CraftingStation>();
             try
             {

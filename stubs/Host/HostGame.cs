@@ -18,9 +18,17 @@ namespace Host
             WatchTopLeft();
             if (Opt.Port == 0) Opt.Port = FreePort();
             ZNet.m_hostPort = Opt.Port;
-            FejdStartup.HostLoadMainScene = profile => EnterWorld();
+            // The start scene stays up over the world scene's loading (it ends itself once the world is in).
+            FejdStartup.HostLoadMainScene = profile => { UnityEngine.Object.DontDestroyOnLoad(FejdStartup.instance.gameObject); EnterWorld(); };
             // Leaving a world saves it (the server's part) before the start scene comes back.
-            Game.m_onLogout = () => { if (ZNet.instance != null) ZNet.instance.Save(true); EngineHost.UnloadScene(); _netGo = null; GuiScenes.CreateStartScene(); };
+            Game.m_onLogout = () =>
+            {
+                if (ZNet.instance != null) ZNet.instance.Save(true);
+                EngineHost.UnloadScene();
+                if (FejdStartup.instance != null) UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
+                _netGo = null;
+                GuiScenes.CreateStartScene();
+            };
             if (Opt.Server || Opt.Connect != null) StartWorld();
             else GuiScenes.CreateStartScene();
         }

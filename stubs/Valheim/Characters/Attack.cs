@@ -60,6 +60,7 @@ public partial class Attack
         if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
         character.UseStamina(stamina);
         if (m_attackEitr > 0f) character.UseEitr(m_attackEitr);
+        if (weapon.m_shared.m_useDurability && character.IsPlayer()) weapon.m_durability -= weapon.m_shared.m_useDurabilityDrain;
         m_time = 0f;
         m_triggered = false;
         m_done = false;

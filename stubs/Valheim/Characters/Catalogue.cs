@@ -73,6 +73,13 @@ public static partial class Catalogue
         return d;
     }
 
+    // The game's icons are art that isn't here: a blank sprite stands in for one.
+    static Sprite BlankIcon(string name)
+    {
+        var tex = new Texture2D(32, 32) { name = name };
+        return Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+    }
+
     static HitData.DamageTypes Dmg(float blunt = 0, float slash = 0, float pierce = 0, float chop = 0, float pickaxe = 0, float fire = 0, float lightning = 0)
     {
         return new HitData.DamageTypes { m_blunt = blunt, m_slash = slash, m_pierce = pierce, m_chop = chop, m_pickaxe = pickaxe, m_fire = fire, m_lightning = lightning };
@@ -305,6 +312,7 @@ public static partial class Catalogue
         belt.m_itemData.m_shared.m_useDurability = false;
         ItemDrop hammer = Item("Hammer", "Hammer", IT.Tool, 2f);
         hammer.m_itemData.m_shared.m_skillType = ST.None;
+        hammer.m_itemData.m_shared.m_useDurability = true;
         foreach (string hair in new[] { "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2" })
             Item(hair, hair, IT.Customization, 0f);
 
@@ -323,17 +331,20 @@ public static partial class Catalogue
         rested.m_tooltip = "Health and stamina regenerate faster.";
         rested.m_staminaRegenMultiplier = 1.5f;
         rested.m_healthRegenMultiplier = 1.5f;
+        rested.m_icon = BlankIcon(rested.name);
         s_effects.Add(rested);
         SE_Stats tared = ScriptableObject.CreateInstance<SE_Stats>();
         tared.name = "Tared";
         tared.m_name = Token("se", "tared_name", "Tarred");
         tared.m_ttl = 120f;
         tared.m_speedModifier = -0.2f;
+        tared.m_icon = BlankIcon(tared.name);
         s_effects.Add(tared);
         SE_Stats strength = ScriptableObject.CreateInstance<SE_Stats>();
         strength.name = "BeltStrength";
         strength.m_name = Token("se", "beltstrength_name", "Megingjord");
         strength.m_addMaxCarryWeight = 150f;
+        strength.m_icon = BlankIcon(strength.name);
         s_effects.Add(strength);
         belt.m_itemData.m_shared.m_equipStatusEffect = strength;
         SE_Stats power = ScriptableObject.CreateInstance<SE_Stats>();
@@ -341,6 +352,7 @@ public static partial class Catalogue
         power.m_name = Token("se", "eikthyr_name", "Eikthyr");
         power.m_ttl = 300f;
         power.m_jumpStaminaUseModifier = -0.6f;
+        power.m_icon = BlankIcon(power.name);
         s_effects.Add(power);
 
         // Creatures.

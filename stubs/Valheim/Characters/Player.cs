@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input and save data.
+// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input, look and save data.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -19,7 +19,7 @@ public partial class Player : Humanoid
         public bool CanEatAgain() { return m_time < m_item.m_shared.m_foodBurnTime / 2f; }
     }
 
-    const int SaveVersion = 1;
+    const int SaveVersion = 2;
 
     public static Player m_localPlayer;
     static readonly List<Player> s_players = new List<Player>();
@@ -83,6 +83,12 @@ public partial class Player : Humanoid
     float m_placeRotationDegrees = 22.5f;
     StatusEffect m_guardianSE;
     float m_guardianPowerCooldown;
+    // The look chosen in the character creator: body model, hair and beard items, skin and hair colour.
+    int m_modelIndex;
+    string m_hairItem = "";
+    string m_beardItem = "";
+    Vector3 m_skinColor = Vector3.one;
+    Vector3 m_hairColor = Vector3.one;
 
     public bool PlacementCostDisabled => m_noPlacementCost;
 
@@ -176,6 +182,22 @@ public partial class Player : Humanoid
     }
 
     public override string GetHoverText() { return GetPlayerName(); }
+
+    public void SetPlayerModel(int index) { m_modelIndex = index; }
+
+    public int GetPlayerModel() { return m_modelIndex; }
+
+    public void SetHair(string hair) { m_hairItem = hair ?? ""; }
+
+    public string GetHair() { return m_hairItem; }
+
+    public void SetBeard(string beard) { m_beardItem = beard ?? ""; }
+
+    public string GetBeard() { return m_beardItem; }
+
+    public void SetSkinColor(Vector3 color) { m_skinColor = color; }
+
+    public void SetHairColor(Vector3 color) { m_hairColor = color; }
 
     public override string GetHoverName() { return GetPlayerName(); }
 
@@ -815,8 +837,10 @@ public partial class Player : Humanoid
         WearNTear wnt = go.GetComponent<WearNTear>();
         if (wnt != null) wnt.OnPlaced();
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 1);
+        DrainTool();
         if (m_placeEffect != null) m_placeEffect.Create(pos, rot, go.transform, 1f, -1, ZDOID.None);
         if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.Builds);
+        if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.BuiltPieces);
         Message(MessageHud.MessageType.TopLeft, "$msg_placed " + piece.m_name);
         return true;
     }
@@ -838,7 +862,15 @@ public partial class Player : Humanoid
         if (m_removeEffects != null) m_removeEffects.Create(piece.transform.position, Quaternion.identity, null, 1f, -1, ZDOID.None);
         m_hoveringPiece = null;
         m_hovering = null;
+        DrainTool();
         return true;
+    }
+
+    // Each placement or removal wears the building tool in hand.
+    void DrainTool()
+    {
+        ItemDrop.ItemData tool = GetRightItem();
+        if (InPlaceMode() && tool != null && tool.m_shared.m_useDurability) tool.m_durability -= tool.m_shared.m_useDurabilityDrain;
     }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
@@ -941,6 +973,11 @@ public partial class Player : Humanoid
         var skills = new ZPackage();
         if (m_skills != null) m_skills.Save(skills);
         pkg.Write(skills);
+        pkg.Write(m_beardItem);
+        pkg.Write(m_hairItem);
+        pkg.Write(m_skinColor);
+        pkg.Write(m_hairColor);
+        pkg.Write(m_modelIndex);
     }
 
     public void Load(ZPackage pkg)
@@ -975,6 +1012,14 @@ public partial class Player : Humanoid
         }
         ZPackage skills = pkg.ReadPackage();
         if (m_skills != null) m_skills.Load(skills);
+        if (version >= 2)
+        {
+            SetBeard(pkg.ReadString());
+            SetHair(pkg.ReadString());
+            SetSkinColor(pkg.ReadVector3());
+            SetHairColor(pkg.ReadVector3());
+            SetPlayerModel(pkg.ReadInt());
+        }
         UpdateFood(0f, true);
         SetMaxHealth(Mathf.Max(maxHealth, m_baseHP));
         SetHealth(health > 0f ? health : GetMaxHealth());

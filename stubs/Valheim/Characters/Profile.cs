@@ -203,7 +203,7 @@ public static partial class SaveSystem
     }
 }
 
-// The character creator's look controls: body model, hair and beard choices, skin and hair colour sliders.
+// The character creator's look controls: body model, hair and beard choices, skin and hair colour sliders, put on the start scene's preview player.
 public partial class PlayerCustomizaton : MonoBehaviour
 {
     public Color m_skinColor0 = new Color(1f, 0.85f, 0.7f);
@@ -218,9 +218,6 @@ public partial class PlayerCustomizaton : MonoBehaviour
 
     List<ItemDrop> m_hairs = new List<ItemDrop>();
     List<ItemDrop> m_beards = new List<ItemDrop>();
-    int m_model;
-    int m_hairIndex;
-    int m_beardIndex;
 
     public void Awake()
     {
@@ -236,19 +233,43 @@ public partial class PlayerCustomizaton : MonoBehaviour
         }
     }
 
-    public int GetPlayerModel() { return m_model; }
+    Player GetPlayer() { FejdStartup f = GetComponentInParent<FejdStartup>(); return f != null ? f.GetPreviewPlayer() : null; }
 
-    public void SetPlayerModel(int index) { m_model = Mathf.Clamp(index, 0, 1); }
+    // The sliders' colours go on the preview player every frame.
+    void Update()
+    {
+        Player player = GetPlayer();
+        if (player == null) return;
+        Color skin = Color.Lerp(m_skinColor0, m_skinColor1, m_skinHue.value);
+        player.SetSkinColor(new Vector3(skin.r, skin.g, skin.b));
+        Color hair = Color.Lerp(m_hairColor0, m_hairColor1, m_hairTone.value) * Mathf.Lerp(m_hairMinLevel, m_hairMaxLevel, m_hairLevel.value);
+        player.SetHairColor(new Vector3(hair.r, hair.g, hair.b));
+    }
 
-    void SetHair(int index) { m_hairIndex = m_hairs.Count == 0 ? 0 : Mathf.Clamp(index, 0, m_hairs.Count - 1); }
+    public int GetPlayerModel() { Player player = GetPlayer(); return player != null ? player.GetPlayerModel() : 0; }
 
-    void SetBeard(int index) { m_beardIndex = m_beards.Count == 0 ? 0 : Mathf.Clamp(index, 0, m_beards.Count - 1); }
+    // The second body has no beard.
+    public void SetPlayerModel(int index)
+    {
+        Player player = GetPlayer();
+        if (player == null) return;
+        player.SetPlayerModel(Mathf.Clamp(index, 0, 1));
+        if (index == 1) player.SetBeard("BeardNone");
+    }
 
-    int GetHairIndex() { return m_hairIndex; }
+    void SetHair(int index)
+    {
+        Player player = GetPlayer();
+        if (player != null && m_hairs.Count > 0) player.SetHair(m_hairs[Mathf.Clamp(index, 0, m_hairs.Count - 1)].gameObject.name);
+    }
 
-    int GetBeardIndex() { return m_beardIndex; }
+    void SetBeard(int index)
+    {
+        Player player = GetPlayer();
+        if (player != null && m_beards.Count > 0) player.SetBeard(m_beards[Mathf.Clamp(index, 0, m_beards.Count - 1)].gameObject.name);
+    }
 
-    public string GetHair() { return m_hairs.Count > 0 ? m_hairs[m_hairIndex].gameObject.name : ""; }
+    int GetHairIndex() { Player player = GetPlayer(); return player != null ? Math.Max(0, m_hairs.FindIndex(d => d.gameObject.name == player.GetHair())) : 0; }
 
-    public string GetBeard() { return m_beards.Count > 0 ? m_beards[m_beardIndex].gameObject.name : ""; }
+    int GetBeardIndex() { Player player = GetPlayer(); return player != null ? Math.Max(0, m_beards.FindIndex(d => d.gameObject.name == player.GetBeard())) : 0; }
 }

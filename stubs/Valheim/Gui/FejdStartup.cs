@@ -16,6 +16,7 @@ public partial class FejdStartup : MonoBehaviour
     /// <summary>
     /// Host hook: the start scene hands over to the world scene (the game loads "main" here).
     /// ZNet.SetServer or ZNet.SetServerHost has been called; the argument is the chosen character.
+    /// The start scene stays up next to the world scene until the world is in (LoadMainSceneAsync ends it).
     /// </summary>
     public static Action<PlayerProfile> HostLoadMainScene;
 
@@ -143,7 +144,9 @@ public partial class FejdStartup : MonoBehaviour
     private void Start()
     {
         m_profiles = SaveSystem.GetAllPlayerProfiles();
-        m_profileIndex = 0;
+        // The character picked last time, saved in the prefs.
+        string selected = PlatformPrefs.GetString("profile");
+        m_profileIndex = Math.Max(0, m_profiles.FindIndex(p => p.GetFilename() == selected));
         UpdateWorldList(true);
         if (!EulaWindow.Accepted()) m_eulaWindow.gameObject.SetActive(true);
         ZNet.ConnectionStatus status = ZNet.GetConnectionStatus();
@@ -252,6 +255,8 @@ public partial class FejdStartup : MonoBehaviour
         }
         var profile = new PlayerProfile(filename);
         profile.SetName(name);
+        // The look made on the preview player is the new character's.
+        if (GetPreviewPlayer() != null) profile.SavePlayerData(GetPreviewPlayer());
         profile.SavePlayerToDisk();
         m_profiles = SaveSystem.GetAllPlayerProfiles();
         m_profileIndex = Math.Max(0, m_profiles.FindIndex(p => p.GetFilename() == filename));
@@ -263,24 +268,25 @@ public partial class FejdStartup : MonoBehaviour
     private void OnCharacterStart()
     {
         if (SelectedProfile() == null) return;
+        PlatformPrefs.SetString("profile", SelectedProfile().GetFilename());
         m_characterSelectScreen.SetActive(false);
         m_startGamePanel.SetActive(true);
         UpdateWorldList(true);
     }
 
-    /// <summary>The character preview: a player object at the character marker wearing the profile's data (none while a new character is made).</summary>
+    /// <summary>The character preview: a player object at the character marker wearing the profile's data (a new one, for the creator, without a profile).</summary>
     private void SetupCharacterPreview(PlayerProfile profile)
     {
         m_previewProfile = profile;
         if (m_playerInstance != null) { Destroy(m_playerInstance); m_playerInstance = null; }
-        if (profile == null) return;
         m_playerInstance = new GameObject("PlayerPreview");
         m_playerInstance.transform.SetParent(transform, false);
         m_playerInstance.transform.position = m_cameraMarkerCharacter.position + m_cameraMarkerCharacter.forward * 3f;
-        profile.LoadPlayerData(m_playerInstance.AddComponent<Player>());
+        Player player = m_playerInstance.AddComponent<Player>();
+        if (profile != null) profile.LoadPlayerData(player);
     }
 
-    private Player GetPreviewPlayer() => m_playerInstance != null ? m_playerInstance.GetComponent<Player>() : null;
+    public Player GetPreviewPlayer() => m_playerInstance != null ? m_playerInstance.GetComponent<Player>() : null;
 
     // ---------- worlds ----------
 
@@ -380,12 +386,28 @@ public partial class FejdStartup : MonoBehaviour
 
     private void LoadMainScene()
     {
-        m_mainMenu.SetActive(false);
-        m_startGamePanel.SetActive(false);
-        m_characterSelectScreen.SetActive(false);
         m_loading.SetActive(true);
         if (SelectedProfile() != null) Game.SetProfile(SelectedProfile().GetFilename());
-        HostLoadMainScene?.Invoke(SelectedProfile());
+        StartCoroutine(LoadMainSceneAsync(SelectedProfile()));
+    }
+
+    /// <summary>
+    /// The world scene loads from the next frame on while this scene stays up with its menu and m_loading; a client then
+    /// logs in to its server under m_pleaseWait. This scene goes once the world is in: the player spawned, or the join
+    /// failed or waits for its password (asked in the world scene).
+    /// </summary>
+    private IEnumerator LoadMainSceneAsync(PlayerProfile profile)
+    {
+        yield return null;
+        HostLoadMainScene?.Invoke(profile);
+        while (ZNet.instance != null && Player.m_localPlayer == null && ZNet.GetConnectionStatus() <= ZNet.ConnectionStatus.Connected && !ZNet.IsPasswordDialogShowing())
+        {
+            yield return new WaitForEndOfFrame();
+            if (ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.Connecting) continue;
+            m_loading.SetActive(false);
+            m_pleaseWait.SetActive(true);
+        }
+        Destroy(gameObject);
     }
 
     private void OnButtonSettings()

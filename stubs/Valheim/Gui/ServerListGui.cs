@@ -1,4 +1,4 @@
-// Stand-in for the game's join-server list (ServerListGui): favourite and recent servers kept in files, a filter, adding by address.
+// Stand-in for the game's join-server list (ServerListGui): favourite and recent servers kept in files, each with what its server registered with the matchmaking service, a filter, adding by address.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -22,12 +22,16 @@ public partial class ServerListEntryData
     public uint m_playerLimit = 10;
     public string m_serverName = "";
     public object m_gameVersion = "";
+    public bool m_hasMatchmakingData;
+    public bool m_passwordProtected;
+    public bool m_online;
+    public bool m_crossplay;
 
-    public bool IsPasswordProtected => false;
-    public bool HasMatchmakingData => false;
-    public bool IsOnline => false;
+    public bool IsPasswordProtected => m_passwordProtected;
+    public bool HasMatchmakingData => m_hasMatchmakingData;
+    public bool IsOnline => m_online;
     public bool IsUnjoinable => false;
-    public bool IsCrossplay => false;
+    public bool IsCrossplay => m_crossplay;
 }
 
 /// <summary>Servers kept as "host:port" lines in a file of the save folder.</summary>
@@ -73,7 +77,7 @@ public partial class FileServerList : IServerList
     {
         foreach (ServerJoinData d in m_servers)
             if (string.IsNullOrEmpty(Filter) || d.ToString().IndexOf(Filter, System.StringComparison.OrdinalIgnoreCase) >= 0)
-                output.Add(new ServerListEntryData { m_joinData = d, m_serverName = d.ToString() });
+                output.Add(ZPlayFabMatchmaking.GetServerData(d));
     }
 }
 

@@ -49,6 +49,7 @@ public partial class ZNet : MonoBehaviour
     private Vector3 m_referencePosition;
     private bool m_publicReferencePosition;
     private float m_playerListTimer;
+    private int m_registeredPlayers;
 
     /// <summary>Set before the ZNet component is created: host a world (server), or join one (client, see SetServerHost).</summary>
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
@@ -81,6 +82,7 @@ public partial class ZNet : MonoBehaviour
             {
                 try { m_hostSocket = new ZTcpListener(m_hostPort); }
                 catch (System.Net.Sockets.SocketException e) { Debug.LogError("ZNet: can't listen on port " + m_hostPort + ": " + e.Message); }
+                if (m_hostSocket != null) ZPlayFabMatchmaking.ServerStarted(m_hostPort, m_serverPassword != "");
                 ZSteamSocket.RegisterGlobalCallbacks();
                 ZSteamMatchmaking.Initialize();
                 ZSteamMatchmaking.instance.RegisterServer(m_serverName, m_serverPassword != "", m_publicServer, GetWorldName());
@@ -123,7 +125,7 @@ public partial class ZNet : MonoBehaviour
     {
         foreach (ZNetPeer peer in m_peers) peer.Dispose();
         m_peers.Clear();
-        if (m_hostSocket != null) m_hostSocket.Dispose();
+        if (m_hostSocket != null) { m_hostSocket.Dispose(); ZPlayFabMatchmaking.ServerStopped(m_hostPort); }
         if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
         if (ZDOMan.instance == m_zdoMan) ZDOMan.instance = null;
         if (instance == this) instance = null;
@@ -343,6 +345,12 @@ public partial class ZNet : MonoBehaviour
                 m_publicPosition = peer.m_publicRefPos,
                 m_position = peer.m_refPos
             });
+        }
+        // The matchmaking service shows how many are on an open server.
+        if (m_hostSocket != null && m_players.Count != m_registeredPlayers)
+        {
+            m_registeredPlayers = m_players.Count;
+            ZPlayFabMatchmaking.ServerPlayers(m_hostPort, m_registeredPlayers);
         }
     }
 
