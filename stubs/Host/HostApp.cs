@@ -19,7 +19,12 @@ namespace Host
         public Action<string> Out = System.Console.Out.WriteLine;
         public bool ConsoleLog = true;
 
-        public HostApp(Options opt) { Opt = opt; }
+        public HostApp(Options opt)
+        {
+            Opt = opt;
+            // One fixed step a frame, so the player controller (FixedUpdate) sees every frame's key presses.
+            Time.fixedDeltaTime = FrameTime;
+        }
 
         /// <summary>BepInEx's part: paths, log listener, then every [BepInPlugin] class of the plug-in assemblies.</summary>
         public void LoadPlugins(IEnumerable<Assembly> assemblies)
@@ -121,7 +126,7 @@ namespace Host
                     if (hit == null) { Out("[host] nothing drawn reads \"" + text + "\""); break; }
                     Click(hit.Rect.x + hit.Rect.width / 2, hit.Rect.y + hit.Rect.height / 2, 0);
                     break;
-                case "screen": Screen(a.Length > 1 && a[1].Equals("color", StringComparison.OrdinalIgnoreCase)); break;
+                case "screen": Screen(a.Skip(1).Any(w => Is(w, "color")), a.Skip(1).Any(w => Is(w, "all"))); break;
                 case "pad": Pad(a); break;
                 default:
                     if (!WorldLine(a)) Out("[host] unknown host line :" + line);
@@ -171,11 +176,16 @@ namespace Host
             Frames(2);
         }
 
-        /// <summary>Prints what the last Repaint drew: each text with its rect (and its colour), then the open windows.</summary>
-        public void Screen(bool colors = false)
+        /// <summary>Prints what the last Repaint drew: each text with its rect (and its colour), with all also each
+        /// texture (its name or type, its size, rect and tint), back to front; then the open windows.</summary>
+        public void Screen(bool colors = false, bool all = false)
         {
             foreach (DrawRecord d in EngineHost.LastRepaint)
-                if (!string.IsNullOrEmpty(d.Text) && d.Kind != "texture" && d.Kind != "background")
+                if (all && d.Texture != null && (d.Kind == "texture" || d.Kind == "background"))
+                    Out(string.Format(CultureInfo.InvariantCulture, "[screen] {0} {1} {2}x{3} @ {4:0},{5:0} {6:0}x{7:0} tint #{8}",
+                        d.Kind, d.Text.Length > 0 ? "\"" + d.Text + "\"" : "(" + d.Texture.GetType().Name + ")", d.Texture.width, d.Texture.height,
+                        d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, ColorUtility.ToHtmlStringRGBA(d.Color)));
+                else if (!string.IsNullOrEmpty(d.Text) && d.Kind != "texture" && d.Kind != "background")
                     Out(string.Format(CultureInfo.InvariantCulture, "[screen] {0} \"{1}\" @ {2:0},{3:0} {4:0}x{5:0}",
                         d.Kind, d.Text.Replace("\n", "\\n"), d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height)
                         + (colors ? " #" + ColorUtility.ToHtmlStringRGB(d.Color) : ""));

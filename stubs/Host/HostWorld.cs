@@ -69,6 +69,29 @@ namespace Host
             return name + (c.IsDead() ? " dead" : string.Format(CultureInfo.InvariantCulture, " health {0:0.#}/{1:0.#}", c.GetHealth(), c.GetMaxHealth())) + " at " + P(go.transform.position);
         }
 
+        /// <summary>The player's look: body (model index + 1), hair and beard items, skin and hair colour.</summary>
+        static string Look(Player p)
+        {
+            string Rgb(string field) { Vector3 c = HarmonyLib.Traverse.Create(p).Field(field).GetValue<Vector3>(); return "#" + ColorUtility.ToHtmlStringRGB(new Color(c.x, c.y, c.z)); }
+            return "body " + (p.GetPlayerModel() + 1) + ", hair " + p.GetHair() + " " + Rgb("m_hairColor") + ", beard " + p.GetBeard() + ", skin " + Rgb("m_skinColor");
+        }
+
+        /// <summary>The name plate the game's EnemyHud shows over c: its text as seen (rich-text tags left out) and
+        /// whether an emblem image is on it (shown with its sprite, or hidden); null when c has none.</summary>
+        static string Nameplate(Character c)
+        {
+            if (c == null || EnemyHud.instance == null) return null;
+            var huds = HarmonyLib.Traverse.Create(EnemyHud.instance).Field("m_huds").GetValue() as System.Collections.IDictionary;
+            if (huds == null || !huds.Contains(c)) return null;
+            var data = HarmonyLib.Traverse.Create(huds[c]);
+            TMPro.TMP_Text name = data.Field("m_name").GetValue<TMPro.TMP_Text>();
+            GameObject gui = data.Field("m_gui").GetValue<GameObject>();
+            UnityEngine.UI.Image[] images = gui != null ? gui.GetComponentsInChildren<UnityEngine.UI.Image>() : new UnityEngine.UI.Image[0];
+            UnityEngine.UI.Image emblem = images.FirstOrDefault(i => i.enabled && i.sprite != null);
+            string text = System.Text.RegularExpressions.Regex.Replace(name != null ? name.text : "", "<[^>]*>", "").Replace("\n", "\\n");
+            return "nameplate \"" + text + "\"" + (emblem != null ? ", emblem " + emblem.sprite.name : images.Length > 0 ? ", emblem hidden (no sprite)" : ", no emblem");
+        }
+
         /// <summary>World actions (host lines that act in the world); false when the line is none of them.</summary>
         bool WorldLine(string[] a)
         {
@@ -281,7 +304,7 @@ namespace Host
                     break;
                 }
                 case "me":
-                    Out("[host] " + Describe(me.gameObject) + ", carrying " + string.Join(", ", inv.GetAllItems().Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + " x" + i.m_stack + (me.IsItemEquiped(i) ? " (equipped)" : ""))));
+                    Out("[host] " + Describe(me.gameObject) + ", " + Look(me) + ", carrying " + string.Join(", ", inv.GetAllItems().Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + " x" + i.m_stack + (me.IsItemEquiped(i) ? " (equipped)" : ""))));
                     break;
                 case "near":
                 {
@@ -289,7 +312,11 @@ namespace Host
                     foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(nv => nv.gameObject)
                         .Where(go => go != me.gameObject && Vector3.Distance(go.transform.position, me.transform.position) <= r)
                         .OrderBy(go => Vector3.Distance(go.transform.position, me.transform.position)))
-                        Out(string.Format(CultureInfo.InvariantCulture, "[host] {0:0.0} m: {1}", Vector3.Distance(go.transform.position, me.transform.position), Describe(go)));
+                    {
+                        string plate = Nameplate(go.GetComponent<Character>());
+                        Out(string.Format(CultureInfo.InvariantCulture, "[host] {0:0.0} m: {1}", Vector3.Distance(go.transform.position, me.transform.position), Describe(go))
+                            + (plate != null ? "; " + plate : ""));
+                    }
                     break;
                 }
             }

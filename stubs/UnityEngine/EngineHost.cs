@@ -11,6 +11,8 @@ namespace UnityEngine
         public string Text;
         public Rect Rect;
         public Color Color;
+        /// <summary>The texture drawn (Kind "texture" or "background"), else null.</summary>
+        public Texture Texture;
         public override string ToString() => Kind + " \"" + Text + "\" " + Rect;
     }
 

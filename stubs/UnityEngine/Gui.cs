@@ -57,13 +57,13 @@ namespace UnityEngine
             return r.Contains(e.mousePosition) && ScreenClip.Contains(e.m_screenMouse);
         }
 
-        internal static void Record(string kind, string text, Rect r, Color color)
+        internal static void Record(string kind, string text, Rect r, Color color, Texture texture = null)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint || !s_inPass) return;
             Rect scr = ToScreen(r);
             Rect clip = ScreenClip;
             if (scr.xMax < clip.xMin || scr.xMin > clip.xMax || scr.yMax < clip.yMin || scr.yMin > clip.yMax) return;
-            s_records.Add(new DrawRecord { Kind = kind, Text = text ?? "", Rect = scr, Color = color });
+            s_records.Add(new DrawRecord { Kind = kind, Text = text ?? "", Rect = scr, Color = color, Texture = texture });
         }
 
         // ---- event queue (fed by EngineHost) ----
@@ -322,8 +322,8 @@ namespace UnityEngine
         {
             if (Event.current.type != EventType.Repaint) return;
             GUIStyleState st = style.StateFor(hover, active, on, focus);
-            if (st.background != null && kind != "label") IMGUI.Record("background", st.background.name, position, st.background == Texture2D.whiteTexture ? backgroundColor * color : color);
-            if (content?.image != null) IMGUI.Record("texture", content.image.name, position, color);
+            if (st.background != null && kind != "label") IMGUI.Record("background", st.background.name, position, st.background == Texture2D.whiteTexture ? backgroundColor * color : color, st.background);
+            if (content?.image != null) IMGUI.Record("texture", content.image.name, position, color, content.image);
             string text = style.Visible(content?.text ?? "");
             if (text.Length > 0 || kind != "label") IMGUI.Record(kind, text, position, TextColor(style, st));
         }
@@ -470,7 +470,7 @@ namespace UnityEngine
                 case EventType.Repaint:
                     string shown = mask.HasValue ? new string(mask.Value, text.Length) : text;
                     GUIStyleState st = style.StateFor(Hover(position), GUIUtility.hotControl == id, false, focused);
-                    if (st.background != null) IMGUI.Record("background", st.background.name, position, backgroundColor * color);
+                    if (st.background != null) IMGUI.Record("background", st.background.name, position, backgroundColor * color, st.background);
                     IMGUI.Record(mask.HasValue ? "password" : multiline ? "textarea" : "field", shown, position, TextColor(style, st));
                     break;
             }
@@ -535,14 +535,14 @@ namespace UnityEngine
                     else { float h = position.width / ia; position = new Rect(position.x, position.y + (position.height - h) / 2, position.width, h); }
                 }
             }
-            IMGUI.Record("texture", image.name, position, c);
+            IMGUI.Record("texture", image.name, position, c, image);
         }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
             if (image == null) { Debug.LogWarning("null texture passed to GUI.DrawTextureWithTexCoords"); return; }
             if (Event.current.type != EventType.Repaint) return;
-            IMGUI.Record("texture", image.name, position, color);
+            IMGUI.Record("texture", image.name, position, color, image);
         }
 
         // ---- groups, clips, scroll views ----

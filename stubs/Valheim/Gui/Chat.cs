@@ -1,4 +1,4 @@
-// Stand-in for the game's Chat window: typed lines, "/" commands through the Terminal, chat messages over ZRoutedRpc "ChatMessage".
+// Stand-in for the game's Chat window: Return opens the field, typed text goes in, Return sends the line ("/" commands through the Terminal, anything else said over ZRoutedRpc "ChatMessage").
 using System;
 using Splatform;
 using UnityEngine;
@@ -38,8 +38,10 @@ public partial class Chat : Terminal
         {
             if (ZInput.GetKeyDown(KeyCode.Escape, true)) { Menu.EscapeUsed(); m_focused = false; if (m_input != null) m_input.text = ""; }
             else if (ZInput.GetKeyDown(KeyCode.Return, true)) SubmitInput(m_input != null ? m_input.text : "");
+            else if (m_input != null) m_input.text = TypeInto(m_input.text);
         }
-        else if (ZInput.GetButtonDown("Chat") && !Console.IsVisible() && !Menu.IsVisible() && !InventoryGui.IsVisible())
+        else if (ZInput.GetButtonDown("Chat") && !Console.IsVisible() && !TextInput.IsVisible() && !Minimap.InTextInput()
+            && !Menu.IsVisible() && !InventoryGui.IsVisible())
         {
             m_focused = true;
             if (m_chatWindow != null) m_chatWindow.gameObject.SetActive(true);

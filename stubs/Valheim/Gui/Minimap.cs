@@ -1,4 +1,4 @@
-// Stand-in for the game's Minimap: small and large map modes, the pin list, naming a new pin.
+// Stand-in for the game's Minimap: small and large map modes, the pin list, the large map's mouse actions (double-click places a pin of the selected type and opens its name field, right-click removes a pin), naming a new pin.
 using System;
 using System.Collections.Generic;
 using Splatform;
@@ -56,6 +56,11 @@ public partial class Minimap : MonoBehaviour
     private PinType m_selectedType = PinType.Icon0;
     private bool m_pinUpdateRequired;
     private PinData m_namePin;
+    private float m_leftClickTime;
+    // The map texture covers the world: m_textureSize pixels of m_pixelSize metres; LargeZoom is the part of it shown.
+    private int m_textureSize = 256;
+    private float m_pixelSize = 64f;
+    private float m_removeRadius = 128f;
 
     public float LargeZoom
     {
@@ -98,7 +103,7 @@ public partial class Minimap : MonoBehaviour
 
     private static GameObject Child(string name, Transform parent)
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
         return go;
     }
@@ -125,6 +130,7 @@ public partial class Minimap : MonoBehaviour
         {
             if (ZInput.GetKeyDown(KeyCode.Return, true)) OnPinTextEntered(m_nameInput != null ? m_nameInput.text : "");
             else if (ZInput.GetKeyDown(KeyCode.Escape, true)) { Menu.EscapeUsed(); RemovePin(m_namePin); HidePinTextInput(); }
+            else if (m_nameInput != null) m_nameInput.text = Terminal.TypeInto(m_nameInput.text);
             return;
         }
         bool chat = Chat.instance != null && Chat.instance.HasFocus();
@@ -135,6 +141,12 @@ public partial class Minimap : MonoBehaviour
         {
             Menu.EscapeUsed();
             SetMapMode(MapMode.Small);
+        }
+        else if (m_mode == MapMode.Large && !chat && !Menu.IsVisible() && MouseOnMap())
+        {
+            // What the input handler on the large map image passes on: left button down, right click.
+            if (ZInput.GetKeyDown(KeyCode.Mouse0, true)) OnMapLeftDown();
+            if (ZInput.GetKeyDown(KeyCode.Mouse1, true)) OnMapRightClick();
         }
         if (m_pinUpdateRequired) m_pinUpdateRequired = false;
     }
@@ -206,6 +218,53 @@ public partial class Minimap : MonoBehaviour
         PinData pin = m_namePin;
         OnPinTextEntered(name);
         return pin;
+    }
+
+    /// <summary>True while the mouse is over the large map image.</summary>
+    private bool MouseOnMap()
+    {
+        if (m_mapImageLarge == null) return false;
+        var c = new Vector3[4];
+        m_mapImageLarge.rectTransform.GetWorldCorners(c);
+        Vector3 m = Input.mousePosition;
+        return m.x >= c[0].x && m.x <= c[2].x && m.y >= c[0].y && m.y <= c[2].y;
+    }
+
+    /// <summary>The world point under a screen point of the large map image (y = 0); the image's width shows LargeZoom of the map.</summary>
+    private Vector3 ScreenToWorldPoint(Vector3 mousePos)
+    {
+        var c = new Vector3[4];
+        m_mapImageLarge.rectTransform.GetWorldCorners(c);
+        float metresPerPixel = m_largeZoom * m_textureSize * m_pixelSize / Mathf.Max(1f, c[2].x - c[0].x);
+        return new Vector3(m_mapCenter.x + (mousePos.x - (c[0].x + c[2].x) / 2f) * metresPerPixel, 0f,
+            m_mapCenter.z + (mousePos.y - (c[0].y + c[2].y) / 2f) * metresPerPixel);
+    }
+
+    private void OnMapLeftDown()
+    {
+        // A second press within 0.3 s is a double-click.
+        if (Time.time - m_leftClickTime < 0.3f) { m_leftClickTime = 0f; OnMapDblClick(); }
+        else m_leftClickTime = Time.time;
+    }
+
+    private void OnMapDblClick()
+    {
+        if (m_selectedType == PinType.Death) return;
+        m_namePin = AddPin(ScreenToWorldPoint(Input.mousePosition), m_selectedType, "", true, false, 0L, default(PlatformUserID));
+        ShowPinNameInput();
+    }
+
+    private void OnMapRightClick()
+    {
+        RemovePin(ScreenToWorldPoint(Input.mousePosition), m_removeRadius * (m_largeZoom * 2f));
+    }
+
+    private void ShowPinNameInput()
+    {
+        if (m_nameInput == null) return;
+        m_nameInput.text = "";
+        m_nameInput.transform.parent.gameObject.SetActive(true);
+        m_nameInput.ActivateInputField();
     }
 
     private void OnPinTextEntered(string t)
