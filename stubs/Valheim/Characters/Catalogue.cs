@@ -68,6 +68,7 @@ public static partial class Catalogue
         s.m_attack = new Attack { m_attackAnimation = "" };
         s.m_secondaryAttack = new Attack { m_attackAnimation = "" };
         s.m_skillType = ST.None;
+        s.m_icons = new[] { BlankIcon(name) };
         d.m_itemData.m_dropPrefab = go;
         s_items.Add(go);
         return d;
