@@ -839,8 +839,11 @@ public partial class Player : Humanoid
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 1);
         DrainTool();
         if (m_placeEffect != null) m_placeEffect.Create(pos, rot, go.transform, 1f, -1, ZDOID.None);
-        if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.Builds);
-        if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.BuiltPieces);
+        if (Game.instance != null)
+        {
+            Game.instance.IncrementPlayerStat(PlayerStatType.Builds);
+            Game.instance.IncrementPlayerStat(PlayerStatType.BuiltPieces);
+        }
         Message(MessageHud.MessageType.TopLeft, "$msg_placed " + piece.m_name);
         return true;
     }
