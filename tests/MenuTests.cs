@@ -337,6 +337,11 @@ namespace GalbeBex.Tests
                 Assert.True(Drawn("Loading…"), "the loading screen didn't stay up while the world came in");
                 Assert.False(ZNet.instance.IsServer());
                 Assert.Equal("Fjellheim", ZNet.instance.GetWorldName());
+                // A far teleport keeps the loader up while the area loads, then the world shows.
+                _b.App.Line(":tp 3000 3000");
+                Assert.True(Drawn("Travelling…"), "no loading screen on a far teleport");
+                _b.App.Wait(3f);
+                Assert.False(Drawn("Travelling…"));
             }
             finally
             {

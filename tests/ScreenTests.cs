@@ -46,8 +46,20 @@ namespace GalbeBex.Tests
                 _b.App.Line(":face piece_chest_wood");
                 _b.App.Frames(3);
                 Assert.True(Drawn("Open") && Drawn("Chest"), Dump());
+                // The guardian power taken at the boss's stone reads Ready; the power key gives its effect, then its cooldown.
+                _b.App.Line(":power GP_Eikthyr");
+                _b.App.Frames(2);
+                Assert.True(Drawn("Ready"), Dump());
+                _b.App.Line(":key press F");
+                _b.App.Frames(2);
+                Assert.True(Drawn("5:00") && Drawn("20:00") && !Drawn("Ready"), Dump());
             }
-            finally { Object.Destroy(chest); }
+            finally
+            {
+                Object.Destroy(chest);
+                p.SetGuardianPower("");
+                p.GetSEMan().RemoveStatusEffect("GP_Eikthyr".GetStableHashCode());
+            }
         }
 
         [Fact]
@@ -462,7 +474,7 @@ namespace GalbeBex.Tests
         }
     
         [Fact]
-        public void MapScreenSetsTheNewPinTypeFiltersTheListAndSharesThePosition()
+        public void MapScreenSetsTheNewPinTypeCrossesOutPingsFiltersTheListAndSharesThePosition()
         {
             Player p = _b.InWorld();
             Minimap map = Minimap.instance;
@@ -476,10 +488,29 @@ namespace GalbeBex.Tests
                 Rect head = EngineHost.LastRepaint.First(d => d.Text != null && d.Text.Replace("\u200A", "").Replace(" ", "") == "NEWPIN").Rect;
                 float k = share.height / 48f;
                 Click(new Rect(head.x + 50f * k, head.y + 22f * k, 44f * k, 44f * k));
-                pin = map.HostPlacePin(p.transform.position + new Vector3(30f, 0f, 0f), "Camp");
+                // A double-click on the map (just above its help line) places the pin and asks its name.
+                Rect spot = EngineHost.LastRepaint.Last(d => d.Text != null && d.Text.StartsWith("Double-click")).Rect;
+                spot.y -= 100f * k;
+                Click(spot);
+                Click(spot);
+                _b.App.Line(":type Camp");
+                _b.App.Line(":key press Return");
+                pin = map.GetPins().Single(x => x.m_name == "Camp");
                 Assert.Equal(Minimap.PinType.Icon1, pin.m_type);
-                _b.App.Frames(2);
                 Assert.True(Drawn("Camp"), Dump());
+                // A click on the pin crosses it out, dimmed in the list; a second click brings it back.
+                Color Row() => EngineHost.LastRepaint.Last(d => d.Text == "Camp").Color;
+                Click(spot);
+                Assert.True(pin.m_checked && Row() == UI.Raldavex.N500);
+                Click(spot);
+                Assert.True(!pin.m_checked && Row() != UI.Raldavex.N500);
+                // A middle-click pings the point: a Ping pin for a few seconds, never a row of the list.
+                int rows = EngineHost.LastRepaint.Count(d => d.Text != null && d.Text.EndsWith(" m"));
+                Click(spot, 2);
+                Assert.Contains(map.GetPins(), x => x.m_type == Minimap.PinType.Ping);
+                Assert.Equal(rows, EngineHost.LastRepaint.Count(d => d.Text != null && d.Text.EndsWith(" m")));
+                _b.App.Wait(9f);
+                Assert.DoesNotContain(map.GetPins(), x => x.m_type == Minimap.PinType.Ping);
                 // The Home chip hides home pins from the map and the list, and shows them again.
                 Rect chip = EngineHost.LastRepaint.First(d => d.Text == "Home").Rect;
                 Click(chip);

@@ -189,6 +189,11 @@ namespace Host
                     Out(string.Format(CultureInfo.InvariantCulture, "[screen] {0} \"{1}\" @ {2:0},{3:0} {4:0}x{5:0}",
                         d.Kind, d.Text.Replace("\n", "\\n"), d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height)
                         + (colors ? " #" + ColorUtility.ToHtmlStringRGB(d.Color) : ""));
+            // The large map's pins are the game's own UI, not IMGUI: each pin of a type its filter shows, with its name and place.
+            bool[] shown = Minimap.IsOpen() ? typeof(Minimap).GetField("m_visibleIconTypes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance) as bool[] : null;
+            if (shown != null)
+                foreach (Minimap.PinData pin in Minimap.instance.GetPins().Where(p => shown[(int)p.m_type]))
+                    Out("[screen] map pin " + pin.m_type + " \"" + pin.m_name + "\" at " + P(pin.m_pos) + (pin.m_checked ? ", crossed out" : ""));
             Out("[screen] windows: " + string.Join(", ", EngineHost.OpenWindows));
         }
     }

@@ -118,7 +118,7 @@ namespace Host
                     return true;
                 case "spawn": case "attack": case "hit": case "chop": case "mine": case "kill": case "hurt": case "die": case "pick": case "pickup":
                 case "drop": case "give": case "use": case "equip": case "open": case "interact": case "place": case "remove": case "tp": case "face":
-                case "skill": case "near": case "me":
+                case "skill": case "power": case "near": case "me":
                     break;
                 default:
                     return false;
@@ -288,7 +288,7 @@ namespace Host
                     }
                     me.TeleportTo(pos, me.transform.rotation, true);
                     Frames(1);
-                    Out("[host] at " + P(me.transform.position));
+                    Out(me.IsTeleporting() ? "[host] travelling to " + P(pos) : "[host] at " + P(me.transform.position));
                     break;
                 }
                 case "face":
@@ -303,6 +303,12 @@ namespace Host
                     Out(string.Format(CultureInfo.InvariantCulture, "[host] {0} level {1:0.##}", skill, me.GetSkills().GetSkillLevel(skill)));
                     break;
                 }
+                case "power":
+                    // The boss's stone: there the player takes its guardian power.
+                    if (arg(1) == null || ObjectDB.instance.GetStatusEffect(a[1].GetStableHashCode()) == null) { Out("[host] :power NAME (a guardian power, e.g. GP_Eikthyr)"); break; }
+                    me.SetGuardianPower(a[1]);
+                    Out("[host] guardian power " + a[1]);
+                    break;
                 case "me":
                     Out("[host] " + Describe(me.gameObject) + ", " + Look(me) + ", carrying " + string.Join(", ", inv.GetAllItems().Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + " x" + i.m_stack + (me.IsItemEquiped(i) ? " (equipped)" : ""))));
                     break;

@@ -229,6 +229,7 @@ public static partial class Catalogue
             { "$msg_toofar", "Too far away" }, { "$msg_privatezone", "Private zone" }, { "$msg_missingrequirement", "Missing requirements" },
             { "$msg_wrongbiome", "Can't build in this biome" }, { "$msg_food_done", "You feel less full" }, { "$msg_nomore", "You can't eat more" },
             { "$msg_isfull", "You are full" }, { "$msg_pvpon", "PvP on" }, { "$msg_pvpoff", "PvP off" }, { "$msg_spawnpointset", "Spawn point set" },
+            { "$hud_powernotready", "Power not ready" },
             { "$msg_outof", "Out of" }, { "$piece_container_empty", "Empty" }, { "$piece_tombstone", "Grave" }, { "$piece_bed", "Bed" },
             { "$piece_bed_unclaimed", "Unclaimed bed" }, { "$piece_guardstone_active", "Active" }, { "$piece_guardstone_inactive", "Inactive" },
             { "$piece_deposit_copper", "Copper deposit" }
@@ -352,6 +353,7 @@ public static partial class Catalogue
         power.name = "GP_Eikthyr";
         power.m_name = Token("se", "eikthyr_name", "Eikthyr");
         power.m_ttl = 300f;
+        power.m_cooldown = 1200f;
         power.m_jumpStaminaUseModifier = -0.6f;
         power.m_icon = BlankIcon(power.name);
         s_effects.Add(power);

@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input, look and save data.
+// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input, look, guardian power, teleporting, the grave with its map pin, and save data.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -64,6 +64,9 @@ public partial class Player : Humanoid
     long m_playerID;
     string m_playerName = "";
     bool m_teleporting;
+    float m_teleportTimer;
+    Vector3 m_teleportTargetPos;
+    Quaternion m_teleportTargetRot;
     bool m_sleeping;
     bool m_firstSpawn = true;
     bool m_noPlacementCost;
@@ -237,6 +240,7 @@ public partial class Player : Humanoid
             if (ZInput.GetButtonDown("Use") && m_hovering != null && !InPlaceMode()) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
             for (int i = 1; i <= 8; i++)
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+            if (ZInput.GetButtonDown("GP")) ActivateGuardianPower();
             CheckKeyboardRadialPressed();
             if (InPlaceMode())
             {
@@ -253,6 +257,8 @@ public partial class Player : Humanoid
         if (IsDead()) return;
         if (!IsOwner()) return;
         float dt = Time.fixedDeltaTime;
+        UpdateTeleport(dt);
+        if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         if (this == m_localPlayer) PlayerAttackInput(dt);
         UpdateDodge(dt);
         UpdateStats(dt);
@@ -635,13 +641,36 @@ public partial class Player : Humanoid
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
+        if (Game.instance != null && distantTeleport) Game.instance.IncrementPlayerStat(PlayerStatType.PortalsUsed);
+        // A distant teleport out of the zones loaded around the player (two each way) waits while the area loads.
+        Vector2i from = Heightmap.GetZone(transform.position), to = Heightmap.GetZone(pos);
+        if (distantTeleport && Mathf.Max(Mathf.Abs(to.x - from.x), Mathf.Abs(to.y - from.y)) > 2)
+        {
+            m_teleporting = true;
+            m_teleportTimer = 0f;
+            m_teleportTargetPos = pos;
+            m_teleportTargetRot = rot;
+            return true;
+        }
+        MoveTo(pos, rot);
+        return true;
+    }
+
+    void MoveTo(Vector3 pos, Quaternion rot)
+    {
         transform.position = pos;
         transform.rotation = rot;
         if (m_body != null) { m_body.position = pos; m_body.velocity = Vector3.zero; }
         m_maxAirAltitude = pos.y;
         if (this == m_localPlayer && ZNet.instance != null) ZNet.instance.SetReferencePosition(pos);
-        if (Game.instance != null && distantTeleport) Game.instance.IncrementPlayerStat(PlayerStatType.PortalsUsed);
-        return true;
+    }
+
+    // The player arrives once the area has loaded (a fixed 2 s here, as nothing really loads).
+    void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting || (m_teleportTimer += dt) < 2f) return;
+        MoveTo(m_teleportTargetPos, m_teleportTargetRot);
+        m_teleporting = false;
     }
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
@@ -653,6 +682,16 @@ public partial class Player : Humanoid
     public void SetGuardianPower(string name)
     {
         m_guardianSE = ObjectDB.instance != null && !string.IsNullOrEmpty(name) ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null;
+    }
+
+    // The power key: the power's effect for its time, then its cooldown before the next use.
+    public bool ActivateGuardianPower()
+    {
+        if (m_guardianSE == null) return false;
+        if (m_guardianPowerCooldown > 0f) { Message(MessageHud.MessageType.Center, "$hud_powernotready"); return false; }
+        GetSEMan().AddStatusEffect(m_guardianSE.NameHash(), true);
+        m_guardianPowerCooldown = m_guardianSE.m_cooldown;
+        return true;
     }
 
     // ---- hover and interaction ----
@@ -951,6 +990,7 @@ public partial class Player : Humanoid
         if (c == null) return;
         c.GetInventory().MoveAll(m_inventory);
         c.m_name = GetPlayerName();
+        if (this == m_localPlayer && Minimap.instance != null) Minimap.instance.AddPin(go.transform.position, Minimap.PinType.Death, "", true, false);
     }
 
     // ---- save data (inside the character file) ----

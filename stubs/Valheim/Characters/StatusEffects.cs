@@ -120,6 +120,7 @@ public partial class StatusEffect : ScriptableObject
     public string m_tooltip = "";
     public string m_startMessage = "";
     public float m_ttl;
+    public float m_cooldown;   // a guardian power's wait before it can be used again
     public EffectList m_startEffects = new EffectList();
 
     protected Character m_character;

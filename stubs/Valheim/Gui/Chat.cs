@@ -1,4 +1,4 @@
-// Stand-in for the game's Chat window: Return opens the field, typed text goes in, Return sends the line ("/" commands through the Terminal, anything else said over ZRoutedRpc "ChatMessage").
+// Stand-in for the game's Chat window: Return opens the field, typed text goes in, Return sends the line ("/" commands through the Terminal, anything else said over ZRoutedRpc "ChatMessage"); a map ping goes the same way and shows on the map.
 using System;
 using Splatform;
 using UnityEngine;
@@ -71,10 +71,18 @@ public partial class Chat : Terminal
     public void SendText(Talker.Type type, string text)
     {
         if (string.IsNullOrEmpty(text)) return;
+        Player p = Player.m_localPlayer;
+        Send(type, text, p != null ? p.transform.position : Vector3.zero);
+    }
+
+    /// <summary>Pings a point of the map to everybody.</summary>
+    public void SendPing(Vector3 position) { Send(Talker.Type.Ping, "", position); }
+
+    private void Send(Talker.Type type, string text, Vector3 pos)
+    {
         PlatformUserID user = PlatformManager.DistributionPlatform.LocalUser.PlatformUserID;
         Player p = Player.m_localPlayer;
         string name = p != null ? p.GetPlayerName() : PlatformManager.DistributionPlatform.LocalUser.DisplayName;
-        Vector3 pos = p != null ? p.transform.position : Vector3.zero;
         if (ZRoutedRpc.instance == null)
         {
             OnNewChatMessage(null, 0L, pos, type, user, name, text);
@@ -103,6 +111,7 @@ public partial class Chat : Terminal
     public void OnNewChatMessage(GameObject go, long senderID, Vector3 pos, Talker.Type type, PlatformUserID user, string name, string text)
     {
         if (user.IsValid && !string.IsNullOrEmpty(name)) s_knownNames[user] = name;
+        if (type == Talker.Type.Ping) { if (Minimap.instance != null) Minimap.instance.ShowPing(pos, name); return; }
         AddString(user, text, type, false);
     }
 }

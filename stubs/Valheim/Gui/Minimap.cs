@@ -1,4 +1,4 @@
-// Stand-in for the game's Minimap: small and large map modes, the pin list, the large map's mouse actions (double-click places a pin of the selected type and opens its name field, right-click removes a pin), naming a new pin.
+// Stand-in for the game's Minimap: small and large map modes, the pin list, the large map's mouse actions (double-click places a pin of the selected type and opens its name field, a click on a pin crosses it out or back, right-click removes a pin, middle-click pings the point to everybody), naming a new pin, pings that go after a few seconds.
 using System;
 using System.Collections.Generic;
 using Splatform;
@@ -61,6 +61,8 @@ public partial class Minimap : MonoBehaviour
     private int m_textureSize = 256;
     private float m_pixelSize = 64f;
     private float m_removeRadius = 128f;
+    private float m_pingDuration = 8f;
+    private readonly Dictionary<PinData, float> m_pingTimes = new Dictionary<PinData, float>();
 
     public float LargeZoom
     {
@@ -124,6 +126,8 @@ public partial class Minimap : MonoBehaviour
 
     private void Update()
     {
+        foreach (var ping in new List<KeyValuePair<PinData, float>>(m_pingTimes))
+            if (Time.time - ping.Value > m_pingDuration) { m_pingTimes.Remove(ping.Key); RemovePin(ping.Key); }
         Player p = Player.m_localPlayer;
         if (p == null) return;
         if (InTextInput())
@@ -144,9 +148,10 @@ public partial class Minimap : MonoBehaviour
         }
         else if (m_mode == MapMode.Large && !chat && !Menu.IsVisible() && MouseOnMap())
         {
-            // What the input handler on the large map image passes on: left button down, right click.
+            // What the input handler on the large map image passes on: left button down, right click, middle click.
             if (ZInput.GetKeyDown(KeyCode.Mouse0, true)) OnMapLeftDown();
             if (ZInput.GetKeyDown(KeyCode.Mouse1, true)) OnMapRightClick();
+            if (ZInput.GetKeyDown(KeyCode.Mouse2, true) && Chat.instance != null) Chat.instance.SendPing(ScreenToWorldPoint(Input.mousePosition));
         }
         if (m_pinUpdateRequired) m_pinUpdateRequired = false;
     }
@@ -180,6 +185,14 @@ public partial class Minimap : MonoBehaviour
     /// <summary>Removes the closest pin within radius of pos; false when there is none.</summary>
     public bool RemovePin(Vector3 pos, float radius)
     {
+        PinData best = GetClosestPin(pos, radius);
+        if (best == null) return false;
+        RemovePin(best);
+        return true;
+    }
+
+    private PinData GetClosestPin(Vector3 pos, float radius)
+    {
         PinData best = null;
         float bestDist = radius;
         foreach (PinData p in m_pins)
@@ -187,9 +200,13 @@ public partial class Minimap : MonoBehaviour
             float d = Vector3.Distance(p.m_pos, pos);
             if (d <= bestDist) { best = p; bestDist = d; }
         }
-        if (best == null) return false;
-        RemovePin(best);
-        return true;
+        return best;
+    }
+
+    /// <summary>A ping from a player (a chat message of the Ping type): a Ping pin at that point for a few seconds.</summary>
+    public void ShowPing(Vector3 pos, string name)
+    {
+        m_pingTimes[AddPin(pos, PinType.Ping, name, false, false)] = Time.time;
     }
 
     public List<PinData> GetPins() => m_pins;
@@ -242,8 +259,10 @@ public partial class Minimap : MonoBehaviour
 
     private void OnMapLeftDown()
     {
-        // A second press within 0.3 s is a double-click.
-        if (Time.time - m_leftClickTime < 0.3f) { m_leftClickTime = 0f; OnMapDblClick(); }
+        // A press on a pin crosses it out or back; elsewhere, a second press within 0.3 s is a double-click.
+        PinData pin = GetClosestPin(ScreenToWorldPoint(Input.mousePosition), m_removeRadius * (m_largeZoom * 2f));
+        if (pin != null && pin.m_type != PinType.Player && pin.m_type != PinType.Ping) { m_leftClickTime = 0f; pin.m_checked = !pin.m_checked; m_pinUpdateRequired = true; }
+        else if (Time.time - m_leftClickTime < 0.3f) { m_leftClickTime = 0f; OnMapDblClick(); }
         else m_leftClickTime = Time.time;
     }
 
