@@ -410,6 +410,10 @@ public static partial class Catalogue
         fg.m_name = forge.m_name;
         NewPiece("wood_wall", "Wood wall", Piece.PieceCategory.BuildingWorkbench, wb, 400f, Req("Wood", 2));
         NewPiece("wood_floor", "Wood floor 2x2", Piece.PieceCategory.BuildingWorkbench, wb, 400f, Req("Wood", 2));
+        // A roof stands over the point where it is placed: a 5 m square, 2.5 to 3 m above the ground.
+        BoxCollider roof = NewPiece("wood_roof", "Wood roof", Piece.PieceCategory.BuildingWorkbench, wb, 400f, Req("Wood", 2)).GetComponent<BoxCollider>();
+        roof.center = new Vector3(0f, 2.75f, 0f);
+        roof.size = new Vector3(5f, 0.5f, 5f);
         Piece ward = NewPiece("guard_stone", "Ward", Piece.PieceCategory.Misc, wb, 1000f, Req("Stone", 5), Req("Wood", 5), Req("Flint", 5));
         ward.gameObject.AddComponent<PrivateArea>().m_name = ward.m_name;
         Piece banner = NewPiece("piece_banner01", "Banner", Piece.PieceCategory.Furniture, wb, 100f, Req("Wood", 2), Req("LeatherScraps", 2));
@@ -452,7 +456,7 @@ public static partial class Catalogue
         PieceTable table = hammer.gameObject.AddComponent<PieceTable>();
         table.m_categories.AddRange(new[] { Piece.PieceCategory.Misc, Piece.PieceCategory.Crafting, Piece.PieceCategory.BuildingWorkbench, Piece.PieceCategory.Furniture });
         table.m_categoryLabels.AddRange(new[] { "Misc", "Crafting", "Building", "Furniture" });
-        foreach (string p in new[] { "piece_workbench", "forge", "wood_wall", "wood_floor", "guard_stone", "piece_banner01", "piece_banner02", "piece_chest_wood", "bed", "fire_pit", "piece_cookingstation", "smelter", "fermenter" })
+        foreach (string p in new[] { "piece_workbench", "forge", "wood_wall", "wood_floor", "wood_roof", "guard_stone", "piece_banner01", "piece_banner02", "piece_chest_wood", "bed", "fire_pit", "piece_cookingstation", "smelter", "fermenter" })
             table.m_pieces.Add(s_prefabs[p]);
         hammer.m_itemData.m_shared.m_buildPieces = table;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's Game (the in-world session: profile, player spawn and respawn, stats, saving), PlayerStatType and Talker.
+// Stand-in for the game's Game (the in-world session: profile, player spawn and respawn, sleeping through the night, stats, saving), PlayerStatType and Talker.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -46,6 +46,7 @@ public partial class Game : MonoBehaviour
     float m_respawnWait;
     float m_saveTimer;
     bool m_firstSpawn = true;
+    float m_sleepTimer;
     ZRoutedRpc m_registeredOn;
     readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
@@ -72,10 +73,12 @@ public partial class Game : MonoBehaviour
         {
             m_registeredOn = ZRoutedRpc.instance;
             ZRoutedRpc.instance.Register<string, int, bool>("RPC_RegisterKill", RPC_RegisterKill);
+            ZRoutedRpc.instance.Register("SleepStop", RPC_SleepStop);
         }
         // A connection that failed or was refused (wrong password, version, full) ends the session: back to the start scene.
         if (ZNet.instance != null && ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion) { Logout(); return; }
         UpdateRespawn(Time.deltaTime);
+        UpdateSleeping(Time.deltaTime);
         m_saveTimer += Time.deltaTime;
         if (m_saveTimer > m_saveInterval && Player.m_localPlayer != null)
         {
@@ -112,6 +115,31 @@ public partial class Game : MonoBehaviour
         if (bossNumber <= 0) return;
         IncrementPlayerStat(PlayerStatType.BossKills);
         if (!cheatsUsed) IncrementPlayerStat(PlayerStatType.BossLastHits);
+    }
+
+    // The server: when every player in the world has slept for 3 s, the clock goes on to the morning and everyone wakes.
+    void UpdateSleeping(float dt)
+    {
+        if (ZNet.instance == null || !ZNet.instance.IsServer() || EnvMan.instance == null || ZRoutedRpc.instance == null) return;
+        List<ZNet.PlayerInfo> players = ZNet.instance.GetPlayerList();
+        bool all = players.Count > 0;
+        foreach (ZNet.PlayerInfo info in players)
+        {
+            ZDO z = ZDOMan.instance.GetZDO(info.m_characterID);
+            all &= z != null && z.GetBool("inBed", false);
+        }
+        m_sleepTimer = all ? m_sleepTimer + dt : 0f;
+        if (m_sleepTimer < 3f) return;
+        m_sleepTimer = 0f;
+        EnvMan.instance.SkipToMorning();
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
+    }
+
+    void RPC_SleepStop(long sender)
+    {
+        if (Player.m_localPlayer == null || !Player.m_localPlayer.IsSleeping()) return;
+        Player.m_localPlayer.SetSleeping(false);
+        IncrementPlayerStat(PlayerStatType.Sleep);
     }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input, look, guardian power, teleporting, the grave with its map pin, and save data.
+// Stand-in for the game's Player: the local or remote player character with stamina, eitr, food, skills, building, input, look, guardian power, teleporting, the grave with its map pin, shelter and rest, sleep and save data.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -68,6 +68,7 @@ public partial class Player : Humanoid
     Vector3 m_teleportTargetPos;
     Quaternion m_teleportTargetRot;
     bool m_sleeping;
+    float m_restTime;
     bool m_firstSpawn = true;
     bool m_noPlacementCost;
     float m_lookYaw;
@@ -263,6 +264,7 @@ public partial class Player : Humanoid
         UpdateDodge(dt);
         UpdateStats(dt);
         UpdateFood(dt, false);
+        UpdateRest(dt);
         base.FixedUpdate();
     }
 
@@ -614,9 +616,20 @@ public partial class Player : Humanoid
 
     public override bool IsTeleporting() { return m_teleporting; }
 
-    public bool IsSleeping() { return m_sleeping; }
+    // The bed state is kept on the character's ZDO too, so the server sees who sleeps.
+    public bool IsSleeping()
+    {
+        ZDO z = GetZDO();
+        if (z != null && !IsOwner()) return z.GetBool("inBed", false);
+        return m_sleeping;
+    }
 
-    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
+    public void SetSleeping(bool sleep)
+    {
+        m_sleeping = sleep;
+        ZDO z = GetZDO();
+        if (z != null) z.Set("inBed", sleep);
+    }
 
     public override bool IsAttached() { return false; }
 
@@ -628,7 +641,30 @@ public partial class Player : Humanoid
 
     public override bool IsSitting() { return false; }
 
-    public bool InShelter() { return false; }
+    // In shelter when a piece covers the point above the head.
+    public bool InShelter()
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(GetTopPoint() + Vector3.up * 0.5f, Vector3.up, 30f))
+            if (hit.collider.GetComponentInParent<Piece>() != null) return true;
+        return false;
+    }
+
+    // In shelter within 5 m of a burning fire the player rests; each 20 s of rest gives Rested anew, its time from the comfort here.
+    void UpdateRest(float dt)
+    {
+        bool fire = false;
+        foreach (Piece p in Piece.s_allPieces)
+        {
+            Fireplace f = p != null ? p.GetComponent<Fireplace>() : null;
+            fire |= f != null && f.IsBurning() && Vector3.Distance(p.transform.position, transform.position) < 5f;
+        }
+        m_restTime = fire && InShelter() ? m_restTime + dt : 0f;
+        if (m_restTime < 20f) return;
+        m_restTime = 0f;
+        int rested = "Rested".GetStableHashCode();
+        m_seman.RemoveStatusEffect(rested, true);
+        m_seman.AddStatusEffect(rested);
+    }
 
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
 

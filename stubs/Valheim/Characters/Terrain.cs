@@ -217,4 +217,11 @@ public partial class EnvMan : MonoBehaviour
     public bool IsDay() { float f = GetDayFraction(); return f > 0.25f && f < 0.75f; }
 
     public bool IsNight() { return !IsDay(); }
+
+    // The clock goes on to the next morning, just past the quarter of a day where IsDay begins.
+    public void SkipToMorning()
+    {
+        double days = Now() / m_dayLengthSec;
+        ZNet.instance.SetNetTime((Math.Floor(days - 0.26) + 1.26) * m_dayLengthSec);
+    }
 }

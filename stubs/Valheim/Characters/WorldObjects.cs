@@ -717,7 +717,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return OnAddFoodSwitch(user, item); }
 }
 
-// E on your own bed sets your spawn point; on an unowned bed it claims it.
+// E on your own bed sets your spawn point, and at night puts you to sleep; on an unowned bed it claims it.
 public partial class Bed : MonoBehaviour, Hoverable, Interactable
 {
     ZNetView m_nview;
@@ -739,7 +739,11 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("owner", uid); m_nview.GetZDO().Set("ownerName", name); }
     }
 
-    public string GetHoverText() { return (m_owner == 0L ? "$piece_bed_unclaimed" : m_ownerName) + "\n[E] Set spawn"; }
+    public string GetHoverText()
+    {
+        bool sleep = m_owner != 0L && Player.m_localPlayer != null && m_owner == Player.m_localPlayer.GetPlayerID() && EnvMan.instance != null && EnvMan.instance.IsNight();
+        return (m_owner == 0L ? "$piece_bed_unclaimed" : m_ownerName) + (sleep ? "\n[E] Sleep" : "\n[E] Set spawn");
+    }
 
     public string GetHoverName() { return "$piece_bed"; }
 
@@ -747,6 +751,7 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
     {
         if (repeat || !(human is Player player) || player != Player.m_localPlayer) return false;
         if (m_owner != 0L && m_owner != player.GetPlayerID()) return false;
+        bool mine = m_owner != 0L;
         SetOwner(player.GetPlayerID(), player.GetPlayerName());
         if (Game.instance != null)
         {
@@ -754,6 +759,7 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(world, transform.position + Vector3.up * 0.5f);
         }
         player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
+        if (mine && EnvMan.instance != null && EnvMan.instance.IsNight()) player.SetSleeping(true);
         return true;
     }
 

@@ -116,12 +116,12 @@ public partial class Hud : MonoBehaviour
         if (m_pieceSelectionVisible && ZInput.GetKeyDown(KeyCode.Escape, true)) { Menu.EscapeUsed(); SetPieceSelection(false); }
     }
 
-    /// <summary>The loading screen stays up until the local player is in the world, then fades out.</summary>
+    /// <summary>The loading screen stays up until the local player is in the world (and while it teleports or sleeps), then fades out.</summary>
     public void LateUpdate()
     {
         if (m_loadingScreen == null) return;
         Player p = Player.m_localPlayer;
-        bool loading = p == null || p.IsTeleporting();
+        bool loading = p == null || p.IsTeleporting() || p.IsSleeping();
         if (loading) m_loadingTime = Time.unscaledTime;
         bool show = loading || Time.unscaledTime - m_loadingTime < 0.5f;
         m_loadingScreen.alpha = show ? 1f : Mathf.MoveTowards(m_loadingScreen.alpha, 0f, Time.unscaledDeltaTime * 2f);

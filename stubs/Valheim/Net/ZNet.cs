@@ -168,6 +168,7 @@ public partial class ZNet : MonoBehaviour
     public bool IsDedicated() { return m_isDedicated; }
     public string GetWorldName() { return m_world != null ? m_world.m_name : ""; }
     public double GetTimeSeconds() { return m_netTime; }
+    public void SetNetTime(double time) { m_netTime = time; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
     private ZNetPeer GetPeer(ZRpc rpc) { return m_peers.Find(p => p.m_rpc == rpc); }
