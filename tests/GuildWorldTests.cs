@@ -203,10 +203,12 @@ namespace GalbeBex.Tests
             else Assert.True(regen >= 1.05f);
             BuyFirstLevel(p, "SturdyWalls", 500, ("Stone", 150), ("Wood", 100));
 
-            float comfortBefore = SE_Rested.CalculateComfortLevel(true, p.transform.position);
+            var roof = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_roof"), p.transform.position, Quaternion.identity);
+            float comfortBefore = SE_Rested.CalculateComfortLevel(p);
             bought = BuyFirstLevel(p, "Comfort", 800, ("FineWood", 40), ("DeerHide", 10), ("Resin", 20));
-            float comfort = SE_Rested.CalculateComfortLevel(true, p.transform.position);
+            float comfort = SE_Rested.CalculateComfortLevel(p);
             if (bought) Assert.Equal(comfortBefore + 1, comfort); else Assert.True(comfort >= 2);
+            roof.GetComponent<WearNTear>().Remove(true);
 
             BuyFirstLevel(p, "Workshops", 600, ("Copper", 20), ("Tin", 20));
             var smelter = Object.Instantiate(ZNetScene.instance.GetPrefab("smelter"), banner.transform.position + new Vector3(-5f, 0f, 5f), Quaternion.identity);

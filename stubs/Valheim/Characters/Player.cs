@@ -236,7 +236,8 @@ public partial class Player : Humanoid
         if (ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
         UpdateBiome();
         UpdateHover();
-        if (TakeInput())
+        if (m_sleeping && ZInput.GetButtonDown("Use")) SetSleeping(false);   // E gets a sleeper up
+        else if (TakeInput())
         {
             if (ZInput.GetButtonDown("Use") && m_hovering != null && !InPlaceMode()) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
             for (int i = 1; i <= 8; i++)
