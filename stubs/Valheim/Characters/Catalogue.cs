@@ -282,6 +282,7 @@ public static partial class Catalogue
         Food("Mushroom", "Mushroom", 15, 15, 900, 1);
         Food("CookedMeat", "Cooked boar meat", 30, 10, 1200, 2, 0.5f, 20);
         Food("NeckTailGrilled", "Grilled neck tail", 25, 8, 1200, 2, 0.5f, 20);
+        Food("QueensJam", "Queens jam", 14, 40, 1200, 2, 1f, 10);
 
         // Weapons, tools, shields, armour.
         Weapon("PlayerUnarmed", "Fists", IT.OneHandedWeapon, ST.Unarmed, Dmg(blunt: 6), 0f, 4f, 2, 1.4f, block: 4f, force: 20f);
@@ -442,6 +443,10 @@ public static partial class Catalogue
         cs.m_name = cooking.m_name;
         cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = s_prefabs["RawMeat"].GetComponent<ItemDrop>(), m_to = s_prefabs["CookedMeat"].GetComponent<ItemDrop>(), m_cookTime = 25f });
         cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = s_prefabs["NeckTail"].GetComponent<ItemDrop>(), m_to = s_prefabs["NeckTailGrilled"].GetComponent<ItemDrop>(), m_cookTime = 20f });
+        Piece cauldron = NewPiece("piece_cauldron", "Cauldron", Piece.PieceCategory.Crafting, null, 100f, Req("Tin", 10));
+        CraftingStation cd = cauldron.gameObject.AddComponent<CraftingStation>();
+        cd.m_name = cauldron.m_name;
+        cd.m_craftingSkill = ST.Cooking;
         Piece smelter = NewPiece("smelter", "Smelter", Piece.PieceCategory.Crafting, wb, 1000f, Req("Stone", 20));
         Smelter sm = smelter.gameObject.AddComponent<Smelter>();
         sm.m_name = smelter.m_name;
@@ -458,6 +463,7 @@ public static partial class Catalogue
         table.m_categoryLabels.AddRange(new[] { "Misc", "Crafting", "Building", "Furniture" });
         foreach (string p in new[] { "piece_workbench", "forge", "wood_wall", "wood_floor", "wood_roof", "guard_stone", "piece_banner01", "piece_banner02", "piece_chest_wood", "bed", "fire_pit", "piece_cookingstation", "smelter", "fermenter" })
             table.m_pieces.Add(s_prefabs[p]);
+        table.m_pieces.Add(cauldron.gameObject);
         hammer.m_itemData.m_shared.m_buildPieces = table;
 
         // Recipes.
@@ -482,6 +488,7 @@ public static partial class Catalogue
         Recipe("AtgeirBronze", fg, 1, Req("Wood", 5), Req("Bronze", 8), Req("LeatherScraps", 3));
         Recipe("ShieldBronzeBuckler", fg, 1, Req("Bronze", 10), Req("Wood", 4));
         Recipe("Battleaxe", fg, 1, Req("Wood", 20), Req("Bronze", 10), Req("LeatherScraps", 4));
+        Recipe("QueensJam", cd, 4, Req("Raspberry", 8), Req("Blueberries", 6));
 
         // World objects.
         GameObject raspberryBush = NewPrefab("RaspberryBush");

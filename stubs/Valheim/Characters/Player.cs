@@ -111,7 +111,11 @@ public partial class Player : Humanoid
         base.Awake();
         m_inventory.m_onChanged = OnInventoryChanged;
         if (!s_players.Contains(this)) s_players.Add(this);
-        if (m_nview != null && m_nview.IsValid()) m_nview.Register<float>("UseStamina", RPC_UseStamina);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register<float>("UseStamina", RPC_UseStamina);
+            m_nview.Register("RPC_PlayerKill", sender => { if (this == m_localPlayer && Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.PlayerKills); });
+        }
         m_maxStamina = m_baseStamina;
         m_stamina = m_maxStamina;
     }
@@ -235,6 +239,7 @@ public partial class Player : Humanoid
         if (this != m_localPlayer || !IsOwner()) return;
         if (ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
         UpdateBiome();
+        UpdateDays();
         UpdateHover();
         if (m_sleeping && ZInput.GetButtonDown("Use")) SetSleeping(false);   // E gets a sleeper up
         else if (TakeInput())
@@ -266,7 +271,11 @@ public partial class Player : Humanoid
         UpdateStats(dt);
         UpdateFood(dt, false);
         UpdateRest(dt);
+        Vector3 from = transform.position;
         base.FixedUpdate();
+        // The ground the player's own moves cover counts as distance travelled.
+        if (this == m_localPlayer && Game.instance != null && m_moveDir.sqrMagnitude > 0.01f)
+            Game.instance.IncrementPlayerStat(PlayerStatType.DistanceTraveled, Vector3.Distance(from, transform.position));
     }
 
     public bool TakeInput()
@@ -675,6 +684,23 @@ public partial class Player : Humanoid
         if (m_knownBiome.Add(m_currentBiome)) Message(MessageHud.MessageType.Center, "$biome_" + m_currentBiome.ToString().ToLowerInvariant());
     }
 
+    int m_lastDay;
+
+    // Each new day the living character sees counts: the day reached and the days in a row it has lived.
+    void UpdateDays()
+    {
+        if (EnvMan.instance == null || Game.instance == null || IsDead()) return;
+        int day = EnvMan.instance.GetDay();
+        if (m_lastDay > 0 && day > m_lastDay)
+        {
+            PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().m_playerStats[1];
+            Game.instance.IncrementPlayerStat(PlayerStatType.ConsecutiveDaysSurvived, day - m_lastDay);
+            stats[PlayerStatType.ConsecutiveDaysSurvivedMax] = Mathf.Max(stats[PlayerStatType.ConsecutiveDaysSurvivedMax], stats[PlayerStatType.ConsecutiveDaysSurvived]);
+            stats[PlayerStatType.DayReached] = Mathf.Max(stats[PlayerStatType.DayReached], day);
+        }
+        m_lastDay = day;
+    }
+
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
@@ -1001,10 +1027,14 @@ public partial class Player : Humanoid
         m_foods.Clear();
         Message(MessageHud.MessageType.Center, "$msg_youdied");
         if (m_inventory.NrOfItems() > 0) CreateTombStone();
+        // A killing blow from another player counts on the killer's machine.
+        Player killer = m_lastHit != null ? m_lastHit.GetAttacker() as Player : null;
+        if (killer != null && killer != this && killer.m_nview != null) killer.m_nview.InvokeRPC("RPC_PlayerKill");
         // The character is saved without what went into the grave, and comes back after a while.
         if (this == m_localPlayer && Game.instance != null)
         {
             Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
+            Game.instance.GetPlayerProfile().m_playerStats[1][PlayerStatType.ConsecutiveDaysSurvived] = 0f;
             Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
             // saved alive; the body itself stays dead (and the local player) until it is destroyed
             float hp = GetHealth();

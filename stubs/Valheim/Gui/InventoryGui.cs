@@ -321,6 +321,11 @@ public partial class InventoryGui : MonoBehaviour
         {
             inv.AddItem(r.m_item.gameObject.name, r.m_amount, 1, 0, p.GetPlayerID(), p.GetPlayerName(), false, true);
         }
+        // An upgrade, a meal cooked (at the cauldron) or another item crafted.
+        if (Game.instance == null) return;
+        Game.instance.IncrementPlayerStat(PlayerStatType.CraftsOrUpgrades);
+        ItemDrop.ItemData.SharedData made = r.m_item.m_itemData.m_shared;
+        Game.instance.IncrementPlayerStat(upgrade != null ? PlayerStatType.Upgrades : made.m_food > 0f || made.m_foodStamina > 0f ? PlayerStatType.CraftFood : PlayerStatType.Crafts);
     }
 
     // ---------- repair ----------
