@@ -607,14 +607,17 @@ namespace GalbeBex.Tests
             try
             {
                 float Regen(bool stamina) { float f = 1f; if (stamina) p.GetSEMan().ModifyStaminaRegen(ref f); else p.GetSEMan().ModifyHealthRegen(ref f); return f; }
+                float EitrRegen() { float f = 1f; p.GetSEMan().ModifyEitrRegen(ref f); return f; }
                 float Cost() { p.AddStamina(999f); float s = p.GetStamina(); p.UseStamina(10f); return s - p.GetStamina(); }
                 float healed = 0f;
-                float Dealt()
+                float Dealt(Skills.SkillType skill = Skills.SkillType.None)
                 {
+                    troll.SetHealth(troll.GetMaxHealth());
                     float h = troll.GetHealth();
                     p.SetHealth(p.GetMaxHealth() - 20f);
                     var hit = new HitData { m_point = troll.transform.position };
                     hit.m_damage.m_damage = 100f;
+                    hit.m_skill = skill;
                     hit.SetAttacker(p);
                     troll.Damage(hit);
                     healed = p.GetHealth() - (p.GetMaxHealth() - 20f);
@@ -629,12 +632,17 @@ namespace GalbeBex.Tests
                     p.Damage(hit);
                     return p.GetMaxHealth() - p.GetHealth();
                 }
-                float[] Measure() => new[] { p.GetJogSpeedFactor(), p.GetRunSpeedFactor(), Regen(false), Regen(true), Cost(), Dealt(), Taken() };
+                // The eitr food gives the pool Arcana raises and Focus refills; a magic hit takes Sorcery instead of Might and Brawn.
+                p.EatFood(ObjectDB.instance.GetItemPrefab("MushroomMagecap").GetComponent<ItemDrop>().m_itemData);
+                float[] Measure() => new[] { p.GetJogSpeedFactor(), p.GetRunSpeedFactor(), Regen(false), Regen(true), Cost(), Dealt(Skills.SkillType.ElementalMagic), Taken(), p.GetMaxEitr(), EitrRegen(), Dealt() };
                 float Bonus() => Realms.InnateDamagePct(Progression.Level) + Attributes.Value("might") + Attributes.Value("brawn") + Attributes.Value("hunter");
+                float Magic() => Realms.InnateDamagePct(Progression.Level) + Attributes.Value("sorcery") + Attributes.Value("hunter");
                 float[] before = Measure();
-                float bonusBefore = Bonus();
+                float bonusBefore = Bonus(), magicBefore = Magic();
                 Assert.True(Progression.Spend(p, null, new Dictionary<string, int> { { "swiftness", 5 }, { "recovery", 4 }, { "wind", 4 }, { "flow", 20 },
-                    { "might", 10 }, { "brawn", 10 }, { "hunter", 10 }, { "lifesteal", 20 }, { "toughness", 10 }, { "bulwark", 20 } }));
+                    { "might", 10 }, { "brawn", 10 }, { "hunter", 10 }, { "lifesteal", 20 }, { "toughness", 10 }, { "bulwark", 20 },
+                    { "arcana", 4 }, { "focus", 4 }, { "sorcery", 10 } }));
+                _b.App.Frames(2);
                 float[] after = Measure();
                 float V(string id) => 1f + Attributes.Value(id) / 100f;
                 Assert.Equal(before[0] * V("swiftness"), after[0], 3);
@@ -642,9 +650,12 @@ namespace GalbeBex.Tests
                 Assert.Equal(before[2] * V("recovery"), after[2], 3);
                 Assert.Equal(before[3] * V("wind"), after[3], 3);
                 Assert.Equal(before[4] * (2f - V("flow")), after[4], 3);
-                Assert.Equal(before[5] * (1f + Bonus() / 100f) / (1f + bonusBefore / 100f), after[5], 2);
-                Assert.Equal(after[5] * Attributes.Value("lifesteal") / 100f, healed, 2);
+                Assert.Equal(before[5] * (1f + Magic() / 100f) / (1f + magicBefore / 100f), after[5], 2);
+                Assert.Equal(before[9] * (1f + Bonus() / 100f) / (1f + bonusBefore / 100f), after[9], 2);
+                Assert.Equal(after[9] * Attributes.Value("lifesteal") / 100f, healed, 2);
                 Assert.Equal(before[6] * (2f - V("toughness")) * (2f - V("bulwark")), after[6], 2);
+                Assert.InRange(after[7] - before[7] - Attributes.Value("arcana"), -0.5f, 0.5f);
+                Assert.Equal(before[8] * V("focus"), after[8], 3);
             }
             finally { ZNetScene.instance.Destroy(troll.gameObject); p.SetHealth(p.GetMaxHealth()); }
         }

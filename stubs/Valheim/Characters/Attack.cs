@@ -188,7 +188,7 @@ public partial class Attack
         }
     }
 
-    // Bows and thrown weapons: the target named at the start (or the nearest enemy ahead within 30 m) is hit straight away.
+    // Bows, staffs and thrown weapons: the target named at the start (or the nearest enemy ahead within 30 m) is hit straight away.
     void FireRanged()
     {
         Vector3 origin = m_character.transform.position;
@@ -207,7 +207,7 @@ public partial class Attack
                 target = c;
             }
         }
-        if (m_character.IsPlayer() && m_character == Player.m_localPlayer && Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.ArrowsShot);
+        if (m_weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow && m_character == Player.m_localPlayer && Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.ArrowsShot);
         if (target == null) return;
         Vector3 dir = target.transform.position - origin; dir.y = 0f;
         HitData hit = NewHit(target.GetCenterPoint(), dir.sqrMagnitude > 0.001f ? dir.normalized : fwd);

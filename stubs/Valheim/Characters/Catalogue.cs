@@ -283,6 +283,7 @@ public static partial class Catalogue
         Food("CookedMeat", "Cooked boar meat", 30, 10, 1200, 2, 0.5f, 20);
         Food("NeckTailGrilled", "Grilled neck tail", 25, 8, 1200, 2, 0.5f, 20);
         Food("QueensJam", "Queens jam", 14, 40, 1200, 2, 1f, 10);
+        Food("MushroomMagecap", "Magecap", 25, 25, 900, 1).m_itemData.m_shared.m_foodEitr = 25;
 
         // Weapons, tools, shields, armour.
         Weapon("PlayerUnarmed", "Fists", IT.OneHandedWeapon, ST.Unarmed, Dmg(blunt: 6), 0f, 4f, 2, 1.4f, block: 4f, force: 20f);
@@ -302,6 +303,10 @@ public static partial class Catalogue
         bow.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
         ItemDrop torch = Weapon("Torch", "Torch", IT.Torch, ST.Clubs, Dmg(blunt: 4, fire: 4), 1f, 5f, 1, 1.4f, block: 4f);
         torch.m_itemData.m_shared.m_maxQuality = 1;
+        // A staff casts at the nearest enemy ahead, paying eitr instead of stamina.
+        Attack fireball = Weapon("StaffFireball", "Staff of embers", IT.TwoHandedWeapon, ST.ElementalMagic, Dmg(blunt: 20, fire: 60), 3f, 0f, 1, 30f, 20f, block: 0f, force: 20f).m_itemData.m_shared.m_attack;
+        fireball.m_attackType = Attack.AttackType.Projectile;
+        fireball.m_attackEitr = 35f;
         ItemDrop arrow = Item("ArrowWood", "Wood arrow", IT.Ammo, 0.1f, 100);
         arrow.m_itemData.m_shared.m_damages = Dmg(pierce: 22);
         Shield("ShieldWood", "Wood shield", 10f, 1.5f, 4f, -0.05f);
