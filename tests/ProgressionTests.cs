@@ -233,7 +233,7 @@ namespace GalbeBex.Tests
             Assert.True(bush.GetComponent<Pickable>().Interact(p, false, false));
             Assert.True(Progression.PopupAt > t);
             Assert.Equal("Foraging", Progression.PopupReason);
-            p.GetInventory().RemoveItem(bush.GetComponent<Pickable>().m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 1);
+            foreach (ItemDrop berry in ItemDrop.s_instances.Where(d => Vector3.Distance(d.transform.position, bush.transform.position) < 1f).ToList()) berry.Destroy();
             ZNetScene.instance.Destroy(bush);
         }
 

@@ -125,7 +125,7 @@ public partial class Tameable : MonoBehaviour
     }
 }
 
-// Loot a creature drops when it dies: each entry rolls its chance and amount (more per star).
+// Loot a creature drops when it dies: each entry rolls its chance and amount (more per star), made from its prefab as world items to pick up.
 public partial class CharacterDrop : MonoBehaviour
 {
     [Serializable]
@@ -174,14 +174,14 @@ public partial class CharacterDrop : MonoBehaviour
         {
             ItemDrop d = kv.Key.GetComponent<ItemDrop>();
             if (d == null) continue;
-            ItemDrop.ItemData item = d.m_itemData.Clone();
-            item.m_dropPrefab = kv.Key;
             int left = kv.Value;
             while (left > 0)
             {
-                int n = Mathf.Min(left, Mathf.Max(1, item.m_shared.m_maxStackSize));
+                int n = Mathf.Min(left, Mathf.Max(1, d.m_itemData.m_shared.m_maxStackSize));
                 Vector3 p = centerPos + new Vector3(UnityEngine.Random.Range(-dropArea, dropArea), 0f, UnityEngine.Random.Range(-dropArea, dropArea));
-                ItemDrop.DropItem(item, n, p, Quaternion.identity);
+                ItemDrop drop = UnityEngine.Object.Instantiate(kv.Key, p, Quaternion.identity).GetComponent<ItemDrop>();
+                drop.m_itemData.m_stack = n;
+                drop.Save();
                 left -= n;
             }
         }

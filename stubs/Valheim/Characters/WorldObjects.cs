@@ -69,16 +69,12 @@ public partial class DropTable
         return list;
     }
 
+    // Each drop is made from its prefab as a world item lying there, for a player to pick up.
     public void DropAt(Vector3 position)
     {
         foreach (GameObject go in GetDropList())
-        {
-            ItemDrop d = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (d == null) continue;
-            ItemDrop.ItemData item = d.m_itemData.Clone();
-            item.m_dropPrefab = go;
-            ItemDrop.DropItem(item, 1, position + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0.3f, UnityEngine.Random.Range(-0.5f, 0.5f)), Quaternion.identity);
-        }
+            if (go != null && go.GetComponent<ItemDrop>() != null)
+                UnityEngine.Object.Instantiate(go, position + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0.3f, UnityEngine.Random.Range(-0.5f, 0.5f)), Quaternion.identity);
     }
 }
 
@@ -213,7 +209,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
-// A bush or mushroom: E gives its item; it grows back after a while.
+// A bush, mushroom or crop: E drops its item beside it (the player picks it up); it grows back after a while.
 public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
@@ -272,14 +268,10 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     {
         if (repeat || !CanBePicked() || character == null) return false;
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.ClaimOwnership();
-        ItemDrop d = m_itemPrefab.GetComponent<ItemDrop>();
-        if (d == null) return false;
-        ItemDrop.ItemData item = d.m_itemData.Clone();
-        item.m_dropPrefab = m_itemPrefab;
-        item.m_stack = m_amount;
-        if (!character.GetInventory().AddItem(item))
-            ItemDrop.DropItem(item, m_amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
-        else if (character.IsPlayer()) character.Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, m_amount, item.GetIcon());
+        if (m_itemPrefab.GetComponent<ItemDrop>() == null) return false;
+        ItemDrop drop = UnityEngine.Object.Instantiate(m_itemPrefab, transform.position + Vector3.up * 0.2f, Quaternion.identity).GetComponent<ItemDrop>();
+        drop.m_itemData.m_stack = m_amount;
+        drop.Save();
         if (m_pickEffector != null) m_pickEffector.Create(transform.position, Quaternion.identity, null, 1f, -1, ZDOID.None);
         SetPicked(true);
         if (character == Player.m_localPlayer && Game.instance != null)
