@@ -245,12 +245,13 @@ namespace Host
                 }
                 case "place":
                 {
-                    // With the Hammer in hand: select the piece in the build table and place it where the ghost stands (2 m ahead).
-                    if (me.GetBuildTool() == null)
+                    // With the building tool that has the piece (Hammer, Cultivator) in hand: select the piece in its table and place it where the ghost stands (2 m ahead).
+                    bool Has(PieceTable t) => t != null && t.m_pieces.Any(g => g != null && Is(g.name, arg(1) ?? ""));
+                    if (!Has(me.GetBuildTool()))
                     {
-                        ItemDrop.ItemData tool = inv.GetAllItems().FirstOrDefault(i => i.m_shared.m_buildPieces != null);
+                        ItemDrop.ItemData tool = inv.GetAllItems().FirstOrDefault(i => Has(i.m_shared.m_buildPieces)) ?? inv.GetAllItems().FirstOrDefault(i => i.m_shared.m_buildPieces != null);
                         if (tool == null) { Out("[host] no building tool in the inventory (:give Hammer)"); break; }
-                        me.UseItem(inv, tool, false);
+                        if (!me.IsItemEquiped(tool)) me.UseItem(inv, tool, false);
                         Frames(1);
                     }
                     PieceTable table = me.GetBuildTool();

@@ -259,6 +259,7 @@ public static partial class Catalogue
         Item("Tin", "Tin", IT.Material, 12f, 30);
         Item("FineWood", "Fine wood", IT.Material, 2f, 50);
         Item("Dandelion", "Dandelion", IT.Material, 0.1f, 50);
+        Item("CarrotSeeds", "Carrot seeds", IT.Material, 0.1f, 100);
         Item("Iron", "Iron", IT.Material, 12f, 30);
         Item("SurtlingCore", "Surtling core", IT.Material, 1f, 50);
         Item("MeadBaseTasty", "Tasty mead base", IT.Material, 1f, 50);
@@ -280,6 +281,7 @@ public static partial class Catalogue
         Food("Raspberry", "Raspberries", 7, 20, 600, 1);
         Food("Blueberries", "Blueberries", 8, 25, 600, 1);
         Food("Mushroom", "Mushroom", 15, 15, 900, 1);
+        Food("Carrot", "Carrot", 10, 32, 900, 1);
         Food("CookedMeat", "Cooked boar meat", 30, 10, 1200, 2, 0.5f, 20);
         Food("NeckTailGrilled", "Grilled neck tail", 25, 8, 1200, 2, 0.5f, 20);
         Food("QueensJam", "Queens jam", 14, 40, 1200, 2, 1f, 10);
@@ -321,6 +323,8 @@ public static partial class Catalogue
         ItemDrop hammer = Item("Hammer", "Hammer", IT.Tool, 2f);
         hammer.m_itemData.m_shared.m_skillType = ST.None;
         hammer.m_itemData.m_shared.m_useDurability = true;
+        ItemDrop cultivator = Item("Cultivator", "Cultivator", IT.Tool, 5f);
+        cultivator.m_itemData.m_shared.m_useDurability = true;
         foreach (string hair in new[] { "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2" })
             Item(hair, hair, IT.Customization, 0f);
 
@@ -470,6 +474,22 @@ public static partial class Catalogue
             table.m_pieces.Add(s_prefabs[p]);
         table.m_pieces.Add(cauldron.gameObject);
         hammer.m_itemData.m_shared.m_buildPieces = table;
+
+        // Planting: the cultivator plants a carrot sapling from a seed; it grows into a carrot to pick.
+        GameObject carrot = NewPrefab("Pickable_Carrot");
+        Pickable crop = carrot.AddComponent<Pickable>();
+        crop.m_itemPrefab = s_prefabs["Carrot"];
+        crop.m_respawnTimeMinutes = 0f;
+        Piece sapling = NewPiece("sapling_carrot", "Carrot sapling", Piece.PieceCategory.Misc, null, 5f, Req("CarrotSeeds", 1));
+        Plant plant = sapling.gameObject.AddComponent<Plant>();
+        plant.m_name = sapling.m_name;
+        plant.m_growTime = 4000f;
+        plant.m_grownPrefabs = new[] { carrot };
+        PieceTable seeds = cultivator.gameObject.AddComponent<PieceTable>();
+        seeds.m_categories.Add(Piece.PieceCategory.Misc);
+        seeds.m_categoryLabels.Add("Misc");
+        seeds.m_pieces.Add(sapling.gameObject);
+        cultivator.m_itemData.m_shared.m_buildPieces = seeds;
 
         // Recipes.
         Recipe("Club", wb, 1, Req("Wood", 6));
