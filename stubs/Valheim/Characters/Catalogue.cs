@@ -232,7 +232,7 @@ public static partial class Catalogue
             { "$hud_powernotready", "Power not ready" },
             { "$msg_outof", "Out of" }, { "$piece_container_empty", "Empty" }, { "$piece_tombstone", "Grave" }, { "$piece_bed", "Bed" },
             { "$piece_bed_unclaimed", "Unclaimed bed" }, { "$piece_guardstone_active", "Active" }, { "$piece_guardstone_inactive", "Inactive" },
-            { "$piece_deposit_copper", "Copper deposit" }
+            { "$piece_deposit_copper", "Copper deposit" }, { "$hud_tamedone", "has been tamed" }
         }) EnglishNames[kv.Key] = kv.Value;
         foreach (Heightmap.Biome b in Enum.GetValues(typeof(Heightmap.Biome)))
             if (b != Heightmap.Biome.None && b != Heightmap.Biome.All) EnglishNames["$biome_" + b.ToString().ToLowerInvariant()] = b == Heightmap.Biome.BlackForest ? "Black Forest" : b.ToString();
@@ -376,6 +376,8 @@ public static partial class Catalogue
         Character boar = Creature("Boar", "Boar", true, Character.Faction.ForestMonsters, 10f, 0.5f, "boar_base_attack", true, 4f, 7f);
         Drops(boar, ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 2, 1f), ("TrophyBoar", 1, 1, 0.15f));
         boar.gameObject.AddComponent<Tameable>();
+        foreach (string food in new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" })
+            boar.GetComponent<MonsterAI>().m_consumeItems.Add(s_prefabs[food].GetComponent<ItemDrop>());
         Character neck = Creature("Neck", "Neck", true, Character.Faction.ForestMonsters, 5f, 0.5f, "Neck_BiteAttack", true);
         Drops(neck, ("NeckTail", 1, 1, 1f), ("TrophyNeck", 1, 1, 0.1f));
         Character deer = Creature("Deer", "Deer", false, Character.Faction.AnimalsVeg, 10f, 0.5f, null, false, 5f, 9f);

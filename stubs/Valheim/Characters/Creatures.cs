@@ -1,4 +1,4 @@
-// Stand-in for the game's creature behaviour: BaseAI/MonsterAI (pick an enemy, walk to it, swing), Tameable, CharacterDrop (loot on death), SpawnSystem and RandEventSystem (raids).
+// Stand-in for the game's creature behaviour: BaseAI/MonsterAI (pick an enemy, walk to it, swing; else eat liked food lying near), Tameable (fed long enough, tamed), CharacterDrop (loot on death), SpawnSystem and RandEventSystem (raids).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -41,6 +41,9 @@ public partial class MonsterAI : BaseAI
 {
     public float m_attackInterval = 2f;
     public float m_minAttackRange = 0f;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 1f;
+    public float m_consumeSearchRange = 5f;
 
     Character m_targetCreature;
     float m_attackTimer;
@@ -67,6 +70,7 @@ public partial class MonsterAI : BaseAI
         {
             m_targetCreature = null;
             m_character.SetMoveDir(Vector3.zero);
+            UpdateConsumeItem();
             return;
         }
         Vector3 d = m_targetCreature.transform.position - transform.position;
@@ -87,7 +91,28 @@ public partial class MonsterAI : BaseAI
         if (h != null && m_attackTimer <= 0f && !h.InAttack() && h.StartAttack(m_targetCreature, false)) m_attackTimer = m_attackInterval;
     }
 
-    // The nearest enemy in view, or the last one that hurt this creature.
+    // With no enemy about, a hungry creature walks to the nearest food it likes lying near it and eats one.
+    void UpdateConsumeItem()
+    {
+        Tameable tameable = GetComponent<Tameable>();
+        if (m_consumeItems.Count == 0 || (tameable != null && !tameable.IsHungry())) return;
+        ItemDrop food = null;
+        float best = m_consumeSearchRange;
+        foreach (ItemDrop item in ItemDrop.s_instances)
+        {
+            float dist = item != null ? Vector3.Distance(item.transform.position, transform.position) : best;
+            if (dist < best && m_consumeItems.Exists(c => c.m_itemData.m_shared.m_name == item.m_itemData.m_shared.m_name)) { best = dist; food = item; }
+        }
+        if (food == null) return;
+        Vector3 d = food.transform.position - transform.position;
+        d.y = 0f;
+        if (d.magnitude > m_consumeRange) { m_character.SetLookDir(d.normalized); m_character.SetMoveDir(d.normalized); return; }
+        if (food.m_itemData.m_stack > 1) { food.m_itemData.m_stack--; food.Save(); }
+        else food.Destroy();
+        if (tameable != null) tameable.OnConsumedItem(food);
+    }
+
+    // The nearest enemy in view (a sneaking player only at half the range), or the last one that hurt this creature.
     void UpdateTarget()
     {
         Character best = null;
@@ -95,7 +120,7 @@ public partial class MonsterAI : BaseAI
         foreach (Character c in Character.GetAllCharacters())
         {
             if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
-            float dist = Vector3.Distance(c.transform.position, transform.position);
+            float dist = Vector3.Distance(c.transform.position, transform.position) * (c is Player p && p.IsCrouching() ? 2f : 1f);
             if (dist < bestD) { bestD = dist; best = c; }
         }
         HitData last = m_character.GetLastHit();
@@ -107,21 +132,55 @@ public partial class MonsterAI : BaseAI
 
 public partial class AnimalAI : BaseAI { }
 
+// A creature that eats is fed for a while; while fed and not alerted its taming time runs down (kept in its ZDO), and at the end it is tamed.
 public partial class Tameable : MonoBehaviour
 {
+    public float m_fedDuration = 600f;
     public float m_tamingTime = 1800f;
 
     Character m_character;
+    BaseAI m_ai;
+    ZNetView m_nview;
 
-    public void Awake() { m_character = GetComponent<Character>(); }
+    public void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_ai = GetComponent<BaseAI>();
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    ZDO Zdo() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null; }
 
     public bool IsTamed() { return m_character != null && m_character.IsTamed(); }
+
+    public bool IsHungry()
+    {
+        ZDO z = Zdo();
+        return z == null || ZNet.instance == null || ZNet.instance.GetTimeSeconds() - z.GetLong("TameLastFeeding", long.MinValue / 2) / 1000.0 > m_fedDuration;
+    }
+
+    public void OnConsumedItem(ItemDrop item)
+    {
+        ZDO z = Zdo();
+        if (z != null && ZNet.instance != null) z.Set("TameLastFeeding", (long)(ZNet.instance.GetTimeSeconds() * 1000.0));
+    }
+
+    public void Update()
+    {
+        ZDO z = Zdo();
+        if (z == null || !m_nview.IsOwner() || IsTamed() || IsHungry() || (m_ai != null && m_ai.IsAlerted())) return;
+        float left = z.GetFloat("TameTimeLeft", m_tamingTime) - Time.deltaTime;
+        z.Set("TameTimeLeft", left);
+        if (left <= 0f) Tame();
+    }
 
     public void Tame()
     {
         if (m_character == null || m_character.IsTamed()) return;
         m_character.SetTamed(true);
-        if (Game.instance != null && Player.GetClosestPlayer(transform.position, 30f) == Player.m_localPlayer) Game.instance.IncrementPlayerStat(PlayerStatType.CreatureTamed);
+        Player closest = Player.GetClosestPlayer(transform.position, 30f);
+        if (closest != null) closest.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone");
+        if (Game.instance != null && closest == Player.m_localPlayer) Game.instance.IncrementPlayerStat(PlayerStatType.CreatureTamed);
     }
 }
 
