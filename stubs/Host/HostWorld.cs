@@ -57,7 +57,11 @@ namespace Host
         static void Face(Player me, GameObject go)
         {
             Vector3 d = go.transform.position - me.transform.position; d.y = 0f;
-            if (d.sqrMagnitude > 0.0001f) me.SetLookDir(d.normalized);
+            if (d.sqrMagnitude <= 0.0001f) return;
+            // Turned as the mouse turns it, so the next frame's mouse look keeps the new heading.
+            me.SetMouseLook(Vector2.zero);
+            Vector3 f = me.GetLookDir();
+            me.SetMouseLook(new Vector2((Mathf.Atan2(d.x, d.z) - Mathf.Atan2(f.x, f.z)) * Mathf.Rad2Deg, 0f));
         }
 
         string Describe(GameObject go)
