@@ -461,11 +461,13 @@ namespace GalbeBex.Tests
             EditCfg(respawn, respawn.Replace("L4,", ""), () => GuildServer.Instance.Rules.CostsFor("Respawn")[0].MinLevel == 0);
             try
             {
-            var events = Object.FindObjectsByType<RandEventSystem>(FindObjectsSortMode.None).FirstOrDefault() ?? new GameObject("raids").AddComponent<RandEventSystem>();
+            var events = RandEventSystem.instance;
             var validPoints = AccessTools.Method(typeof(RandEventSystem), "GetValidEventPoints");
             var none = new List<ZNetPeer>();
             BuyFirstLevel(p, "MonsterWard", 2000, ("SurtlingCore", 10), ("Iron", 20), ("Stone", 100));
-            Assert.Empty((List<Vector3>)validPoints.Invoke(events, new object[] { new RandEventSystem.RandomEvent(), none }));
+            int mark = _b.Mark;
+            GuiScenes.EnsureConsole().TryRunCommand("event army_eikthyr", false, true);
+            Assert.Contains(_b.Since(mark), l => l.Contains("No valid point for event army_eikthyr"));
             p.TeleportTo(banner.transform.position + new Vector3(0f, 0f, 120f), Quaternion.identity, false);
             var outpost = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_wall"), p.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
             outpost.GetComponent<Piece>().SetCreator(p.GetPlayerID(), default(Splatform.PlatformUserID));

@@ -415,6 +415,14 @@ namespace GalbeBex.Tests
             }
             finally { partyOf.Remove(me); partyOf.Remove(other); }
 
+            // A two-star creature (level 3) killed in the world pays the star bonus twice.
+            Character boar = Spawn("Boar", new Vector3(0f, 0f, 40f));
+            boar.SetLevel(3);
+            float health = boar.GetMaxHealth();
+            _b.App.Wait(1f);
+            Kill(boar, p);
+            Assert.Equal(Expect(health * r.KillXpPerHealth * r.XpMultiplier * (1f + 2f * r.StarXpBonus)), Progression.PopupXp);
+
             int bonus = Progression.BonusPoints;
             ServerKill(100f, true, "TestBoss" + me, (me, 1f));
             ServerKill(100f, true, "TestBoss" + me, (me, 1f));

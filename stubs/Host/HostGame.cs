@@ -67,7 +67,7 @@ namespace Host
             EnterWorld();
         }
 
-        /// <summary>The world scene: object database, network, scene objects, the game's screens; Game spawns the player once connected.</summary>
+        /// <summary>The world scene: object database, network, scene objects, the game's screens, natural spawns and raids; Game spawns the player once connected.</summary>
         void EnterWorld()
         {
             EngineHost.UnloadScene();
@@ -82,6 +82,8 @@ namespace Host
             var world = new GameObject("_World");
             world.AddComponent<ZoneSystem>();
             world.AddComponent<EnvMan>();
+            world.AddComponent<SpawnSystem>().m_spawners.AddRange(Catalogue.GetSpawners());
+            world.AddComponent<RandEventSystem>().m_events.AddRange(Catalogue.GetEvents());
             world.AddComponent<Game>();
         }
 

@@ -69,6 +69,7 @@ namespace Host
             if (go == null) return "gone";
             Character c = go.GetComponent<Character>();
             string name = c is Player p ? p.GetPlayerName() : Utils.GetPrefabName(go);
+            if (c != null && c.GetLevel() > 1) name += " (" + (c.GetLevel() - 1) + (c.GetLevel() == 2 ? " star)" : " stars)");
             if (c == null) return name + " at " + P(go.transform.position);
             return name + (c.IsDead() ? " dead" : string.Format(CultureInfo.InvariantCulture, " health {0:0.#}/{1:0.#}", c.GetHealth(), c.GetMaxHealth())) + " at " + P(go.transform.position);
         }
@@ -152,6 +153,7 @@ namespace Host
                     Vector3 pos = me.transform.position + fwd.normalized * num(2, 3f);
                     if (ZoneSystem.instance != null) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
                     GameObject go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
+                    if (a.Length > 3 && go.GetComponent<Character>() != null) go.GetComponent<Character>().SetLevel((int)num(3, 1f));
                     Frames(1);
                     Out("[host] spawned " + Describe(go));
                     break;

@@ -1,4 +1,4 @@
-// Stand-in for the game's prefab data: a small catalogue of real-named items, creatures, pieces and world objects (as inactive prefab GameObjects), recipes and status effects, with English names for their tokens.
+// Stand-in for the game's prefab data: a small catalogue of real-named items, creatures, pieces and world objects (as inactive prefab GameObjects), recipes, status effects, natural spawners and a raid, with English names for their tokens.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,6 +13,8 @@ public static partial class Catalogue
     static readonly List<GameObject> s_net = new List<GameObject>();
     static readonly List<Recipe> s_recipes = new List<Recipe>();
     static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
+    static readonly List<SpawnSystem.SpawnData> s_spawners = new List<SpawnSystem.SpawnData>();
+    static readonly List<RandEventSystem.RandomEvent> s_events = new List<RandEventSystem.RandomEvent>();
 
     // English text for the catalogue's $tokens, for the localisation stand-in.
     public static readonly Dictionary<string, string> EnglishNames = new Dictionary<string, string>();
@@ -27,6 +29,11 @@ public static partial class Catalogue
 
     // Every networked prefab (items, creatures, pieces, world objects, the player), for ZNetScene.m_prefabs.
     public static List<GameObject> GetNetPrefabs() { Build(); return new List<GameObject>(s_net); }
+
+    // The world's natural spawners (creatures of each biome) and raids.
+    public static List<SpawnSystem.SpawnData> GetSpawners() { Build(); return new List<SpawnSystem.SpawnData>(s_spawners); }
+
+    public static List<RandEventSystem.RandomEvent> GetEvents() { Build(); return new List<RandEventSystem.RandomEvent>(s_events); }
 
     public static void FillObjectDB(ObjectDB db)
     {
@@ -183,6 +190,11 @@ public static partial class Catalogue
         else go.AddComponent<AnimalAI>();
         go.AddComponent<CharacterDrop>();
         return c;
+    }
+
+    static SpawnSystem.SpawnData Spawner(string creature, Heightmap.Biome biome, float interval, float chance, int max)
+    {
+        return new SpawnSystem.SpawnData { m_name = creature, m_prefab = s_prefabs[creature], m_biome = biome, m_spawnInterval = interval, m_spawnChance = chance, m_maxSpawned = max, m_maxLevel = 3 };
     }
 
     static void Drops(Character c, params (string item, int min, int max, float chance)[] drops)
@@ -391,6 +403,18 @@ public static partial class Catalogue
         eikthyr.m_height = 3f;
         eikthyr.m_damageModifiers.m_lightning = HitData.DamageModifier.Immune;
         Drops(eikthyr, ("TrophyEikthyr", 1, 1, 1f), ("HardAntler", 3, 3, 1f));
+
+        // Natural spawns of each biome (sometimes with one or two stars), and Eikthyr's raid.
+        s_spawners.AddRange(new[]
+        {
+            Spawner("Boar", Heightmap.Biome.Meadows, 120f, 40f, 2), Spawner("Deer", Heightmap.Biome.Meadows, 150f, 40f, 2),
+            Spawner("Neck", Heightmap.Biome.Meadows, 200f, 30f, 2), Spawner("Greyling", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 180f, 30f, 2),
+            Spawner("Greydwarf", Heightmap.Biome.BlackForest, 120f, 50f, 3), Spawner("Troll", Heightmap.Biome.BlackForest, 1000f, 10f, 1),
+        });
+        var raid = new RandEventSystem.RandomEvent { m_name = "army_eikthyr", m_duration = 120f, m_startMessage = "Eikthyr rallies the creatures of the forest" };
+        raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Boar", m_prefab = boar.gameObject, m_maxSpawned = 3, m_maxLevel = 2 });
+        raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Neck", m_prefab = neck.gameObject, m_maxSpawned = 2, m_maxLevel = 2 });
+        s_events.Add(raid);
 
         // The player.
         GameObject player = NewPrefab("Player");

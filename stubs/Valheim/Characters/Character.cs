@@ -185,10 +185,12 @@ public partial class Character : MonoBehaviour, Hoverable
     public void SetLevel(int level)
     {
         if (level < 1) return;
+        bool unhurt = GetHealth() >= GetMaxHealth();
         m_level = level;
         ZDO z = GetZDO();
         if (z != null) z.Set("level", level);
         SetupMaxHealth();
+        if (unhurt) SetHealth(GetMaxHealth());
         m_onLevelSet?.Invoke(level);
     }
 

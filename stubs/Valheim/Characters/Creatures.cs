@@ -247,7 +247,7 @@ public partial class CharacterDrop : MonoBehaviour
     }
 }
 
-// Spawns creatures around the players from time to time (only when the host puts one in the world).
+// Spawns creatures around the players from time to time: each spawner, once its interval has passed, tries a point 40-80 m from each player in its biome.
 public partial class SpawnSystem : MonoBehaviour
 {
     [Serializable]
@@ -261,8 +261,11 @@ public partial class SpawnSystem : MonoBehaviour
         public float m_spawnInterval = 120f;
         public float m_spawnChance = 50f;
         public float m_spawnDistance = 20f;
-        public float m_spawnRadiusMin = 30f;
-        public float m_spawnRadiusMax = 50f;
+        public float m_spawnRadiusMin = 40f;
+        public float m_spawnRadiusMax = 80f;
+        public int m_minLevel = 1;
+        public int m_maxLevel = 1;
+        public float m_levelUpChance = 10f;
     }
 
     public List<SpawnData> m_spawners = new List<SpawnData>();
@@ -296,7 +299,18 @@ public partial class SpawnSystem : MonoBehaviour
         Vector3 spawnPoint = around + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * r;
         spawnPoint.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(spawnPoint) : 0f;
         if (!IsSpawnPointGood(s, ref spawnPoint)) return;
-        UnityEngine.Object.Instantiate(s.m_prefab, spawnPoint, Quaternion.identity);
+        Spawn(s, spawnPoint);
+    }
+
+    // A creature of the spawner; each roll of its level-up chance adds a star, up to its top level.
+    public static GameObject Spawn(SpawnData s, Vector3 at)
+    {
+        GameObject go = UnityEngine.Object.Instantiate(s.m_prefab, at, Quaternion.identity);
+        int level = s.m_minLevel;
+        while (level < s.m_maxLevel && UnityEngine.Random.Range(0f, 100f) <= s.m_levelUpChance) level++;
+        Character c = go.GetComponent<Character>();
+        if (c != null && level > 1) c.SetLevel(level);
+        return go;
     }
 
     // Good when in the spawner's biome and not near a player or inside a ward.
@@ -366,12 +380,14 @@ public partial class RandEventSystem : MonoBehaviour
         foreach (SpawnSystem.SpawnData s in ev.m_spawn)
             if (s.m_prefab != null)
                 for (int i = 0; i < s.m_maxSpawned; i++)
-                    UnityEngine.Object.Instantiate(s.m_prefab, at + new Vector3(UnityEngine.Random.Range(-20f, 20f), 0f, UnityEngine.Random.Range(-20f, 20f)), Quaternion.identity);
+                    SpawnSystem.Spawn(s, at + new Vector3(UnityEngine.Random.Range(-20f, 20f), 0f, UnityEngine.Random.Range(-20f, 20f)));
         if (Player.m_localPlayer != null && !string.IsNullOrEmpty(ev.m_startMessage)) Player.m_localPlayer.Message(MessageHud.MessageType.Center, ev.m_startMessage);
         return true;
     }
 
     public RandomEvent GetActiveEvent() { return m_activeEvent; }
+
+    public RandomEvent GetEvent(string name) { return m_events.Find(e => string.Equals(e.m_name, name, StringComparison.OrdinalIgnoreCase)); }
 
     // Where an event may happen: at each player (the server's own and its peers'), when near something they built.
     List<Vector3> GetValidEventPoints(RandomEvent ev, List<ZNetPeer> characters)
