@@ -190,8 +190,16 @@ namespace Host
                         attacker = from != null ? from.GetComponent<Character>() : null;
                         if (attacker == null) { Out("[host] nothing called " + a[1] + " here"); break; }
                     }
+                    // From a creature, the blow carries its attack's damage types (DAMAGE, if given, is their total).
                     var hit = new HitData();
-                    hit.m_damage.m_slash = num(attacker != null ? 2 : 1, 10f);
+                    float damage = num(attacker != null ? 2 : 1, 10f);
+                    ItemDrop.ItemData weapon = attacker is Humanoid h && !attacker.IsPlayer() ? h.GetCurrentWeapon() : null;
+                    if (weapon != null && weapon.GetDamage().GetTotalDamage() > 0f)
+                    {
+                        hit.m_damage = weapon.GetDamage();
+                        hit.m_damage.Modify(a.Length > 2 ? damage / hit.m_damage.GetTotalDamage() : 1f + (attacker.GetLevel() - 1) * 0.5f);
+                    }
+                    else hit.m_damage.m_slash = damage;
                     Vector3 dir = attacker != null ? me.transform.position - attacker.transform.position : -me.transform.forward;
                     dir.y = 0f;
                     hit.m_dir = dir.sqrMagnitude > 0.001f ? dir.normalized : -me.transform.forward;

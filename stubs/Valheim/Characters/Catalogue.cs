@@ -288,6 +288,8 @@ public static partial class Catalogue
         Item("TrophyGreydwarf", "Greydwarf trophy", IT.Trophy, 2f, 20);
         Item("TrophyTroll", "Troll trophy", IT.Trophy, 2f, 20);
         Item("TrophyEikthyr", "Eikthyr trophy", IT.Trophy, 2f, 20);
+        Item("Ooze", "Ooze", IT.Material, 0.1f, 50);
+        Item("FreezeGland", "Freeze gland", IT.Material, 0.1f, 50);
 
         // Food.
         Food("Raspberry", "Raspberries", 7, 20, 600, 1);
@@ -347,6 +349,9 @@ public static partial class Catalogue
         Weapon("Neck_BiteAttack", "Neck bite", IT.OneHandedWeapon, ST.Unarmed, Dmg(pierce: 8), 0f, 0f, 1, 1.4f);
         Weapon("troll_punch", "Troll punch", IT.OneHandedWeapon, ST.Unarmed, Dmg(blunt: 50), 0f, 0f, 1, 3f, force: 120f);
         Weapon("Eikthyr_antler", "Antler strike", IT.OneHandedWeapon, ST.Unarmed, Dmg(pierce: 20, lightning: 20), 0f, 0f, 1, 3f, force: 80f);
+        Weapon("blob_attack_aoe", "Blob attack", IT.OneHandedWeapon, ST.Unarmed, new HitData.DamageTypes { m_blunt = 5, m_poison = 20 }, 0f, 0f, 1, 2f, 360f);
+        Weapon("hatchling_spit_cold", "Hatchling spit", IT.OneHandedWeapon, ST.Unarmed, new HitData.DamageTypes { m_frost = 25 }, 0f, 0f, 1, 15f)
+            .m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
 
         // Status effects.
         SE_Rested rested = ScriptableObject.CreateInstance<SE_Rested>();
@@ -403,6 +408,12 @@ public static partial class Catalogue
         eikthyr.m_height = 3f;
         eikthyr.m_damageModifiers.m_lightning = HitData.DamageModifier.Immune;
         Drops(eikthyr, ("TrophyEikthyr", 1, 1, 1f), ("HardAntler", 3, 3, 1f));
+        Character blob = Creature("Blob", "Blob", true, Character.Faction.Undead, 50f, 0.5f, "blob_attack_aoe", true, 2f, 2f);
+        blob.m_damageModifiers.m_poison = HitData.DamageModifier.Immune;
+        Drops(blob, ("Ooze", 1, 2, 1f));
+        Character hatchling = Creature("Hatchling", "Drake", true, Character.Faction.MountainMonsters, 100f, 0.5f, "hatchling_spit_cold", true, 5f, 8f);
+        hatchling.m_damageModifiers.m_frost = HitData.DamageModifier.Immune;
+        Drops(hatchling, ("FreezeGland", 1, 2, 1f));
 
         // Natural spawns of each biome (sometimes with one or two stars), and Eikthyr's raid.
         s_spawners.AddRange(new[]
@@ -410,6 +421,7 @@ public static partial class Catalogue
             Spawner("Boar", Heightmap.Biome.Meadows, 120f, 40f, 2), Spawner("Deer", Heightmap.Biome.Meadows, 150f, 40f, 2),
             Spawner("Neck", Heightmap.Biome.Meadows, 200f, 30f, 2), Spawner("Greyling", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 180f, 30f, 2),
             Spawner("Greydwarf", Heightmap.Biome.BlackForest, 120f, 50f, 3), Spawner("Troll", Heightmap.Biome.BlackForest, 1000f, 10f, 1),
+            Spawner("Blob", Heightmap.Biome.Swamp, 120f, 50f, 3), Spawner("Hatchling", Heightmap.Biome.Mountain, 150f, 50f, 2),
         });
         var raid = new RandEventSystem.RandomEvent { m_name = "army_eikthyr", m_duration = 120f, m_startMessage = "Eikthyr rallies the creatures of the forest" };
         raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Boar", m_prefab = boar.gameObject, m_maxSpawned = 3, m_maxLevel = 2 });
