@@ -27,7 +27,7 @@ namespace GalbeBex.Tests
             App.Frames(2);
         }
 
-        /// <summary>Puts the test in a world as listen host with a spawned local player (once; later calls keep it).</summary>
+        /// <summary>Puts the test in a quiet world as listen host with a spawned local player (once; later calls keep it).</summary>
         public Player InWorld()
         {
             if (ZNet.instance == null || Player.m_localPlayer == null)
@@ -36,6 +36,9 @@ namespace GalbeBex.Tests
                 for (int i = 0; i < 600 && Player.m_localPlayer == null; i++) App.Frames(1);
                 App.Frames(5);
             }
+            // Tests play in a quiet world: no natural spawns or random raids turn up beside what a test spawns itself.
+            foreach (SpawnSystem s in UnityEngine.Object.FindObjectsOfType<SpawnSystem>()) s.m_spawners.Clear();
+            if (RandEventSystem.instance != null) RandEventSystem.instance.m_eventChance = 0f;
             return Player.m_localPlayer;
         }
 
