@@ -222,19 +222,15 @@ public static class Mastery
         return Pretty(k) + " mastery set to " + level + " (" + Points(k) + " points to spend).";
     }
 
-    static float _lastXpAt;
-
-    /// <summary>Credit XP for a landed hit (rate-limited, saved occasionally).</summary>
+    /// <summary>Credit XP for a landed hit (rate-limited, saved on every hit).</summary>
     public static void AddXp(Player p, WeaponKind k, int amount)
     {
         if (amount <= 0 || !Ready(p) || AbilityData.For(k) == null) return;   // no tree, no mastery
         int before = Level(k);
         _xp[k] = TotalXp(k) + amount;
         int after = Level(k);
-        // Saves on a level change, or when more than 5 s have passed since the previous credited
-        // hit. Hits closer together stay in memory until then.
-        if (Time.time - _lastXpAt > 5f || after != before) Save(p);
-        _lastXpAt = Time.time;
+        // Saves on every credited hit, so no XP is held only in memory.
+        Save(p);
         if (after > before && MessageHud.instance != null)
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                 Pretty(k) + " mastery " + after + " · a point to spend (K)");
