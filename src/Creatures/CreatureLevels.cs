@@ -99,8 +99,8 @@ public static class CreatureLevels
     public static bool Has(Character c, Aff a) { return (AffixesOf(c) & a) != 0; }
 
     // Per-level multipliers, read from the realm bands.
-    public static float HealthMult(int l) { return 1f + 2f * Realms.InnateDamagePct(l) / 100f; }
-    public static float DamageMult(int l) { return 1f + Realms.InnateVitals(l) / 100f; }
+    public static float HealthMult(int l) { return 1f + 2f * Realms.InnateVitals(l) / 100f; }
+    public static float DamageMult(int l) { return 1f + Realms.InnateDamagePct(l) / 100f; }
     public static float SpeedMult(int l) { return 1f + Realms.InnateSpeedPct(l) / 200f; }
     /// <summary>
     /// Level 250 adds only about 0.042 here, so an ascended one tops out near 1.22.
