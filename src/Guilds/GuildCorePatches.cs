@@ -145,7 +145,7 @@ namespace GalbeBex.Guilds
                 }
                 // Puts the guild name in a smaller line above the "[TAG] name" line.
                 name.text = "<size=75%><color=#" + guild.ColorHex + ">" + Util.Esc(guild.Name)
-                          + "</color></size>\n<color=#" + guild.ColorHex + ">[" + guild.Tag + "]</color> " + name.text;
+                          + "</color></size>\n<color=#" + guild.ColorHex + ">[" + guild.Tag + "]</color> " + player.GetPlayerName();
                 if (item == null)
                 {
                     var go = new GameObject("vo_emblem", typeof(RectTransform));
