@@ -47,7 +47,7 @@ namespace GalbeBex.Guilds
             Perm.Invite, Perm.Kick, Perm.Promote, Perm.EditInfo, Perm.ManageRanks,
             Perm.ViewLog, Perm.VaultDeposit, Perm.VaultTakeItems, Perm.VaultTakeCoins,
             Perm.WardAccess, Perm.BindWards, Perm.GuildChat, Perm.Banner, Perm.MapPins,
-            Perm.Diplomacy,
+            Perm.Buildings, Perm.Diplomacy,
         };
 
         public static string Label(Perm p)
