@@ -40,8 +40,14 @@ namespace GalbeBex.UI
             {
                 if (ZNet.instance != null && ZNet.instance.IsServer()) Safe(() => ServerWarKill(p));
             });
-            rpc.Register<int, string>(R_Xp, (sender, xp, reason) => Safe(() => Progression.ReceiveXp(xp, reason)));
-            rpc.Register<string, string>(R_Boss, (sender, prefab, name) => Safe(() => Progression.OnBossKill(prefab, name)));
+            rpc.Register<int, string>(R_Xp, (sender, xp, reason) =>
+            {
+                if (sender == ZRoutedRpc.instance.GetServerPeerID()) Safe(() => Progression.ReceiveXp(xp, reason));
+            });
+            rpc.Register<string, string>(R_Boss, (sender, prefab, name) =>
+            {
+                if (sender == ZRoutedRpc.instance.GetServerPeerID()) Safe(() => Progression.OnBossKill(prefab, name));
+            });
             CreatureLevels.Register(rpc);
             rpc.Register<ZPackage>(R_Rules, (sender, p) => Safe(() =>
             {
