@@ -150,10 +150,10 @@ namespace GalbeBex.UI
         {
             // The lands you have walked, plus the start.
             var cd = p.m_customData;
+            if (readSaved) _visited = 0;
             // A failed parse sets _visited to 0; the line below restores the Meadows.
             if (cd != null && cd.TryGetValue(K_Bio, out string bio))
                 int.TryParse(bio, NumberStyles.Integer, CultureInfo.InvariantCulture, out _visited);
-            else _visited = 0;
             // The start land is always included, even if the stored value failed to parse.
             _visited |= (int)Heightmap.Biome.Meadows;
             SeedVisited(p);
