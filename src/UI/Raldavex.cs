@@ -945,6 +945,11 @@ namespace GalbeBex.UI
             if (focused && Event.current.type == EventType.Layout && GUIUtility.keyboardControl != 0)
             {
                 var typed = TakeTyped();
+                if (typed != null && digits)
+                {
+                    typed = new string(Array.FindAll(typed.ToCharArray(), char.IsDigit));
+                    if (typed.Length == 0) typed = null;
+                }
                 if (typed != null)
                 {
                     var te = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl);
