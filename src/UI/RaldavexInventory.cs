@@ -357,7 +357,9 @@ namespace GalbeBex.UI
         {
             // The selection is dropped once its inventory no longer holds it, for example after a
             // move, a drop or eating.
-            if (_sel != null && (_selInv == null || !_selInv.ContainsItem(_sel))) { _sel = null; _selInv = null; }
+            if (_sel != null && (_selInv == null || !_selInv.ContainsItem(_sel) ||
+                (_selInv != p.GetInventory() && (OpenContainer == null || _selInv != OpenContainer.GetInventory()))))
+            { _sel = null; _selInv = null; }
             if (_sel == null)
             {
                 var inv = p.GetInventory();
