@@ -317,6 +317,13 @@ namespace GalbeBex.Tests
                         hit.SetAttacker(p);
                         boar.Damage(hit);
                         Assert.Equal(xp + 1, Mastery.TotalXp(WeaponKind.Sword));
+                        // a second, light hit soon after is saved with the character too
+                        _b.App.Wait(0.2f);
+                        hit = new HitData { m_dir = Vector3.forward };
+                        hit.m_damage.m_slash = 1f;
+                        hit.SetAttacker(p);
+                        boar.Damage(hit);
+                        Assert.Contains("Sword=" + (xp + 2), p.m_customData["vo_wmxp"]);
                     }
                     finally { UnityEngine.Object.Destroy(boar.gameObject); _b.App.Frames(1); }
                 }

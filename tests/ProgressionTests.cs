@@ -178,6 +178,8 @@ namespace GalbeBex.Tests
             Assert.InRange(clv, 1, 250);
             Assert.Contains("· Lv " + clv, boar.GetHoverName());
             Assert.Equal(10f * CreatureLevels.HealthMult(clv), boar.GetMaxHealth(), 3);
+            // health grows with the realm's vitals, damage with its damage share
+            Assert.Equal(10f * (1f + 2f * Realms.InnateVitals(clv) / 100f), boar.GetMaxHealth(), 3);
             float popupAt = Progression.PopupAt;
             Kill(boar, p);
             Assert.True(Progression.PopupAt > popupAt);
@@ -363,6 +365,7 @@ namespace GalbeBex.Tests
             hit.SetAttacker(boar);
             dummy.Damage(hit);
             Assert.Equal(CreatureLevels.DamageMult(l), hp - dummy.GetHealth(), 3);
+            Assert.Equal(1f + Realms.InnateDamagePct(l) / 100f, hp - dummy.GetHealth(), 3);
 
             var drops = boar.GetComponent<CharacterDrop>().GenerateDropList();
             int meat = drops.Where(d => d.Key.name == "RawMeat").Sum(d => d.Value);
