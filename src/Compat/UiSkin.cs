@@ -47,9 +47,9 @@ namespace GalbeBex.Compat
                     // Ring weight reaches 1 once within ringW of the outer edge. A fully
                     // transparent ring colour skips the ring, so the fill runs to the edge.
                     float ra = Mathf.Clamp01(d - (r - ringW) + 0.5f);
-                    var callowColor = Color.Lerp(fill, ring, ring.a > 0f ? ra : 0f);
-                    callowColor.a = (ring.a > 0f ? Mathf.Lerp(fill.a, ring.a, ra) : fill.a) * a;
-                    px[y * size + x] = callowColor;
+                    var color = Color.Lerp(fill, ring, ring.a > 0f ? ra : 0f);
+                    color.a = (ring.a > 0f ? Mathf.Lerp(fill.a, ring.a, ra) : fill.a) * a;
+                    px[y * size + x] = color;
                 }
             tex.SetPixels(px);
             tex.Apply();
