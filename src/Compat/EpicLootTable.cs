@@ -564,12 +564,12 @@ namespace GalbeBex.Compat
             {
                 var pt = parts[i];
                 if (pt.Kind != PartKind.List) continue;
-                var prev = ListLabel((Component)pt.C) == null && i > 0 && parts[i - 1].Kind == PartKind.Text
-                    && Strip(((TMP_Text)(Component)parts[i - 1].C).text).EndsWith(":") ? parts[i - 1] : null;
+                var prev = ListLabel(pt.C) == null && i > 0 && parts[i - 1].Kind == PartKind.Text
+                    && Strip(((TMP_Text)parts[i - 1].C).text).EndsWith(":") ? parts[i - 1] : null;
                 // A text can only be claimed once. If it is already in the tail, the list falls
                 // through to the name-based heading check instead.
                 if (prev != null && !tail.Contains(prev)) tail.Add(prev);
-                else if (ListLabel((Component)pt.C) != null) tail.Add(new Part { Kind = PartKind.Heading, C = (Component)pt.C });
+                else if (ListLabel(pt.C) != null) tail.Add(new Part { Kind = PartKind.Heading, C = pt.C });
                 tail.Add(pt);
             }
             var rest = parts.Where(pt => !tail.Contains(pt)).ToList();
