@@ -135,7 +135,7 @@ namespace GalbeBex.Compat
             // A Mask clips its children by this image's sprite, so swapping that sprite would
             // change the clipping shape.
             if (im.sprite == null || im.GetComponent<Mask>() != null) return false;
-            var r = ((Graphic)im).rectTransform.rect;
+            var r = im.rectTransform.rect;
             // Anything under 120×60 counts as content, not a frame.
             if (r.width < 120 || r.height < 60) return false;
             var n = im.sprite.name.ToLowerInvariant();
