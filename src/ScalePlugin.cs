@@ -297,7 +297,7 @@ namespace GalbeBex
             {
                 // A peer that just died throws here; skip past it.
                 _cursor++;
-                ScalePlugin.Log.LogError("SendZDOs failed: " + (e.InnerException ?? (object)e));
+                ScalePlugin.Log.LogError("SendZDOs failed: " + (e.InnerException ?? e));
             }
 
             if (_cursor >= peers.Count) _cursor = -1;
