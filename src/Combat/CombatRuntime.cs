@@ -164,7 +164,7 @@ public static class Combat
         // per point gives 20, and a MaxArmorPoise of 15 brings that down to 15.
         float pt = r.PlayerPoise + Mathf.Min(r.MaxArmorPoise, Mathf.Max(0f, p.GetBodyArmor()) * r.PoisePerArmor);
         if (InWindup(p))
-            pt *= r.HyperArmor(WeightOf(((Humanoid)p).GetCurrentWeapon()));
+            pt *= r.HyperArmor(WeightOf(p.GetCurrentWeapon()));
         if (State(p).Charging) pt *= r.ChargingHyperArmor;
         // Mastery passives and ability buffs apply only to the local player, whose mastery state
         // is the one loaded.
