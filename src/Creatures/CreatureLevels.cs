@@ -75,7 +75,7 @@ public static class CreatureLevels
     public static int LevelOf(Character c)
     {
         var z = Zdo(c);
-        return z == null ? 0 : Mathf.Min(250, z.GetInt(Z_Level));
+        return z == null ? 0 : Mathf.Min(Realms.MaxLevel, z.GetInt(Z_Level));
     }
 
     public static Aff AffixesOf(Character c)
@@ -122,7 +122,7 @@ public static class CreatureLevels
         // 3000, curve 2, edge level 101 gives t 0.5, then 1 + 100 * 0.25 = 26.
         float t = Mathf.Clamp01((d - r.CreatureSafeRadius)
             / Mathf.Max(1f, r.CreatureEdgeRadius - r.CreatureSafeRadius));
-        return 1f + (Mathf.Min(r.CreatureEdgeLevel, 250) - 1) * Mathf.Pow(t, r.CreatureCurve);
+        return 1f + (Mathf.Min(r.CreatureEdgeLevel, Realms.MaxLevel) - 1) * Mathf.Pow(t, r.CreatureCurve);
     }
 
     // ============================================================ server: roll
@@ -157,7 +157,7 @@ public static class CreatureLevels
 
         // The clamp keeps a rolled level at least 1, because 0 is what OnStart reads as not yet
         // rolled.
-        int level = Mathf.Clamp(Mathf.RoundToInt(lvl), 1, 250);
+        int level = Mathf.Clamp(Mathf.RoundToInt(lvl), 1, Realms.MaxLevel);
         int band = Realms.Of(level);
 
         // Infusion: the higher the realm, the likelier an element; elites and
@@ -317,7 +317,7 @@ public static class CreatureLevels
         gain = Mathf.Min(gain, MaxEvolvePerKill);
         // An unset level reads as 1 here. Intent gains half the levels but at least 1, so +7
         // levels gives +3 intent.
-        int after = Mathf.Min(250, z.GetInt(Z_Level, 1) + gain);
+        int after = Mathf.Min(Realms.MaxLevel, z.GetInt(Z_Level, 1) + gain);
         z.Set(Z_Level, after);
         z.Set(Z_Intent, z.GetInt(Z_Intent) + Mathf.Max(1, gain / 2));
         RefreshHealth(c, false);
