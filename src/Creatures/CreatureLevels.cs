@@ -428,7 +428,7 @@ public static class CreatureLevels
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("Creatures: load: " + e.Message); }
         }
-        // Every 30 s the whole table goes to peer 0L, all peers. It is written as a count followed
+        // Every 30 s the whole table goes to all peers. It is written as a count followed
         // by key/value pairs, the order the R_Sectors handler reads.
         if (Time.unscaledTime > _sendAt && ZRoutedRpc.instance != null)
         {
@@ -436,7 +436,7 @@ public static class CreatureLevels
             var p = new ZPackage();
             p.Write(_sectors.Count);
             foreach (var kv in _sectors) { p.Write(kv.Key); p.Write(kv.Value); }
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, R_Sectors, p);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, R_Sectors, p);
         }
         // Saving happens at most once a minute and only after a new kill.
         if (_dirty && Time.unscaledTime > _saveAt)
