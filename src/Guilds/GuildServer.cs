@@ -338,7 +338,7 @@ namespace GalbeBex.Guilds
             long cutoff = DateTime.UtcNow.Ticks - (long)(36000000000L * Rules.InviteExpireHours);
             if (_invites.RemoveAll(i => i.Ticks < cutoff) > 0) { _allDirty = true; _saveDirty = true; }
             long now = DateTime.UtcNow.Ticks;
-            foreach (long pid in (List<long>)new List<long>(System.Linq.Enumerable.Select(
+            foreach (long pid in new List<long>(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(_cooldownUntil, kv => kv.Value < now), kv => kv.Key)))
                 _cooldownUntil.Remove(pid);
         }
@@ -870,7 +870,7 @@ namespace GalbeBex.Guilds
                 _cooldownUntil[g.LeaderId] = DateTime.UtcNow.Ticks + (long)(36000000000L * Rules.RejoinCooldownHours);
             _guilds.Remove(g.Id);
             _invites.RemoveAll(i => i.GuildId == g.Id);
-            foreach (long key in (List<long>)new List<long>(System.Linq.Enumerable.Select(
+            foreach (long key in new List<long>(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(_diplo, kv => kv.Value.A == g.Id || kv.Value.B == g.Id), kv => kv.Key)))
                 _diplo.Remove(key);
             AuditLog("[" + g.Tag + "] disbanded: " + text + " (vault: " + stock.Count + " stacks, " + g.Treasury + " coins returned)");
@@ -1197,7 +1197,7 @@ namespace GalbeBex.Guilds
         void AddXp(Guild g, long xp, string reason)
         {
             if (xp <= 0) return;
-            g.Xp += (long)xp;
+            g.Xp += xp;
             bool leveled = false;
             while (g.Level < Rules.MaxLevel && g.Xp >= Rules.XpForLevel(g.Level))
             {
