@@ -335,7 +335,7 @@ namespace GalbeBex.Guilds
 
         void ExpireInvites()
         {
-            long cutoff = DateTime.UtcNow.Ticks - (long)(36000000000L * Rules.InviteExpireHours);
+            long cutoff = DateTime.UtcNow.Ticks - TimeSpan.TicksPerHour * Rules.InviteExpireHours;
             if (_invites.RemoveAll(i => i.Ticks < cutoff) > 0) { _allDirty = true; _saveDirty = true; }
             long now = DateTime.UtcNow.Ticks;
             foreach (long pid in new List<long>(System.Linq.Enumerable.Select(
@@ -727,7 +727,7 @@ namespace GalbeBex.Guilds
         {
             g.Members.RemoveAll(m => m.PlayerId == pid);
             _guildOf.Remove(pid);
-            _cooldownUntil[pid] = DateTime.UtcNow.Ticks + (long)(36000000000L * Rules.RejoinCooldownHours);
+            _cooldownUntil[pid] = DateTime.UtcNow.Ticks + TimeSpan.TicksPerHour * Rules.RejoinCooldownHours;
             g.AddLog(text);
             Broadcast(g, MsgKind.Notice, text);
             AuditLog("[" + g.Tag + "] " + text);
@@ -867,7 +867,7 @@ namespace GalbeBex.Guilds
             Broadcast(g, MsgKind.Center, text);
             foreach (Member m in g.Members) { _guildOf.Remove(m.PlayerId); ChangedPlayer(m.PlayerId); }
             if (System.Linq.Enumerable.Any(g.Members, m => m.PlayerId == g.LeaderId))
-                _cooldownUntil[g.LeaderId] = DateTime.UtcNow.Ticks + (long)(36000000000L * Rules.RejoinCooldownHours);
+                _cooldownUntil[g.LeaderId] = DateTime.UtcNow.Ticks + TimeSpan.TicksPerHour * Rules.RejoinCooldownHours;
             _guilds.Remove(g.Id);
             _invites.RemoveAll(i => i.GuildId == g.Id);
             foreach (long key in new List<long>(System.Linq.Enumerable.Select(

@@ -1155,7 +1155,7 @@ namespace GalbeBex.Guilds
             long limit = Me == g.LeaderId || mine == null ? 0 : g.GetRank(mine.RankId).DailyCoinLimit;
             // Whole UTC days since the DateTime epoch, at 864,000,000,000 ticks per day. The taken
             // counter counts only while CoinDay equals today, so it starts over at UTC midnight.
-            int today = (int)(DateTime.UtcNow.Ticks / 864000000000L);
+            int today = (int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerDay);
             long taken = mine != null && mine.CoinDay == today ? mine.CoinsTakenToday : 0;
             // long.MaxValue stands for unlimited in the checks below.
             long left = limit > 0 ? Math.Max(0, limit - taken) : long.MaxValue;
