@@ -654,18 +654,17 @@ namespace GalbeBex.Guilds
             // emblem block, button row and bottom margin follow.
             float h = 280 + (22 + rowsH) + 14 + 30 + 18;
             Raldavex.Card(new Rect(0, y, w, h), 2);
-            // x holds a vertical position here.
-            float x = y + 18;
-            Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Message of the day · " + _dMotd.Length + "/200");
-            _dMotd = Raldavex.Field(new Rect(mg, x + 22, cw, 36), "vo_motd", _dMotd, 200); x += 72;
-            Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Description · " + _dDesc.Length + "/500");
-            _dDesc = Raldavex.Field(new Rect(mg, x + 22, cw, 90), "vo_desc", _dDesc, 500, multi: true); x += 126;
-            Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Color");
-            _dColor = Swatches(mg, x + 22, _dColor); x += 64;
-            Raldavex.FieldLabel(new Rect(mg, x, cw, 17), "Emblem");
-            _dEmblem = EmblemPicker(mg, x + 22, cw, _dEmblem); x += 22 + rowsH + 14;
+            float fy = y + 18;
+            Raldavex.FieldLabel(new Rect(mg, fy, cw, 17), "Message of the day · " + _dMotd.Length + "/200");
+            _dMotd = Raldavex.Field(new Rect(mg, fy + 22, cw, 36), "vo_motd", _dMotd, 200); fy += 72;
+            Raldavex.FieldLabel(new Rect(mg, fy, cw, 17), "Description · " + _dDesc.Length + "/500");
+            _dDesc = Raldavex.Field(new Rect(mg, fy + 22, cw, 90), "vo_desc", _dDesc, 500, multi: true); fy += 126;
+            Raldavex.FieldLabel(new Rect(mg, fy, cw, 17), "Color");
+            _dColor = Swatches(mg, fy + 22, _dColor); fy += 64;
+            Raldavex.FieldLabel(new Rect(mg, fy, cw, 17), "Emblem");
+            _dEmblem = EmblemPicker(mg, fy + 22, cw, _dEmblem); fy += 22 + rowsH + 14;
             float saveW = Raldavex.ButtonWidth("Save info", null, Btn.Primary), cancelW = Raldavex.ButtonWidth("Cancel", null, Btn.Secondary);
-            if (Raldavex.Button(new Rect(w - mg - saveW, x, saveW, 30), "Save info", Btn.Primary))
+            if (Raldavex.Button(new Rect(w - mg - saveW, fy, saveW, 30), "Save info", Btn.Primary))
             {
                 // The drafts are copied before the lambda, so the packet holds what was on screen
                 // when Save was clicked.
@@ -673,7 +672,7 @@ namespace GalbeBex.Guilds
                 GuildClient.Send(Op.SetInfo, p => { p.Write(motd); p.Write(desc); p.Write(col); p.Write(emblem); });
                 _editing = false;
             }
-            if (Raldavex.Button(new Rect(w - mg - saveW - 8 - cancelW, x, cancelW, 30), "Cancel", Btn.Secondary)) _editing = false;
+            if (Raldavex.Button(new Rect(w - mg - saveW - 8 - cancelW, fy, cancelW, 30), "Cancel", Btn.Secondary)) _editing = false;
             return y + h;
         }
 
@@ -723,18 +722,18 @@ namespace GalbeBex.Guilds
             float[] fw = Flex(remain, 0, new float[] { 200, 90 }, new float[] { 2, 1 }) ?? new[] { remain * 0.66f, remain * 0.34f };
             float h = 122;
             Raldavex.Card(new Rect(0, y, w, h));
-            float x = y + 18;
-            Raldavex.FieldLabel(new Rect(18, x, fw[0], 17), "Rename guild");
-            _rnName = Raldavex.Field(new Rect(18, x + 22, fw[0], 36), "vo_rn_name", _rnName, 24);
+            float fy = y + 18;
+            Raldavex.FieldLabel(new Rect(18, fy, fw[0], 17), "Rename guild");
+            _rnName = Raldavex.Field(new Rect(18, fy + 22, fw[0], 36), "vo_rn_name", _rnName, 24);
             float tagX = 18 + fw[0] + 12;
-            Raldavex.FieldLabel(new Rect(tagX, x, fw[1], 17), "Tag");
-            _rnTag = Raldavex.Field(new Rect(tagX, x + 22, fw[1], 36), "vo_rn_tag", _rnTag, 4).ToUpperInvariant();
+            Raldavex.FieldLabel(new Rect(tagX, fy, fw[1], 17), "Tag");
+            _rnTag = Raldavex.Field(new Rect(tagX, fy + 22, fw[1], 36), "vo_rn_tag", _rnTag, 4).ToUpperInvariant();
             string err = ValidName(_rnName) ?? ValidTag(_rnTag);
             // An unchanged name and tag keep the button disabled.
             bool same = _rnName == g.Name && _rnTag == g.Tag;
-            if (Raldavex.Button(new Rect(18 + cw - btnW, x + 22 + 3, btnW, 30), "Rename", Btn.Primary, null, err != null || same))
+            if (Raldavex.Button(new Rect(18 + cw - btnW, fy + 22 + 3, btnW, 30), "Rename", Btn.Primary, null, err != null || same))
             { string n = _rnName.Trim(), t = _rnTag.Trim(); GuildClient.Send(Op.Rename, p => { p.Write(n); p.Write(t); }); }
-            Raldavex.Label(new Rect(18, x + 58 + 12, cw, 16), err ?? "Members see the new name immediately.", 12, err != null ? Raldavex.Danger : Raldavex.N500);
+            Raldavex.Label(new Rect(18, fy + 58 + 12, cw, 16), err ?? "Members see the new name immediately.", 12, err != null ? Raldavex.Danger : Raldavex.N500);
             return y + h;
         }
 
@@ -2048,47 +2047,47 @@ namespace GalbeBex.Guilds
             var choices = EmblemChoices;
             int perRow = Mathf.Max(1, Mathf.FloorToInt((fw + 6) / 46));
             float emblemRows = Mathf.CeilToInt(choices.Count / (float)perRow) * 46 - 6;
-            // Must mirror the x steps in the form below, including the 54 px cooldown banner when
+            // Must mirror the fy steps in the form below, including the 54 px cooldown banner when
             // shown.
             float formH = 60 + (cooling ? 54 : 0) + 58 + 14 + 58 + 14 + 16 + 14 + 50 + 14 + 22
                 + emblemRows + 14 + 76 + 14 + 40 + 20;
             Raldavex.Card(new Rect(0, y, formW, formH), 2);
-            float x = y + 20;
-            Raldavex.Label(new Rect(20, x, fw, 26), "Found a guild", 20, Raldavex.Text, W.Medium);
-            x += 40;
+            float fy = y + 20;
+            Raldavex.Label(new Rect(20, fy, fw, 26), "Found a guild", 20, Raldavex.Text, W.Medium);
+            fy += 40;
             if (cooling)
             {
-                Raldavex.Fill(new Rect(20, x, fw, 40), Raldavex.N900, 8);
-                Raldavex.Icon(new Rect(32, x, 16, 40), "ph-hourglass-medium", 16, Raldavex.Accent);
+                Raldavex.Fill(new Rect(20, fy, fw, 40), Raldavex.N900, 8);
+                Raldavex.Icon(new Rect(32, fy, 16, 40), "ph-hourglass-medium", 16, Raldavex.Accent);
                 TimeSpan left = TimeSpan.FromTicks(remain);
                 // Hours are not wrapped into days, so 26 hours and 5 minutes reads "26:05:…".
-                Raldavex.Label(new Rect(58, x, fw - 50, 40), "Rejoin cooldown · " + ((int)left.TotalHours) + ":" + left.Minutes.ToString("00") + ":" + left.Seconds.ToString("00") + " left", 13, Raldavex.N300);
-                x += 54;
+                Raldavex.Label(new Rect(58, fy, fw - 50, 40), "Rejoin cooldown · " + ((int)left.TotalHours) + ":" + left.Minutes.ToString("00") + ":" + left.Seconds.ToString("00") + " left", 13, Raldavex.N300);
+                fy += 54;
             }
-            Raldavex.FieldLabel(new Rect(20, x, fw, 17), "Name · 3–24 characters");
-            _crName = Raldavex.Field(new Rect(20, x + 22, fw, 36), "vo_cr_name", _crName, 24);
-            x += 72;
-            Raldavex.FieldLabel(new Rect(20, x, fw, 17), "Tag · 2–4 letters or digits");
-            _crTag = Raldavex.Field(new Rect(20, x + 22, 120, 36), "vo_cr_tag", _crTag, 4).ToUpperInvariant();
-            x += 72;
+            Raldavex.FieldLabel(new Rect(20, fy, fw, 17), "Name · 3–24 characters");
+            _crName = Raldavex.Field(new Rect(20, fy + 22, fw, 36), "vo_cr_name", _crName, 24);
+            fy += 72;
+            Raldavex.FieldLabel(new Rect(20, fy, fw, 17), "Tag · 2–4 letters or digits");
+            _crTag = Raldavex.Field(new Rect(20, fy + 22, 120, 36), "vo_cr_tag", _crTag, 4).ToUpperInvariant();
+            fy += 72;
             // Errors show only once something is typed. The Found button validates regardless.
             string err = (_crName.Length > 0 ? ValidName(_crName) : null) ?? (_crTag.Length > 0 ? ValidTag(_crTag) : null);
-            Raldavex.Label(new Rect(20, x, fw, 16), err ?? "", 12, Raldavex.Danger);
-            x += 30;
-            Raldavex.FieldLabel(new Rect(20, x, fw, 17), "Color");
-            _crColor = Swatches(20, x + 22, _crColor);
-            x += 64;
-            Raldavex.FieldLabel(new Rect(20, x, fw, 17), "Emblem");
-            _crEmblem = EmblemPicker(20, x + 22, fw, _crEmblem);
-            x += 22 + emblemRows + 14;
-            Raldavex.Fill(new Rect(20, x, fw, 76), Raldavex.N900, 8);
-            EmblemBox(new Rect(34, x + 14, 48, 48), _crEmblem, RgbColor(_crColor), 24, 2, fill: false);
+            Raldavex.Label(new Rect(20, fy, fw, 16), err ?? "", 12, Raldavex.Danger);
+            fy += 30;
+            Raldavex.FieldLabel(new Rect(20, fy, fw, 17), "Color");
+            _crColor = Swatches(20, fy + 22, _crColor);
+            fy += 64;
+            Raldavex.FieldLabel(new Rect(20, fy, fw, 17), "Emblem");
+            _crEmblem = EmblemPicker(20, fy + 22, fw, _crEmblem);
+            fy += 22 + emblemRows + 14;
+            Raldavex.Fill(new Rect(20, fy, fw, 76), Raldavex.N900, 8);
+            EmblemBox(new Rect(34, fy + 14, 48, 48), _crEmblem, RgbColor(_crColor), 24, 2, fill: false);
             long coins = Util.CountCoins();
             bool enough = coins >= r.CreateCost;
-            Raldavex.Label(new Rect(96, x + 16, fw - 90, 22), (_crName.Length > 0 ? _crName : "Your guild") + " [" + (_crTag.Length > 0 ? _crTag : "TAG") + "]", 16, Raldavex.Text, W.Medium);
-            Raldavex.Label(new Rect(96, x + 40, fw - 90, 18), r.CreateCost > 0 ? "Costs " + Raldavex.Num(r.CreateCost) + " coins · you carry " + Raldavex.Num(coins) : "Free to found", 12, enough ? Raldavex.N400 : Raldavex.Danger, W.Regular);
-            x += 90;
-            if (Raldavex.Button(new Rect(20, x, fw, 40), "Found guild", Btn.Primary, null, cooling || !enough || ValidName(_crName) != null || ValidTag(_crTag) != null))
+            Raldavex.Label(new Rect(96, fy + 16, fw - 90, 22), (_crName.Length > 0 ? _crName : "Your guild") + " [" + (_crTag.Length > 0 ? _crTag : "TAG") + "]", 16, Raldavex.Text, W.Medium);
+            Raldavex.Label(new Rect(96, fy + 40, fw - 90, 18), r.CreateCost > 0 ? "Costs " + Raldavex.Num(r.CreateCost) + " coins · you carry " + Raldavex.Num(coins) : "Free to found", 12, enough ? Raldavex.N400 : Raldavex.Danger, W.Regular);
+            fy += 90;
+            if (Raldavex.Button(new Rect(20, fy, fw, 40), "Found guild", Btn.Primary, null, cooling || !enough || ValidName(_crName) != null || ValidTag(_crTag) != null))
             { string n = _crName.Trim(), t = _crTag.Trim(), em = _crEmblem; int col = _crColor; GuildClient.Create(n, t, col, em); }
             float formEnd = y + formH;
 
