@@ -98,8 +98,7 @@ public class GuildBanner : MonoBehaviour, Hoverable, Interactable
         var g = Owner;
         if (g == null)
             return "Guild banner\n" + "<color=#999999>(inactive — not registered to a guild)</color>";
-        string tag = g.Tag;
-        string text = "<color=#" + g.ColorHex + ">" + Util.Esc(g.Name) + " [" + tag + "]</color>\n" +
+        string text = "<color=#" + g.ColorHex + ">" + Util.Esc(g.Name) + " [" + g.Tag + "]</color>\n" +
                       "Guild banner · territory " + g.TerritorySize + " m";
         if (GuildClient.Mine != null && GuildClient.Mine.Id == g.Id)
         {

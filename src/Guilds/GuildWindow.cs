@@ -1236,9 +1236,8 @@ namespace GalbeBex.Guilds
                     Raldavex.Label(new Rect(lx + 50, iy + 26, lwid - 40 - depW, 16), why, 11, Raldavex.A(Raldavex.N500, alpha), W.Regular);
                 }
                 else Raldavex.Label(new Rect(lx + 50, iy, lwid - 40 - depW, rowH), name, 14, Raldavex.A(Raldavex.Text, alpha), W.Regular);
-                ItemDrop.ItemData which = it;
                 if (Raldavex.Button(new Rect(lx + rw - 18 - depW, iy + (rowH - 30) / 2, depW, 30), "Deposit", Btn.Ghost, null, off))
-                    GuildClient.DepositItem(which, which.m_stack);
+                    GuildClient.DepositItem(it, it.m_stack);
                 iy += rowH;
             }
             ly += matsH;
