@@ -156,8 +156,8 @@ namespace GalbeBex.UI
                 if (!Local(hit.GetAttacker())) return;
                 // Thorn echoes carry the local player as attacker. Without this check they would
                 // earn lifesteal, crits and training.
-                if (hit.m_toolTier == 9999) return;  // our own thorns echo:
-                                                     // never lifesteal or crits
+                if (hit.m_toolTier == ThornsMark) return;  // our own thorns echo:
+                                                           // never lifesteal or crits
                 Player me = Player.m_localPlayer;
 
                 KillingIntent.NoteHit(__instance, hit.m_skill);
@@ -253,7 +253,7 @@ namespace GalbeBex.UI
             if (pct <= 0f || at == null || ReferenceEquals(at, me) || at.IsDead()) return;
             // This stops two reprisals from bouncing back and forth between players who both have
             // Thorns.
-            if (hit.m_toolTier == 9999) return;  // an echo of someone's reprisal
+            if (hit.m_toolTier == ThornsMark) return;  // an echo of someone's reprisal
 
             // Example: a 200-damage hit at 10 % returns 20. Anything under 1 is dropped.
             float dmg = hit.GetTotalDamage() * pct / 100f;
@@ -263,7 +263,7 @@ namespace GalbeBex.UI
             thorn.m_dir = (at.transform.position - me.transform.position).normalized;
             // Because the attacker is the local player, this mark also makes the Outgoing prefix
             // skip the hit.
-            thorn.m_toolTier = 9999;
+            thorn.m_toolTier = ThornsMark;
             // Untyped damage is not part of the physical or elemental sums that the resists in
             // Incoming read.
             thorn.m_damage.m_damage = dmg;
