@@ -109,7 +109,7 @@ namespace GalbeBex.UI
         private static float Speed(float f)
         {
             return Mathf.Min(f * (1f + (Attributes.Value("swiftness") + RealmSkills.Value("fleetfoot") + Realms.InnateSpeedPct(Attributes.Level) * Asc()) / 100f),
-                             Mathf.Max(f, 2.5f));
+                             Mathf.Max(f, Realms.MaxSpeedFactor));
         }
 
         // ---- regeneration ----
