@@ -196,7 +196,7 @@ namespace GalbeBex.UI
         {
             // By their catalogue levels alone, Warden, Stormcaller, Frostbite, Rejuvenation and
             // every entry at Level 1000 or above fail here, whatever the realm gates are.
-            return OpensAtLevel(d) <= 250;
+            return OpensAtLevel(d) <= Realms.MaxLevel;
         }
 
         // 0 until the attribute is open; fixed attributes keep their own

@@ -167,7 +167,7 @@ namespace GalbeBex.UI
             if (d != null && d.TryGetValue(K_Level, out v))
             {
                 // An unparseable level becomes 1, and any value is held to 1..250.
-                Level = Mathf.Clamp(Int(v, 1), 1, 250);
+                Level = Mathf.Clamp(Int(v, 1), 1, Realms.MaxLevel);
                 long xp;
                 Xp = d.TryGetValue(K_Xp, out v) && long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out xp) ? xp : 0L;
                 Points = d.TryGetValue(K_Points, out v) ? Int(v, 0) : 0;
@@ -404,7 +404,7 @@ namespace GalbeBex.UI
             Xp += amount;
             // One gain can cross several levels. If Xp reaches Need(5) + Need(6) + 10 at level 5,
             // the result is level 7 with 10 XP left, plus the points of levels 6 and 7.
-            while (Level < 250 && Xp >= Need(Level))
+            while (Level < Realms.MaxLevel && Xp >= Need(Level))
             {
                 Xp -= Need(Level);
                 Level++;
@@ -413,7 +413,7 @@ namespace GalbeBex.UI
                 levels++;
             }
             // XP is not kept at the cap.
-            if (Level >= 250) Xp = 0;
+            if (Level >= Realms.MaxLevel) Xp = 0;
             if (levels > 0 && announce)
             {
                 LevelUpTo = Level; LevelUpPoints = gained; LevelUpAt = Time.time;
@@ -587,7 +587,7 @@ namespace GalbeBex.UI
         public static void AdminSetLevel(Player p, int level)
         {
             if (!Ready(p)) return;
-            level = Mathf.Clamp(level, 1, 250);
+            level = Mathf.Clamp(level, 1, Realms.MaxLevel);
             Level = level; Xp = 0;
             // Held at 0, so spent rows stay in place even when a lower level leaves them over
             // budget.
