@@ -465,7 +465,7 @@ namespace GalbeBex.Social
                 // Names that are not PlayerStatType values are skipped, and a stat that throws on
                 // read is left out.
                 if (!Enum.TryParse(name, out type)) continue;
-                try { rows.Add(new KeyValuePair<string, long>(name, (long)Math.Floor((double)stats[type]))); }
+                try { rows.Add(new KeyValuePair<string, long>(name, (long)Math.Floor(stats[type]))); }
                 catch { }
             }
             // The level defaults to 1 while progression is not ready.
