@@ -137,12 +137,11 @@ internal static class SocialPatches
     {
         // Lines are mirrored only for the chat window, not the console.
         if (!(__instance is Chat)) return;
-        string name = user;
         // With no known sender name the text is shown without a tag.
-        string tag = string.IsNullOrEmpty(name) ? "" :
-            type == Talker.Type.Shout ? "<color=#e3b47a>" + name + "</color> shouts: " :
-            type == Talker.Type.Whisper ? "<color=#9d917e>" + name + " whispers:</color> " :
-            "<color=#d8cebd>" + name + ":</color> ";
+        string tag = string.IsNullOrEmpty(user) ? "" :
+            type == Talker.Type.Shout ? "<color=#e3b47a>" + user + "</color> shouts: " :
+            type == Talker.Type.Whisper ? "<color=#9d917e>" + user + " whispers:</color> " :
+            "<color=#d8cebd>" + user + ":</color> ";
         ChatOverlay.Add(tag + text, ChatOverlay.Kind.World);
     }
 

@@ -212,8 +212,7 @@ namespace GalbeBex.UI
         // The level a stat opens at, for every tooltip.
         public static string OpensAt(AttrDef d)
         {
-            int o = OpensAtLevel(d);
-            return "Opens at level " + o;
+            return "Opens at level " + OpensAtLevel(d);
         }
 
         // The level to read for prices and caps: 0 before a character is

@@ -21,8 +21,7 @@ namespace GalbeBex.UI
             {
                 // While _giving is set, skill raises are not counted.
                 if (_giving) return;
-                Player player = F_player(__instance);
-                Quests.OnSkillRaise(player, __0, __1);
+                Quests.OnSkillRaise(F_player(__instance), __0, __1);
             }
             catch { /* ignore */ }
         }
