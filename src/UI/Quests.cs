@@ -275,10 +275,10 @@ namespace GalbeBex.UI
             var loc2 = possible[rng.Next(possible.Count)];
             // Only items with a prefab in ObjectDB are offered. If none exist, a Run quest with a
             // base of 150 takes this slot.
-            var ores = loc2.Items.Where(i => ObjectDB.instance.GetItemPrefab(i) != null).ToList();
-            if (ores.Count > 0)
+            var items = loc2.Items.Where(i => ObjectDB.instance.GetItemPrefab(i) != null).ToList();
+            if (items.Count > 0)
             {
-                var item = ores[rng.Next(ores.Count)];
+                var item = items[rng.Next(items.Count)];
                 // Items that train a skill need 30, the others 15, both times the realm
                 // multiplier. RoundToInt rounds halves to even, so 15 × 1.5 = 22.5 gives 22.
                 int need = Mathf.RoundToInt((ItemSkill(item) != Skills.SkillType.None ? 30 : 15) * mult);

@@ -543,8 +543,8 @@ namespace GalbeBex.UI
             if (p.GetSEMan().GetStatusEffects().Any(se => se is SE_Rested))
                 mult += ProgressionRules.Current.RestedXpBonus;
             // At least 1 XP is always given. 10 XP at a multiplier of 1.3 gives 13.
-            int sec = Mathf.Max(1, Mathf.RoundToInt(amount * mult));
-            AddXp(sec, true);
+            int xp = Mathf.Max(1, Mathf.RoundToInt(amount * mult));
+            AddXp(xp, true);
             if (reason != "Console")   // console grants don't train realm skills
             {
                 // Realm skills train on the raw amount, not the multiplied one.
@@ -554,8 +554,8 @@ namespace GalbeBex.UI
             Save(p);
             string loc = RaldavexInventory.Loc(reason ?? "");
             // Grants within 0.65 s merge into one popup, which keeps the first non-empty reason.
-            if (Time.time - PopupAt < 0.65f) { PopupXp += sec; if (string.IsNullOrEmpty(PopupReason)) PopupReason = loc; }
-            else { PopupXp = sec; PopupReason = loc; }
+            if (Time.time - PopupAt < 0.65f) { PopupXp += xp; if (string.IsNullOrEmpty(PopupReason)) PopupReason = loc; }
+            else { PopupXp = xp; PopupReason = loc; }
             PopupAt = Time.time;
         }
 
