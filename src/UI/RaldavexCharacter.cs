@@ -403,8 +403,7 @@ namespace GalbeBex.UI
       // The half-pixel tolerance keeps float rounding from adding a scrollbar to a list that
       // exactly fits.
       bool scroll = totalH > r.height + 0.5f;
-      var view = r;
-      if (scroll) _scroll = Raldavex.BeginScroll(view, _scroll, totalH);
+      if (scroll) _scroll = Raldavex.BeginScroll(r, _scroll, totalH);
       // Inside the scroll group the list is drawn from its own origin, otherwise the rows land on top of
       // whatever sits at the same coordinates outside the pane.
       float bx = scroll ? 0f : r.x, by = scroll ? 0f : r.y;
@@ -457,7 +456,7 @@ namespace GalbeBex.UI
         if (Raldavex.Click(rct)) _sel = t;
       }
       // Pairs with BeginScroll and is called only when that ran.
-      if (scroll) Raldavex.EndScroll(view, _scroll, totalH);
+      if (scroll) Raldavex.EndScroll(r, _scroll, totalH);
     }
 
     // --- right ---
