@@ -57,15 +57,14 @@ internal static class RaldavexBuildPickerPatches
         // Keyboard.current is null with no keyboard; wasPressedThisFrame fires once per press, not
         // while held.
         if (kb == null || !kb[RaldavexBuildPicker.PickKey.Value].wasPressedThisFrame) return;
-        var player = __instance;
         // && binds tighter than ||, so Chat.HasFocus is only called when a chat instance exists.
-        if (!player.InPlaceMode() || player.IsDead() ||
+        if (!__instance.InPlaceMode() || __instance.IsDead() ||
             Guilds.WindowInputPatches.Blocking ||
             Hud.IsPieceSelectionVisible() || InventoryGui.IsVisible() || Menu.IsVisible() ||
             Console.IsVisible() || Chat.instance != null && Chat.instance.HasFocus() ||
             TextInput.IsVisible() || Minimap.IsOpen()) return;
         // Errors are logged instead of thrown so Player.Update postfixes keep running every frame.
-        try { RaldavexBuildPicker.PickLooked(player); }
+        try { RaldavexBuildPicker.PickLooked(__instance); }
         catch (System.Exception ex) { Plugin.Log.LogWarning($"Pick piece: {ex.Message}"); }
     }
 }
