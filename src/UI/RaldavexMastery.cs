@@ -100,11 +100,11 @@ namespace GalbeBex.UI
                 // Both labels share one rect, with the level on the left and the progress
                 // right-aligned. At level 20 the progress text is hidden and the bar is drawn
                 // full.
-                Raldavex.Label(new Rect(cell.x + 12f, by - 16f, 120f, 14f), "Mastery " + lv + (lv >= 20 ? " (max)" : ""), 12f, Raldavex.N400);
+                Raldavex.Label(new Rect(cell.x + 12f, by - 16f, 120f, 14f), "Mastery " + lv + (lv >= Mastery.MaxLevel ? " (max)" : ""), 12f, Raldavex.N400);
                 Raldavex.Label(new Rect(cell.x + 12f, by - 16f, cell.width - 24f, 14f),
-                    lv >= 20 ? "" : level + " / " + need, 11f, Raldavex.N500, W.Regular, TextAnchor.MiddleRight);
+                    lv >= Mastery.MaxLevel ? "" : level + " / " + need, 11f, Raldavex.N500, W.Regular, TextAnchor.MiddleRight);
                 Raldavex.Bar(new Rect(cell.x + 12f, by, cell.width - 24f, 4f),
-                    lv >= 20 ? 1f : (float)level / need, Raldavex.Accent);
+                    lv >= Mastery.MaxLevel ? 1f : (float)level / need, Raldavex.Accent);
 
                 // Changing weapon disarms a pending reset, so a click armed on one tree can never
                 // reset another.
