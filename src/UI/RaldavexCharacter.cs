@@ -106,8 +106,8 @@ namespace GalbeBex.UI
         .ToDictionary(s => s.m_info.m_skill, s => s);
       foreach (var d in skills.m_skills)
       {
-        // None and the value 999 are never listed.
-        if (d == null || d.m_skill == Skills.SkillType.None || ((int)d.m_skill) == 999) continue;
+        // None and All are never listed.
+        if (d == null || d.m_skill == Skills.SkillType.None || d.m_skill == Skills.SkillType.All) continue;
         // When the skill is not learned, sk stays null and the row shows level 0 with an empty
         // bar.
         live.TryGetValue(d.m_skill, out Skills.Skill sk);
@@ -265,7 +265,7 @@ namespace GalbeBex.UI
         // one-digit and two-digit counts line up.
         float bx = pb.x + 12f + Mathf.Max(26f, Raldavex.Measure(left.ToString(), 26f, W.Medium, false).x) + 12f;
         // From level 250 on, the next-level point gain is replaced by "Max level".
-        string earned = (Progression.Level >= 250 ? "Max level"
+        string earned = (Progression.Level >= Realms.MaxLevel ? "Max level"
             : "Next level +" + Progression.PointsAt(Progression.Level + 1))
           + " · skill cap " + Progression.SkillCap;
         Raldavex.Label(new Rect(bx, pb.y + 6, pb.xMax - bx - 8, 18), "Stat points", 14, Raldavex.Text, W.Medium);
@@ -601,7 +601,7 @@ namespace GalbeBex.UI
         float xl = rct.xMax - 4f - 26f - 6f - 72f;
         // A locked row shows the larger of the attribute's own level and its realm's floor: 1000
         // for realm 2, 100 for realm 1, otherwise 0.
-        Raldavex.Label(new Rect(xl, rct.y, 72, rowH), open ? nr + "/" + Attributes.MaxRank(d) : "Lv " + Mathf.Max(d.Level, d.Realm == 2 ? 1000 : d.Realm == 1 ? 100 : 0), open ? 14 : 12, nr >= Attributes.MaxRank(d) ? Raldavex.A300 : (open ? Raldavex.Text : Raldavex.N500), W.Medium, align: TextAnchor.MiddleRight);
+        Raldavex.Label(new Rect(xl, rct.y, 72, rowH), open ? nr + "/" + Attributes.MaxRank(d) : "Lv " + Mathf.Max(d.Level, d.Realm == 2 ? Realms.DivineAt : d.Realm == 1 ? Realms.FoundationAt : 0), open ? 14 : 12, nr >= Attributes.MaxRank(d) ? Raldavex.A300 : (open ? Raldavex.Text : Raldavex.N500), W.Medium, align: TextAnchor.MiddleRight);
 
         // Without any stat points the + button is not drawn at all.
         if (Progression.Points > 0)
