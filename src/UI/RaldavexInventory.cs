@@ -460,7 +460,7 @@ namespace GalbeBex.UI
             float sx = x;
             int speedPct = Mathf.RoundToInt(move * 100f);
             var stats = new List<KeyValuePair<string, string>>();
-            if (Progression.Ready(p)) stats.Add(new KeyValuePair<string, string>("Level", ((int)Progression.Level).ToString()));
+            if (Progression.Ready(p)) stats.Add(new KeyValuePair<string, string>("Level", Progression.Level.ToString()));
             stats.Add(new KeyValuePair<string, string>("Armor", Mathf.RoundToInt(armor).ToString()));
             // Zero shows as "0%" with no sign. The minus is the typographic minus sign, not a
             // hyphen.
