@@ -822,7 +822,7 @@ namespace GalbeBex.UI
         }
         #endregion
 
-        #region Controls (phase 3)
+        #region Controls
 
         // Radius tokens.
         public const float RSm = 4f; // Rsm, chips and inline elements.
