@@ -429,16 +429,16 @@ namespace GalbeBex.UI
         const float valW = 64f;
         float nx = rct.x + padx + 18f + 10f;
         float nw = rct.xMax - 4f - tagW - 6f - valW - nx;         // level column fixed so bars line up
-        float teamY = rct.y + (rowH - 36f) / 2f;
-        Raldavex.Label(new Rect(nx, teamY, nw, 16), row.Name, 14, Raldavex.Text, W.Medium);
-        Raldavex.Bar(new Rect(nx, teamY + 19, nw, 3), row.Pct, Raldavex.Accent);
+        float nameY = rct.y + (rowH - 36f) / 2f;
+        Raldavex.Label(new Rect(nx, nameY, nw, 16), row.Name, 14, Raldavex.Text, W.Medium);
+        Raldavex.Bar(new Rect(nx, nameY + 19, nw, 3), row.Pct, Raldavex.Accent);
         // A null bonus text falls back to progress toward the next real level, or "Not learned
         // yet".
         string hints = Progression.Bonus(row.Def.m_skill, nlvl);
         if (hints == null)
           hints = row.Skill != null ? Mathf.FloorToInt(row.Pct * 100f) + "% to " + (row.Lvl + 1)
             : "Not learned yet";
-        Raldavex.Label(new Rect(nx, teamY + 24, nw, 13), hints, 11, pend > 0 ? Raldavex.A300 : Raldavex.N500);
+        Raldavex.Label(new Rect(nx, nameY + 24, nw, 13), hints, 11, pend > 0 ? Raldavex.A300 : Raldavex.N500);
 
         // Level number, right-aligned in its own cell so a pending level hangs off it rather than reflowing.
         var lnum = new Rect(rct.xMax - 4f - tagW - 6 - valW, rct.y, valW, rowH);
@@ -589,12 +589,12 @@ namespace GalbeBex.UI
         Raldavex.Icon(new Rect(rct.x + 8f, rct.y + 0f, 18f, rowH), open ? d.Icon : "ph-lock-simple", 17f, open ? Raldavex.A300 : Raldavex.N500);
         float nx = rct.x + 36f;
         float alvl = rct.xMax - 4f - 26f - 6f - 72f;
-        float teamY = rct.y + 8f;
-        Raldavex.Label(new Rect(nx, teamY, alvl - nx, 16), d.Name, 14, open ? Raldavex.Text : Raldavex.N500, W.Medium);
+        float nameY = rct.y + 8f;
+        Raldavex.Label(new Rect(nx, nameY, alvl - nx, 16), d.Name, 14, open ? Raldavex.Text : Raldavex.N500, W.Medium);
         // Max(1, …) keeps a max rank of 0 from dividing by zero.
-        Raldavex.Bar(new Rect(nx, teamY + 19, alvl - nx, 3),
+        Raldavex.Bar(new Rect(nx, nameY + 19, alvl - nx, 3),
           nr / (float)Mathf.Max(1, Attributes.MaxRank(d)), pend > 0 ? Raldavex.A300 : Raldavex.Accent);
-        Raldavex.Label(new Rect(nx, teamY + 24, alvl - nx, 13),
+        Raldavex.Label(new Rect(nx, nameY + 24, alvl - nx, 13),
           open ? (nr > 0 ? d.Format(Attributes.ValueAt(d, nr)) : d.Format(Attributes.ValueAt(d, 1)) + " per rank") : Attributes.OpensAt(d),
           11, pend > 0 ? Raldavex.A300 : Raldavex.N500);
 
@@ -834,12 +834,12 @@ namespace GalbeBex.UI
         float nx = rct.x + 36f;
         const float lvlW = 64f;
         float nw = rct.xMax - 4f - 26f - 6f - lvlW - nx;
-        float teamY = rct.y + 8f;
-        Raldavex.Label(new Rect(nx, teamY, nw, 16), d.Name, 14, open ? Raldavex.Text : Raldavex.N500, W.Medium);
-        Raldavex.Bar(new Rect(nx, teamY + 19, nw, 3), open ? RealmSkills.Progress(d.Id) : 0f, Raldavex.Accent);
+        float nameY = rct.y + 8f;
+        Raldavex.Label(new Rect(nx, nameY, nw, 16), d.Name, 14, open ? Raldavex.Text : Raldavex.N500, W.Medium);
+        Raldavex.Bar(new Rect(nx, nameY + 19, nw, 3), open ? RealmSkills.Progress(d.Id) : 0f, Raldavex.Accent);
         string sub = !open ? "Opens at level " + d.Level
           : nr > 0 ? d.Format(RealmSkills.ValueAt(d, nr)) : d.Format(d.PerLevel) + " per level";
-        Raldavex.Label(new Rect(nx, teamY + 24, nw, 13), sub, 11, pend > 0 ? Raldavex.A300 : Raldavex.N500);
+        Raldavex.Label(new Rect(nx, nameY + 24, nw, 13), sub, 11, pend > 0 ? Raldavex.A300 : Raldavex.N500);
         float xl = rct.xMax - 4f - 26f - 6f - lvlW;
         Raldavex.Label(new Rect(xl, rct.y, lvlW, maxRow), open ? nr.ToString() : "Lv " + d.Level, open ? 19 : 12, nr >= 100 ? Raldavex.A300 : (open ? Raldavex.Text : Raldavex.N500), W.Medium, align: TextAnchor.MiddleRight);
         if (Progression.Points > 0)
