@@ -369,7 +369,8 @@ namespace GalbeBex.Tests
             Click("Invite friends");
             Assert.Contains(_b.Since(mark), l => l.Contains("[center] No platform friends list to invite from."));
             Click("Save & quit to menu");
-            Assert.True(Until(() => Drawn("Join game")), "not back at the main menu");
+            // a data folder that hasn't accepted the EULA yet shows it over the menu first
+            Assert.True(Until(() => { if (Drawn("Accept") && DrawnPart("End user license")) _b.App.Line(":click Accept"); return Drawn("Join game"); }), "not back at the main menu");
             Assert.Null(Player.m_localPlayer);
             Assert.Null(ZNet.instance);
             Assert.Contains(_b.Since(mark), l => l.Contains("World saved"));

@@ -146,7 +146,7 @@ namespace GalbeBex.Tests
             var bob = new Remote("Bobby", me.transform.position + Vector3.forward * 5f);
             try
             {
-                _b.App.Wait(1.2f);
+                _b.App.Wait(2f);   // the server looks for players each second and syncs each half second
                 Assert.Contains(SocialClient.Online, o => o.Pid == bob.Pid);
 
                 // invite, decline, invite again, accept: both see the party
