@@ -57,7 +57,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C1_RulesPacketCarriesTheServersConfig()
+        public void RulesPacketCarriesTheServersConfig()
         {
             var dmg = Cfg<float>("Combat - PvP", "Damage");
             try
@@ -78,7 +78,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C2_HeavyAttackCostsMoreAndStaminaGoesIntoDebt()
+        public void HeavyAttackCostsMoreAndStaminaGoesIntoDebt()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -102,7 +102,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C3_BufferedDodgeCutsTheFollowThrough()
+        public void BufferedDodgeCutsTheFollowThrough()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -130,7 +130,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C4_PoiseAndHeavyWindupHyperArmour()
+        public void PoiseAndHeavyWindupHyperArmour()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -159,7 +159,7 @@ namespace GalbeBex.Tests
         bool Block(Player p, HitData hit) => Traverse.Create(p).Method("BlockAttack", new[] { typeof(HitData), typeof(Character) }, new object[] { hit, null }).GetValue<bool>();
 
         [Fact]
-        public void C5_BucklerParriesLaterAndAnEmptyGuardBreaks()
+        public void BucklerParriesLaterAndAnEmptyGuardBreaks()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -184,7 +184,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C6_HeavyHitStopAndFlankDamage()
+        public void HeavyHitStopAndFlankDamage()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -215,7 +215,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C7_ChargedHeavyHoldsAndReleasesWithMoreDamage()
+        public void ChargedHeavyHoldsAndReleasesWithMoreDamage()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -251,7 +251,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C8_PvpHitsAreScaledAndCountedByVoPvp()
+        public void PvpHitsAreScaledAndCountedByVoPvp()
         {
             Player p = _b.InWorld();
             var other = UnityEngine.Object.Instantiate(Catalogue.GetPrefab("Player"), p.transform.position + new Vector3(0f, 0f, -30f), Quaternion.identity).GetComponent<Player>();
@@ -282,7 +282,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C9_C10_AbilitiesAndMastery()
+        public void AbilitiesAndMastery()
         {
             Player p = _b.InWorld();
             Idle(p);
@@ -332,7 +332,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void C11_CameraDistanceFollowsTheSetting()
+        public void CameraDistanceFollowsTheSetting()
         {
             _b.InWorld();
             var zoom = Cfg<CameraZoom>("Combat - Controls", "CameraDistance");

@@ -61,7 +61,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_U14_CreatorMakesCharacterAndWorldThenTheWorldLoadsWithTheOriginHeadStart()
+        public void CreatorMakesCharacterAndWorldThenTheWorldLoadsWithTheOriginHeadStart()
         {
             AtMenu();
             int mark = _b.Mark;
@@ -118,7 +118,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_ModMismatchWarningIsDismissedAndDirectConnectRefusesMalformedAddresses()
+        public void ModMismatchWarningIsDismissedAndDirectConnectRefusesMalformedAddresses()
         {
             AtMenu();
             UI.ModCheck.Warning = "EpicLoot 0.10.3 · the host has it, you don't";   // as a refused join leaves it
@@ -142,7 +142,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_AJoinCodeTheServiceKnowsJoinsItsServerAndAFailedConnectionComesBackToTheMenu()
+        public void AJoinCodeTheServiceKnowsJoinsItsServerAndAFailedConnectionComesBackToTheMenu()
         {
             AtMenu();
             if (Drawn("Create a character first")) GuiTestCharacter();
@@ -173,7 +173,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_NewWorldIsCreatedListedAndRemovedAfterConfirming()
+        public void NewWorldIsCreatedListedAndRemovedAfterConfirming()
         {
             AtMenu();
             Click("New world");
@@ -197,7 +197,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U15_PauseMenuSavesAsksBeforeQuittingAndResumes()
+        public void PauseMenuSavesAsksBeforeQuittingAndResumes()
         {
             _b.InWorld();
             Menu.instance.Show();
@@ -225,7 +225,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U15_OtherModsSettingsGetARowOfTheirKind()
+        public void OtherModsSettingsGetARowOfTheirKind()
         {
             _b.InWorld();
             var tabs = AccessTools.Field(typeof(UI.RaldavexPause), "_modTabs");
@@ -302,7 +302,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_U16_DirectConnectAndTheRecentListJoinAHostWithAPasswordAndOtherMods()
+        public void DirectConnectAndTheRecentListJoinAHostWithAPasswordAndOtherMods()
         {
             var server = new List<string>();
             int port = Booted.FreePort();
@@ -352,7 +352,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U15_PauseMenuPlayersInviteAndSaveAndQuitBackToTheMainMenu()
+        public void PauseMenuPlayersInviteAndSaveAndQuitBackToTheMainMenu()
         {
             _b.InWorld();
             Menu.instance.Show();
@@ -377,7 +377,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U15_GameSettingsRedrawnSetToggleSliderDropdownKeyAndSearchAndAreSavedOnBack()
+        public void GameSettingsRedrawnSetToggleSliderDropdownKeyAndSearchAndAreSavedOnBack()
         {
             AtMenu();
             Click("Settings");
@@ -430,7 +430,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U13_EulaCoverAcceptsThenQuitEndsTheHostProcess()
+        public void EulaCoverAcceptsThenQuitEndsTheHostProcess()
         {
             var output = new List<string>();
             using Process proc = StartHost("--fast", ":wait 6\n:screen\n:click Accept\n:wait 1\n:screen\n:click Quit\n", output, out string dir);
@@ -451,7 +451,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void U17_PortraitOnTheMenuAndBackblurBehindThePauseScreenRender()
+        public void PortraitOnTheMenuAndBackblurBehindThePauseScreenRender()
         {
             AtMenu();
             if (Drawn("Create a character first")) GuiTestCharacter();

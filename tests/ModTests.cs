@@ -115,7 +115,7 @@ namespace GalbeBex.Tests
 :give Hammer
 :give Coins 999
 :give Coins 999
-# M10
+# enchanting
 :place piece_enchantingtable
 :use Hammer
 :interact piece_enchantingtable
@@ -128,19 +128,19 @@ namespace GalbeBex.Tests
 :click Disenchant
 :frames 2
 :screen
-# M9
+# restyling
 :pause
 :frames 20
 :key press Escape
 :frames 3
-# M3
+# pack
 :click Pack
 :frames 3
 :mouse click 732 222
 :frames 3
 :screen color
 :key press Tab
-# M11
+# merchant
 :spawn Haldor
 :open Haldor
 :frames 5
@@ -167,7 +167,7 @@ namespace GalbeBex.Tests
 :frames 2
 :key press Escape
 :frames 3
-# M6
+# pause
 :pause
 :frames 3
 :click Epic Loot
@@ -182,7 +182,7 @@ namespace GalbeBex.Tests
 :frames 10
 :click Accept
 :frames 10
-# M7
+# menu
 :screen
 :click Epic Loot
 :frames 5
@@ -241,7 +241,7 @@ namespace GalbeBex.Tests
             return output.ToArray();
         }
 
-        /// <summary>The output lines of one "# JOB" part of the script.</summary>
+        /// <summary>The output lines of one "# NAME" part of the script.</summary>
         static string[] Part(string job)
         {
             return ModRun().SkipWhile(l => l != "> # " + job).Skip(1).TakeWhile(l => !l.StartsWith("> # ")).ToArray();
@@ -267,7 +267,7 @@ namespace GalbeBex.Tests
         [Fact]
         public void TheEnchantingTableIsARavenviewScreenActingThroughTheirWidgets()
         {
-            var part = Part("M10");
+            var part = Part("enchanting");
             foreach (string t in new[] { Kick("Enchanting table"), "Enchant", "Disenchant", "Upgrade", "Bronze sword", "Pick an item to enchant." })
                 Assert.True(Shown(part, t), t);
             // Their list row and main button did it; the Disenchant tab (their TabHandler) lists the item under its new name.
@@ -282,15 +282,15 @@ namespace GalbeBex.Tests
         [Fact]
         public void OtherModsWindowsAreRestyledOnceUncovered()
         {
-            Assert.Contains("[Info   :Ravenview] Mods: restyling window Root.", Part("M9"));
-            Assert.Contains("[Info   :Ravenview] Mods: restyling window MerchantPanel.", Part("M11"));
+            Assert.Contains("[Info   :Ravenview] Mods: restyling window Root.", Part("restyling"));
+            Assert.Contains("[Info   :Ravenview] Mods: restyling window MerchantPanel.", Part("merchant"));
         }
 
         [Fact]
         public void AMagicItemShowsItsRarityColourLabelAndNameInTheInventory()
         {
-            string name = After(Part("M10"), "[center] Enchanted: ").Replace(" (Magic)", "");
-            var part = Part("M3");
+            string name = After(Part("enchanting"), "[center] Enchanted: ").Replace(" (Magic)", "");
+            var part = Part("pack");
             Assert.True(Shown(part, name, "4AA8FF"), name);
             Assert.True(Shown(part, "Magic · One-handed · Swords"));
         }
@@ -298,8 +298,8 @@ namespace GalbeBex.Tests
         [Fact]
         public void TheTooltipShowsEpicLootsSectionsAndTheGamesOwnStats()
         {
-            string effect = After(Part("M10"), "as Magic: ");
-            var part = Part("M3");
+            string effect = After(Part("enchanting"), "as Magic: ");
+            var part = Part("pack");
             Assert.True(Shown(part, Kick("Magic effects")));
             Assert.True(Shown(part, effect, "4AA8FF"), effect);
             Assert.True(Shown(part, Kick("Notes")));
@@ -312,7 +312,7 @@ namespace GalbeBex.Tests
         [Fact]
         public void TheMerchantShowsWalletListingsGambleResultAndAbandonsABounty()
         {
-            var part = Part("M11");
+            var part = Part("merchant");
             Assert.True(Shown(part, Kick("Epic Loot")) && Shown(part, "Bounties") && Shown(part, "A gamble: could be anything"));
             Assert.Contains(part, l => l.StartsWith("[screen] label \"1,968\" @ ") && l.Contains(",158 "));
             Assert.Contains(part, l => l.StartsWith("[Info   :Epic Loot] Merchant: gamble on "));
@@ -329,7 +329,7 @@ namespace GalbeBex.Tests
         [Fact]
         public void PauseMenuAndMainMenuStepAsideWhileTheQuickConfigToolIsOpen()
         {
-            foreach (var (job, ours) in new[] { ("M6", "Resume"), ("M7", "Continue") })
+            foreach (var (job, ours) in new[] { ("pause", "Resume"), ("menu", "Continue") })
             {
                 var part = Part(job);
                 var open = part.SkipWhile(l => !l.Contains("Quick configuration tool opened.")).TakeWhile(l => !l.Contains("Quick configuration tool closed.")).ToArray();
@@ -337,16 +337,16 @@ namespace GalbeBex.Tests
                 Assert.Contains(open, l => l.StartsWith("[screen] windows:"));
                 Assert.False(Shown(open, ours), job);
             }
-            Assert.True(Shown(Part("M7").SkipWhile(l => !l.Contains("Quick configuration tool closed.")), "Continue"));
+            Assert.True(Shown(Part("menu").SkipWhile(l => !l.Contains("Quick configuration tool closed.")), "Continue"));
         }
 
         [Fact]
         public void PauseMenuAndMainMenuListModQuickConfigsPanelsAndOpenOne()
         {
-            var pause = Part("M6");
+            var pause = Part("pause");
             Assert.True(Shown(pause, "Epic Loot") && Shown(pause, "Open setup"));
             Assert.Contains("[Info   :Ravenview] Mods: opened Epic Loot's config panel.", pause);
-            var menu = Part("M7");
+            var menu = Part("menu");
             Assert.True(Shown(menu, "Epic Loot") && Shown(menu, "Mod settings"));
             Assert.Contains("[Info   :Ravenview] Mods: opened Epic Loot's config panel.", menu);
         }

@@ -51,7 +51,7 @@ namespace GalbeBex.Tests
             return said;
         }
 
-        // P1: a natural skill level pays XP, levels cross with their points, the 10th skill level gives a stat point.
+        // a natural skill level pays XP, levels cross with their points, the 10th skill level gives a stat point.
         [Fact]
         public void SkillLevelUpPaysXpLevelsAndMilestonePoint()
         {
@@ -95,7 +95,7 @@ namespace GalbeBex.Tests
             Assert.False(Progression.Spend(p, null, new Dictionary<string, int> { { "vitality", 1 }, { "endurance", 1000 } }));
             Assert.Equal((pts, vit), (Progression.Points, Progression.Rank("vitality")));
 
-            // P9: trained ranks show in carry weight and max stamina.
+            // trained ranks show in carry weight and max stamina.
             if (Progression.Points < 2) Console("vo_xp 500");
             _b.App.Frames(3);
             float carry = p.GetMaxCarryWeight(), stam = p.GetMaxStamina();
@@ -105,7 +105,7 @@ namespace GalbeBex.Tests
             Assert.Equal(stam + 5f, p.GetMaxStamina(), 1);
         }
 
-        // P2: a restarted character keeps its level; a new one is credited for its skills; an old one is migrated.
+        // a restarted character keeps its level; a new one is credited for its skills; an old one is migrated.
         [Fact]
         public void LoadKeepsLevelCreditsNewAndMigratesOld()
         {
@@ -157,7 +157,7 @@ namespace GalbeBex.Tests
             Assert.Equal(xp, Progression.Xp);
         }
 
-        // P3: a skill raise sets the gain popup.
+        // a skill raise sets the gain popup.
         [Fact]
         public void SkillRaiseShowsGainPopup()
         {
@@ -168,7 +168,7 @@ namespace GalbeBex.Tests
             Assert.StartsWith("Sneak +", Progression.GainText);
         }
 
-        // P4 + P14: a spawned creature gets a level and its name; killing it pays XP from the server; the ledger grows.
+        // a spawned creature gets a level and its name; killing it pays XP from the server; the ledger grows.
         [Fact]
         public void CreatureKillPaysXpAndCreatureIsLeveled()
         {
@@ -189,7 +189,7 @@ namespace GalbeBex.Tests
             Assert.True(File.Exists(ledger));
         }
 
-        // P10: the console commands, and a bad argument.
+        // the console commands, and a bad argument.
         [Fact]
         public void ConsoleCommands()
         {
@@ -211,7 +211,7 @@ namespace GalbeBex.Tests
             finally { Console("vo_level " + keep); }
         }
 
-        // P6: chopping a tree, mining a rock and picking a plant pay gathering XP.
+        // chopping a tree, mining a rock and picking a plant pay gathering XP.
         [Fact]
         public void GatheringAndForagingPayXp()
         {
@@ -239,7 +239,7 @@ namespace GalbeBex.Tests
             ZNetScene.instance.Destroy(bush);
         }
 
-        // P8 + P9: K opens the Character screen; an attribute rank is trained and shows in max health; respec takes two clicks and coins.
+        // K opens the Character screen; an attribute rank is trained and shows in max health; respec takes two clicks and coins.
         [Fact]
         public void CharacterScreenTrainsAttributeAndRespecs()
         {
@@ -272,7 +272,7 @@ namespace GalbeBex.Tests
             finally { _b.App.Line(":key press Escape"); }
         }
 
-        // P11: today's three quests progress from their real sources (skill use, pickups, kills) and pay on completion.
+        // today's three quests progress from their real sources (skill use, pickups, kills) and pay on completion.
         [Fact]
         public void DailyQuestsProgressAndComplete()
         {
@@ -308,7 +308,7 @@ namespace GalbeBex.Tests
             p.GetInventory().RemoveItem("$item_coins", p.GetInventory().CountItems("$item_coins") - coins);
         }
 
-        // P12: a kill earns killing-intent points; the player's ZDO carries vo_ki and vo_lv.
+        // a kill earns killing-intent points; the player's ZDO carries vo_ki and vo_lv.
         [Fact]
         public void KillingIntentFromKillsIsPublished()
         {
@@ -323,7 +323,7 @@ namespace GalbeBex.Tests
             Assert.Equal(KillingIntent.Points.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), p.m_customData["vo_ki"]);
         }
 
-        // P13: skills stop at the cap of 100; an origin head start raises a skill without XP or points.
+        // skills stop at the cap of 100; an origin head start raises a skill without XP or points.
         [Fact]
         public void SkillCapAndOriginHeadStart()
         {
@@ -345,7 +345,7 @@ namespace GalbeBex.Tests
             Assert.Contains("Ride=" + (from + 15), p.m_customData["vo_skmax"]);
         }
 
-        // P14: a creature far out rolls its ring level; its damage and loot scale with the level; it evolves when it kills.
+        // a creature far out rolls its ring level; its damage and loot scale with the level; it evolves when it kills.
         [Fact]
         public void CreatureLevelScalesDamageLootAndEvolves()
         {
@@ -395,7 +395,7 @@ namespace GalbeBex.Tests
             return Progression.PopupXp;
         }
 
-        // P4 rules: the server splits kill XP by damage share; a group shares its part with a capped bonus; a boss pays +5 points once.
+        // the server splits kill XP by damage share; a group shares its part with a capped bonus; a boss pays +5 points once.
         [Fact]
         public void KillXpSplitsByDamageShareAndGroupBonus()
         {
@@ -432,7 +432,7 @@ namespace GalbeBex.Tests
             Assert.Equal(bonus + 5, Progression.BonusPoints);
         }
 
-        // P5: a kill between two guilds at war pays the killer war XP (once per victim per 5 minutes) and the guild war XP.
+        // a kill between two guilds at war pays the killer war XP (once per victim per 5 minutes) and the guild war XP.
         [Fact]
         public void WarKillBetweenGuildsAtWarPaysXp()
         {
@@ -467,7 +467,7 @@ namespace GalbeBex.Tests
             finally { guilds.Remove(a.Id); guilds.Remove(z.Id); guildOf.Remove(me); guildOf.Remove(rival); diplo.Remove(key); }
         }
 
-        // P7: a client host gets the server's progression rules (a changed respec price shows on its Character screen).
+        // a client host gets the server's progression rules (a changed respec price shows on its Character screen).
         [Fact]
         public void RulesReachAClientHost()
         {
@@ -507,7 +507,7 @@ namespace GalbeBex.Tests
             lock (client) return new List<string>(client);
         }
 
-        // P4: a party member on a second host hits the same creature; the server shares the kill XP and both hosts get "VO_P_Xp".
+        // a party member on a second host hits the same creature; the server shares the kill XP and both hosts get "VO_P_Xp".
         [Fact]
         public void PartyKillWithASecondHostPaysBoth()
         {
@@ -542,7 +542,7 @@ namespace GalbeBex.Tests
             Assert.Contains(client, l => l.Contains(" XP · Troll · shared ×2"));
         }
 
-        // P5, the victim's side: a player of a guild at war, killed on its own host, reports the kill with its level;
+        // a war kill, the victim's side: a player of a guild at war, killed on its own host, reports the kill with its level;
         // the killer gets the war XP, the victim gets none and keeps its level and XP through death and respawn.
         [Fact]
         public void WarKillVictimReportsItAndKeepsItsProgress()
@@ -608,7 +608,7 @@ namespace GalbeBex.Tests
             Assert.DoesNotContain(client, l => l.Contains("XP · War kill"));
         }
 
-        // P9: trained attributes act through the game's own calls: speed, regen, stamina cost, outgoing damage and lifesteal, incoming damage.
+        // trained attributes act through the game's own calls: speed, regen, stamina cost, outgoing damage and lifesteal, incoming damage.
         [Fact]
         public void AttributesActThroughTheGamesCalls()
         {
@@ -680,7 +680,7 @@ namespace GalbeBex.Tests
             return Booted.RunHost(dir, 60000, "--server", "--world", "W", "--character", character, "--port", Booted.FreePort().ToString(), "--fast", "--script", file);
         }
 
-        // P2: a host restarted with the same data folder and character finds the character at the level and XP it left with.
+        // a host restarted with the same data folder and character finds the character at the level and XP it left with.
         [Fact]
         public void RestartedCharacterKeepsItsLevel()
         {
@@ -698,7 +698,7 @@ namespace GalbeBex.Tests
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
 
-        // P14: the server saves the sector kill ledger to <config>/GalbeBex/Creatures/<world>.txt and a restarted host loads it back.
+        // the server saves the sector kill ledger to <config>/GalbeBex/Creatures/<world>.txt and a restarted host loads it back.
         [Fact]
         public void CreatureLedgerIsSavedAndLoadedBack()
         {
@@ -717,7 +717,7 @@ namespace GalbeBex.Tests
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
 
-        // P13: the Character screen's Weapon Mastery tab appears only with combat abilities on, and draws the mastery trees.
+        // the Character screen's Weapon Mastery tab appears only with combat abilities on, and draws the mastery trees.
         [Fact]
         public void WeaponMasteryTabFollowsAbilitiesSwitch()
         {

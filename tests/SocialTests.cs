@@ -116,7 +116,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O1_O5_O12_BioIsSavedToTheWorldFileAndBackAfterARestart()
+        public void BioIsSavedToTheWorldFileAndBackAfterARestart()
         {
             Player me = Ready();
             SocialClient.Send(SOp.SetBio, w => w.Write("Hunter <b>of</b> boars"));
@@ -140,7 +140,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O2_O3_O4_O7_PartyChatDmsAndPvpWithASecondPlayer()
+        public void PartyChatDmsAndPvpWithASecondPlayer()
         {
             Player me = Ready();
             var bob = new Remote("Bobby", me.transform.position + Vector3.forward * 5f);
@@ -208,7 +208,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O6_StatReportsEarnAchievementsAndOnlyRise()
+        public void StatReportsEarnAchievementsAndOnlyRise()
         {
             Player me = Ready();
             var stats = Game.instance.GetPlayerProfile().m_playerStats[1];
@@ -235,7 +235,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O8_O9_PartyMembersShowOnTheMapAndCantHurtEachOther()
+        public void PartyMembersShowOnTheMapAndCantHurtEachOther()
         {
             Player me = Ready();
             var bob = new Remote("Bo", me.transform.position);
@@ -274,7 +274,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O10_O11_ChatOverlayMirrorsWorldChatAndTheSocialWindowOpensOnItsTabs()
+        public void ChatOverlayMirrorsWorldChatAndTheSocialWindowOpensOnItsTabs()
         {
             Player me = Ready();
             _b.App.Line("/s horns up");
@@ -301,7 +301,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O13_TheHostSendsItsModListAndTheClientNamesEveryDifference()
+        public void TheHostSendsItsModListAndTheClientNamesEveryDifference()
         {
             _b.InWorld();
             var peer = new Remote("Modder", Vector3.zero);
@@ -328,7 +328,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O13_TwoHostsWarnAClientWithOtherModsInGameAndInTheMenuAndOneWhoseHostLacksRavenview()
+        public void TwoHostsWarnAClientWithOtherModsInGameAndInTheMenuAndOneWhoseHostLacksRavenview()
         {
             _b.InWorld();
             var cli = new List<string>(); var plain = new List<string>(); var plainCli = new List<string>();
@@ -369,7 +369,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O2_O13_ASecondHostDeclinesThenJoinsThePartyAndDrawsTheMemberCards()
+        public void ASecondHostDeclinesThenJoinsThePartyAndDrawsTheMemberCards()
         {
             Player me = Ready();
             var cli = new List<string>();
@@ -423,7 +423,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O14_AGuildWarForcesPvpOnOnBothHostsAndTheOtherPlayerWearsTheBadge()
+        public void AGuildWarForcesPvpOnOnBothHostsAndTheOtherPlayerWearsTheBadge()
         {
             Player me = Ready();
             var cli = new List<string>();
@@ -485,7 +485,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O14_PvpSwitchIsRefusedInCombat()
+        public void PvpSwitchIsRefusedInCombat()
         {
             Player me = Ready();
             int mark = _b.Mark;
@@ -510,7 +510,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void O2_APartyHoldsFourWithPendingInvitesAndInvitesExpire()
+        public void APartyHoldsFourWithPendingInvitesAndInvitesExpire()
         {
             Player me = Ready();
             var others = new[] { "Ana", "Ben", "Cid", "Dag" }.Select(n => new Remote(n, me.transform.position)).ToList();

@@ -29,7 +29,7 @@ namespace GalbeBex.Tests
             => (ConfigEntry<T>)b.App.Plugins.Single(p => p is Plugin).Config[new ConfigDefinition(section, key)];
 
         [Fact]
-        public void S2_SkipIntroRunsTheModsCoroutineAndOffPlaysTheIntro()
+        public void SkipIntroRunsTheModsCoroutineAndOffPlaysTheIntro()
         {
             var skip = Cfg<bool>(_b, "0. Client", "SkipIntroCinematic");
             FejdStartup f = FejdStartup.instance;
@@ -59,7 +59,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S3_DevConsoleOnEnablesTypedCommandsOffKeepsItClosed()
+        public void DevConsoleOnEnablesTypedCommandsOffKeepsItClosed()
         {
             var dev = Cfg<bool>(_b, "0. Client", "EnableDevConsole");
             Console console = GuiScenes.EnsureConsole();
@@ -82,7 +82,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S4_ArrivalShoutIsMutedUnlessAnnounceArrival()
+        public void ArrivalShoutIsMutedUnlessAnnounceArrival()
         {
             int boot = 0;
             _b.InWorld();
@@ -102,7 +102,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S5_PeerOverTheCapIsRefusedWithErrorFull()
+        public void PeerOverTheCapIsRefusedWithErrorFull()
         {
             _b.InWorld();
             var max = Cfg<int>(_b, "1. Players", "MaxPlayers");
@@ -147,7 +147,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S6_S7_SteamLobbyAndSendRateUseTheSettings()
+        public void SteamLobbyAndSendRateUseTheSettings()
         {
             ZSteamMatchmaking.Initialize();
             ZSteamMatchmaking.instance.RegisterServer("S", false, true, "W");
@@ -159,7 +159,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S8_ZdoQueueLimitGatesSendZDOs()
+        public void ZdoQueueLimitGatesSendZDOs()
         {
             _b.InWorld();
             var limit = Cfg<int>(_b, "2. Bandwidth", "ZdoSendQueueLimitBytes");
@@ -176,7 +176,7 @@ namespace GalbeBex.Tests
         }
 
         [Fact]
-        public void S9_SendLoopRewriteServesEveryPeerWithinTheInterval()
+        public void SendLoopRewriteServesEveryPeerWithinTheInterval()
         {
             _b.InWorld();
             var peers = Traverse.Create(ZDOMan.instance).Field("m_peers").GetValue<System.Collections.Generic.List<ZDOPeer>>();
