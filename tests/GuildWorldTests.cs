@@ -130,7 +130,8 @@ namespace GalbeBex.Tests
             lock (lines) return new List<string>(lines);
         }
 
-        // Edits a line of the .cfg file, as a server admin does, and waits for the server to reload its rules.
+        // Edits a line of the .cfg file, as a server admin does, and waits for the game loop to reload the server's rules
+        // (back-to-back edits land within the reload's one-second throttle).
         void EditCfg(string from, string to, System.Func<bool> applied)
         {
             string cfg = Path.Combine(_b.App.Opt.Dir, "BepInEx", "config", "com.galbebex.cfg");
@@ -139,7 +140,6 @@ namespace GalbeBex.Tests
             while (!applied() && sw.Elapsed.TotalSeconds < 10)
             {
                 System.Threading.Thread.Sleep(100);
-                ConfigReload.Apply();
                 _b.App.Frames(2);
             }
             Assert.True(applied(), "the rules did not reload");

@@ -43,14 +43,14 @@ namespace GalbeBex.Guilds
 
         public static void Apply()
         {
-            // The flag is cleared before the one-second throttle, so repeated triggers from a
-            // single save produce one reload.
-            _pending = false;
+            // Within a second of the last reload the flag stays set, so repeated triggers from a
+            // single save produce one reload, and a later change is applied once that second is up.
             if (_config == null || (DateTime.UtcNow - _lastApply).TotalSeconds < 1)
             {
                 return;
             }
 
+            _pending = false;
             _lastApply = DateTime.UtcNow;
             try
             {
